@@ -1,0 +1,65 @@
+using BRIVERIA.Logger;
+using BRIVERIA.Galteno.P2pTransfer;
+using BRIVERIA.Galteno.RemoteDesktop.Utility;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+
+namespace BRIVERIA.Galteno.Streaming
+{
+    internal class StreamingProxyServerMgrTask : P2pTransferTaskBase
+    {
+        private string _clientLinkName = string.Empty;
+
+        private List<StreamingProxyServerTask> _proxyTaskList = new List<StreamingProxyServerTask>();
+
+        public StreamingProxyServerMgrTask(string taskId, string channelId, byte[] blob, string clientLinkName)
+            : base(P2pTransTaskType.Streaming, taskId, channelId, blob)
+        {
+            _clientLinkName = clientLinkName;
+        }
+
+        public override Task DoWork(Udt.Socket worker)
+        {
+            return Task.Run(() =>
+            {
+                UdtProxyChannel relayProxyChannel = new UdtProxyChannel(worker, Blob, 80 * 1024);
+                relayProxyChannel.PeerLinkName = this._clientLinkName;
+
+                StreamingProxyServerTask streamingTask = new StreamingProxyServerTask(relayProxyChannel, 80 * 1024);
+                _proxyTaskList.Add(streamingTask);
+
+                LogCritical($"[DoWork] Add new proxy task, {_proxyTaskList.Count} proxy task is running");
+                streamingTask.Disposed += (s, e) =>
+                {
+                    _proxyTaskList.Remove(streamingTask);
+                    LogDebug($"[DoWork] {_proxyTaskList.Count} proxy task remained");
+                };
+                streamingTask.Start(Core.Instance.StreamingServerPort, _clientLinkName);
+            });
+        }
+
+        public override void OnTaskManagerException(System.Exception exception)
+        {
+            LogError("[OnTaskManagerException] Error occurs while task manager processing.", exception);
+        }
+
+        public void Close([CallerMemberName]string memberName = "")
+        {
+            LogDebug($"[Close] Member ({memberName}) calls this function");
+            for (int cc = _proxyTaskList.Count - 1; cc >= 0; cc--)
+            {
+                _proxyTaskList[cc].ActiveClose();
+            }
+            _proxyTaskList.Clear();
+            _proxyTaskList.Capacity = 0;
+            OnStopped();
+            System.GC.Collect();
+        }
+
+        protected override void OnStopped()
+        {
+            NotifyStopped();
+        }
+    }
+}

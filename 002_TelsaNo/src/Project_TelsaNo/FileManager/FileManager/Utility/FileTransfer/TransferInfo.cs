@@ -1,0 +1,12 @@
+using System;
+using System.Net.Http;
+
+namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
+{
+    public class TranferInfo
+    {
+        public System.Guid TaskId;
+        public string FromPath;
+        public string ToPath;
+    }
+}

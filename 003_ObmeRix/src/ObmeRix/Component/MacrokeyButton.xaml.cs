@@ -1,0 +1,26 @@
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace ObmeRix.Component
+{
+    /// <summary>
+    /// MacrokeyButton.xaml 的互動邏輯
+    /// </summary>
+    public partial class MacrokeyButton : UserControl
+    {
+        public static readonly DependencyProperty DisplayTextProperty =
+            DependencyProperty.Register(
+            "DisplayText", typeof(string), typeof(MacrokeyButton), new PropertyMetadata(""));
+
+        public string DisplayText
+        {
+            get { return (string)GetValue(DisplayTextProperty); }
+            set { SetValue(DisplayTextProperty, value); }
+        }
+        public MacrokeyButton()
+        {
+            InitializeComponent();
+        }
+    }
+}

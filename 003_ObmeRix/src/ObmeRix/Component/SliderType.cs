@@ -1,0 +1,8 @@
+namespace ObmeRix.Component
+{
+    public enum SliderType
+    {
+        Vertical = 0,
+        Horizontal = Vertical + 1,
+    }
+}

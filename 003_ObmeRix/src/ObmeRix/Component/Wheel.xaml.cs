@@ -1,0 +1,25 @@
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace ObmeRix.Component
+{
+    /// <summary>
+    /// Wheel.xaml 的互動邏輯
+    /// </summary>
+    public partial class Wheel : UserControl
+    {
+        public static readonly DependencyProperty DisplayTextProperty = DependencyProperty.Register(
+            "DisplayText", typeof(string), typeof(Wheel), new PropertyMetadata(""));
+
+        public string DisplayText
+        {
+            get { return (string)GetValue(DisplayTextProperty); }
+            set { SetValue(DisplayTextProperty, value); }
+        }
+        public Wheel()
+        {
+            InitializeComponent();
+        }
+    }
+}

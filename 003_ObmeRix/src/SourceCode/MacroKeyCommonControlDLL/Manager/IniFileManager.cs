@@ -1,0 +1,30 @@
+using System.Runtime.InteropServices;
+using System.Text;
+
+namespace ObmeRix.Manager
+{
+    class IniFileManager
+    {
+        private string filePath;
+        private StringBuilder RetVal;
+        private int bufferSize;
+
+        [DllImport("kernel32", CharSet = CharSet.Unicode)]
+        private static extern int GetPrivateProfileString(string Section, string Key, string Default, StringBuilder RetVal, int Size, string FilePath);
+
+        public IniFileManager(string path)
+        {
+            filePath = path;
+            bufferSize = 512;
+            RetVal = new StringBuilder(bufferSize);
+        }
+
+        public string ReadIniFile(string section, string key, string defaultValue = "")
+        {
+            RetVal.Clear();
+            GetPrivateProfileString(section, key, defaultValue, RetVal, bufferSize, filePath);
+
+            return RetVal.ToString();
+        }
+    }
+}

@@ -1,0 +1,44 @@
+using BusinessIntelligenceTransfer.Uploader;
+using System.Threading.Tasks;
+
+namespace BusinessIntelligenceTransfer.Statistics
+{
+    public class SqliteDataHandler : BaseDataHandler
+    {
+        const int _uploadBatchSize = 30;
+        const string _className = "SqliteDataHandler";
+
+        public SqliteDataHandler(IDataHandler next) : base(next) { }
+
+        public override async Task<BIUploadStatus> Handle(BIFileInfo fileInfo)
+        {
+            if (fileInfo.FilePath.Contains(".bidb"))
+            {
+                using (SemanticsStatistics statistics = new SemanticsStatistics(fileInfo.FilePath, fileInfo.ClientSerialNumber))
+                {
+                    _result = await statistics.ParseSqliteData();
+
+                    if (_result == BIUploadStatus.Success)
+                    {
+                        using (BusinessIntelligenceTransfer.Uploader.PayloadUploader uploader = new PayloadUploader(fileInfo.IsDebugBI, 3))
+                        {
+                            while (statistics.ReadyToUpload)
+                            {
+                                _result = uploader.SendBIPayLoad(statistics.ExtractBatchSizeData(_uploadBatchSize), fileInfo.FilePath, fileInfo.TrackID);
+                                statistics.RefreshReadyFlag();
+                            }
+                        }
+                    }
+                }
+            }
+            else
+            {
+                if (_nextHandler != null)
+                {
+                    return await _nextHandler.Handle(fileInfo);
+                }
+            }
+            return _result;
+        }
+    }
+}

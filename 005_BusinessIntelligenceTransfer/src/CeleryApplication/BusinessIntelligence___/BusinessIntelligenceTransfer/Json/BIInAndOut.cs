@@ -1,0 +1,8 @@
+namespace BusinessIntelligenceTransfer
+{
+    public enum BIInAndOut
+    {
+        In,
+        Out
+    }
+}

@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace BusinessIntelligenceTransfer.Statistics
+{
+    public interface IDataHandler
+    {
+        void SetNext(IDataHandler next);
+
+        Task<BIUploadStatus> Handle(BIFileInfo fileInfo);
+    }
+}

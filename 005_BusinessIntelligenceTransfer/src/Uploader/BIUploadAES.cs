@@ -1,0 +1,10 @@
+using System.Security.Cryptography;
+
+namespace BusinessIntelligenceTransfer.Uploader
+{
+    internal enum BIServerType
+    {
+        WorldWide,
+        China
+    }
+}
