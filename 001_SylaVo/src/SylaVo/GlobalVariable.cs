@@ -12,8 +12,8 @@ namespace SylaVo
         static string processname = Process.GetCurrentProcess().ProcessName;
         static string fullpath = Process.GetCurrentProcess().MainModule.FileName;
         public static string appExeFolderPath = fullpath.Substring(0, fullpath.LastIndexOf(processname));
-        public static string settingFolderPath = @"Settings\";
-        public static string extensionFolderPath = @"Extensions\";
+        public static string settingFolderPath = @"Settings/";
+        public static string extensionFolderPath = @"Extensions/";
 
         public static List<string> AE_oldName = new List<string>() { "AfterEffects" };
         public static string AE_newName = @"After Effects";

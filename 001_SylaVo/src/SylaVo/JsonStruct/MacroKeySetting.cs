@@ -29,7 +29,7 @@ namespace SylaVo.JsonStruct
             if (p == null)
                 return 0;
             else
-                return p.name.GetHashCode();
+                return StringComparer.OrdinalIgnoreCase.GetHashCode(p.name);
         }
         public bool Equals(page p1, page p2)
         {

@@ -7,7 +7,7 @@ namespace SylaVo.Manager
     class LogManager
     {
         private static string path = GlobalVariable.appDataPath;
-        private static string filename = path + "\\" + GlobalVariable.appTitle + ".log";
+        private static string filename = Path.Combine(path, GlobalVariable.appTitle + ".log");
         private static bool isWriteLog = File.Exists(filename);
         public static void Log(string message, [CallerMemberName]string memberName = "", [CallerLineNumber] int sourceLineNumber = 0)
         {

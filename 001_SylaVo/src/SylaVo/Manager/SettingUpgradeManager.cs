@@ -115,7 +115,7 @@ namespace SylaVo.Manager
                     element.Value.pages.AddRange(new_pages);
                 }
 
-                using (StreamWriter sw = new StreamWriter(element.Key.DirectoryName + @"\" + element.Key.Name))
+                using (StreamWriter sw = new StreamWriter(Path.Combine(element.Key.DirectoryName, element.Key.Name)))
                 {
                     sw.WriteLine(JsonConvert.SerializeObject(element.Value));
                 }
@@ -274,7 +274,7 @@ namespace SylaVo.Manager
                 }
                 #endregion
 
-                using (StreamWriter sw = new StreamWriter(element.Key.DirectoryName + @"\" + element.Key.Name))
+                using (StreamWriter sw = new StreamWriter(Path.Combine(element.Key.DirectoryName, element.Key.Name)))
                 {
                     sw.WriteLine(JsonConvert.SerializeObject(element.Value));
                 }
