@@ -9,10 +9,6 @@ using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using Windows.Management.Deployment;
 using Windows.ApplicationModel;
-using Windows.System;
-using Windows.UI.Notifications;
-using Windows.Foundation;
-using Windows.Foundation.Collections;
 
 namespace ProArtUpdateToast
 {
