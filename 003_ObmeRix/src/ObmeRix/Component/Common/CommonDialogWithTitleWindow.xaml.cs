@@ -1,4 +1,3 @@
-using BriveriaBusinessIntelligenceCollection.Helper;
 using System;
 using System.Windows;
 using System.Windows.Controls;

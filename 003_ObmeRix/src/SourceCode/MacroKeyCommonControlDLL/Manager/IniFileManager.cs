@@ -11,6 +11,8 @@ namespace ObmeRix.Manager
 
         [DllImport("kernel32", CharSet = CharSet.Unicode)]
         private static extern int GetPrivateProfileString(string Section, string Key, string Default, StringBuilder RetVal, int Size, string FilePath);
+        [DllImport("kernel32", CharSet = CharSet.Unicode)]
+        private static extern bool WritePrivateProfileString(string Section, string Key, string Value, string FilePath);
 
         public IniFileManager(string path)
         {
@@ -25,6 +27,11 @@ namespace ObmeRix.Manager
             GetPrivateProfileString(section, key, defaultValue, RetVal, bufferSize, filePath);
 
             return RetVal.ToString();
+        }
+
+        public void IniWriteValue(string section, string key, string value)
+        {
+            WritePrivateProfileString(section, key, value, filePath);
         }
     }
 }

@@ -252,7 +252,7 @@ namespace ObmeRix.Manager
         public static void NotifyControlPanelLanguageChange()
         {
             string langKey = GetCurrentCultureLanguageKey();
-            _ = Utility.SendMessageTimeoutWithResult("CLASS_BRIVERIA_MACROKEY_MAIN",
+            Utility.SendMessageTimeoutWithResult("CLASS_BRIVERIA_MACROKEY_MAIN",
                 16,
                 langKey,
                 out _,

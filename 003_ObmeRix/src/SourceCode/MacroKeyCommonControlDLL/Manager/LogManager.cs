@@ -19,7 +19,7 @@ namespace ObmeRix.Manager
     class LogManager
     {
         private static string path = GlobalVariable.appDataPath;
-        private static string filename = $@"{path}\ControlSetting.log";
+        private static string filename = Path.Combine(path, "ControlSetting.log");
         private static bool isWriteLog = File.Exists(filename);
 
         public static void Log(string message,
