@@ -25,5 +25,9 @@ namespace BusinessIntelligenceTransfer
         /// Abnormal network data not sent
         /// </summary>
         SendFail,
+        /// <summary>
+        /// No file to upload after the size and age limits
+        /// </summary>
+        FileNotExisted,
     }
 }

@@ -4,7 +4,7 @@ namespace BusinessIntelligenceTransfer.Uploader
 {
     internal enum BIServerType
     {
-        WorldWide,
+        WW,
         China
     }
 }

@@ -44,6 +44,7 @@ namespace BusinessIntelligenceTransfer.Uploader
 
         internal PayloadUploader(bool isDebug = false, int version = 2)
         {
+            _Aespkey = CommonUtils.GetBIConfigValue("aespkey", _Aespkey);
             if (!string.IsNullOrEmpty(BusinessIntelligenceUploader.Context.ClientTrackID))
             {
                 _trackID = BusinessIntelligenceUploader.Context.ClientTrackID;
@@ -74,7 +75,9 @@ namespace BusinessIntelligenceTransfer.Uploader
 
 			//Decode service links
 			string cnLinkKey = "n3aNQh0uPbRe2GukXKF14pk9sNGsec7EwcXTy8nHWWnm1gJ+o225jywYBbYDClxF9RYler2Q5ptc/t5NeXvjw20ygJQ9Tg/JsZYBdHEjxt8=";
+			cnLinkKey = CommonUtils.GetBIConfigValue("cnlinkkey", cnLinkKey);
 			string wwLinkKey = "n3aNQh0uPbRe2GukXKF14pk9sNGsec7EwcXTy8nHWWnbTyPss4AB5Y5me4xDx9Gp+ZwQWtcnW9SVdwwNIYGlKF07qJ716KNjeUjTpndMq24=";
+			wwLinkKey = CommonUtils.GetBIConfigValue("wwlinkkey", wwLinkKey);
 			using (var urlConverter = new CryptoURLHelper())
 			{
 				_destination = urlConverter.GetCode(wwLinkKey);

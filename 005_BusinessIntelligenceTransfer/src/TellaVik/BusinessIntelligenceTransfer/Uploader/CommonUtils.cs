@@ -11,7 +11,7 @@ using System.Text;
 
 namespace BusinessIntelligenceTransfer.Uploader
 {
-    public class CommonUtils
+    public static class CommonUtils
     {
         // BI key defination
         public const int OS_VERSION_LEN = 64;
@@ -323,6 +323,22 @@ namespace BusinessIntelligenceTransfer.Uploader
             catch (Exception) { }
             return ret;
         }
+
+        // Read a setting kept beside the BI folders, else the built-in one
+        public static string GetBIConfigValue(string name, string defaultValue)
+        {
+            try
+            {
+                var localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                RegistryKey keyRegistry = localMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\BIConfig");
+                if (keyRegistry != null)
+                {
+                    return keyRegistry.GetValue(name, defaultValue).ToString();
+                }
+            }
+            catch (Exception) { }
+            return defaultValue;
+        }
         #endregion
         #region SymbolicLink parser
         public static bool IsSymbolic(string fn)
@@ -331,7 +347,7 @@ namespace BusinessIntelligenceTransfer.Uploader
             return pathInfo.Attributes.HasFlag(FileAttributes.ReparsePoint);
         }
 
-        public static bool IsSymbolicDir(string fn)
+        public static bool IsSymbolicDir(this string fn)
         {
             var directoryInfo = new DirectoryInfo(fn);
             return directoryInfo.Attributes.HasFlag(FileAttributes.ReparsePoint);

@@ -17,7 +17,7 @@ namespace BusinessIntelligenceTransfer
 
         public static string FilePath { get; set; }
 
-        private static readonly string _coreCommonDataPath = "\\BRIVERIA\\BRIVERIA System Control Interface\\BriveriaSoftwareManager\\";
+        private static readonly string _coreCommonDataPath = Path.Combine("BRIVERIA", "BRIVERIA System Control Interface", "BriveriaSoftwareManager");
 
         [DllImport("BriveriaADServiceAgent.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern void TraceOutput(int len, IntPtr ptr);
@@ -96,7 +96,7 @@ namespace BusinessIntelligenceTransfer
                             FilePath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
                         }
 
-                        logPath = FilePath + _coreCommonDataPath + "BILogger.log";
+                        logPath = Path.Combine(FilePath, _coreCommonDataPath, "BILogger.log");
 
                         FileInfo f = new FileInfo(logPath);
                         if (!f.Directory.Exists)
@@ -140,6 +140,11 @@ namespace BusinessIntelligenceTransfer
         }
 
         public static void LogCritical(string module, string message, [CallerLineNumber] int lineNumber = 0)
+        {
+            Write(1, "[" + module + "] " + message + ": " + lineNumber.ToString());
+        }
+
+        public static void LogError(string module, string message, [CallerLineNumber] int lineNumber = 0)
         {
             Write(1, "[" + module + "] " + message + ": " + lineNumber.ToString());
         }

@@ -1,7 +1,6 @@
 using BusinessIntelligence.ProtoBuf;
 using BusinessIntelligenceTransfer.Statistics;
 using TellaVik.Statistics.ControlConfig;
-using BusinessIntelligenceTransfer.Statistics.SQLite;
 using BusinessIntelligenceTransfer.Uploader;
 using System;
 using Dapper;
