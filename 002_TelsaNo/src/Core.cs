@@ -23,7 +23,7 @@ namespace BRIVERIA.Galteno
             FileP2p = 0x200
         }
 
-        public async Task PlayStreaming(string fileName)
+        public async Task PlayStreamingByRelay(string fileName)
         {
             if (_localStreamingServer == null)
             {
@@ -111,7 +111,7 @@ namespace BRIVERIA.Galteno
                             }
                         });
 
-                        PlayVideo(((IPEndPoint)_localStreamingServer.LocalEndpoint).Port, port_key, result, IsLAN: 1);
+                        PlayVideo(((IPEndPoint)_localStreamingServer.LocalEndpoint).Port, port_key, result, channelType: 1);
                     }
                     catch (Exception ex)
                     {

@@ -1,4 +1,3 @@
-using P2P.Encryption;
 using System;
 using System.IO;
 using System.Collections.Generic;

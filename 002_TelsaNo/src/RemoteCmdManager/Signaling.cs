@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 using BRIVERIA.Galteno.Signaling.Security;
 using BRIVERIA.Galteno.Signaling.DataCollection;
 
-using static ZACommandWrapper.Connectivity;
+using ZACommandWrapper.Connectivity;
 
 namespace BRIVERIA.Galteno.Signaling
 {

@@ -1,7 +1,6 @@
 using BRIVERIA.Galteno.FileManager.Utility;
 using BRIVERIA.Galteno.FileManager.Utility.DefinedData;
 using BRIVERIA.Galteno.RuleManagement.Utility.DefinedData;
-using BRIVERIA.Galteno.Utility;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -25,7 +24,7 @@ namespace BRIVERIA.Galteno.RuleManagement.Utility
         {
             new FileManagerRule()
             {
-                Path = KnownFolders.GetPath(KnownFolder.Downloads) + "\\",
+                Path = KnownFolders.GetPath(KnownFolder.Downloads) + Path.DirectorySeparatorChar,
                 Rights = (int)(FileManagerRights.Read | FileManagerRights.Write | FileManagerRights.Get | FileManagerRights.Add | FileManagerRights.Delete),
                 ApplyToSubdirectory = true,
                 IsDirectory = true
@@ -190,12 +189,12 @@ namespace BRIVERIA.Galteno.RuleManagement.Utility
                 if (File.Exists(path))
                 {
                     isDir = false;
-                    path = path.Trim(new char[] { '\\', '/', ' ' });
+                    path = path.TrimEnd(new char[] { '\\', '/', ' ' });
                 }
                 else if (Directory.Exists(path))
                 {
                     isDir = true;
-                    path = path.Trim(new char[] { '\\', '/', ' ' }) + "\\";
+                    path = path.TrimEnd(new char[] { '\\', '/', ' ' }) + Path.DirectorySeparatorChar;
                 }
                 else
                 {
@@ -542,7 +541,7 @@ namespace BRIVERIA.Galteno.RuleManagement.Utility
             if (Directory.Exists(path))
             {
                 path = new DirectoryInfo(path).FullName;
-                path = path.Trim(new char[] { '\\', '/', ' ' }) + "\\";
+                path = path.TrimEnd(new char[] { '\\', '/', ' ' }) + Path.DirectorySeparatorChar;
             }
 
             string comparePath = path.ToLower();

@@ -774,7 +774,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
             else if (Directory.Exists(path))
             {
                 path = new DirectoryInfo(path).FullName;
-                path = path.Trim('\\') + "\\";
+                path = path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             }
             else
             {

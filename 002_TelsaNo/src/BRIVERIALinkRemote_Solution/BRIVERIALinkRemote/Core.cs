@@ -14,7 +14,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Thinktecture.Relay.OnPremiseConnector;
 using ZACommandWrapper;
-using static ZACommandWrapper.Connectivity;
+using ZACommandWrapper.Connectivity;
 using BRIVERIA.Galteno.RemoteDesktop.Utility;
 using System.Net;
 using System.Net.Sockets;
@@ -23,16 +23,11 @@ using System.Net.Http.Formatting;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Net.NetworkInformation;
-using System.ServiceProcess;
 using BRIVERIA.Galteno.RemoteDesktop;
 using Microsoft.Win32;
 using System.Security.Cryptography.X509Certificates;
 using System.Web.Http.SelfHost;
-using WARemoteShutdown.Interface;
-using WARemoteShutdown.Modle;
 using System.Security.Policy;
-using Windows.Gaming.UI;
-using UdtWrapper;
 using BRIVERIA.Galteno.Streaming.RPC;
 using BRIVERIA.Galteno.Streaming.RPC.Message;
 using BRIVERIA.Galteno.Streaming;
@@ -41,7 +36,6 @@ namespace BRIVERIA.Galteno
 {
     internal partial class Core : GaltenoLog
     {
-        private static readonly Lazy<Core> LazyInstance = new Lazy<Core>(() => new Core());
         private static object _WowLogLocker = new object();
 
         public bool WowDisable()

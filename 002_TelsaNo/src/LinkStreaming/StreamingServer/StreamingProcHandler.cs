@@ -1,4 +1,3 @@
-using BRIVERIA.Logger;
 using BRIVERIA.Galteno.FileManager.Utility;
 using BRIVERIA.Galteno.P2pTransfer;
 using BRIVERIA.Galteno.RuleManagement.Utility;
@@ -99,7 +98,7 @@ namespace BRIVERIA.Galteno.Streaming
                                 if (File.Exists(reqContent.FileName))
                                 {
                                     // Check streaming rights before processing
-                                    if (RuleManager.Instance.CheckFMRightsByCusid(reqContent.FileName, DefinedData.FileManagerRights.Get, requestCusid))
+                                    if (RuleManager.Instance.CheckFMRightsByCusid(reqContent.FileName, FileManager.Utility.DefinedData.FileManagerRights.Get, requestCusid))
                                     {
                                         // P2P
                                         StreamingProxyServerMgrTask task = new StreamingProxyServerMgrTask(reqContent.TaskId, reqContent.ChannelId, reqContent.Blob, reqContent.LinkName);
@@ -163,7 +162,7 @@ namespace BRIVERIA.Galteno.Streaming
                                 if (File.Exists(reqContent.FileName))
                                 {
                                     // Check streaming rights before processing
-                                    if (RuleManager.Instance.CheckFMRightsByCusid(reqContent.FileName, DefinedData.FileManagerRights.Get, requestCusid))
+                                    if (RuleManager.Instance.CheckFMRightsByCusid(reqContent.FileName, FileManager.Utility.DefinedData.FileManagerRights.Get, requestCusid))
                                     {
                                         // A streaming task request must not reuse an existing task id
                                         if (reqContent.Request == 0 || !StreamingRelayProxyServerMgr.Instance.CheckTask(reqContent.TaskId))
@@ -261,7 +260,7 @@ namespace BRIVERIA.Galteno.Streaming
                                 if (File.Exists(reqContent.FileName))
                                 {
                                     // Check streaming rights before processing
-                                    if (RuleManager.Instance.CheckFMRightsByCusid(reqContent.FileName, DefinedData.FileManagerRights.Get, requestCusid))
+                                    if (RuleManager.Instance.CheckFMRightsByCusid(reqContent.FileName, FileManager.Utility.DefinedData.FileManagerRights.Get, requestCusid))
                                     {
                                         IPEndPoint localEP = SignalingReceiverManager.Instance.GetLocalEndPoint(reqContent.ChannelId);
                                         IPEndPoint clientLocalEP = SignalingReceiverManager.Instance.GetClientLocalEndPoint(reqContent.ChannelId);

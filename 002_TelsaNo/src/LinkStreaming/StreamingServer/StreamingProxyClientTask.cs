@@ -1,4 +1,3 @@
-using BRIVERIA.Logger;
 using BRIVERIA.Galteno.RemoteDesktop.Utility;
 using System;
 using System.Linq;

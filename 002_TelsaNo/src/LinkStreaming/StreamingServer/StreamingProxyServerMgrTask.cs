@@ -1,4 +1,3 @@
-using BRIVERIA.Logger;
 using BRIVERIA.Galteno.P2pTransfer;
 using BRIVERIA.Galteno.RemoteDesktop.Utility;
 using System.Collections.Generic;

@@ -14,7 +14,6 @@ using Thinktecture.Relay.OnPremiseConnector.OnPremiseTarget;
 using BRIVERIA.Galteno;
 using BRIVERIA.Galteno.Common;
 using Newtonsoft.Json;
-using BRIVERIA.Galteno.Logger;
 namespace BRIVERIA.Galteno.Notification
 {
     public class NotificationReqProcHandler : GaltenoLog, IOnPremiseInProcHandler

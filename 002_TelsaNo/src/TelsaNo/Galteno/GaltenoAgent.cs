@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace BRIVERIA.Galteno
 {
-    internal class GaltenoAgent : GaltenoLog
+    internal partial class GaltenoAgent : GaltenoLog
     {
         [DllImport("BriveriaLinkRemoteAgentInterface.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "InitializeFunc")]
         private static extern IntPtr InitializeFunc();

@@ -1,5 +1,3 @@
-using BRIVERIA.Galteno.FileManager.Communication;
-
 namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
 {
     public class ThumbnailReturnAllInfo

@@ -1,6 +1,5 @@
 using BRIVERIA.Galteno.FileManager.Utility;
 using BRIVERIA.Galteno.FileManager.Utility.FileTransfer;
-using Ch.Connect.Compatibility;
 using System;
 using System.Linq;
 using System.IO;
@@ -8,7 +7,6 @@ using System.Threading.Tasks;
 using Udt;
 using BRIVERIA.Galteno.P2pTransfer;
 using System.Text;
-using CHCL.Core.Log;
 
 namespace BRIVERIA.Galteno.FileManager.InProcService
 {

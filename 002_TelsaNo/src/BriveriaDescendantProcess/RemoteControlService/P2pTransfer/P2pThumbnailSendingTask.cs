@@ -1,6 +1,5 @@
 using BRIVERIA.Galteno.P2pTransfer;
 using BRIVERIA.Galteno.FileManager.Utility.FileTransfer;
-using Ch.Connect.Compatibility;
 using System;
 using System.Threading.Tasks;
 using Udt;

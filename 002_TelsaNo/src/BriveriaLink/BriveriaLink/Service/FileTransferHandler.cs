@@ -2,7 +2,6 @@ using BRIVERIA.Galteno.FileManager.Utility;
 using BRIVERIA.Galteno.FileManager.Utility.DefinedData;
 using BRIVERIA.Galteno.RuleManagement.Utility;
 using BRIVERIA.Galteno.RuleManagement.Utility.DefinedData;
-using BRIVERIA.Galteno.Utility;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -106,7 +105,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
 
                     var customMsg_1 = new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden);
                     var customHeaders_1 = customMsg_1.Headers.ToDictionary(kvp => kvp.Key, kvp => string.Join(" ", kvp.Value));
-                    customHeaders_1.Add("FM-Result", ((int)FileOperationResult.UserRightDenied).ToString());
+                    customHeaders_1.Add("FM-Result", ((int)FileManagerResult.UserRightDenied).ToString());
 
                     response.StatusCode = customMsg_1.StatusCode;
                     response.HttpHeaders = customHeaders_1;
@@ -119,7 +118,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                 {
                     var customMsg_2 = new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden);
                     var customHeaders_2 = customMsg_2.Headers.ToDictionary(kvp => kvp.Key, kvp => string.Join(" ", kvp.Value));
-                    customHeaders_2.Add("FM-Result", ((int)FileOperationResult.UserRightDenied).ToString());
+                    customHeaders_2.Add("FM-Result", ((int)FileManagerResult.UserRightDenied).ToString());
 
                     response.StatusCode = customMsg_2.StatusCode;
                     response.HttpHeaders = customHeaders_2;
@@ -321,7 +320,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
 
                         var customMsg_2 = new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden);
                         var customHeaders_2 = customMsg_2.Headers.ToDictionary(kvp => kvp.Key, kvp => string.Join(" ", kvp.Value));
-                        customHeaders_2.Add("FM-Result", ((int)FileOperationResult.UserRightDenied).ToString());
+                        customHeaders_2.Add("FM-Result", ((int)FileManagerResult.UserRightDenied).ToString());
 
                         response.StatusCode = customMsg_2.StatusCode;
                         response.HttpHeaders = customHeaders_2;
@@ -334,7 +333,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                     {
                         var customMsg_3 = new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden);
                         var customHeaders_3 = customMsg_3.Headers.ToDictionary(kvp => kvp.Key, kvp => string.Join(" ", kvp.Value));
-                        customHeaders_3.Add("FM-Result", ((int)FileOperationResult.AddRightDenied).ToString());
+                        customHeaders_3.Add("FM-Result", ((int)FileManagerResult.AddRightDenied).ToString());
 
                         response.StatusCode = customMsg_3.StatusCode;
                         response.HttpHeaders = customHeaders_3;

@@ -1,5 +1,4 @@
 using BRIVERIA.Galteno.Common;
-using BRIVERIA.Galteno.Common.Form;
 using BRIVERIA.Galteno.P2pTransfer;
 using BRIVERIA.Galteno.Signaling;
 using System;

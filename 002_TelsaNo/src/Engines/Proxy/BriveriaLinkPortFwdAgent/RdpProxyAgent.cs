@@ -1,4 +1,3 @@
-using BRIVERIA.LinkPort.Connectivity;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
-using BRIVERIA.LinkPort.Connectivity;
 using ZACommandWrapper.Connectivity;
 using BRIVERIA.Galteno.Common;
 

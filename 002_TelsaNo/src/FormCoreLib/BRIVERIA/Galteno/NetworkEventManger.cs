@@ -105,7 +105,7 @@ namespace BRIVERIA.Galteno
                                         }
                                         catch (Exception ex)
                                         {
-                                            LogFatal(ex);
+                                            LogFatal(ex, "GetNetworkAdapters: Intel WoW feature query failed");
                                         }
                                         finally
                                         {
@@ -157,7 +157,7 @@ namespace BRIVERIA.Galteno
                         }
                         catch (Exception ex)
                         {
-                            LogFatal(ex);
+                            LogFatal(ex, "GetNetworkAdapters: exception occured");
                         }
                     }
                 }

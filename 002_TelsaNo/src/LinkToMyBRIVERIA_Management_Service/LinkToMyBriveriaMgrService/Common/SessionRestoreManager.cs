@@ -1,5 +1,4 @@
 using BRIVERIA.Galteno.NativeApi;
-using BRIVERIA.Galteno.Logger;
 using Microsoft.Win32;
 using System;
 using System.Diagnostics;

@@ -8,8 +8,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using Thinktecture.Relay.OnPremiseConnector;
-using UdtWrapper;
-using static BRIVERIA.Galteno.FileManager.Data.DefinedData;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;

@@ -10,7 +10,7 @@ using Ex = BRIVERIA.Galteno.FileManager.Utility.ExceptionHelper;
 
 namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
 {
-    class FileTransferManager 
+    partial class FileTransferManager 
         : GaltenoLog
     {
         const int BufferSize = 2*1024*1024;
@@ -169,7 +169,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                     bool isDLFileComplete = false;
                     long downSize = await task.relayTransfer.GetDownloadFileSizeAsync(
                         targetLink: task.TargetLink,
-                        remoteFilePath: task.FilePath,
+                        filePath: task.FilePath,
                         cancelToken: attemptCancelSource.Token);
 
                     if (downSize == 0)
@@ -237,7 +237,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                     if (isDLFileComplete)
                     {
                         // Add rename
-                        return (int)RenameItem(tempFilePath, Path.GetFileName(task.FilePath));
+                        return (int)RenameItem(tempFilePath, Path.GetFileName(task.FilePath), string.Empty);
                     }
                 }
                 catch (TaskCanceledException cancelException)

@@ -9,40 +9,26 @@ using System.Web.Http;
 using System.Web.Http.SelfHost;
 using System.Web.Http.SelfHost.Channels;
 using Newtonsoft.Json.Linq;
-using System.Transactions;
 using LumiSoft.Net.STUN.Client;
-using ChatSignaling;
-using PairDeviceQrCode;
 using ZACommandWrapper;
 using ZACommandWrapper.Connectivity;
-using ZACommandWrapper.Utility;
-using ZACommandWrapper.Utility.EventLogger;
 using Thinktecture.Relay.OnPremiseConnector;
 using System.Diagnostics;
 using Microsoft.Win32;
 using System.Threading;
-using System.Windows;
 using System.Xml.Schema;
 using System.Web.Http.Controllers;
 using System.Web.Http.Dispatcher;
-using System.Windows.Threading;
 using System.Runtime.InteropServices;
 using BRIVERIA.Galteno.Streaming;
 using BRIVERIA.Galteno.Streaming.RPC;
 using BRIVERIA.Galteno.Streaming.RPC.Message;
 using BRIVERIA.Galteno.P2pTransfer;
-using static BRIVERIA.Galteno.P2pTransfer.P2pTransHelper;
 using BRIVERIA.Galteno.Signaling;
 using BRIVERIA.Galteno.Signaling.Security;
 using BRIVERIA.Galteno.RemoteDesktop.Utility;
-using BRIVERIA.Galteno.Signaling.Utility;
 using BRIVERIA.Galteno.FileManager.Utility.DefinedData;
-using BRIVERIA.Galteno.Signaling.Utility.EventLogger;
-using BRIVERIA.Galteno.P2pTransfer.P2pTransInterface;
 using BRIVERIA.Galteno.FileManager.Utility.FileTransfer;
-using FileManager;
-using BRIVERIA.Galteno.FileManager.Accounting;
-using BRIVERIA.Galteno.FileManager.Utility.FileManagerUtility;
 using BRIVERIA.Galteno.RuleManagement.Utility;
 using System.Web.Http.ModelBinding;
 
@@ -243,7 +229,7 @@ namespace BRIVERIA.Galteno
             try
             {
                 int rdpRelayTcount = this.RdpRelayCount;
-                int rdpP2pTcount = P2pTransferTaskManager.Instance.GetTaskCount(P2pTransTaskType.RDP);
+                int rdpP2pTcount = P2pTransferTaskManager.Instance.GetTaskCount((int)P2pTransTaskType.RDP);
                 int rdpLocTcount = RdpTcpProxyServer.Instance.IsStopped ? 0 : 1;
                 int streamRelayTcount = StreamingRelayProxyServerMgr.Instance.TaskCount;
                 int streamP2pTcount = P2pTransferTaskManager.Instance.GetStreamingTaskCount();
@@ -251,40 +237,40 @@ namespace BRIVERIA.Galteno
                 int frRelayTcount = (_connector == null) ? 0 : GetRelayFileTaskCount();
 
                 // Both upload & download tasks
-                int frP2pTcount = P2pTransferTaskManager.Instance.GetTaskCount(P2pTransTaskType.FileUploading)
-                    + P2pTransferTaskManager.Instance.GetTaskCount(P2pTransTaskType.FileDownloading);
+                int frP2pTcount = P2pTransferTaskManager.Instance.GetTaskCount((int)P2pTransTaskType.FileUploading)
+                    + P2pTransferTaskManager.Instance.GetTaskCount((int)P2pTransTaskType.FileDownloading);
 
                 if (rdpRelayTcount > 0)
                 {
-                    result |= (int)AgentTask.RDP_RELAY;
+                    result |= (int)AgentStatus.RdpRelay;
                 }
                 if (rdpP2pTcount > 0)
                 {
-                    result |= (int)AgentTask.RDP_P2P;
+                    result |= (int)AgentStatus.RdpP2p;
                 }
                 if (rdpLocTcount > 0)
                 {
-                    result |= (int)AgentTask.RDP_LOCAL;
+                    result |= (int)AgentStatus.RdpTcp;
                 }
                 if (streamRelayTcount > 0)
                 {
-                    result |= (int)AgentTask.STREAMING_RELAY;
+                    result |= (int)AgentStatus.StreamingRelay;
                 }
                 if (streamP2pTcount > 0)
                 {
-                    result |= (int)AgentTask.STREAMING_P2P;
+                    result |= (int)AgentStatus.StreamingP2p;
                 }
                 if (streamLocTcount > 0)
                 {
-                    result |= (int)AgentTask.STREAMING_LOCAL;
+                    result |= (int)AgentStatus.StreamingTcp;
                 }
                 if (frRelayTcount > 0)
                 {
-                    result |= (int)AgentTask.RFTP_RELAY;
+                    result |= (int)AgentStatus.FileRelay;
                 }
                 if (frP2pTcount > 0)
                 {
-                    result |= (int)AgentTask.RFTP_P2P;
+                    result |= (int)AgentStatus.FileP2p;
                 }
             }
             catch (Exception ex)
@@ -495,7 +481,7 @@ namespace BRIVERIA.Galteno
         #endregion
 
         #region RDP-P2P
-        bool Verification(Udt.Socket agentConnector, string taskId, byte[] symBlob)
+        internal bool Verification(Udt.Socket agentConnector, string taskId, byte[] symBlob)
         {
             try
             {

@@ -26,12 +26,10 @@ using BRIVERIA.Galteno.RemoteDesktop.InProcService;
 
 using Thinktecture.Relay.OnPremiseConnector;
 
-using Windows.Security.Credentials;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Reflection;
 using Newtonsoft.Json.Linq;
-using MyBRIVERIA;
 using System.Security;
 using BRIVERIA.Galteno.Streaming;
 

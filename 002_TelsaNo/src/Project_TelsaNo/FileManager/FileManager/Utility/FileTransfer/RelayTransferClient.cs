@@ -35,9 +35,9 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
             string targetLink,
             string tempFilePath,
             bool isRetry,
-            string fileName,
-            long fileSize,
-            CancellationToken cancelToken)
+            string fileName = null,
+            long fileSize = 0,
+            CancellationToken cancelToken = default)
         {
             var headers = new Dictionary<string, string>();
 

@@ -117,7 +117,7 @@ namespace BRIVERIA.Galteno.Signaling.Security
             return secureStr;
         }
 
-        public static string ConvertToUNSecureString(SecureString secureStr)
+        public static string ConvertToUNSecureString(this SecureString secureStr)
         {
             IntPtr uStr = IntPtr.Zero;
             try

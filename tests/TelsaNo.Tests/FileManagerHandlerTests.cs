@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using BRIVERIA.Galteno.FileManager.Rpc;
+using BRIVERIA.Galteno.FileManager.Rpc.Message;
+using BRIVERIA.Galteno.FileManager.Utility.DefinedData;
+using BRIVERIA.Galteno.RuleManagement.Utility;
+using Thinktecture.Relay.OnPremiseConnector;
+using Thinktecture.Relay.OnPremiseConnector.OnPremiseTarget;
+using Xunit;
+
+namespace TelsaNo.Tests
+{
+    public class FileManagerHandlerTests
+    {
+        class Request : IOnPremiseTargetRequest
+        {
+            public string Url { get; set; }
+            public IReadOnlyDictionary<string, string> HttpHeaders { get; set; } = new Dictionary<string, string>();
+            public Stream Stream { get; set; }
+        }
+
+        class Response : IOnPremiseTargetResponse
+        {
+            public HttpStatusCode StatusCode { get; set; }
+            public IDictionary<string, string> HttpHeaders { get; set; }
+            public Stream Stream { get; set; }
+        }
+
+        [Fact]
+        public async Task NavigateListsTheSharedFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(Path.Combine(dir, "sub"));
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "abc");
+            RuleManager.Instance.AddOrUpdateFMRuleByCusid(dir, (int)FileManagerRights.Navigate, true, "cus1");
+
+            var handler = (IOnPremiseInProcHandler)Activator.CreateInstance(
+                Assembly.Load("TelsaNo").GetType("BRIVERIA.Galteno.FileManager.InProcService.FileManagerHandler", true));
+            var request = new Request
+            {
+                Url = "FileManager",
+                Stream = new MemoryStream(RpcRequest.Pack(new NavigateRequest { DirectoryPath = dir, Order = OrderType.AscByName }, "cus1", "dev1"))
+            };
+            var response = new Response();
+            await handler.ProcessRequest(request, response, CancellationToken.None, new OnPremiseTargetRequestContext());
+
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            var result = (NavigateResult)RpcResponse.Unpack(((MemoryStream)response.Stream).ToArray()).Content;
+            Assert.Equal((int)FileManagerResult.Success, result.Result);
+            Assert.Equal(new[] { "sub", "a.txt" }, result.PathItemsContainer.PathItems.Select(x => x.Name));
+            Assert.Equal(3, result.PathItemsContainer.PathItems[1].Size);
+            Directory.Delete(dir, true);
+        }
+    }
+}
