@@ -27,7 +27,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
                 stopped.TrySetResult(true);
             };
             LogCritical("[DoWork] Start P2P remote desktop proxy.");
-            rdpProxy.Start(3389);
+            rdpProxy.Start(RdpSettingHelper.GetRdpPort());
             return stopped.Task;
         }
 

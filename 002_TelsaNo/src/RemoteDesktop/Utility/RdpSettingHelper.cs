@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Threading.Tasks;
@@ -16,6 +18,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
     static class RdpSettingHelper
     {
         const string TerminalServerKey = @"SYSTEM\CurrentControlSet\Control\Terminal Server";
+        const string RdpTcpKey = TerminalServerKey + @"\WinStations\RDP-Tcp";
         const string LsaKey = @"SYSTEM\CurrentControlSet\Control\Lsa";
         const int ERROR_ACCOUNT_RESTRICTION = 1327;
 
@@ -38,6 +41,14 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(TerminalServerKey))
             {
                 return key != null && Convert.ToInt32(key.GetValue("fDenyTSConnections", 1)) == 0;
+            }
+        }
+
+        public static int GetRdpPort()
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(RdpTcpKey))
+            {
+                return Convert.ToInt32(key?.GetValue("PortNumber") ?? 3389);
             }
         }
 
@@ -74,6 +85,10 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
             try
             {
                 string[] account = WindowsIdentity.GetCurrent().Name.Split('\\');
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                {
+                    return File.ReadLines("/etc/shadow").Select(l => l.Split(':')).First(f => f[0] == account[account.Length - 1])[1].Length > 0;
+                }
                 IntPtr token;
                 if (LogonUser(account[account.Length - 1], account.Length > 1 ? account[0] : ".", string.Empty, 2, 0, out token))
                 {
