@@ -26,7 +26,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility
                 case KnownFolder.Music: return Environment.GetFolderPath(Environment.SpecialFolder.MyMusic);
                 case KnownFolder.Pictures: return Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
                 case KnownFolder.Videos: return Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
-                default: return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                default: return Environment.GetEnvironmentVariable("ProgramData") ?? Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             }
         }
     }

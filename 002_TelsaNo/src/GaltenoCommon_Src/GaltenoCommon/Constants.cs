@@ -11,7 +11,7 @@ namespace BRIVERIA.Galteno
         internal const string CommonInformationSection = "CommonInformation";
 
         //path
-        internal const string DataPath = "\\BRIVERIA\\BRIVERIA System Control Interface\\LinktoMyBRIVERIA";
+        internal const string DataPath = "/BRIVERIA/BRIVERIA System Control Interface/LinktoMyBRIVERIA";
 
         //default(US) traffic server
         internal static readonly Uri zA_default_baseUrl = new Uri("https://traffic-us.example");

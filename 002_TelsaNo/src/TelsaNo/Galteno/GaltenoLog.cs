@@ -7,7 +7,7 @@ namespace BRIVERIA.Galteno
     {
         string _classname = string.Empty;
         static bool zawdbg_en = false;
-        static string zawdbg_path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\ASUS\BRIVERIA System Control Interface\LinktoMyBRIVERIA\zawdbg";
+        static string zawdbg_path = FileManager.Utility.KnownFolders.GetPath(FileManager.Utility.KnownFolder.ProgramData) + "/ASUS/BRIVERIA System Control Interface/LinktoMyBRIVERIA/zawdbg";
 
         static GaltenoLog()
         {

@@ -23,7 +23,7 @@ namespace BRIVERIA.Galteno
         public bool SupportQualcommWoW { get; private set; }
         public bool SupportRtkWIFIWoW { get; private set; }
         public bool SupportRtkEthWoW { get; private set; }
-        List<string> addressList = new List<string>() { "www.microsoft.com", "www.briveria.com" };
+        List<string> addressList = Environment.GetEnvironmentVariable("TELSANO_PING_HOSTS")?.Split(',').ToList() ?? new List<string>() { "www.microsoft.com", "www.briveria.com" };
         public List<NetworkAdapter> nicList { get; private set; } = new List<NetworkAdapter>();
         readonly object nic_ip_list_locker = new object();
         public Dictionary<string, System.Net.IPAddress> NIC_IPList { get; private set; } = new Dictionary<string, System.Net.IPAddress>();

@@ -310,7 +310,7 @@ namespace BRIVERIA.Galteno
                 Source = source;
             }
 
-            var myPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + Constants.DataPath + "\\";
+            var myPath = FileManager.Utility.KnownFolders.GetPath(FileManager.Utility.KnownFolder.ProgramData) + Constants.DataPath + "/";
             _configFilePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(myPath), $"Config.{Source}Link.dat");
             _old_configFilePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(myPath), $"Config.{Source}.dat");
             try

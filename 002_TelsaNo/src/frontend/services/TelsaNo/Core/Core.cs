@@ -124,8 +124,8 @@ namespace BRIVERIA.Galteno
         public string m_dbg_apptype { get; private set; } = "";
         public int m_dbg_apptype_num { get; private set; } = -1;
 
-        private string _WowLogPath = KnownFolders.GetPath(KnownFolder.ProgramData) + "\\BRIVERIA\\BRIVERIA System Control Interface\\LinktoMyBRIVERIA\\wowcap.log";
-        private string _DbgSettingPath = KnownFolders.GetPath(KnownFolder.ProgramData) + "\\BRIVERIA\\BRIVERIA System Control Interface\\LinktoMyBRIVERIA\\dbgsetting";
+        private string _WowLogPath = KnownFolders.GetPath(KnownFolder.ProgramData) + "/BRIVERIA/BRIVERIA System Control Interface/LinktoMyBRIVERIA/wowcap.log";
+        private string _DbgSettingPath = KnownFolders.GetPath(KnownFolder.ProgramData) + "/BRIVERIA/BRIVERIA System Control Interface/LinktoMyBRIVERIA/dbgsetting";
         public string paired_with_code { get { return this._paired_with_code; } private set { this._paired_with_code = value; } }
         public bool connected_state { get { return this._connected_state_internal; } private set { this._connected_state_internal = value; } }
         public bool ui_connected_state { get { return this._ui_connected_state; } set { this._ui_connected_state = value; } }
@@ -133,7 +133,7 @@ namespace BRIVERIA.Galteno
 
         private object update_region_lock = new object();
         // 保存當前語系
-        private string currentRegionPath = KnownFolders.GetPath(KnownFolder.ProgramData) + "\\BRIVERIA\\BRIVERIA System Control Interface\\LinktoMyBRIVERIA\\current_region";
+        private string currentRegionPath = KnownFolders.GetPath(KnownFolder.ProgramData) + "/BRIVERIA/BRIVERIA System Control Interface/LinktoMyBRIVERIA/current_region";
 
         // use big lock, For safety.
         private SemaphoreSlim _core_connector_sem = new SemaphoreSlim(1);
@@ -188,7 +188,7 @@ namespace BRIVERIA.Galteno
 
             // higher concurrency for parallel transfer
             ServicePointManager.DefaultConnectionLimit = _connectionLimit;
-            _defaultTransferDir = KnownFolders.GetPath(KnownFolder.Downloads) + "\\B9ECED6F.ASUSPCAssistant_82faccjer03dg!App\\Sync\\";
+            _defaultTransferDir = KnownFolders.GetPath(KnownFolder.Downloads) + "/B9ECED6F.ASUSPCAssistant_82faccjer03dg!App/Sync/";
             _sharedDir.Clear();
             _sharedDir.Add(KnownFolders.GetPath(KnownFolder.Downloads));
             _sharedDir.Add(KnownFolders.GetPath(KnownFolder.Documents));
@@ -305,6 +305,26 @@ namespace BRIVERIA.Galteno
                 catch (Exception ex)
                 {
                     LogCritical("dbgsetting parser failed!", ex);
+                }
+            }
+
+            lock (update_region_lock)
+            {
+                _CurrentRegion = string.IsNullOrEmpty(m_country_code_dbg) ? IP2CountryHelper.Instance.GetCountry().Result : m_country_code_dbg;
+                try
+                {
+                    if (!string.IsNullOrEmpty(_CurrentRegion))
+                    {
+                        File.WriteAllText(currentRegionPath, _CurrentRegion);
+                    }
+                    else if (File.Exists(currentRegionPath))
+                    {
+                        _CurrentRegion = File.ReadAllText(currentRegionPath);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    LogCritical("current_region", ex);
                 }
             }
         }
