@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using BRIVERIA.Galteno;
+using BRIVERIA.Galteno.P2pTransfer;
+using BRIVERIA.Galteno.RemoteDesktop.Rpc;
+using BRIVERIA.Galteno.RemoteDesktop.Rpc.Message;
+using BRIVERIA.Galteno.RemoteDesktop.Utility;
+using BRIVERIA.Galteno.Signaling;
+using Microsoft.Win32;
+using Thinktecture.Relay.OnPremiseConnector;
+using Thinktecture.Relay.OnPremiseConnector.OnPremiseTarget;
+using Xunit;
+using ZACommandWrapper.Connectivity;
+
+namespace TelsaNo.Tests
+{
+    [Collection("Core")]
+    public class RemoteDesktopTests : IDisposable
+    {
+        class Request : IOnPremiseTargetRequest
+        {
+            public string Url { get; set; } = "Rdp";
+            public IReadOnlyDictionary<string, string> HttpHeaders { get; set; } = new Dictionary<string, string>();
+            public Stream Stream { get; set; }
+        }
+
+        class Response : IOnPremiseTargetResponse
+        {
+            public HttpStatusCode StatusCode { get; set; }
+            public IDictionary<string, string> HttpHeaders { get; set; }
+            public Stream Stream { get; set; }
+        }
+
+        const string TerminalServerKey = @"SYSTEM\CurrentControlSet\Control\Terminal Server";
+        const string LsaKey = @"SYSTEM\CurrentControlSet\Control\Lsa";
+
+        readonly RelayServerFixture _relay;
+
+        public RemoteDesktopTests(RelayServerFixture relay)
+        {
+            _relay = relay;
+        }
+
+        public void Dispose()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(TerminalServerKey, false);
+            Registry.LocalMachine.DeleteSubKeyTree(LsaKey, false);
+        }
+
+        static async Task<object> Send(byte[] request)
+        {
+            var handler = (IOnPremiseInProcHandler)Activator.CreateInstance(
+                Assembly.Load("TelsaNo").GetType("BRIVERIA.Galteno.RemoteDesktop.InProcService.RdpProxyHandler", true));
+            var response = new Response();
+            await handler.ProcessRequest(new Request { Stream = new MemoryStream(request) }, response, CancellationToken.None, new OnPremiseTargetRequestContext());
+            return RpcResponse.Unpack(((MemoryStream)response.Stream).ToArray()).Content;
+        }
+
+        // The host's RDP service: an echo on a free port, set where Windows keeps the RDP port.
+        static TcpListener StartRdpService()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Registry.LocalMachine.CreateSubKey(TerminalServerKey + @"\WinStations\RDP-Tcp").SetValue("PortNumber", ((IPEndPoint)listener.LocalEndpoint).Port, RegistryValueKind.DWord);
+            Task.Run(async () =>
+            {
+                while (true)
+                {
+                    var client = await listener.AcceptTcpClientAsync();
+                    _ = client.GetStream().CopyToAsync(client.GetStream());
+                }
+            });
+            return listener;
+        }
+
+        static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        [Fact]
+        public async Task P2pProxyCarriesBytesToTheRdpServiceAndBack()
+        {
+            int stunPort = FreePort();
+            var stun = Process.Start(new ProcessStartInfo("turnserver", $"-n --listening-ip=127.0.0.1 --listening-port={stunPort} --stun-only --no-tls --no-dtls --no-cli --no-stdout-log") { UseShellExecute = false });
+            var rdp = StartRdpService();
+            var udp = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            try
+            {
+                await Core.Instance.RdpEnable(true);
+                udp.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                var signaling = await SignalingReceiverManager.Instance.Start("127.0.0.1", stunPort.ToString(), new SignalingRequest
+                {
+                    RequestID = "rdp-client",
+                    PublicIP = "127.0.0.1",
+                    PublicPort = ((IPEndPoint)udp.LocalEndPoint).Port.ToString(),
+                    LocalIP = string.Empty,
+                }, "rdp-host");
+                Assert.True(signaling.Result);
+                var host = new IPEndPoint(IPAddress.Loopback, int.Parse(signaling.PublicPort));
+                udp.SendTo(new byte[1], host);
+                udp.Receive(new byte[2048]);
+                var link = new Udt.Socket(AddressFamily.InterNetwork, SocketType.Stream);
+                link.Bind(udp);
+                link.Connect(host);
+                Assert.True(SpinWait.SpinUntil(() => SignalingReceiverManager.Instance.IsConnected("rdp-client"), 5000));
+
+                var blob = Encoding.UTF8.GetBytes("p2p-rdp-blob");
+                var started = (StartP2pProxyResponse)await Send(RpcRequest.Pack(new StartP2pProxyRequest { ChannelId = "rdp-client", TaskId = "rdp-task", Blob = blob, LinkName = "client" }));
+                Assert.Equal((int)RdpSettingState.Ready, started.Result);
+
+                // The client's side of the task channel (a second connection, so to another loopback address of the host)
+                var agent = new Udt.Socket(AddressFamily.InterNetwork, SocketType.Stream);
+                agent.Bind(udp);
+                agent.Connect(new IPEndPoint(IPAddress.Parse("127.0.0.2"), host.Port));
+                var hello = Encoding.UTF8.GetBytes(signaling.Token + "rdp-task");
+                agent.Send(P2pTransSecurityHelper.Encrypt(Encoding.UTF8.GetBytes(signaling.SecretKey), hello, hello.Length));
+                var ack = new byte[48];
+                Assert.Equal("rdp-task", Encoding.UTF8.GetString(P2pTransSecurityHelper.Decrypt(blob, ack, agent.Receive(ack, 0, ack.Length))));
+                var channel = new UdtProxyChannel(agent, blob);
+                var sent = Encoding.UTF8.GetBytes("rdp bytes over p2p");
+                await channel.SendAsync(sent);
+                var back = new byte[sent.Length];
+                for (int n = 0; n < back.Length;)
+                {
+                    var read = channel.ReceiveAsync(back, n, back.Length - n);
+                    Assert.True(read.Wait(10000));
+                    n += read.Result;
+                }
+                Assert.Equal(sent, back);
+                channel.Dispose();
+                link.Close();
+            }
+            finally
+            {
+                SignalingReceiverManager.Instance.Close("rdp-client");
+                udp.Close();
+                rdp.Stop();
+                stun.Kill();
+            }
+        }
+
+        [Fact]
+        public async Task RdpSettingsAreReadAndWrittenInTheRegistry()
+        {
+            Registry.LocalMachine.CreateSubKey(LsaKey).SetValue("LimitBlankPasswordUse", 0, RegistryValueKind.DWord);
+
+            Assert.True(await Core.Instance.RdpEnable(true));
+            Assert.True(Core.Instance.RdpCheckSupport());
+            Assert.True(Core.Instance.RdpCheckLoginAllowed());
+            Assert.True(Core.Instance.RdpCheckNoPasswordAllowed());
+            Assert.True(await Core.Instance.RdpEnable(false));
+            Assert.False(Core.Instance.RdpCheckLoginAllowed());
+            Assert.Equal(1, Registry.LocalMachine.OpenSubKey(TerminalServerKey).GetValue("fDenyTSConnections"));
+        }
+
+        [Fact]
+        public async Task StopOfATcpProxyThatIsNotRunningSucceeds()
+        {
+            var result = (StopTcpProxyResponse)await Send(RpcRequest.Pack(new StopTcpProxyRequest()));
+
+            Assert.Equal(0, result.Result);
+            Assert.True(RdpTcpProxyServer.Instance.IsStopped);
+        }
+
+        public static IEnumerable<object[]> StartRequests => new[]
+        {
+            new object[] { RpcRequest.Pack(new StartRelayProxyRequest { Ticket = "t1" }) },
+            new object[] { RpcRequest.Pack(new StartP2pProxyRequest { ChannelId = "c1", TaskId = "t1", Blob = new byte[16], LinkName = "l1" }) },
+            new object[] { RpcRequest.Pack(new StartTcpProxyRequest { ChannelId = "c1", LinkName = "l1" }) },
+        };
+
+        [Theory]
+        [MemberData(nameof(StartRequests))]
+        public async Task StartIsRefusedWhileRdpIsOff(byte[] request)
+        {
+            await Core.Instance.RdpEnable(false);
+
+            var result = await Send(request);
+
+            Assert.Equal((int)RdpSettingState.NotAllowed, result.GetType().GetField("Result").GetValue(result));
+        }
+    }
+}
