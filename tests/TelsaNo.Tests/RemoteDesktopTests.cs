@@ -52,6 +52,7 @@ namespace TelsaNo.Tests
 
         public void Dispose()
         {
+            _relay.Logout();
             Registry.LocalMachine.DeleteSubKeyTree(TerminalServerKey, false);
             Registry.LocalMachine.DeleteSubKeyTree(LsaKey, false);
         }
@@ -165,6 +166,48 @@ namespace TelsaNo.Tests
             Assert.True(await Core.Instance.RdpEnable(false));
             Assert.False(Core.Instance.RdpCheckLoginAllowed());
             Assert.Equal(1, Registry.LocalMachine.OpenSubKey(TerminalServerKey).GetValue("fDenyTSConnections"));
+        }
+
+        [Fact]
+        public async Task UpdateRdpCapabilitySendsTheChangedRdpSettings()
+        {
+            Registry.LocalMachine.CreateSubKey(TerminalServerKey).SetValue("fDenyTSConnections", 1);
+            string link = await _relay.Login("cus-rdp");
+            Assert.True(await Core.Instance.RdpEnable(true));
+            Registry.LocalMachine.CreateSubKey(LsaKey).SetValue("LimitBlankPasswordUse", 0, RegistryValueKind.DWord);
+
+            Assert.True(await Core.Instance.UpdateRdpCapability());
+            Assert.Equal((int)(ClientCapability.Support | ClientCapability.RemoteDesktop | ClientCapability.RemoteLoginAllowed | ClientCapability.AllowNoPasswordRDP),
+                (int)_relay.Status(link)["capability"]);
+        }
+
+        // StartTcpProxy listens on the LAN address of the signaling channel, which a run on 127.0.0.1 has not: the proxy server is started as the handler would.
+        [Fact]
+        public async Task TcpProxyCarriesBytesToTheRdpServiceAndStopTcpProxyStopsIt()
+        {
+            var rdp = StartRdpService();
+            try
+            {
+                Assert.True(RdpTcpProxyServer.Instance.Start(IPAddress.Loopback, 0, "client", RdpSettingHelper.GetRdpPort()));
+                using (var client = new TcpClient())
+                {
+                    client.Connect(IPAddress.Loopback, RdpTcpProxyServer.Instance.ListeningPort);
+                    var sent = Encoding.UTF8.GetBytes("rdp bytes over tcp");
+                    client.GetStream().Write(sent, 0, sent.Length);
+                    client.ReceiveTimeout = 10000;
+                    var back = new byte[sent.Length];
+                    for (int n = 0; n < back.Length;)
+                        n += client.GetStream().Read(back, n, back.Length - n);
+                    Assert.Equal(sent, back);
+                }
+
+                Assert.Equal(0, ((StopTcpProxyResponse)await Send(RpcRequest.Pack(new StopTcpProxyRequest()))).Result);
+                Assert.True(RdpTcpProxyServer.Instance.IsStopped);
+            }
+            finally
+            {
+                rdp.Stop();
+            }
         }
 
         [Fact]
