@@ -1,0 +1,54 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using BRIVERIA.Galteno;
+using BRIVERIA.Galteno.RemoteDesktop.Rpc;
+using BRIVERIA.Galteno.RemoteDesktop.Rpc.Message;
+using BRIVERIA.Galteno.RemoteDesktop.Utility;
+
+namespace TelsaNo.Example
+{
+    // Remote desktop verbs: Core's RDP settings, and the "Rdp" handler asked through <server>relay/<link>/Rdp as a remote client would.
+    static partial class Verbs
+    {
+        static bool RdpSupport() => Core.Instance.RdpCheckSupport();
+
+        static Task<bool> RdpEnable(bool enable) => Core.Instance.RdpEnable(enable);
+
+        static bool RdpLoginAllowed() => Core.Instance.RdpCheckLoginAllowed();
+
+        static bool RdpNoPasswordAllowed() => Core.Instance.RdpCheckNoPasswordAllowed();
+
+        static Task<bool> RdpCapability() => Core.Instance.UpdateRdpCapability();
+
+        static async Task<object> Rdp<T>(string server, T request) =>
+            RpcResponse.Unpack(await new WebClient().UploadDataTaskAsync($"{server}relay/{Core.Instance.LinkName}/Rdp", RpcRequest.Pack(request))).Content;
+
+        // sends <text> through a relay proxy (StartRelayProxy) to this device's RDP port and returns what the RDP service answered
+        static async Task<string> RdpRelay(string server, string text)
+        {
+            var ticket = await Core.Instance.GetWebSocketTicket();
+            var agent = new RdpProxyAgent(new RelayProxyChannel(await Core.Instance.CreateRdpRelayConnector(ticket, null, 1)));
+            var started = (StartRelayProxyResponse)await Rdp(server, new StartRelayProxyRequest { Ticket = ticket.Ticket });
+            if (started.Result != (int)RdpSettingState.Ready)
+            {
+                return $"StartRelayProxy: {(RdpSettingState)started.Result}";
+            }
+            using (var client = new TcpClient("127.0.0.1", agent.Start(0)))
+            {
+                var sent = Encoding.UTF8.GetBytes(text);
+                client.GetStream().Write(sent, 0, sent.Length);
+                var back = new byte[sent.Length];
+                for (int n = 0; n < back.Length;)
+                {
+                    n += client.GetStream().Read(back, n, back.Length - n);
+                }
+                agent.Dispose();
+                return Encoding.UTF8.GetString(back);
+            }
+        }
+
+        static async Task<int> RdpStopTcp(string server) => ((StopTcpProxyResponse)await Rdp(server, new StopTcpProxyRequest())).Result;
+    }
+}
