@@ -155,6 +155,41 @@ namespace TelsaNo.Tests
         }
 
         [Fact]
+        public async Task RelayProxyCarriesBytesToTheRdpServiceAndBack()
+        {
+            var rdp = StartRdpService();
+            try
+            {
+                await _relay.Login("cus-relay");
+                await Core.Instance.RdpEnable(true);
+                // The client's end: its own relay ticket, paired by the host's, and an RDP proxy agent on a local port
+                var ticket = await Core.Instance.GetWebSocketTicket();
+                var agent = new RdpProxyAgent(new RelayProxyChannel(await Core.Instance.CreateRdpRelayConnector(ticket, null, 1)));
+
+                var started = (StartRelayProxyResponse)await Send(RpcRequest.Pack(new StartRelayProxyRequest { Ticket = ticket.Ticket }));
+                Assert.Equal((int)RdpSettingState.Ready, started.Result);
+                Assert.Equal(1, Core.Instance.RdpRelayCount);
+
+                using (var client = new TcpClient())
+                {
+                    client.Connect(IPAddress.Loopback, agent.Start(0));
+                    var sent = Encoding.UTF8.GetBytes("rdp bytes over the relay");
+                    client.GetStream().Write(sent, 0, sent.Length);
+                    client.ReceiveTimeout = 10000;
+                    var back = new byte[sent.Length];
+                    for (int n = 0; n < back.Length;)
+                        n += client.GetStream().Read(back, n, back.Length - n);
+                    Assert.Equal(sent, back);
+                }
+                agent.Dispose();
+            }
+            finally
+            {
+                rdp.Stop();
+            }
+        }
+
+        [Fact]
         public async Task RdpSettingsAreReadAndWrittenInTheRegistry()
         {
             Registry.LocalMachine.CreateSubKey(LsaKey).SetValue("LimitBlankPasswordUse", 0, RegistryValueKind.DWord);
