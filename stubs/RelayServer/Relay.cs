@@ -1,5 +1,6 @@
 // Stand-in for the relay server's relaying: a request to relay/{link}/{key}/… reaches the in-proc handler the link's connector
-// registered under {key}; two WebSockets at rconn_<ticket> whose tickets name each other are paired and their frames piped.
+// registered under {key}; two WebSockets at rconn_<ticket> (a ticket of CreateWebSocket, used once) whose tickets name each other
+// are paired and their frames piped.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,6 +25,7 @@ namespace RelayServer
         }
 
         static readonly List<PairEnd> Waiting = new List<PairEnd>();
+        static readonly HashSet<string> Tickets = new HashSet<string>();
 
         // the handler's answer (statusCode, headers, body) to a request sent down the link's WebSocket
         public static async Task<JObject> Forward(string name, string url, IDictionary<string, string> headers, byte[] body)
@@ -82,6 +84,14 @@ namespace RelayServer
         // the first frame is the end's control message "0{cmd, ticketcode, target, role}"; later frames go to the partner as they are
         static async Task Pair(HttpListenerContext context, string ticket)
         {
+            lock (Tickets)
+            {
+                if (!Tickets.Remove(ticket))
+                {
+                    Write(context.Response, 403, Encoding.UTF8.GetBytes($"ticket [{ticket}] was not issued or is used"), "text/plain");
+                    return;
+                }
+            }
             string protocols = context.Request.Headers["Sec-WebSocket-Protocol"];
             var socket = (await context.AcceptWebSocketAsync(protocols?.Split(',')[0].Trim())).WebSocket;
             var (_, hello) = await Receive(socket);

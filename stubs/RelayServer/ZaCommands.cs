@@ -39,6 +39,17 @@ namespace RelayServer
             return new { result = 0 };
         }
 
+        // a WebSocket relay ticket (rconn_<ticket>) for one connection; the extension data is what the client makes its ticket code from
+        static object ZaCreateWebSocket(Link caller, JObject request, byte[] content)
+        {
+            string ticket = Guid.NewGuid().ToString("N");
+            lock (Tickets)
+            {
+                Tickets.Add(ticket);
+            }
+            return new { result = 0, Ticket = ticket, ExtensionData = Guid.NewGuid().ToString("N") };
+        }
+
         static object ZaLogout(Link caller, JObject request, byte[] content)
         {
             caller.Login = null;
