@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using BRIVERIA.Galteno;
+using Newtonsoft.Json.Linq;
 
 namespace TelsaNo.Example
 {
@@ -47,6 +48,9 @@ namespace TelsaNo.Example
             }
             return failed == 0 ? 0 : 1;
         }
+
+        // the DeviceInfo JSON of the device <cusid>_<uuid>
+        internal static string TargetInfo(string cusid, string uuid) => new JObject { ["LinkName"] = $"{cusid}_{uuid}", ["DeviceIdentity"] = new JObject { ["UserId"] = cusid, ["DeviceId"] = uuid } }.ToString();
 
         static object Parse(string value, Type type)
         {

@@ -37,5 +37,8 @@ namespace TelsaNo.Example
         static int AgentStatus() => Core.Instance.CheckAgentStatus();
 
         static bool StopAgent() => Core.Instance.StopAgentStatus();
+
+        // the target device of the jobs that reach another device (the device itself may be its own target)
+        static Task<bool> CheckAlive(string cusid, string uuid) => Core.Instance.CheckConnectionAlive(Program.TargetInfo(cusid, uuid));
     }
 }

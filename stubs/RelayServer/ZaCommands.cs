@@ -33,6 +33,14 @@ namespace RelayServer
 
         static JObject Content(byte[] content) => JObject.Parse(System.Text.Encoding.UTF8.GetString(content));
 
+        // the link of the device a command names by its identity (userId = cusid, deviceId = uuid)
+        public static string TargetLink(JObject request) => $"{request["userId"]}_{request["deviceId"]}";
+
+        static object ZaCheckConnectionAlive(Link caller, JObject request, byte[] content)
+        {
+            return new { IsAlive = Links.TryGetValue((string)Content(content)["LinkName"] ?? "", out var target) && target.Socket?.State == System.Net.WebSockets.WebSocketState.Open };
+        }
+
         static object ZaSetCapability(Link caller, JObject request, byte[] content)
         {
             caller.Info["capability"] = Content(content)["Capability"];

@@ -180,6 +180,15 @@ namespace TelsaNo.Tests
         }
 
         [Fact]
+        public async Task CheckConnectionAliveTellsWhetherTheTargetIsConnected()
+        {
+            string link = await _relay.Login("cus-alive");
+
+            Assert.True(await Core.Instance.CheckConnectionAlive(RelayServerFixture.TargetInfo("cus-alive", RelayServerFixture.Device)));
+            Assert.False(await Core.Instance.CheckConnectionAlive(RelayServerFixture.TargetInfo("cus-alive", "device-off")));
+        }
+
+        [Fact]
         public async Task WithoutRegisterOrLoginTheAccountJobsRefuse()
         {
             var failure = await Assert.ThrowsAsync<Exception>(() => Core.Instance.LoginCommand());

@@ -72,6 +72,9 @@ namespace TelsaNo.Tests
             return Core.Instance.LinkName;
         }
 
+        // the DeviceInfo JSON that Core.CheckConnectionAlive takes to make a device the jobs' target
+        public static string TargetInfo(string cusid, string uuid) => new JObject { ["LinkName"] = $"{cusid}_{uuid}", ["DeviceIdentity"] = new JObject { ["UserId"] = cusid, ["DeviceId"] = uuid } }.ToString();
+
         // back to no login and no connection, whatever the test left
         public void Logout()
         {
