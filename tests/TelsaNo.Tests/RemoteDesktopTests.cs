@@ -47,14 +47,16 @@ namespace TelsaNo.Tests
 
         public RemoteDesktopTests(RelayServerFixture relay)
         {
+            // the proxies forward on blocking pool threads, beside those earlier tests' channels still hold
+            ThreadPool.SetMinThreads(64, 64);
             _relay = relay;
         }
 
         public void Dispose()
         {
             _relay.Logout();
-            Registry.LocalMachine.DeleteSubKeyTree(TerminalServerKey, false);
-            Registry.LocalMachine.DeleteSubKeyTree(LsaKey, false);
+            Registry.LocalMachine.CreateSubKey(TerminalServerKey).DeleteValue("fDenyTSConnections", false);
+            Registry.LocalMachine.CreateSubKey(LsaKey).DeleteValue("LimitBlankPasswordUse", false);
         }
 
         static async Task<object> Send(byte[] request)
@@ -214,6 +216,11 @@ namespace TelsaNo.Tests
             Assert.True(await Core.Instance.UpdateRdpCapability());
             Assert.Equal((int)(ClientCapability.Support | ClientCapability.RemoteDesktop | ClientCapability.RemoteLoginAllowed | ClientCapability.AllowNoPasswordRDP),
                 (int)_relay.Status(link)["capability"]);
+
+            Assert.True(await Core.Instance.RdpEnable(false));
+            Registry.LocalMachine.CreateSubKey(LsaKey).SetValue("LimitBlankPasswordUse", 1, RegistryValueKind.DWord);
+            Assert.True(await Core.Instance.UpdateRdpCapability());
+            Assert.Equal((int)(ClientCapability.Support | ClientCapability.RemoteDesktop), (int)_relay.Status(link)["capability"]);
         }
 
         // StartTcpProxy listens on the LAN address of the signaling channel, which a run on 127.0.0.1 has not: the proxy server is started as the handler would.
