@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -85,6 +84,22 @@ namespace TelsaNo.Tests
             return listener;
         }
 
+        // what an RDP client connected to the port gets back for the text it sends
+        static string RoundTrip(int port, string text)
+        {
+            using (var client = new TcpClient())
+            {
+                client.Connect(IPAddress.Loopback, port);
+                client.ReceiveTimeout = 10000;
+                var sent = Encoding.UTF8.GetBytes(text);
+                client.GetStream().Write(sent, 0, sent.Length);
+                var back = new byte[sent.Length];
+                for (int n = 0; n < back.Length;)
+                    n += client.GetStream().Read(back, n, back.Length - n);
+                return Encoding.UTF8.GetString(back);
+            }
+        }
+
         static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
@@ -105,6 +120,7 @@ namespace TelsaNo.Tests
             {
                 await Core.Instance.RdpEnable(true);
                 udp.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                udp.ReceiveTimeout = 10000;
                 var signaling = await SignalingReceiverManager.Instance.Start("127.0.0.1", stunPort.ToString(), new SignalingRequest
                 {
                     RequestID = "rdp-client",
@@ -172,17 +188,7 @@ namespace TelsaNo.Tests
                 Assert.Equal((int)RdpSettingState.Ready, started.Result);
                 Assert.Equal(1, Core.Instance.RdpRelayCount);
 
-                using (var client = new TcpClient())
-                {
-                    client.Connect(IPAddress.Loopback, agent.Start(0));
-                    var sent = Encoding.UTF8.GetBytes("rdp bytes over the relay");
-                    client.GetStream().Write(sent, 0, sent.Length);
-                    client.ReceiveTimeout = 10000;
-                    var back = new byte[sent.Length];
-                    for (int n = 0; n < back.Length;)
-                        n += client.GetStream().Read(back, n, back.Length - n);
-                    Assert.Equal(sent, back);
-                }
+                Assert.Equal("rdp bytes over the relay", RoundTrip(agent.Start(0), "rdp bytes over the relay"));
                 agent.Dispose();
             }
             finally
@@ -231,17 +237,7 @@ namespace TelsaNo.Tests
             try
             {
                 Assert.True(RdpTcpProxyServer.Instance.Start(IPAddress.Loopback, 0, "client", RdpSettingHelper.GetRdpPort()));
-                using (var client = new TcpClient())
-                {
-                    client.Connect(IPAddress.Loopback, RdpTcpProxyServer.Instance.ListeningPort);
-                    var sent = Encoding.UTF8.GetBytes("rdp bytes over tcp");
-                    client.GetStream().Write(sent, 0, sent.Length);
-                    client.ReceiveTimeout = 10000;
-                    var back = new byte[sent.Length];
-                    for (int n = 0; n < back.Length;)
-                        n += client.GetStream().Read(back, n, back.Length - n);
-                    Assert.Equal(sent, back);
-                }
+                Assert.Equal("rdp bytes over tcp", RoundTrip(RdpTcpProxyServer.Instance.ListeningPort, "rdp bytes over tcp"));
 
                 Assert.Equal(0, ((StopTcpProxyResponse)await Send(RpcRequest.Pack(new StopTcpProxyRequest()))).Result);
                 Assert.True(RdpTcpProxyServer.Instance.IsStopped);
