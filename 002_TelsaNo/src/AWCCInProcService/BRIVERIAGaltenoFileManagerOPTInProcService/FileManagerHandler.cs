@@ -358,21 +358,21 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                 LogDebug($" by P2P(channel,task) [{mrqst.ChannelId},{mrqst.TaskId}].");
 
                                 string normalizedDestPath = "";
-                                if (mrqst.TargetPath.StartsWith("userdefault\\"))
+                                if (mrqst.TargetPath.StartsWith("userdefault" + Path.DirectorySeparatorChar))
                                 {
-                                    string defaultTransferDir = Core.Instance.DefaultTransferDirectory + "\\";
+                                    string defaultTransferDir = Core.Instance.DefaultTransferDirectory + Path.DirectorySeparatorChar;
                                     if (!Directory.Exists(defaultTransferDir))
                                     {
                                         Directory.CreateDirectory(defaultTransferDir);
                                     }
-                                    normalizedDestPath = mrqst.TargetPath.Replace("userdefault\\", defaultTransferDir);
+                                    normalizedDestPath = mrqst.TargetPath.Replace("userdefault" + Path.DirectorySeparatorChar, defaultTransferDir);
                                     LogDebug($"Target path is changed to [{normalizedDestPath}].");
                                 }
                                 else
                                 {
                                     string stblatt = Directory.GetParent(mrqst.TargetPath).FullName;
                                     string evblatt = Path.GetFileName(mrqst.TargetPath);
-                                    normalizedDestPath = stblatt + "\\" + evblatt;
+                                    normalizedDestPath = Path.Combine(stblatt, evblatt);
 
                                     LogDebug($"Normalize target path [{mrqst.TargetPath}] into [{normalizedDestPath}]");
                                 }
@@ -455,26 +455,26 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                 LogCritical($"Requested to receive file to [{mrqst.TempFilePath}] with length [{mrqst.Size}] ");
 
                                 string normalizedTempPath = "";
-                                if (mrqst.TempFilePath.StartsWith("userdefault\\"))
+                                if (mrqst.TempFilePath.StartsWith("userdefault" + Path.DirectorySeparatorChar))
                                 {
-                                    string defaultTransferDir = Core.Instance.DefaultTransferDirectory + "\\";
+                                    string defaultTransferDir = Core.Instance.DefaultTransferDirectory + Path.DirectorySeparatorChar;
                                     if (!Directory.Exists(defaultTransferDir))
                                     {
                                         Directory.CreateDirectory(defaultTransferDir);
                                     }
-                                    normalizedTempPath = mrqst.TempFilePath.Replace("userdefault\\", defaultTransferDir);
+                                    normalizedTempPath = mrqst.TempFilePath.Replace("userdefault" + Path.DirectorySeparatorChar, defaultTransferDir);
                                     LogDebug($"Target path is changed to [{normalizedTempPath}].");
                                 }
                                 else
                                 {
                                     string stblatt = Directory.GetParent(mrqst.TempFilePath).FullName;
                                     string evblatt = Path.GetFileName(mrqst.TempFilePath);
-                                    normalizedTempPath = stblatt + "\\" + evblatt;
+                                    normalizedTempPath = Path.Combine(stblatt, evblatt);
 
                                     LogDebug($"Normalize target path [{mrqst.TempFilePath}] into [{normalizedTempPath}]");
                                 }
 
-                                string finalDestPath = Path.GetDirectoryName(normalizedTempPath) + "\\" + mrqst.FileName;
+                                string finalDestPath = Path.Combine(Path.GetDirectoryName(normalizedTempPath), mrqst.FileName);
 
                                 FileManagerResult res = FileManagerResult.SystemError;
                                 if (RuleManager.Instance.CheckFMRightsByCusid(Directory.GetParent(normalizedTempPath).FullName, FileManagerRights.Add, cusid))

@@ -39,7 +39,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility
                 bool isAllExist = true;
                 foreach (string itemPath in itemPaths)
                 {
-                    string curPath = itemPath.Trim(new char[] { '\\', '/', ' ' });
+                    string curPath = itemPath.TrimEnd(new char[] { '\\', '/', ' ' });
                     string targetPath = Path.Combine(dirPath, Path.GetFileName(curPath));
                     string newPath = curPath == targetPath ? targetPath : UpdatePathIfAlreadyExist(targetPath);
                     if (File.Exists(curPath))
@@ -60,11 +60,11 @@ namespace BRIVERIA.Galteno.FileManager.Utility
                     else if (Directory.Exists(curPath))
                     {
                         Directory.Move(curPath, newPath);
-                        FileManagerRule rule = RuleManager.Instance.GetFMRuleByCusid(curPath + "\\", cusid);
+                        FileManagerRule rule = RuleManager.Instance.GetFMRuleByCusid(curPath + Path.DirectorySeparatorChar, cusid);
                         if (rule != null)
                         {
                             LogDebugStatic(null, classname, $"MoveItemsToDirectory() -> Update directory rule [{curPath}\\] to [{newPath}].", false);
-                            RuleManager.Instance.RemoveFMRuleByCusid(curPath + "\\", cusid);
+                            RuleManager.Instance.RemoveFMRuleByCusid(curPath + Path.DirectorySeparatorChar, cusid);
                             RuleManager.Instance.AddOrUpdateFMRuleByCusid(newPath, rule.Rights, rule.ApplyToSubdirectory, cusid);
                         }
                         else
@@ -129,7 +129,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility
                 bool isAllExist = true;
                 foreach (string itemPath in itemPaths)
                 {
-                    string curPath = itemPath.Trim(new char[] { '\\', '/', ' ' });
+                    string curPath = itemPath.TrimEnd(new char[] { '\\', '/', ' ' });
                     string newPath = UpdatePathIfAlreadyExist(Path.Combine(dirPath, Path.GetFileName(curPath)));
                     if (File.Exists(curPath))
                     {
@@ -243,7 +243,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility
         {
             try
             {
-                string parentPath = Path.GetDirectoryName(itemPath);
+                string parentPath = Path.GetDirectoryName(itemPath.TrimEnd('\\', '/'));
                 string targetPath = Path.Combine(parentPath, newName.Trim(new char[] { '\\', '/', ' ' }));
                 if (!IsPathInsideDirectory(parentPath, targetPath))
                 {
@@ -601,7 +601,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility
                 }
                 while (Directory.Exists(result))
                 {
-                    result = string.Format("{0} ({1})", path.Trim(new char[] { '\\', '/', ' ' }), cnt++);
+                    result = string.Format("{0} ({1})", path.TrimEnd(new char[] { '\\', '/', ' ' }), cnt++);
                 }
 
                 return result;

@@ -301,7 +301,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                         }
                     }
 
-                    var tempFilePath = targetDirPath + "\\" + encodeTempFileName;
+                    var tempFilePath = targetDirPath + Path.DirectorySeparatorChar + encodeTempFileName;
 
                     string __cusid = string.Empty;
                     string __deviceID = string.Empty;
@@ -355,7 +355,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                             if (retry.Equals("true") && File.Exists(tempFilePath) == false)
                             {
                                 var clientfilename = GetHeader(request, "clientfilename");
-                                var filePathwithname = targetDirPath + "\\" + clientfilename;
+                                var filePathwithname = targetDirPath + Path.DirectorySeparatorChar + clientfilename;
                                 if (File.Exists(filePathwithname))
                                 {
                                     var fileinfo = new FileInfo(filePathwithname);
@@ -436,7 +436,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                             var encodeFileName = GetHeader(request, "filename"); // submit file path
 
                             var filename = HttpUtility.UrlDecode(encodeFileName, Encoding.UTF8); // MS950 -> UTF8
-                            var newFilePath = targetDirPath + "\\" + filename;
+                            var newFilePath = targetDirPath + Path.DirectorySeparatorChar + filename;
                             var retry_flag = GetHeader(request, "retry").Equals(string.Empty); // string.Empty represent is not retry
                             var retrylocation = retry_flag ? GetHeader(request, "Content-Length") : GetHeader(request, "retry");
                             var _totalFileSize = Convert.ToUInt64(retrylocation);
@@ -506,10 +506,10 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
         private async void Rename(string encodeFileName, string targetDirPath, string tempFilePath, IOnPremiseTargetResponse response)
         {
             var filename = HttpUtility.UrlDecode(encodeFileName, Encoding.UTF8); // MS950 -> UTF8
-            var newFilePath = targetDirPath + "\\" + filename;
+            var newFilePath = targetDirPath + Path.DirectorySeparatorChar + filename;
             var i = 0;
             while (File.Exists(newFilePath))
-                newFilePath = targetDirPath + "\\" + Path.GetFileNameWithoutExtension(filename) + $" ({i++})" +
+                newFilePath = targetDirPath + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(filename) + $" ({i++})" +
                               Path.GetExtension(filename);
 
             File.Move(tempFilePath, newFilePath);
@@ -582,7 +582,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                     }
                 }
 
-                using (var fstream = new FileStream(targetDirPath + "\\" + encodeFileName, FileMode.OpenOrCreate))
+                using (var fstream = new FileStream(targetDirPath + Path.DirectorySeparatorChar + encodeFileName, FileMode.OpenOrCreate))
                 {
                     var retry_flag = GetHeader(request, "retry").Equals(string.Empty); // string.Empty represent is not retry
                     var retrylocation = retry_flag ? GetHeader(request, "Content-Length") : GetHeader(request, "retry");
@@ -639,7 +639,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                 var encodeTargetDirPath = GetHeader(request, "tofolder");
                 LogDebug("Get to folder : " + encodeTargetDirPath);
                 var targetDirPath = HttpUtility.UrlDecode(encodeTargetDirPath, Encoding.UTF8); // MS950 -> UTF8
-                var filenameinfo = targetDirPath + "\\" + Guid.NewGuid().ToString() + ".anywhere";
+                var filenameinfo = targetDirPath + Path.DirectorySeparatorChar + Guid.NewGuid().ToString() + ".anywhere";
                 LogDebug("Save to : " + filenameinfo);
 
                 var packagesize = Int64.Parse(GetHeader(request, "filesize"));
@@ -712,9 +712,9 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                     var tmpfil = result[1].Split('\"');
                     LogDebug("Start rename to " + tmpfil[1]);
                     var i = 0;
-                    var newfilepathinfo = targetDirPath + "\\" + tmpfil[1];
+                    var newfilepathinfo = targetDirPath + Path.DirectorySeparatorChar + tmpfil[1];
                     while (File.Exists(newfilepathinfo))
-                        newfilepathinfo = targetDirPath + "\\" + Path.GetFileNameWithoutExtension(tmpfil[1]) + $" ({i++})" +
+                        newfilepathinfo = targetDirPath + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(tmpfil[1]) + $" ({i++})" +
                                       Path.GetExtension(tmpfil[1]);
 
                     File.Move(filenameinfo, newfilepathinfo);

@@ -138,7 +138,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
             string tempFilePath = string.Empty;
             do
             {
-                tempFilePath = $@"{task.TargetDirPath}\{Guid.NewGuid().ToString()}.anywhere";
+                tempFilePath = Path.Combine(task.TargetDirPath, $"{Guid.NewGuid().ToString()}.anywhere");
             }
             while (File.Exists(tempFilePath));
 
@@ -174,7 +174,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
 
                     if (downSize == 0)
                     {
-                        File.Create(UpdatePathIfAlreadyExist($@"{task.TargetDirPath}\{Path.GetFileName(task.FilePath)}")).Close();
+                        File.Create(UpdatePathIfAlreadyExist(Path.Combine(task.TargetDirPath, Path.GetFileName(task.FilePath)))).Close();
 
                         task.Progressinfo.percentage = 100;
                         task.Progressinfo.state = States.Completed;
@@ -313,7 +313,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
         {
             int ret = (int)EX_FTMGR_RESULT.UNKNOWN_ERROR;
             CancellationToken cancelToken = task.CancelSource.Token;
-            string tempFilePath = $@"{task.TargetDirPath}\{Guid.NewGuid().ToString()}.anywhere";
+            string tempFilePath = Path.Combine(task.TargetDirPath, $"{Guid.NewGuid().ToString()}.anywhere");
 
             int retry = 0;
             do

@@ -188,7 +188,7 @@ namespace BRIVERIA.Galteno
 
             // higher concurrency for parallel transfer
             ServicePointManager.DefaultConnectionLimit = _connectionLimit;
-            _defaultTransferDir = KnownFolders.GetPath(KnownFolder.Downloads) + "\\B9ECED6F.ASUSPCAssistant_82faccjer03dg!App\\Sync\\";
+            _defaultTransferDir = Path.Combine(KnownFolders.GetPath(KnownFolder.Downloads), "B9ECED6F.ASUSPCAssistant_82faccjer03dg!App", "Sync") + Path.DirectorySeparatorChar;
             _sharedDir.Clear();
             _sharedDir.Add(KnownFolders.GetPath(KnownFolder.Downloads));
             _sharedDir.Add(KnownFolders.GetPath(KnownFolder.Documents));
