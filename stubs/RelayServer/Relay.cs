@@ -48,7 +48,9 @@ namespace RelayServer
                 link.Pending.TryRemove(requestId, out _);
                 return null;
             }
-            return await pending.Task;
+            var answer = await pending.Task;
+            answer["headers"]["requestid"] = requestId;
+            return answer;
         }
 
         static async Task Relay(HttpListenerContext context, string linkAndUrl)

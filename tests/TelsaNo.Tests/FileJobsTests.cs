@@ -109,9 +109,11 @@ namespace TelsaNo.Tests
         public async Task UploadToUserdefaultLandsInTheDefaultTransferDirectory()
         {
             Allow(dir);
+            string before = Core.Instance.DefaultTransferDirectory;
             Core.Instance.SetDefaultTransferDirectory(P("dl"));
             Assert.Equal(P("dl"), Core.Instance.DefaultTransferDirectory);
             Assert.Equal((int)FileManagerResult.Success, await Rpc(new UploadRequest { DirectoryPath = "userdefault", FileName = "u.txt", NewFileData = Encoding.UTF8.GetBytes("up") }));
+            Core.Instance.SetDefaultTransferDirectory(before);
             Assert.Equal("up", File.ReadAllText(P("dl/u.txt")));
         }
 

@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using BRIVERIA.Galteno;
+using BRIVERIA.Galteno.FileManager.Rpc;
+using BRIVERIA.Galteno.FileManager.Rpc.Message;
+using BRIVERIA.Galteno.FileManager.Utility.DefinedData;
+using BRIVERIA.Galteno.FileManager.Utility.FileTransfer;
+using Newtonsoft.Json;
+using ZACommandWrapper.Connectivity;
+using Xunit;
+
+namespace TelsaNo.Tests
+{
+    // Core's relay jobs with this device as its own target: the relay server stand-in carries each request to the handler
+    [Collection("Core")]
+    public class RelayFileJobsTests : IDisposable
+    {
+        const string Cusid = "cus-files";
+
+        readonly RelayServerFixture _relay;
+        readonly string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        readonly List<string> events = new List<string>();
+
+        public RelayFileJobsTests(RelayServerFixture relay)
+        {
+            _relay = relay;
+            Directory.CreateDirectory(Path.Combine(dir, "down"));
+            Directory.CreateDirectory(Path.Combine(dir, "up"));
+            File.WriteAllBytes(P("a.bin"), Enumerable.Range(0, 200000).Select(i => (byte)(i * 7)).ToArray());
+            Core.Instance.SetNotificationInterface((id, body) => { lock (events) events.Add(id); return Task.CompletedTask; });
+        }
+
+        public void Dispose()
+        {
+            _relay.Logout();
+            Directory.Delete(dir, true);
+        }
+
+        string P(string name) => Path.Combine(dir, name);
+
+        async Task TargetSelf(int rights)
+        {
+            string link = await _relay.Login(Cusid);
+            Assert.True(await Core.Instance.CheckConnectionAlive(JsonConvert.SerializeObject(new DeviceInfo { LinkName = link, DeviceIdentity = new DeviceIdentity { UserId = Cusid, DeviceId = RelayServerFixture.Device } })));
+            Core.Instance.FileManagerResetRuleByCusid(Cusid);
+            Core.Instance.FileManagerAddOrUpdateRuleByCusid(dir, rights, true, Cusid);
+        }
+
+        [Fact]
+        public async Task FileManagerRequestAsyncIsAnsweredByTheTargetsHandler()
+        {
+            await TargetSelf(int.MaxValue);
+            var answer = await Core.Instance.FileManagerRequestAsync(RpcRequest.Pack(new NavigateRequest { DirectoryPath = dir, Order = OrderType.AscByName }, Cusid, RelayServerFixture.Device));
+            var result = (NavigateResult)RpcResponse.Unpack(answer).Content;
+            Assert.Equal(new[] { "down", "up", "a.bin" }, result.PathItemsContainer.PathItems.Select(x => x.Name));
+        }
+
+        [Fact]
+        public async Task RelayDownloadAndUploadReportProgress()
+        {
+            await TargetSelf(int.MaxValue);
+            var progress = new List<double>();
+            var reporter = new Progress<IProgressInfo>(p => { lock (progress) progress.Add(p.percentage); });
+            Assert.Equal(0, await Core.Instance.StartDownloadTask(Core.Instance.CreateTransferTask(), P("a.bin"), P("down"), reporter));
+            Assert.Equal(0, await Core.Instance.StartUploadTask(Core.Instance.CreateTransferTask(), P("a.bin"), P("up"), reporter));
+            Assert.Equal(File.ReadAllBytes(P("a.bin")), File.ReadAllBytes(P("down/a.bin")));
+            Assert.Equal(File.ReadAllBytes(P("a.bin")), File.ReadAllBytes(P("up/a.bin")));
+            Assert.True(RelayServerFixture.WaitUntil(() => { lock (progress) return progress.Count(x => x == 100) >= 2; }));
+            Assert.Equal(new[] { "UploadStart", "UploadCompleted" }, events);
+        }
+
+        [Fact]
+        public async Task RefusedRelayDownloadIsPermissionDenied()
+        {
+            await TargetSelf((int)FileManagerRights.Read);
+            Assert.Equal((int)EX_FTMGR_RESULT.PERMISSION_DENIED, await Core.Instance.StartDownloadTask(Core.Instance.CreateTransferTask(), P("a.bin"), P("down"), null));
+            Assert.Empty(Directory.GetFiles(P("down")));
+        }
+
+        [Fact]
+        public async Task RelayFileTasksAreCountedAndStopped()
+        {
+            int before = Core.Instance.GetRelayFileTaskCount();
+            Core.Instance.CreateTransferTask();
+            Core.Instance.CreateTransferTask();
+            Assert.Equal(before + 2, Core.Instance.GetRelayFileTaskCount());
+            Assert.True(Core.Instance.StopRelayFileTask());
+            Assert.Equal(0, Core.Instance.GetRelayFileTaskCount());
+        }
+    }
+}
