@@ -238,15 +238,5 @@ namespace TelsaNo.Tests
             Assert.Equal(((int)expected).ToString(), response.HttpHeaders["FM-Result"]);
             Assert.False(File.Exists(P("x")));
         }
-
-        [Fact]
-        public async Task SendNotificationReachesTheHost()
-        {
-            var got = new TaskCompletionSource<string>();
-            Core.Instance.SetNotificationInterface((id, body) => { got.TrySetResult(id + " " + Encoding.UTF8.GetString(body)); return Task.CompletedTask; });
-            var response = await Send("BRIVERIA.Galteno.Notification.NotificationReqProcHandler", "SendNotification", Encoding.UTF8.GetBytes("{\"n\":1}"));
-            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Equal("SendNotification {\"n\":1}", await got.Task);
-        }
     }
 }

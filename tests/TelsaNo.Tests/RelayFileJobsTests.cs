@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using BRIVERIA.Galteno;
 using BRIVERIA.Galteno.FileManager.Rpc;
@@ -30,7 +31,7 @@ namespace TelsaNo.Tests
             Directory.CreateDirectory(Path.Combine(dir, "down"));
             Directory.CreateDirectory(Path.Combine(dir, "up"));
             File.WriteAllBytes(P("a.bin"), Enumerable.Range(0, 200000).Select(i => (byte)(i * 7)).ToArray());
-            Core.Instance.SetNotificationInterface((id, body) => { lock (events) events.Add(id); return Task.CompletedTask; });
+            Core.Instance.SetNotificationInterface((id, body) => { lock (events) events.Add(id + " " + Encoding.UTF8.GetString(body)); return Task.CompletedTask; });
         }
 
         public void Dispose()
@@ -69,7 +70,7 @@ namespace TelsaNo.Tests
             Assert.Equal(File.ReadAllBytes(P("a.bin")), File.ReadAllBytes(P("down/a.bin")));
             Assert.Equal(File.ReadAllBytes(P("a.bin")), File.ReadAllBytes(P("up/a.bin")));
             Assert.True(RelayServerFixture.WaitUntil(() => { lock (progress) return progress.Count(x => x == 100) >= 2; }));
-            Assert.Equal(new[] { "UploadStart", "UploadCompleted" }, events);
+            Assert.Equal(new[] { "UploadStart " + P("up/a.bin"), "UploadCompleted " + P("up/a.bin") }, events);
         }
 
         [Fact]
@@ -78,6 +79,14 @@ namespace TelsaNo.Tests
             await TargetSelf((int)FileManagerRights.Read);
             Assert.Equal((int)EX_FTMGR_RESULT.PERMISSION_DENIED, await Core.Instance.StartDownloadTask(Core.Instance.CreateTransferTask(), P("a.bin"), P("down"), null));
             Assert.Empty(Directory.GetFiles(P("down")));
+        }
+
+        [Fact]
+        public async Task RelayedSendNotificationReachesTheHost()
+        {
+            string link = await _relay.Login(Cusid);
+            Assert.Equal("", _relay.Post($"relay/{link}/SendNotification", "{\"n\":1}"));
+            Assert.True(RelayServerFixture.WaitUntil(() => { lock (events) return events.Contains("SendNotification {\"n\":1}"); }));
         }
 
         [Fact]
