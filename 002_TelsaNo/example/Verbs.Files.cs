@@ -9,29 +9,20 @@ using BRIVERIA.Galteno.FileManager.Rpc.Message;
 using BRIVERIA.Galteno.FileManager.Utility.DefinedData;
 using BRIVERIA.Galteno.FileManager.Utility.FileTransfer;
 using Newtonsoft.Json;
-using ZACommandWrapper.Connectivity;
 
 namespace TelsaNo.Example
 {
-    // FileManager requests sent through Core to the target device, and the progress of relay transfers
+    // FileManager requests sent through Core to the target device (checkalive), and the progress of relay transfers
     static class Files
     {
-        public static string Cusid;
-
-        public static async Task<object> Fm<T>(T content) => RpcResponse.Unpack(await Core.Instance.FileManagerRequestAsync(RpcRequest.Pack(content, Cusid, Core.Instance.DeviceID)))?.Content;
+        public static async Task<object> Fm<T>(T content) => RpcResponse.Unpack(await Core.Instance.FileManagerRequestAsync(RpcRequest.Pack(content, Core.Instance.Cusid, Core.Instance.DeviceID)))?.Content;
 
         public static IProgress<IProgressInfo> Printer() => new Progress<IProgressInfo>(p => Console.WriteLine($"  {p.state} {p.percentage}%"));
     }
 
-    // File manager, relay transfer and rule verbs: the target device is the link <cusid>_<uuid> (this device's own link too).
+    // File manager, relay transfer and rule verbs
     static partial class Verbs
     {
-        static Task<bool> Target(string cusid, string uuid)
-        {
-            Files.Cusid = cusid;
-            return Core.Instance.CheckConnectionAlive(JsonConvert.SerializeObject(new DeviceInfo { LinkName = cusid + "_" + uuid, DeviceIdentity = new DeviceIdentity { UserId = cusid, DeviceId = uuid } }));
-        }
-
         static async Task<string> Navigate(string dir, OrderType order, int limit, int offset)
         {
             var result = (NavigateResult)await Files.Fm(new NavigateRequest { DirectoryPath = dir, Order = order, Limit = limit, Offset = offset });

@@ -9,8 +9,6 @@ using BRIVERIA.Galteno.FileManager.Rpc;
 using BRIVERIA.Galteno.FileManager.Rpc.Message;
 using BRIVERIA.Galteno.FileManager.Utility.DefinedData;
 using BRIVERIA.Galteno.FileManager.Utility.FileTransfer;
-using Newtonsoft.Json;
-using ZACommandWrapper.Connectivity;
 using Xunit;
 
 namespace TelsaNo.Tests
@@ -44,8 +42,8 @@ namespace TelsaNo.Tests
 
         async Task TargetSelf(int rights)
         {
-            string link = await _relay.Login(Cusid);
-            Assert.True(await Core.Instance.CheckConnectionAlive(JsonConvert.SerializeObject(new DeviceInfo { LinkName = link, DeviceIdentity = new DeviceIdentity { UserId = Cusid, DeviceId = RelayServerFixture.Device } })));
+            await _relay.Login(Cusid);
+            Assert.True(await Core.Instance.CheckConnectionAlive(RelayServerFixture.TargetInfo(Cusid, RelayServerFixture.Device)));
             Core.Instance.FileManagerResetRuleByCusid(Cusid);
             Core.Instance.FileManagerAddOrUpdateRuleByCusid(dir, rights, true, Cusid);
         }
