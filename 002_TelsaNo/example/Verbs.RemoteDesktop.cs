@@ -9,7 +9,14 @@ using BRIVERIA.Galteno.RemoteDesktop.Utility;
 
 namespace TelsaNo.Example
 {
-    // Remote desktop verbs: Core's RDP settings, and the "Rdp" handler asked through <server>relay/<link>/Rdp as a remote client would.
+    // The "Rdp" handler of this device asked through <server>relay/<link>/Rdp, as a remote client would
+    static class RemoteDesktop
+    {
+        public static async Task<object> Rdp<T>(string server, T request) =>
+            RpcResponse.Unpack(await new WebClient().UploadDataTaskAsync($"{server}relay/{Core.Instance.LinkName}/Rdp", RpcRequest.Pack(request))).Content;
+    }
+
+    // Remote desktop verbs: Core's RDP settings and the "Rdp" handler's proxies
     static partial class Verbs
     {
         static bool RdpSupport() => Core.Instance.RdpCheckSupport();
@@ -22,15 +29,12 @@ namespace TelsaNo.Example
 
         static Task<bool> RdpCapability() => Core.Instance.UpdateRdpCapability();
 
-        static async Task<object> Rdp<T>(string server, T request) =>
-            RpcResponse.Unpack(await new WebClient().UploadDataTaskAsync($"{server}relay/{Core.Instance.LinkName}/Rdp", RpcRequest.Pack(request))).Content;
-
         // sends <text> through a relay proxy (StartRelayProxy) to this device's RDP port and returns what the RDP service answered
         static async Task<string> RdpRelay(string server, string text)
         {
             var ticket = await Core.Instance.GetWebSocketTicket();
             var agent = new RdpProxyAgent(new RelayProxyChannel(await Core.Instance.CreateRdpRelayConnector(ticket, null, 1)));
-            var started = (StartRelayProxyResponse)await Rdp(server, new StartRelayProxyRequest { Ticket = ticket.Ticket });
+            var started = (StartRelayProxyResponse)await RemoteDesktop.Rdp(server, new StartRelayProxyRequest { Ticket = ticket.Ticket });
             if (started.Result != (int)RdpSettingState.Ready)
             {
                 return $"StartRelayProxy: {(RdpSettingState)started.Result}";
@@ -49,6 +53,6 @@ namespace TelsaNo.Example
             }
         }
 
-        static async Task<int> RdpStopTcp(string server) => ((StopTcpProxyResponse)await Rdp(server, new StopTcpProxyRequest())).Result;
+        static async Task<int> RdpStopTcp(string server) => ((StopTcpProxyResponse)await RemoteDesktop.Rdp(server, new StopTcpProxyRequest())).Result;
     }
 }
