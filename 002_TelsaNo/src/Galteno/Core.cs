@@ -41,7 +41,7 @@ namespace BRIVERIA.Galteno
 
             var p = new Process();
             p.StartInfo.FileName = "chrome";
-            p.StartInfo.Arguments = "--ignore-certificate-errors --user-data-dir=\"" + System.IO.Path.GetTempPath() + "\\Video\" " + System.IO.Path.GetTempPath() + "Player.html";
+            p.StartInfo.Arguments = "--ignore-certificate-errors --user-data-dir=\"" + System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Video") + "\" " + System.IO.Path.GetTempPath() + "Player.html";
             p.EnableRaisingEvents = true;
             p.Exited += new EventHandler(async (s, e) =>
             {

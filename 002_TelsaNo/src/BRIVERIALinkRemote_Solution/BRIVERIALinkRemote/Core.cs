@@ -392,6 +392,8 @@ namespace BRIVERIA.Galteno
         {
             string OSVersion = string.Empty;
 
+            try
+            {
             using (ManagementObjectSearcher objOSDetails = new ManagementObjectSearcher("SELECT Version FROM Win32_OperatingSystem"))
             {
                 foreach (ManagementObject objMgmt in objOSDetails.Get())
@@ -401,6 +403,11 @@ namespace BRIVERIA.Galteno
                         OSVersion = objProp.Value.ToString();
                     }
                 }
+            }
+            }
+            catch (Exception ex)
+            {
+                LogCritical($"Exception", ex);
             }
 
             try

@@ -673,7 +673,7 @@ namespace BRIVERIA.Galteno
             Process p = new Process();
             p.StartInfo.FileName = "chrome";
             p.StartInfo.Arguments =
-                $"--ignore-certificate-errors --user-data-dir=\"" + Path.GetTempPath() + "\\Video\" "
+                $"--ignore-certificate-errors --user-data-dir=\"" + Path.Combine(Path.GetTempPath(), "Video") + "\" "
                 + Path.GetTempPath() + "Player.html";
             p.EnableRaisingEvents = true;
             p.Exited += new EventHandler(async (s, e) =>

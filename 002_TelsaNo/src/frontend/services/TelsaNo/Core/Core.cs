@@ -319,9 +319,10 @@ namespace BRIVERIA.Galteno
                     var count = 0;
                     while (count < 3)
                     {
-                        if (SetSSLCertificateBinding(true, StreamingServerPort))
+                        bool bound = SetSSLCertificateBinding(true, StreamingServerPort);
+                        if (bound || count == 2)
                         {
-                            var config = new ExtendedHttpSelfHostConfiguration("https://localhost:" + StreamingServerPort);
+                            var config = bound ? new ExtendedHttpSelfHostConfiguration("https://localhost:" + StreamingServerPort) : new HttpSelfHostConfiguration("http://localhost:" + StreamingServerPort);
                             config.Routes.MapHttpRoute("StreamingApi", "{controller}/{action}/{fileNameId}");
                             _streamingServer = new HttpSelfHostServer(config);
                             _streamingServer.OpenAsync().Wait();
