@@ -1,12 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using BRIVERIA.Galteno;
+using BRIVERIA.Galteno.FileManager.Utility.DefinedData;
 using BRIVERIA.Galteno.Streaming;
 using BRIVERIA.Galteno.Streaming.RPC;
 using BRIVERIA.Galteno.Streaming.RPC.Message;
@@ -16,61 +19,145 @@ using Xunit;
 
 namespace TelsaNo.Tests
 {
-    public class StreamingTests
+    [Collection("Core")]
+    public class StreamingTests : IDisposable
     {
-        class Request : IOnPremiseTargetRequest
+        const string Cusid = "cus-stream";
+        readonly RelayServerFixture relay;
+        readonly string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        readonly string file;
+        readonly byte[] bytes = new byte[300000];
+
+        public StreamingTests(RelayServerFixture relay)
         {
-            public string Url { get; set; }
-            public IReadOnlyDictionary<string, string> HttpHeaders { get; set; } = new Dictionary<string, string>();
-            public Stream Stream { get; set; }
+            this.relay = relay;
+            Assert.Equal(Cusid + "_" + RelayServerFixture.Device, relay.Login(Cusid).Result);
+            Directory.CreateDirectory(dir);
+            file = Path.Combine(dir, "movie.mp4");
+            new Random(9).NextBytes(bytes);
+            File.WriteAllBytes(file, bytes);
+            Core.Instance.FileManagerAddOrUpdateRuleByCusid(dir, (int)FileManagerRights.Get, true, Cusid);
         }
 
-        class Response : IOnPremiseTargetResponse
+        public void Dispose()
         {
-            public HttpStatusCode StatusCode { get; set; }
-            public IDictionary<string, string> HttpHeaders { get; set; }
-            public Stream Stream { get; set; }
+            relay.Logout();
+            Core.Instance.FileManagerRemoveRuleByCusid(dir, Cusid);
+            Directory.Delete(dir, true);
         }
 
-        static async Task<StreamingResponse> Send<T>(T content)
+        static async Task<T> Send<T>(object content)
         {
             var handler = (IOnPremiseInProcHandler)Activator.CreateInstance(
                 Assembly.Load("TelsaNo").GetType("BRIVERIA.Galteno.Streaming.StreamingProcHandler", true));
-            var response = new Response();
-            await handler.ProcessRequest(new Request { Url = "Streaming", Stream = new MemoryStream(StreamingRequest.Pack(content, "cus1", "dev1")) },
-                response, CancellationToken.None, new OnPremiseTargetRequestContext());
-            return StreamingResponse.Unpack(((MemoryStream)response.Stream).ToArray());
+            var response = new FileManagerHandlerTests.Response();
+            var packed = (byte[])typeof(StreamingRequest).GetMethod("Pack").MakeGenericMethod(content.GetType()).Invoke(null, new[] { content, Cusid, RelayServerFixture.Device });
+            await handler.ProcessRequest(new FileManagerHandlerTests.Request { Url = "Streaming", Stream = new MemoryStream(packed) }, response, CancellationToken.None, new OnPremiseTargetRequestContext());
+            return (T)StreamingResponse.Unpack(((MemoryStream)response.Stream).ToArray()).Content;
+        }
+
+        static byte[] Read(string url, int from, int to)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            request.AddRange(from, to);
+            request.Timeout = 10000;
+            using (var response = (HttpWebResponse)request.GetResponse())
+            using (var body = new MemoryStream())
+            {
+                Assert.Equal(HttpStatusCode.PartialContent, response.StatusCode);
+                response.GetResponseStream().CopyTo(body);
+                return body.ToArray();
+            }
+        }
+
+        // plays the file from this device's own link; the stand-in chrome records the page it is given and stays up until killed
+        async Task<(string url, Process chrome)> Play()
+        {
+            File.WriteAllText(Path.Combine(dir, "chrome"), $"#!/bin/sh\ncat \"$3\" > '{dir}/page'\necho $$ > '{dir}/pid'\nexec sleep 60\n");
+            Process.Start("chmod", $"+x '{dir}/chrome'").WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", dir + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Assert.True(await Core.Instance.CheckConnectionAlive($"{{\"LinkName\":\"{Core.Instance.LinkName}\",\"DeviceIdentity\":{{\"UserId\":\"{Cusid}\",\"DeviceId\":\"{RelayServerFixture.Device}\"}}}}"));
+            await Core.Instance.PlayStreaming(file);
+            for (int i = 0; i < 100 && !File.Exists(Path.Combine(dir, "pid")); i++)
+            {
+                Thread.Sleep(100);
+            }
+            var chrome = Process.GetProcessById(int.Parse(File.ReadAllText(Path.Combine(dir, "pid"))));
+            return (Regex.Match(File.ReadAllText(Path.Combine(dir, "page")), "https://localhost:([^\"]+)").Groups[1].Value, chrome);
+        }
+
+        static void Close(Process chrome, string id)
+        {
+            chrome.Kill();
+            for (int i = 0; i < 100 && Core.Instance.StreamingList.ContainsKey(id); i++)
+            {
+                Thread.Sleep(100);
+            }
+        }
+
+        [Fact]
+        public async Task PlayStreamingByRelayServesTheFile()
+        {
+            var (url, chrome) = await Play();
+            Assert.Equal(bytes.Skip(1000).Take(200000), Read("http://127.0.0.1:" + url, 1000, 200999));
+            Assert.Equal(bytes.Skip(100).Take(100), Read("http://127.0.0.1:" + url, 100, 199));
+            Close(chrome, url.Split('/').Last());
+        }
+
+        [Fact]
+        public async Task ClosingThePlayerStopsTheStream()
+        {
+            var (url, chrome) = await Play();
+            string id = url.Split('/').Last();
+            Assert.True(Core.Instance.StreamingList.ContainsKey(id));
+            Close(chrome, id);
+            Assert.False(Core.Instance.StreamingList.ContainsKey(id));
+            Assert.Equal(0, Core.Instance.CheckAgentStatus() & 0x10);
         }
 
         [Fact]
         public void RangeReadThroughTheController()
         {
-            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".mp4");
-            var bytes = new byte[300000];
-            new Random(9).NextBytes(bytes);
-            File.WriteAllBytes(file, bytes);
             Assert.True(Core.Instance.StartStreamingServer());
             Core.Instance.StreamingList["range-test"] = file;
-
-            var request = (HttpWebRequest)WebRequest.Create($"http://127.0.0.1:{Core.Instance.StreamingServerPort}/Streaming/Play/range-test");
-            request.AddRange(1000, 200999);
-            using (var response = (HttpWebResponse)request.GetResponse())
-            using (var body = new MemoryStream())
-            {
-                response.GetResponseStream().CopyTo(body);
-                Assert.Equal(HttpStatusCode.PartialContent, response.StatusCode);
-                Assert.Equal(bytes.Skip(1000).Take(200000), body.ToArray());
-            }
+            Assert.Equal(bytes.Skip(1000).Take(200000), Read($"http://127.0.0.1:{Core.Instance.StreamingServerPort}/Streaming/Play/range-test", 1000, 200999));
             Core.Instance.StreamingList.TryRemove("range-test", out _);
-            File.Delete(file);
+        }
+
+        [Fact]
+        public async Task TheEleventhStreamReachesTheLimit()
+        {
+            ThreadPool.SetMinThreads(64, 64); // each stream holds pool threads in blocking reads
+            var ids = new List<string>();
+            for (int i = 0; i < 10; i++)
+            {
+                var started = await Send<StartRelayStreamingResponse>(new StartRelayStreamingRequest { TaskId = "limit" + i, Ticket = "peer" + i, FileName = file, Request = 1 });
+                Assert.Equal((int)StreamingStatus.Ready, started.Result);
+                ids.Add(started.FileNameId);
+            }
+            var refused = await Send<StartRelayStreamingResponse>(new StartRelayStreamingRequest { TaskId = "limit10", Ticket = "peer10", FileName = file, Request = 1 });
+            for (int i = 0; i < 10; i++)
+            {
+                await Send<StopStreamingResponse>(new StopStreamingRequest { TaskId = "limit" + i, FileNameId = ids[i], ChannelType = 1 });
+            }
+            Assert.Equal((int)StreamingStatus.LimitReached, refused.Result);
+            Assert.Equal(0, Core.Instance.CheckAgentStatus() & 0x10);
+        }
+
+        [Fact]
+        public async Task StartsWithoutChannelFileOrRightAreRefused()
+        {
+            Assert.Equal((int)StreamingStatus.ChannelFailed, (await Send<StartTcpStreamingResponse>(new StartTcpStreamingRequest { ChannelId = "none", TaskId = "tcp", FileName = file })).Result);
+            Assert.Equal((int)StreamingStatus.ChannelFailed, (await Send<StartP2pStreamingResponse>(new StartP2pStreamingRequest { ChannelId = "none", TaskId = "p2p", FileName = file })).Result);
+            Assert.Equal((int)StreamingStatus.NotFound, (await Send<StartRelayStreamingResponse>(new StartRelayStreamingRequest { TaskId = "nf", FileName = file + ".none" })).Result);
+            Assert.Equal((int)StreamingStatus.NotAllowed, (await Send<StartRelayStreamingResponse>(new StartRelayStreamingRequest { TaskId = "na", FileName = typeof(Core).Assembly.Location })).Result);
         }
 
         [Fact]
         public async Task StopOfAnUnknownStreamIsReady()
         {
-            var response = await Send(new StopStreamingRequest { TaskId = "none", FileNameId = "none", ChannelType = 1 });
-            Assert.Equal(StreamingCommand.StopStreaming, response.Cmd);
-            Assert.Equal((int)StreamingStatus.Ready, ((StopStreamingResponse)response.Content).Result);
+            var response = await Send<StopStreamingResponse>(new StopStreamingRequest { TaskId = "none", FileNameId = "none", ChannelType = 1 });
+            Assert.Equal((int)StreamingStatus.Ready, response.Result);
         }
     }
 }
