@@ -76,7 +76,7 @@ namespace TelsaNo.Tests
             File.WriteAllText(Path.Combine(dir, "chrome"), $"#!/bin/sh\ncat \"$3\" > '{dir}/page'\necho $$ > '{dir}/pid'\nexec sleep 60\n");
             Process.Start("chmod", $"+x '{dir}/chrome'").WaitForExit();
             Environment.SetEnvironmentVariable("PATH", dir + ":" + Environment.GetEnvironmentVariable("PATH"));
-            Assert.True(await Core.Instance.CheckConnectionAlive($"{{\"LinkName\":\"{Core.Instance.LinkName}\",\"DeviceIdentity\":{{\"UserId\":\"{Cusid}\",\"DeviceId\":\"{RelayServerFixture.Device}\"}}}}"));
+            Assert.True(await Core.Instance.CheckConnectionAlive(RelayServerFixture.TargetInfo(Cusid, RelayServerFixture.Device)));
             await Core.Instance.PlayStreaming(file);
             for (int i = 0; i < 100 && !File.Exists(Path.Combine(dir, "pid")); i++)
             {
