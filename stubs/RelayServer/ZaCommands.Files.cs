@@ -9,9 +9,12 @@ namespace RelayServer
 {
     public partial class Server
     {
-        static async Task<object> ZaAgentRequest(Link caller, JObject request, byte[] content)
+        static Task<object> ZaAgentRequest(Link caller, JObject request, byte[] content) => ToHandler(request, "FileManager", content);
+
+        // the command's content to the target link's handler under <key>; the handler's answer is the command's data
+        static async Task<object> ToHandler(JObject request, string key, byte[] content)
         {
-            var answer = await Forward(TargetLink(request), "FileManager", new Dictionary<string, string>(), content);
+            var answer = await Forward(TargetLink(request), key, new Dictionary<string, string>(), content);
             return answer == null ? null : Convert.FromBase64String((string)answer["body"] ?? "");
         }
     }
