@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+using BRIVERIA.Galteno;
+
+namespace TelsaNo.Example
+{
+    // Streaming verb: play a file of the target device (the player is the host's `chrome` on PATH).
+    static partial class Verbs
+    {
+        static Task Play(string file) => Core.Instance.PlayStreaming(file);
+    }
+}
