@@ -17,7 +17,7 @@ namespace Udt
 
     public class Socket : IDisposable
     {
-        private readonly System.Net.Sockets.Socket _socket;
+        private System.Net.Sockets.Socket _socket;
 
         public Socket(AddressFamily addressFamily, SocketType socketType)
             : this(new System.Net.Sockets.Socket(addressFamily, socketType, ProtocolType.Tcp), SocketState.Initial)
@@ -70,7 +70,18 @@ namespace Udt
 
         public void Connect(IPEndPoint endPoint)
         {
-            _socket.Connect(endPoint);
+            try
+            {
+                _socket.Connect(endPoint);
+            }
+            catch (SocketException e) when (e.SocketErrorCode == SocketError.AddressNotAvailable || e.SocketErrorCode == SocketError.AddressAlreadyInUse)
+            {
+                // UDT multiplexes many connections over the one UDP port; TCP cannot open the same pair twice, so this one leaves from a fresh port.
+                var socket = new System.Net.Sockets.Socket(_socket.AddressFamily, SocketType.Stream, ProtocolType.Tcp) { NoDelay = true, ReceiveTimeout = _socket.ReceiveTimeout, SendTimeout = _socket.SendTimeout };
+                _socket.Close();
+                _socket = socket;
+                _socket.Connect(endPoint);
+            }
             State = SocketState.Connected;
         }
 

@@ -372,7 +372,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                 {
                                     string stblatt = Directory.GetParent(mrqst.TargetPath).FullName;
                                     string evblatt = Path.GetFileName(mrqst.TargetPath);
-                                    normalizedDestPath = stblatt + "\\" + evblatt;
+                                    normalizedDestPath = Path.Combine(stblatt, evblatt);
 
                                     LogDebug($"Normalize target path [{mrqst.TargetPath}] into [{normalizedDestPath}]");
                                 }
@@ -469,12 +469,12 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                 {
                                     string stblatt = Directory.GetParent(mrqst.TempFilePath).FullName;
                                     string evblatt = Path.GetFileName(mrqst.TempFilePath);
-                                    normalizedTempPath = stblatt + "\\" + evblatt;
+                                    normalizedTempPath = Path.Combine(stblatt, evblatt);
 
                                     LogDebug($"Normalize target path [{mrqst.TempFilePath}] into [{normalizedTempPath}]");
                                 }
 
-                                string finalDestPath = Path.GetDirectoryName(normalizedTempPath) + "\\" + mrqst.FileName;
+                                string finalDestPath = Path.Combine(Path.GetDirectoryName(normalizedTempPath), mrqst.FileName);
 
                                 FileManagerResult res = FileManagerResult.SystemError;
                                 if (RuleManager.Instance.CheckFMRightsByCusid(Directory.GetParent(normalizedTempPath).FullName, FileManagerRights.Add, cusid))

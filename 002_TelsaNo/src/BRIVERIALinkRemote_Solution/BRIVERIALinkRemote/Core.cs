@@ -392,15 +392,22 @@ namespace BRIVERIA.Galteno
         {
             string OSVersion = string.Empty;
 
-            using (ManagementObjectSearcher objOSDetails = new ManagementObjectSearcher("SELECT Version FROM Win32_OperatingSystem"))
+            try
             {
-                foreach (ManagementObject objMgmt in objOSDetails.Get())
+                using (ManagementObjectSearcher objOSDetails = new ManagementObjectSearcher("SELECT Version FROM Win32_OperatingSystem"))
                 {
-                    foreach (PropertyData objProp in objMgmt.Properties)
+                    foreach (ManagementObject objMgmt in objOSDetails.Get())
                     {
-                        OSVersion = objProp.Value.ToString();
+                        foreach (PropertyData objProp in objMgmt.Properties)
+                        {
+                            OSVersion = objProp.Value.ToString();
+                        }
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                LogCritical($"Exception", ex);
             }
 
             try
