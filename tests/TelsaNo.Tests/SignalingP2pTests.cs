@@ -53,14 +53,14 @@ namespace TelsaNo.Tests
 
     public class SignalingP2pTests : IClassFixture<StunServerFixture>
     {
-        class Request : IOnPremiseTargetRequest
+        internal class Request : IOnPremiseTargetRequest
         {
             public string Url { get; set; }
             public IReadOnlyDictionary<string, string> HttpHeaders { get; set; } = new Dictionary<string, string>();
             public Stream Stream { get; set; }
         }
 
-        class Response : IOnPremiseTargetResponse
+        internal class Response : IOnPremiseTargetResponse
         {
             public HttpStatusCode StatusCode { get; set; }
             public IDictionary<string, string> HttpHeaders { get; set; }
