@@ -450,7 +450,7 @@ namespace BRIVERIA.Galteno
         {
             try
             {
-                string path = @"C:\Users\" + System.Environment.UserName + @"\AppData\Local\Packages\B9ECED6F.ASUSPCAssistant_qmba6cd70vzyy\LocalState\wow_event.json";
+                string path = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Packages", "B9ECED6F.ASUSPCAssistant_qmba6cd70vzyy", "LocalState", "wow_event.json");
                 List<string> rec_list = new List<string>();
                 string record_string = "[]";
                 try

@@ -627,7 +627,49 @@ namespace BRIVERIA.Galteno
 
         public async Task<bool> StartSignaling(string targetInfo, uint cpid)
         {
-            return true;
+            try
+            {
+                if (_connector == null)
+                {
+                    LogCritical("Connector is null. Don't have a connection!, Please login.");
+                    return false;
+                }
+                var targetDeviceInfo = ZACommandWrapper.Connectivity.ZAJsonSerializer.DeserializeJSon<ZACommandWrapper.Connectivity.DeviceInfo>(targetInfo);
+                var sender = new SignalingSender();
+                var reason = new BRIVERIA.Galteno.Signaling.DataCollection.ReasonCollection();
+                if (!await sender.Create(current_stunserver, "3478", current_linkName, reason).ConfigureAwait(false))
+                {
+                    LogCritical($"StartSignaling: create sender failed ({reason.Fail}) {reason.Exception}");
+                    return false;
+                }
+                var request = new ZACommandWrapper.Connectivity.SignalingRequest
+                {
+                    RequestCmd = ZACommandWrapper.Connectivity.SignalingReqCmd.SETUP,
+                    RequestID = sender.ID,
+                    RecordID = Guid.NewGuid().ToString(),
+                    PublicIP = sender.PublicEndPoint?.Address.ToString() ?? string.Empty,
+                    PublicPort = sender.PublicEndPoint?.Port.ToString() ?? string.Empty,
+                    LocalIP = sender.LocalEndPoint?.Address.ToString() ?? string.Empty,
+                    LocalPort = sender.LocalEndPoint?.Port.ToString() ?? string.Empty,
+                };
+                var httpResponse = await _connector.PostWithoutTimeout($"relay/{targetDeviceInfo.LinkName}/Signaling", null,
+                    new ByteArrayContent(ZACommandWrapper.Connectivity.ZAJsonSerializer.ToJSONbin(request)), System.Threading.CancellationToken.None).ConfigureAwait(false);
+                var response = ZACommandWrapper.Connectivity.ZAJsonSerializer.DeserializeJSonbin<ZACommandWrapper.Connectivity.SignalingResponse>(await httpResponse.Content.ReadAsByteArrayAsync().ConfigureAwait(false));
+                if (!response.Result || !await Task.Run(() => sender.Start(response, reason)).ConfigureAwait(false))
+                {
+                    LogCritical($"StartSignaling: signaling with [{targetDeviceInfo.LinkName}] failed ({response.FailReason}) {response.ExceptionReason}");
+                    sender.Close();
+                    return false;
+                }
+                _signalingSender?.Close();
+                _signalingSender = sender;
+                return true;
+            }
+            catch (Exception ex)
+            {
+                LogFatalCritical(ex, "StartSignaling: Fatal exception occured!");
+                return false;
+            }
         }
         public async Task RecordSignalingInfo(byte[] signalingInfoJsonBin)
         {
