@@ -394,16 +394,16 @@ namespace BRIVERIA.Galteno
 
             try
             {
-                using (ManagementObjectSearcher objOSDetails = new ManagementObjectSearcher("SELECT Version FROM Win32_OperatingSystem"))
+            using (ManagementObjectSearcher objOSDetails = new ManagementObjectSearcher("SELECT Version FROM Win32_OperatingSystem"))
+            {
+                foreach (ManagementObject objMgmt in objOSDetails.Get())
                 {
-                    foreach (ManagementObject objMgmt in objOSDetails.Get())
+                    foreach (PropertyData objProp in objMgmt.Properties)
                     {
-                        foreach (PropertyData objProp in objMgmt.Properties)
-                        {
-                            OSVersion = objProp.Value.ToString();
-                        }
+                        OSVersion = objProp.Value.ToString();
                     }
                 }
+            }
             }
             catch (Exception ex)
             {
