@@ -13,6 +13,7 @@ using Xunit;
 
 namespace TelsaNo.Tests
 {
+    [Collection("Core")]
     public class PairingNotificationTests
     {
         // Loads the handler SetupOnPremiseTarget registers under the key and returns what the event hands the host.

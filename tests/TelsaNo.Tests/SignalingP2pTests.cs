@@ -51,6 +51,7 @@ namespace TelsaNo.Tests
         }
     }
 
+    [Collection("Core")]
     public class SignalingP2pTests : IClassFixture<StunServerFixture>
     {
         internal class Request : IOnPremiseTargetRequest
