@@ -251,6 +251,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                                 ret.ThumbnailReturnInfos = msg.ThumbnailReturnInfos;
                             }
 
+                            ret.FileManagerResult = (int)BRIVERIA.Galteno.FileManager.Utility.DefinedData.FileManagerResult.NO_ERR;
                             break;
                         }
                         LogDebug($"Checksum NOT match [Local:{hash}]/[Remote{downStream.Checksum}], retry downloading...");

@@ -138,7 +138,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
             string tempFilePath = string.Empty;
             do
             {
-                tempFilePath = $@"{task.TargetDirPath}\{Guid.NewGuid().ToString()}.anywhere";
+                tempFilePath = Path.Combine(task.TargetDirPath, $"{Guid.NewGuid().ToString()}.anywhere");
             }
             while (File.Exists(tempFilePath));
 
@@ -313,7 +313,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
         {
             int ret = (int)EX_FTMGR_RESULT.UNKNOWN_ERROR;
             CancellationToken cancelToken = task.CancelSource.Token;
-            string tempFilePath = $@"{task.TargetDirPath}\{Guid.NewGuid().ToString()}.anywhere";
+            string tempFilePath = Path.Combine(task.TargetDirPath, $"{Guid.NewGuid().ToString()}.anywhere");
 
             int retry = 0;
             do

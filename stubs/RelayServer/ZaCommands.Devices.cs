@@ -1,0 +1,92 @@
+// Stand-in for the relay server's device commands: binding codes, mapping, target checks, file manager requests and
+// notifications passed on to the target device, wake-on-LAN bookkeeping, signaling and P2P records.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+
+namespace RelayServer
+{
+    public partial class Server
+    {
+        static readonly ConcurrentDictionary<string, string> BindingCodes = new ConcurrentDictionary<string, string>();
+
+        static object ZaBinding(Link caller, JObject request, byte[] content)
+        {
+            var binding = Content(content);
+            string code = new Random().Next(100000, 1000000).ToString();
+            BindingCodes[code] = caller.Name;
+            caller.Info["binding"] = binding;
+            Guid uuid = (Guid)binding["Uuid"];
+            return new { Result = 0, Uuid = uuid == Guid.Empty ? Guid.NewGuid() : uuid, VerificationCode = code };
+        }
+
+        static object ZaQueryBindInfo(Link caller, JObject request, byte[] content)
+        {
+            return new { Result = BindingCodes.ContainsKey((string)Content(content)["VerificationCode"] ?? "") ? 0 : 1 };
+        }
+
+        static object ZaMapping(Link caller, JObject request, byte[] content)
+        {
+            caller.Info["mapping"] = Content(content);
+            return new { Result = 0 };
+        }
+
+        static bool IsConnected(string name) => name != null && Links.TryGetValue(name, out var link) && link.Socket?.State == WebSocketState.Open;
+
+        static object ZaCheckConnectionAlive(Link caller, JObject request, byte[] content)
+        {
+            return new { IsAlive = IsConnected((string)Content(content)["LinkName"]) };
+        }
+
+        // the file manager RPC for the device named by userId/deviceId, answered by its "FileManager" handler
+        static async Task<object> ZaAgentRequest(Link caller, JObject request, byte[] content)
+        {
+            var answer = await Forward($"{request["userId"]}_{request["deviceId"]}", "FileManager", new Dictionary<string, string>(), content);
+            return answer == null || (int)answer["statusCode"] != 200 ? null : Convert.FromBase64String((string)answer["body"]);
+        }
+
+        static async Task<object> ZaSendNotification(Link caller, JObject request, byte[] content)
+        {
+            var notification = Content(content);
+            var answer = await Forward((string)notification["LinkName"], "SendNotification", new Dictionary<string, string>(), Encoding.UTF8.GetBytes((string)notification["Content"] ?? ""));
+            return new { Result = answer != null && (int)answer["statusCode"] == 200 ? 0 : 1 };
+        }
+
+        static object ZaWOWWake(Link caller, JObject request, byte[] content)
+        {
+            var wake = Content(content);
+            if (!Links.TryGetValue((string)wake["LinkName"] ?? "", out var target) || target.Registration == null)
+            {
+                return null;
+            }
+            target.Info["wowWake"] = new JObject { ["group_id"] = wake["UniqueId"], ["caller_linkid"] = caller.Name };
+            return new { result = 0 };
+        }
+
+        // kOK when one of the device's wake records answers the wake sent to it
+        static object ZaWOWVerify(Link caller, JObject request, byte[] content)
+        {
+            var records = JArray.Parse(Encoding.UTF8.GetString(Convert.FromBase64String((string)Content(content)["Record"])));
+            var wake = caller.Info["wowWake"];
+            bool verified = wake != null && records.Any(r => (string)JObject.Parse((string)r)["group_id"] == (string)wake["group_id"]);
+            return new { result = verified ? 0 : 1 };
+        }
+
+        static object ZaSignalingInfo(Link caller, JObject request, byte[] content)
+        {
+            caller.Info["signalingInfo"] = Content(content);
+            return new { result = 0 };
+        }
+
+        static object ZaP2pApplicationInfo(Link caller, JObject request, byte[] content)
+        {
+            caller.Info["p2pApplicationInfo"] = Content(content);
+            return new { result = 0 };
+        }
+    }
+}

@@ -1,0 +1,141 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using BRIVERIA.Galteno;
+using BRIVERIA.Galteno.FileManager.Utility.DefinedData;
+using BRIVERIA.Galteno.FileManager.Utility.FileTransfer;
+using BRIVERIA.Galteno.RuleManagement.Utility;
+using BRIVERIA.Galteno.Signaling;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using ZACommandWrapper.Connectivity;
+
+namespace TelsaNo.Tests
+{
+    // Core's commands to the server and to a target device, the device here being itself through the relay server stand-in.
+    [Collection("Core")]
+    public class DeviceCommandTests : IClassFixture<StunServerFixture>, IDisposable
+    {
+        readonly RelayServerFixture _relay;
+        readonly string _dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+
+        public DeviceCommandTests(RelayServerFixture relay, StunServerFixture stun)
+        {
+            _relay = relay;
+            Directory.CreateDirectory(_dir);
+        }
+
+        public void Dispose()
+        {
+            _relay.Logout();
+            Directory.Delete(_dir, true);
+        }
+
+        static string Self(string cusid) =>
+            new JObject { ["LinkName"] = Core.Instance.LinkName, ["DeviceIdentity"] = new JObject { ["UserId"] = cusid, ["DeviceId"] = RelayServerFixture.Device } }.ToString();
+
+        [Fact]
+        public async Task BindingCommandGetsCodesThatQueryBindingInformationKnows()
+        {
+            await _relay.Login("cus-bind");
+            var first = JObject.Parse(await Core.Instance.BindingCommand((BindingCommandType)1, Guid.Empty));
+            var again = JObject.Parse(await Core.Instance.BindingCommand(1));
+            Assert.Equal(0, (int)first["Result"]);
+            Assert.Equal((string)first["Uuid"], (string)again["Uuid"]);
+            Assert.Equal((string)first["Uuid"], (string)_relay.Status(Core.Instance.LinkName)["binding"]["Uuid"]);
+
+            Assert.Equal(0, (int)JObject.Parse(await Core.Instance.QueryBindingInformationCommand((string)first["VerificationCode"]))["Result"]);
+            Assert.Equal(1, (int)JObject.Parse(await Core.Instance.QueryBindingInformationCommand("unknown"))["Result"]);
+        }
+
+        [Fact]
+        public async Task MappingCommandSendsTheMapping()
+        {
+            await _relay.Login("cus-map");
+            Assert.Equal(0, (int)JObject.Parse(await Core.Instance.MappingCommand("peer-uuid", 2))["Result"]);
+            var mapping = _relay.Status(Core.Instance.LinkName)["mapping"];
+            Assert.Equal("peer-uuid", (string)mapping["Uuid"]);
+            Assert.Equal(2, (int)mapping["MappingReqType"]);
+            Assert.Equal("cus-map", (string)mapping["Cus_id"]);
+        }
+
+        [Fact]
+        public async Task SendNotificationReachesTheTargetsHost()
+        {
+            string received = null;
+            Core.Instance.SetNotificationInterface((id, content) => { received = id + ":" + Encoding.UTF8.GetString(content); return Task.CompletedTask; });
+            await _relay.Login("cus-note");
+            Assert.True(await Core.Instance.CheckConnectionAlive(Self("cus-note")));
+            Assert.True(await Core.Instance.SendNotification("{\"msg\":\"hi\"}"));
+            Assert.True(RelayServerFixture.WaitUntil(() => received != null));
+            Assert.Equal("SendNotification:{\"msg\":\"hi\"}", received);
+        }
+
+        [Fact]
+        public async Task CheckConnectionAliveFailsForALinkNotConnected()
+        {
+            await _relay.Login("cus-alive");
+            Assert.False(await Core.Instance.CheckConnectionAlive(new JObject { ["LinkName"] = "cus-alive_gone" }.ToString()));
+        }
+
+        [Fact]
+        public async Task WowWakeIsVerifiedByTheRecordOfTheWake()
+        {
+            await _relay.Login("cus-wow");
+            string link = Core.Instance.LinkName;
+            Assert.False(await Core.Instance.WowConfig("uri"));
+            Assert.True(await Core.Instance.WowWake(Self("cus-wow")));
+            string group = (string)_relay.Status(link)["wowWake"]["group_id"];
+            Func<string, string> record = id => new JObject
+            {
+                ["command"] = "wake", ["caller_linkid"] = link, ["group_id"] = id, ["wns_timestamp"] = DateTime.UtcNow.ToString("s"),
+                ["event_arrived_timestamp"] = DateTime.UtcNow.ToString("s"), ["is_valid_time_interval"] = "1", ["is_sleep"] = "1", ["sent_toast"] = "1", ["is_modern_standby"] = "0"
+            }.ToString(Newtonsoft.Json.Formatting.None);
+
+            Assert.Equal(1, await Core.Instance.WOWVerify(record(group)));
+            Assert.Equal(0, await Core.Instance.WOWVerify(link, record("other")));
+
+            string events = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Packages", "B9ECED6F.ASUSPCAssistant_qmba6cd70vzyy", "LocalState", "wow_event.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(events));
+            File.WriteAllLines(events, new[] { record(group) });
+            Assert.Equal(1, await Core.Instance.WOWVerify());
+            Assert.False(File.Exists(events));
+        }
+
+        [Fact]
+        public async Task P2pChannelCarriesThumbnailsAndDownloadsUntilTheDeviceDisconnects()
+        {
+            await _relay.Login("cus-p2p");
+            string target = Self("cus-p2p");
+            string link = Core.Instance.LinkName;
+            RuleManager.Instance.AddOrUpdateFMRuleByCusid(_dir, (int)(FileManagerRights.Read | FileManagerRights.Get), true, "cus-p2p");
+            var data = new byte[500 * 1024];
+            new Random(1).NextBytes(data);
+            string file = Path.Combine(_dir, "big.bin"), image = Path.Combine(_dir, "pic.png"), into = Path.Combine(_dir, "into");
+            File.WriteAllBytes(file, data);
+            using (var bmp = new System.Drawing.Bitmap(100, 200)) bmp.Save(image, System.Drawing.Imaging.ImageFormat.Png);
+            Directory.CreateDirectory(into);
+
+            Assert.True(await Core.Instance.CheckConnectionAlive(target));
+            Assert.True(await Core.Instance.StartSignaling(target, 0));
+            Assert.True(RelayServerFixture.WaitUntil(() => SignalingReceiverManager.Instance.IsConnected(link)));
+            Assert.True(RelayServerFixture.WaitUntil(() => _relay.Status(link)["signalingInfo"] != null));
+
+            var thumbs = await Core.Instance.StartDownloadThumbnailTask(Core.Instance.CreateTransferThumbnailTask(), new[] { image }, 32, null);
+            Assert.Equal((int)FileManagerResult.NO_ERR, thumbs.FileManagerResult);
+            Assert.Equal(32, thumbs.ThumbnailReturnInfos.Single().FinalHeight);
+
+            Assert.Equal((int)EX_FTMGR_RESULT.SUCCESS, await Core.Instance.StartDownloadTask(Core.Instance.CreateTransferTask(), file, into, null));
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(into, "big.bin")));
+
+            Assert.True(Core.Instance.DisconnectDevice(target));
+            Assert.False(SignalingReceiverManager.Instance.IsConnected(link));
+            Assert.True(RelayServerFixture.WaitUntil(() => !Core.Instance._signalingSender.IsConnected));
+            thumbs = await Core.Instance.StartDownloadThumbnailTask(Core.Instance.CreateTransferThumbnailTask(), new[] { image }, 32, null);
+            Assert.Equal((int)FileManagerResult.UDT_CONNECT_ERR, thumbs.FileManagerResult);
+        }
+    }
+}
