@@ -33,10 +33,29 @@ namespace RelayServer
 
         static JObject Content(byte[] content) => JObject.Parse(System.Text.Encoding.UTF8.GetString(content));
 
+        // the link of the device a command names by its identity (userId = cusid, deviceId = uuid)
+        public static string TargetLink(JObject request) => $"{request["userId"]}_{request["deviceId"]}";
+
+        static object ZaCheckConnectionAlive(Link caller, JObject request, byte[] content)
+        {
+            return new { IsAlive = Links.TryGetValue((string)Content(content)["LinkName"] ?? "", out var target) && target.Socket?.State == System.Net.WebSockets.WebSocketState.Open };
+        }
+
         static object ZaSetCapability(Link caller, JObject request, byte[] content)
         {
             caller.Info["capability"] = Content(content)["Capability"];
             return new { result = 0 };
+        }
+
+        // a WebSocket relay ticket (rconn_<ticket>) for one connection; the extension data is what the client makes its ticket code from
+        static object ZaCreateWebSocket(Link caller, JObject request, byte[] content)
+        {
+            string ticket = Guid.NewGuid().ToString("N");
+            lock (Tickets)
+            {
+                Tickets.Add(ticket);
+            }
+            return new { result = 0, Ticket = ticket, ExtensionData = Guid.NewGuid().ToString("N") };
         }
 
         static object ZaLogout(Link caller, JObject request, byte[] content)
