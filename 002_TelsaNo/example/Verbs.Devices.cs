@@ -5,8 +5,7 @@ using ZACommandWrapper.Connectivity;
 
 namespace TelsaNo.Example
 {
-    // Pairing, notification, target-device, wake-on-LAN and P2P verbs: each calls one Core job; <target> is the device's
-    // DeviceInfo JSON {"LinkName":…,"DeviceIdentity":{"UserId":…,"DeviceId":…}}.
+    // Pairing, notification, target-device, wake-on-LAN and P2P verbs: each calls one Core job; <cusid> <uuid> name a target device.
     static partial class Verbs
     {
         static Task<string> Binding(int command, string uuid) => Core.Instance.BindingCommand((BindingCommandType)command, Guid.Parse(uuid));
@@ -27,19 +26,17 @@ namespace TelsaNo.Example
 
         static Task<bool> Toast(string json) => Core.Instance.SendNotificationForUWP(json);
 
-        static Task<bool> Alive(string target) => Core.Instance.CheckConnectionAlive(target);
-
         static async Task<string> WsTicket() => (await Core.Instance.GetWebSocketTicket())?.Ticket ?? "none";
 
-        static Task<bool> Signaling(string target) => Core.Instance.StartSignaling(target, 0);
+        static Task<bool> Signaling(string cusid, string uuid) => Core.Instance.StartSignaling(Program.TargetInfo(cusid, uuid), 0);
 
-        static bool Disconnect(string target) => Core.Instance.DisconnectDevice(target);
+        static bool Disconnect(string cusid, string uuid) => Core.Instance.DisconnectDevice(Program.TargetInfo(cusid, uuid));
 
         static void Wkp(string wpk) => Core.Instance.Setwkp(wpk);
 
         static Task<bool> WowConfig(string uri, SleepMode mode) => Core.Instance.WowConfig(uri, mode);
 
-        static Task<bool> WowWake(string target) => Core.Instance.WowWake(target);
+        static Task<bool> WowWake(string cusid, string uuid) => Core.Instance.WowWake(Program.TargetInfo(cusid, uuid));
 
         static Task<int> WowVerify(string record) => Core.Instance.WOWVerify(record);
 

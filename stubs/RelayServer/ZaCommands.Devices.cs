@@ -1,10 +1,9 @@
-// Stand-in for the relay server's device commands: binding codes, mapping, target checks, file manager requests and
+// Stand-in for the relay server's device commands: binding codes, mapping, file manager requests and
 // notifications passed on to the target device, wake-on-LAN bookkeeping, signaling and P2P records.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.WebSockets;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -36,17 +35,10 @@ namespace RelayServer
             return new { Result = 0 };
         }
 
-        static bool IsConnected(string name) => name != null && Links.TryGetValue(name, out var link) && link.Socket?.State == WebSocketState.Open;
-
-        static object ZaCheckConnectionAlive(Link caller, JObject request, byte[] content)
-        {
-            return new { IsAlive = IsConnected((string)Content(content)["LinkName"]) };
-        }
-
         // the file manager RPC for the device named by userId/deviceId, answered by its "FileManager" handler
         static async Task<object> ZaAgentRequest(Link caller, JObject request, byte[] content)
         {
-            var answer = await Forward($"{request["userId"]}_{request["deviceId"]}", "FileManager", new Dictionary<string, string>(), content);
+            var answer = await Forward(TargetLink(request), "FileManager", new Dictionary<string, string>(), content);
             return answer == null || (int)answer["statusCode"] != 200 ? null : Convert.FromBase64String((string)answer["body"]);
         }
 

@@ -34,8 +34,7 @@ namespace TelsaNo.Tests
             Directory.Delete(_dir, true);
         }
 
-        static string Self(string cusid) =>
-            new JObject { ["LinkName"] = Core.Instance.LinkName, ["DeviceIdentity"] = new JObject { ["UserId"] = cusid, ["DeviceId"] = RelayServerFixture.Device } }.ToString();
+        static string Self(string cusid) => RelayServerFixture.TargetInfo(cusid, RelayServerFixture.Device);
 
         [Fact]
         public async Task BindingCommandGetsCodesThatQueryBindingInformationKnows()
@@ -72,13 +71,6 @@ namespace TelsaNo.Tests
             Assert.True(await Core.Instance.SendNotification("{\"msg\":\"hi\"}"));
             Assert.True(RelayServerFixture.WaitUntil(() => received != null));
             Assert.Equal("SendNotification:{\"msg\":\"hi\"}", received);
-        }
-
-        [Fact]
-        public async Task CheckConnectionAliveFailsForALinkNotConnected()
-        {
-            await _relay.Login("cus-alive");
-            Assert.False(await Core.Instance.CheckConnectionAlive(new JObject { ["LinkName"] = "cus-alive_gone" }.ToString()));
         }
 
         [Fact]
