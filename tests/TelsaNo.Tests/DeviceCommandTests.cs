@@ -74,6 +74,31 @@ namespace TelsaNo.Tests
         }
 
         [Fact]
+        public async Task GetWebSocketTicketGivesATicketAndItsCode()
+        {
+            await _relay.Login("cus-ws");
+            var ticket = await Core.Instance.GetWebSocketTicket();
+            Assert.Equal(32, ticket.Ticket.Length);
+            Assert.Equal(16, ticket.Code.Length);
+        }
+
+        [Fact]
+        public async Task TrafficUsageReportRecordsTheP2pApplicationInfo()
+        {
+            await _relay.Login("cus-traffic");
+            var report = new TrafficUsageReport(Core.Instance.LinkName, DateTime.UtcNow);
+            report.IncreaseTotalByteIn(10);
+            report.IncreaseTotalByteOut(20);
+            report.IncreaseTotalByteOut(5);
+            report.Report(P2pApplicationInfo.AppType.RemoteManager);
+            Assert.True(RelayServerFixture.WaitUntil(() => _relay.Status(Core.Instance.LinkName)["p2pApplicationInfo"] != null));
+            var info = _relay.Status(Core.Instance.LinkName)["p2pApplicationInfo"];
+            Assert.Equal(10, (long)info["TotalByteIn"]);
+            Assert.Equal(25, (long)info["TotalByteOut"]);
+            Assert.Equal((int)P2pApplicationInfo.AppType.RemoteManager, (int)info["Type"]);
+        }
+
+        [Fact]
         public async Task WowWakeIsVerifiedByTheRecordOfTheWake()
         {
             await _relay.Login("cus-wow");
