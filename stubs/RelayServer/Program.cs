@@ -81,6 +81,11 @@ namespace RelayServer
                     return;
                 }
                 string body = new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
+                if (path == "pair")
+                {
+                    Write(context.Response, 200, Encoding.UTF8.GetBytes(PairCode(JObject.Parse(body))), "text/plain");
+                    return;
+                }
                 var (status, answer) = path switch
                 {
                     "register" => Register(JObject.Parse(body)),
@@ -135,6 +140,7 @@ namespace RelayServer
                 return (401, new JObject { ["error"] = $"link [{name}] is not registered" });
             }
             link.Login = login;
+            PairWithCode(name, (string)login["code"]);
             return (200, new JObject { ["result"] = 0, ["linkName"] = name, ["autoLogoutDuration"] = -1 });
         }
 

@@ -14,6 +14,40 @@ namespace RelayServer
     {
         static readonly ConcurrentDictionary<string, string> BindingCodes = new ConcurrentDictionary<string, string>();
 
+        static readonly ConcurrentDictionary<string, string> PairCodes = new ConcurrentDictionary<string, string>();
+
+        // PairNewDevice: a code another device logs in with to pair with this one (genCode), or none
+        static string PairCode(JObject request)
+        {
+            foreach (var old in PairCodes.Where(p => p.Value == (string)request["link"]).ToList())
+            {
+                PairCodes.TryRemove(old.Key, out _);
+            }
+            if (!(bool)request["genCode"])
+            {
+                return string.Empty;
+            }
+            string code = new Random().Next(100000, 1000000).ToString();
+            PairCodes[code] = (string)request["link"];
+            return code;
+        }
+
+        // a login with a pairing code tells the code's device, once it is connected, which link paired with it
+        static void PairWithCode(string name, string code)
+        {
+            if (code != null && PairCodes.TryRemove(code, out string owner))
+            {
+                _ = Task.Run(async () =>
+                {
+                    for (int i = 0; i < 100 && !(Links.TryGetValue(owner, out var link) && link.Socket?.State == System.Net.WebSockets.WebSocketState.Open); i++)
+                    {
+                        await Task.Delay(100);
+                    }
+                    await Forward(owner, "PairNewDevice", new Dictionary<string, string>(), Encoding.UTF8.GetBytes(new JObject { ["link"] = name, ["code"] = code }.ToString()));
+                });
+            }
+        }
+
         static object ZaBinding(Link caller, JObject request, byte[] content)
         {
             var binding = Content(content);

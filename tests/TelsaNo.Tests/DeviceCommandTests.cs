@@ -51,6 +51,28 @@ namespace TelsaNo.Tests
         }
 
         [Fact]
+        public async Task PairNewDeviceCodeLetsALoginPairWithThisDevice()
+        {
+            string link = await _relay.Login("cus-pair"), pairing = null;
+            EventHandler onPairing = (s, e) => pairing = (string)JObject.Parse((string)s)["id"] == "PairNewDevice" ? (string)s : pairing;
+            Core.Instance.pairDeviceRequestEvent += onPairing;
+            try
+            {
+                string code = Core.Instance.PairNewDeviceCommand(true);
+                Assert.Equal(6, code.Length);
+                Core.Instance.SetVcodeCommand(code);
+                Assert.True(await Core.Instance.LoginCommand());
+                Assert.True(RelayServerFixture.WaitUntil(() => pairing != null));
+                Assert.Equal(link, (string)JObject.Parse(pairing)["link"]);
+                Assert.Equal(string.Empty, Core.Instance.PairNewDeviceCommand(false));
+            }
+            finally
+            {
+                Core.Instance.pairDeviceRequestEvent -= onPairing;
+            }
+        }
+
+        [Fact]
         public async Task MappingCommandSendsTheMapping()
         {
             await _relay.Login("cus-map");
