@@ -83,6 +83,19 @@ namespace RelayServer
             return new { Result = answer != null && (int)answer["statusCode"] == 200 ? 0 : 1 };
         }
 
+        // a QR ticket for the link, written as the file asked for through the device's "upload/qrcodefile" (one multipart part,
+        // closed by a delimiter as long as its opening one)
+        static async Task<object> ZaQRCodeGetTicket(Link caller, JObject request, byte[] content)
+        {
+            var qr = Content(content);
+            string boundary = Guid.NewGuid().ToString("N");
+            var body = Encoding.UTF8.GetBytes($"--{boundary}\r\nContent-Disposition: form-data; name=\"file\"; filename=\"{qr["FileName"]}\"\r\n" +
+                $"Content-Type: text/plain\r\n\r\n{new JObject { ["ticket"] = Guid.NewGuid().ToString("N"), ["link"] = qr["LinkName"], ["type"] = qr["Type"] }.ToString(Newtonsoft.Json.Formatting.None)}\r\n--{boundary}");
+            var headers = new Dictionary<string, string> { ["tofolder"] = Uri.EscapeDataString((string)qr["SavedPath"]), ["filesize"] = body.Length.ToString() };
+            var answer = await Forward((string)qr["LinkName"], "upload/qrcodefile", headers, body);
+            return answer == null || (int)answer["statusCode"] != 200 ? null : new { };
+        }
+
         static object ZaWOWWake(Link caller, JObject request, byte[] content)
         {
             var wake = Content(content);

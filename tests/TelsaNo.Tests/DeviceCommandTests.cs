@@ -73,6 +73,16 @@ namespace TelsaNo.Tests
         }
 
         [Fact]
+        public async Task QrcodeGetTicketAsyncHasTheTicketFileWrittenWhereAsked()
+        {
+            string link = await _relay.Login("cus-qr");
+            Assert.Equal("{}", await Core.Instance.QrcodeGetTicketAsync(_dir, "ticket.qr", 1));
+            var ticket = JObject.Parse(File.ReadAllText(Path.Combine(_dir, "ticket.qr")));
+            Assert.Equal(link, (string)ticket["link"]);
+            Assert.Equal(32, ((string)ticket["ticket"]).Length);
+        }
+
+        [Fact]
         public async Task MappingCommandSendsTheMapping()
         {
             await _relay.Login("cus-map");

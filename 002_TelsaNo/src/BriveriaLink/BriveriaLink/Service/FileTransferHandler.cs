@@ -639,7 +639,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                 var encodeTargetDirPath = GetHeader(request, "tofolder");
                 LogDebug("Get to folder : " + encodeTargetDirPath);
                 var targetDirPath = HttpUtility.UrlDecode(encodeTargetDirPath, Encoding.UTF8); // MS950 -> UTF8
-                var filenameinfo = targetDirPath + "\\" + Guid.NewGuid().ToString() + ".anywhere";
+                var filenameinfo = Path.Combine(targetDirPath, Guid.NewGuid().ToString() + ".anywhere");
                 LogDebug("Save to : " + filenameinfo);
 
                 var packagesize = Int64.Parse(GetHeader(request, "filesize"));
@@ -681,7 +681,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                                     countcrlf++;
 
                                 boundary_list.Add(buffer[i]);
-                                if (countcrlf == 2)
+                                if (countcrlf == 2 && boundarySize == 0)
                                 {
                                     boundarySize = boundary_list.Count();
                                 }
@@ -712,10 +712,10 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                     var tmpfil = result[1].Split('\"');
                     LogDebug("Start rename to " + tmpfil[1]);
                     var i = 0;
-                    var newfilepathinfo = targetDirPath + "\\" + tmpfil[1];
+                    var newfilepathinfo = Path.Combine(targetDirPath, tmpfil[1]);
                     while (File.Exists(newfilepathinfo))
-                        newfilepathinfo = targetDirPath + "\\" + Path.GetFileNameWithoutExtension(tmpfil[1]) + $" ({i++})" +
-                                      Path.GetExtension(tmpfil[1]);
+                        newfilepathinfo = Path.Combine(targetDirPath, Path.GetFileNameWithoutExtension(tmpfil[1]) + $" ({i++})" +
+                                      Path.GetExtension(tmpfil[1]));
 
                     File.Move(filenameinfo, newfilepathinfo);
                 }
