@@ -1,5 +1,5 @@
-// Stand-in for the relay server's device commands: binding codes, mapping, file manager requests and
-// notifications passed on to the target device, wake-on-LAN bookkeeping, signaling and P2P records.
+// Stand-in for the relay server's device commands: binding codes, mapping, pairing codes, QR tickets, notifications
+// passed on to the target device, wake-on-LAN bookkeeping, signaling and P2P records.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -69,13 +69,6 @@ namespace RelayServer
             return new { Result = 0 };
         }
 
-        // the file manager RPC for the device named by userId/deviceId, answered by its "FileManager" handler
-        static async Task<object> ZaAgentRequest(Link caller, JObject request, byte[] content)
-        {
-            var answer = await Forward(TargetLink(request), "FileManager", new Dictionary<string, string>(), content);
-            return answer == null || (int)answer["statusCode"] != 200 ? null : Convert.FromBase64String((string)answer["body"]);
-        }
-
         static async Task<object> ZaSendNotification(Link caller, JObject request, byte[] content)
         {
             var notification = Content(content);
@@ -84,13 +77,14 @@ namespace RelayServer
         }
 
         // a QR ticket for the link, written as the file asked for through the device's "upload/qrcodefile" (one multipart part,
-        // closed by a delimiter as long as its opening one)
+        // closed by a delimiter as long as the handler takes it: the first two header lines without the second one's CR LF)
         static async Task<object> ZaQRCodeGetTicket(Link caller, JObject request, byte[] content)
         {
             var qr = Content(content);
             string boundary = Guid.NewGuid().ToString("N");
-            var body = Encoding.UTF8.GetBytes($"--{boundary}\r\nContent-Disposition: form-data; name=\"file\"; filename=\"{qr["FileName"]}\"\r\n" +
-                $"Content-Type: text/plain\r\n\r\n{new JObject { ["ticket"] = Guid.NewGuid().ToString("N"), ["link"] = qr["LinkName"], ["type"] = qr["Type"] }.ToString(Newtonsoft.Json.Formatting.None)}\r\n--{boundary}");
+            string head = $"--{boundary}\r\nContent-Disposition: form-data; name=\"file\"; filename=\"{qr["FileName"]}\"\r\nContent-Type: text/plain\r\n\r\n";
+            string ticket = new JObject { ["ticket"] = Guid.NewGuid().ToString("N"), ["link"] = qr["LinkName"], ["type"] = qr["Type"] }.ToString(Newtonsoft.Json.Formatting.None);
+            var body = Encoding.UTF8.GetBytes(head + ticket + $"\r\n--{boundary}".PadRight(head.IndexOf('\r', boundary.Length + 4), '-'));
             var headers = new Dictionary<string, string> { ["tofolder"] = Uri.EscapeDataString((string)qr["SavedPath"]), ["filesize"] = body.Length.ToString() };
             var answer = await Forward((string)qr["LinkName"], "upload/qrcodefile", headers, body);
             return answer == null || (int)answer["statusCode"] != 200 ? null : new { };

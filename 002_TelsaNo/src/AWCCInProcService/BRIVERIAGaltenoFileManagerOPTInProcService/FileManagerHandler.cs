@@ -358,14 +358,14 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                 LogDebug($" by P2P(channel,task) [{mrqst.ChannelId},{mrqst.TaskId}].");
 
                                 string normalizedDestPath = "";
-                                if (mrqst.TargetPath.StartsWith("userdefault\\"))
+                                if (mrqst.TargetPath.StartsWith("userdefault" + Path.DirectorySeparatorChar))
                                 {
-                                    string defaultTransferDir = Core.Instance.DefaultTransferDirectory + "\\";
+                                    string defaultTransferDir = Core.Instance.DefaultTransferDirectory + Path.DirectorySeparatorChar;
                                     if (!Directory.Exists(defaultTransferDir))
                                     {
                                         Directory.CreateDirectory(defaultTransferDir);
                                     }
-                                    normalizedDestPath = mrqst.TargetPath.Replace("userdefault\\", defaultTransferDir);
+                                    normalizedDestPath = mrqst.TargetPath.Replace("userdefault" + Path.DirectorySeparatorChar, defaultTransferDir);
                                     LogDebug($"Target path is changed to [{normalizedDestPath}].");
                                 }
                                 else
@@ -455,14 +455,14 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                 LogCritical($"Requested to receive file to [{mrqst.TempFilePath}] with length [{mrqst.Size}] ");
 
                                 string normalizedTempPath = "";
-                                if (mrqst.TempFilePath.StartsWith("userdefault\\"))
+                                if (mrqst.TempFilePath.StartsWith("userdefault" + Path.DirectorySeparatorChar))
                                 {
-                                    string defaultTransferDir = Core.Instance.DefaultTransferDirectory + "\\";
+                                    string defaultTransferDir = Core.Instance.DefaultTransferDirectory + Path.DirectorySeparatorChar;
                                     if (!Directory.Exists(defaultTransferDir))
                                     {
                                         Directory.CreateDirectory(defaultTransferDir);
                                     }
-                                    normalizedTempPath = mrqst.TempFilePath.Replace("userdefault\\", defaultTransferDir);
+                                    normalizedTempPath = mrqst.TempFilePath.Replace("userdefault" + Path.DirectorySeparatorChar, defaultTransferDir);
                                     LogDebug($"Target path is changed to [{normalizedTempPath}].");
                                 }
                                 else

@@ -174,7 +174,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
 
                     if (downSize == 0)
                     {
-                        File.Create(UpdatePathIfAlreadyExist($@"{task.TargetDirPath}\{Path.GetFileName(task.FilePath)}")).Close();
+                        File.Create(UpdatePathIfAlreadyExist(Path.Combine(task.TargetDirPath, Path.GetFileName(task.FilePath)))).Close();
 
                         task.Progressinfo.percentage = 100;
                         task.Progressinfo.state = States.Completed;
