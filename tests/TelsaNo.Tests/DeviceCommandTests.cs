@@ -155,12 +155,12 @@ namespace TelsaNo.Tests
         }
 
         [Fact]
-        public async Task P2pChannelCarriesThumbnailsAndDownloadsUntilTheDeviceDisconnects()
+        public async Task P2pChannelCarriesThumbnailsDownloadsAndUploadsUntilTheDeviceDisconnects()
         {
             await _relay.Login("cus-p2p");
             string target = Self("cus-p2p");
             string link = Core.Instance.LinkName;
-            RuleManager.Instance.AddOrUpdateFMRuleByCusid(_dir, (int)(FileManagerRights.Read | FileManagerRights.Get), true, "cus-p2p");
+            RuleManager.Instance.AddOrUpdateFMRuleByCusid(_dir, (int)(FileManagerRights.Read | FileManagerRights.Get | FileManagerRights.Add), true, "cus-p2p");
             var data = new byte[500 * 1024];
             new Random(1).NextBytes(data);
             string file = Path.Combine(_dir, "big.bin"), image = Path.Combine(_dir, "pic.png"), into = Path.Combine(_dir, "into");
@@ -179,6 +179,9 @@ namespace TelsaNo.Tests
 
             Assert.Equal((int)EX_FTMGR_RESULT.SUCCESS, await Core.Instance.StartDownloadTask(Core.Instance.CreateTransferTask(), file, into, null));
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(into, "big.bin")));
+            File.Move(file, Path.Combine(into, "up.bin"));
+            Assert.Equal((int)EX_FTMGR_RESULT.SUCCESS, await Core.Instance.StartUploadTask(Core.Instance.CreateTransferTask(), Path.Combine(into, "up.bin"), _dir, null));
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(_dir, "up.bin")));
 
             Assert.True(Core.Instance.DisconnectDevice(target));
             Assert.False(SignalingReceiverManager.Instance.IsConnected(link));
