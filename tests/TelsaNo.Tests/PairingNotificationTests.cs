@@ -25,8 +25,8 @@ namespace TelsaNo.Tests
             try
             {
                 var inproc = (IOnPremiseInProcHandler)Activator.CreateInstance(Assembly.Load("TelsaNo").GetType(typeName, true));
-                var response = new SignalingP2pTests.Response();
-                await inproc.ProcessRequest(new SignalingP2pTests.Request { Url = url, Stream = new MemoryStream(Encoding.UTF8.GetBytes(body)) }, response, CancellationToken.None, new OnPremiseTargetRequestContext());
+                var response = new FileManagerHandlerTests.Response();
+                await inproc.ProcessRequest(new FileManagerHandlerTests.Request { Url = url, Stream = new MemoryStream(Encoding.UTF8.GetBytes(body)) }, response, CancellationToken.None, new OnPremiseTargetRequestContext());
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             }
             finally { unsubscribe(handler); }

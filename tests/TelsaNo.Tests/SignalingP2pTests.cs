@@ -54,20 +54,6 @@ namespace TelsaNo.Tests
     [Collection("Core")]
     public class SignalingP2pTests : IClassFixture<StunServerFixture>
     {
-        internal class Request : IOnPremiseTargetRequest
-        {
-            public string Url { get; set; }
-            public IReadOnlyDictionary<string, string> HttpHeaders { get; set; } = new Dictionary<string, string>();
-            public Stream Stream { get; set; }
-        }
-
-        internal class Response : IOnPremiseTargetResponse
-        {
-            public HttpStatusCode StatusCode { get; set; }
-            public IDictionary<string, string> HttpHeaders { get; set; }
-            public Stream Stream { get; set; }
-        }
-
         readonly StunServerFixture _stun;
         public SignalingP2pTests(StunServerFixture stun) { _stun = stun; }
 
@@ -75,8 +61,8 @@ namespace TelsaNo.Tests
         {
             var handler = (IOnPremiseInProcHandler)Activator.CreateInstance(Assembly.Load("TelsaNo").GetType(
                 key == "Signaling" ? "BRIVERIA.Galteno.Signaling.SignalingProcHandler" : "BRIVERIA.Galteno.FileManager.InProcService.FileManagerHandler", true));
-            var response = new Response();
-            await handler.ProcessRequest(new Request { Url = key, Stream = new MemoryStream(body) }, response, CancellationToken.None, new OnPremiseTargetRequestContext());
+            var response = new FileManagerHandlerTests.Response();
+            await handler.ProcessRequest(new FileManagerHandlerTests.Request { Url = key, Stream = new MemoryStream(body) }, response, CancellationToken.None, new OnPremiseTargetRequestContext());
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             var ms = new MemoryStream();
             response.Stream.CopyTo(ms);
