@@ -138,20 +138,30 @@ namespace TelsaNo.Tests
             Assert.False(await Core.Instance.WowConfig("uri"));
             Assert.True(await Core.Instance.WowWake(Self("cus-wow")));
             string group = (string)_relay.Status(link)["wowWake"]["group_id"];
-            Func<string, string> record = id => new JObject
+            Func<string, int, string> record = (id, minutesAgo) => new JObject
             {
-                ["command"] = "wake", ["caller_linkid"] = link, ["group_id"] = id, ["wns_timestamp"] = DateTime.UtcNow.ToString("s"),
+                ["command"] = "wake", ["caller_linkid"] = link, ["group_id"] = id, ["wns_timestamp"] = DateTime.UtcNow.AddMinutes(-minutesAgo).ToString("s"),
                 ["event_arrived_timestamp"] = DateTime.UtcNow.ToString("s"), ["is_valid_time_interval"] = "1", ["is_sleep"] = "1", ["sent_toast"] = "1", ["is_modern_standby"] = "0"
             }.ToString(Newtonsoft.Json.Formatting.None);
 
-            Assert.Equal(1, await Core.Instance.WOWVerify(record(group)));
-            Assert.Equal(0, await Core.Instance.WOWVerify(link, record("other")));
+            Assert.Equal(1, await Core.Instance.WOWVerify(record(group, 0)));
+            Assert.Equal(0, await Core.Instance.WOWVerify(link, record("other", 0)));
+            Assert.Equal(0, await Core.Instance.WOWVerify(record(group, 5)));
 
             string events = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Packages", "B9ECED6F.ASUSPCAssistant_qmba6cd70vzyy", "LocalState", "wow_event.json");
             Directory.CreateDirectory(Path.GetDirectoryName(events));
-            File.WriteAllLines(events, new[] { record(group) });
+            File.WriteAllLines(events, new[] { record(group, 0) });
             Assert.Equal(1, await Core.Instance.WOWVerify());
             Assert.False(File.Exists(events));
+        }
+
+        [Fact]
+        public void ReadRecoverySettingJsonSetsTheUiState()
+        {
+            Core.Instance.ReadRecoverySettingJson("{\"ui_connected_state\":true}");
+            Assert.True(Core.Instance.ui_connected_state);
+            Core.Instance.ReadRecoverySettingJson("{\"ui_connected_state\":false}");
+            Assert.False(Core.Instance.ui_connected_state);
         }
 
         [Fact]
