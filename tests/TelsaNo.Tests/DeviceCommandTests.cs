@@ -199,5 +199,23 @@ namespace TelsaNo.Tests
             thumbs = await Core.Instance.StartDownloadThumbnailTask(Core.Instance.CreateTransferThumbnailTask(), new[] { image }, 32, null);
             Assert.Equal((int)FileManagerResult.UDT_CONNECT_ERR, thumbs.FileManagerResult);
         }
+
+        [Fact]
+        public async Task PlayStreamingTakesTheP2pChannelWhenItIsUp()
+        {
+            var streaming = new StreamingTests(_relay);
+            try
+            {
+                Assert.True(await Core.Instance.StartSignaling(RelayServerFixture.TargetInfo("cus-stream", RelayServerFixture.Device), 0));
+                Assert.True(RelayServerFixture.WaitUntil(() => SignalingReceiverManager.Instance.IsConnected(Core.Instance.LinkName)));
+                var (url, chrome) = await streaming.Play();
+                Assert.Equal(streaming.bytes.Skip(1000).Take(200000), StreamingTests.Read("http://127.0.0.1:" + url, 1000, 200999));
+                StreamingTests.Close(chrome, url.Split('/').Last());
+            }
+            finally
+            {
+                streaming.Dispose();
+            }
+        }
     }
 }

@@ -26,7 +26,7 @@ namespace TelsaNo.Tests
         readonly RelayServerFixture relay;
         readonly string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
         readonly string file;
-        readonly byte[] bytes = new byte[300000];
+        internal readonly byte[] bytes = new byte[300000];
 
         public StreamingTests(RelayServerFixture relay)
         {
@@ -56,7 +56,7 @@ namespace TelsaNo.Tests
             return (T)StreamingResponse.Unpack(((MemoryStream)response.Stream).ToArray()).Content;
         }
 
-        static byte[] Read(string url, int from, int to)
+        internal static byte[] Read(string url, int from, int to)
         {
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.AddRange(from, to);
@@ -71,7 +71,7 @@ namespace TelsaNo.Tests
         }
 
         // plays the file from this device's own link; the stand-in chrome records the page it is given and stays up until killed
-        async Task<(string url, Process chrome)> Play()
+        internal async Task<(string url, Process chrome)> Play()
         {
             File.WriteAllText(Path.Combine(dir, "chrome"), $"#!/bin/sh\ncat \"$3\" > '{dir}/page'\necho $$ > '{dir}/pid'\nexec sleep 60\n");
             Process.Start("chmod", $"+x '{dir}/chrome'").WaitForExit();
@@ -86,7 +86,7 @@ namespace TelsaNo.Tests
             return (Regex.Match(File.ReadAllText(Path.Combine(dir, "page")), "https://localhost:([^\"]+)").Groups[1].Value, chrome);
         }
 
-        static void Close(Process chrome, string id)
+        internal static void Close(Process chrome, string id)
         {
             chrome.Kill();
             for (int i = 0; i < 100 && Core.Instance.StreamingList.ContainsKey(id); i++)
