@@ -45,6 +45,8 @@ namespace TelsaNo.Tests
 
         public void Dispose()
         {
+            Core.Instance._signalingSender?.Close();
+            SignalingReceiverManager.Instance.CloseAll();
             _turn.Kill();
             _turn.WaitForExit(5000);
             Directory.Delete(Dir, true);
