@@ -1,5 +1,5 @@
 // Stand-in for the relay server's device commands: binding codes, mapping, pairing codes, QR tickets, notifications
-// passed on to the target device, wake-on-LAN bookkeeping, signaling and P2P records.
+// passed on to the target device, wake-on-LAN configuration and bookkeeping, signaling and P2P records.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -88,6 +88,14 @@ namespace RelayServer
             var headers = new Dictionary<string, string> { ["tofolder"] = Uri.EscapeDataString((string)qr["SavedPath"]), ["filesize"] = body.Length.ToString() };
             var answer = await Forward((string)qr["LinkName"], "upload/qrcodefile", headers, body);
             return answer == null || (int)answer["statusCode"] != 200 ? null : new { };
+        }
+
+        // wake-on-LAN in S3 (ClientCapability.WakeOnLan) is granted when the device lists a wake-capable card
+        static object ZaWOWConfig(Link caller, JObject request, byte[] content)
+        {
+            var config = Content(content);
+            caller.Info["wowConfig"] = config;
+            return new { result = 0, WOWCapability = string.IsNullOrEmpty((string)config["CardList"]) ? 0 : 0x02 };
         }
 
         static object ZaWOWWake(Link caller, JObject request, byte[] content)

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.NetworkInformation;
 using System.Text;
 using System.Threading.Tasks;
 using BRIVERIA.Galteno;
@@ -9,6 +10,7 @@ using BRIVERIA.Galteno.FileManager.Utility.DefinedData;
 using BRIVERIA.Galteno.FileManager.Utility.FileTransfer;
 using BRIVERIA.Galteno.RuleManagement.Utility;
 using BRIVERIA.Galteno.Signaling;
+using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ZACommandWrapper.Connectivity;
@@ -153,6 +155,42 @@ namespace TelsaNo.Tests
             File.WriteAllLines(events, new[] { record(group, 0) });
             Assert.Equal(1, await Core.Instance.WOWVerify());
             Assert.False(File.Exists(events));
+        }
+
+        // the device's own NIC class entry: a Realtek Ethernet card (VEN_10EC, IfType 6) whose RtHwCapability has the wake bit
+        [Fact]
+        public async Task WowConfigAndWowDisableConfigureTheRealtekEthernetCardThroughTheAgentService()
+        {
+            const string nics = @"SYSTEM\CurrentControlSet\Control\Class\{4d36e972-e325-11ce-bfc1-08002be10318}";
+            using (var nic = Registry.LocalMachine.CreateSubKey(nics + @"\0001"))
+            {
+                nic.SetValue("NetCfgInstanceId", NetworkInterface.GetAllNetworkInterfaces()[0].Id);
+                nic.SetValue("DeviceInstanceID", @"PCI\VEN_10EC&DEV_8168");
+                nic.SetValue("IfTypePreStart", 6, RegistryValueKind.DWord);
+                nic.SetValue("DriverVersion", "10.1");
+                nic.SetValue("RtHwCapability", 8, RegistryValueKind.DWord);
+            }
+            var manager = NetworkEventManger.Instance;
+            try
+            {
+                manager.NetworkChecker();
+                Assert.True(manager.SupportRtkEthWoW);
+                string link = await _relay.Login("cus-nic");
+                Core.Instance.Setwkp("wpk-1");
+                Assert.True(await Core.Instance.WowConfig("uri"));
+                Assert.Equal("{PCI\\VEN_10EC&DEV_8168, 10.1}", (string)_relay.Status(link)["wowConfig"]["CardList"]);
+                Assert.True(Core.Instance.WowDisable());
+                string trace = File.ReadAllText(Path.Combine(_relay.ProgramData, "trace.log"));
+                Assert.Contains("[GaltenoAgentService] request 3: 127.0.0.1 wpk-1 ", trace);
+                Assert.Contains("[GaltenoAgentService] request 3: disable", trace);
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(nics);
+                typeof(NetworkEventManger).GetProperty("SupportRtkEthWoW").SetValue(manager, false);
+                manager.nicList.Clear();
+                await Core.Instance.UpdateCapability(ClientCapability.WakeOnLan);
+            }
         }
 
         [Fact]
