@@ -32,14 +32,15 @@ namespace RelayServer
             return code;
         }
 
-        // a login with a pairing code tells the code's device, once it is connected, which link paired with it
+        // a login with a pairing code tells the code's device, once it is connected (anew, when it is the device logging in), which link paired with it
         static void PairWithCode(string name, string code)
         {
             if (code != null && PairCodes.TryRemove(code, out string owner))
             {
+                var stale = owner == name ? Links[owner].Socket : null;
                 _ = Task.Run(async () =>
                 {
-                    for (int i = 0; i < 100 && !(Links.TryGetValue(owner, out var link) && link.Socket?.State == System.Net.WebSockets.WebSocketState.Open); i++)
+                    for (int i = 0; i < 100 && !(Links.TryGetValue(owner, out var link) && link.Socket != stale && link.Socket?.State == System.Net.WebSockets.WebSocketState.Open); i++)
                     {
                         await Task.Delay(100);
                     }
