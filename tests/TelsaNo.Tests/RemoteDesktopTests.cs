@@ -25,20 +25,6 @@ namespace TelsaNo.Tests
     [Collection("Core")]
     public class RemoteDesktopTests : IDisposable
     {
-        class Request : IOnPremiseTargetRequest
-        {
-            public string Url { get; set; } = "Rdp";
-            public IReadOnlyDictionary<string, string> HttpHeaders { get; set; } = new Dictionary<string, string>();
-            public Stream Stream { get; set; }
-        }
-
-        class Response : IOnPremiseTargetResponse
-        {
-            public HttpStatusCode StatusCode { get; set; }
-            public IDictionary<string, string> HttpHeaders { get; set; }
-            public Stream Stream { get; set; }
-        }
-
         const string TerminalServerKey = @"SYSTEM\CurrentControlSet\Control\Terminal Server";
         const string LsaKey = @"SYSTEM\CurrentControlSet\Control\Lsa";
 
@@ -62,8 +48,8 @@ namespace TelsaNo.Tests
         {
             var handler = (IOnPremiseInProcHandler)Activator.CreateInstance(
                 Assembly.Load("TelsaNo").GetType("BRIVERIA.Galteno.RemoteDesktop.InProcService.RdpProxyHandler", true));
-            var response = new Response();
-            await handler.ProcessRequest(new Request { Stream = new MemoryStream(request) }, response, CancellationToken.None, new OnPremiseTargetRequestContext());
+            var response = new FileManagerHandlerTests.Response();
+            await handler.ProcessRequest(new FileManagerHandlerTests.Request { Url = "Rdp", Stream = new MemoryStream(request) }, response, CancellationToken.None, new OnPremiseTargetRequestContext());
             return RpcResponse.Unpack(((MemoryStream)response.Stream).ToArray()).Content;
         }
 
@@ -141,10 +127,10 @@ namespace TelsaNo.Tests
                 var started = (StartP2pProxyResponse)await Send(RpcRequest.Pack(new StartP2pProxyRequest { ChannelId = "rdp-client", TaskId = "rdp-task", Blob = blob, LinkName = "client" }));
                 Assert.Equal((int)RdpSettingState.Ready, started.Result);
 
-                // The client's side of the task channel (a second connection, so to another loopback address of the host)
+                // The client's side of the task channel
                 var agent = new Udt.Socket(AddressFamily.InterNetwork, SocketType.Stream);
                 agent.Bind(udp);
-                agent.Connect(new IPEndPoint(IPAddress.Parse("127.0.0.2"), host.Port));
+                agent.Connect(host);
                 var hello = Encoding.UTF8.GetBytes(signaling.Token + "rdp-task");
                 agent.Send(P2pTransSecurityHelper.Encrypt(Encoding.UTF8.GetBytes(signaling.SecretKey), hello, hello.Length));
                 var ack = new byte[48];
