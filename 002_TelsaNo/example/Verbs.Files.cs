@@ -1,3 +1,4 @@
+// Example host of 002_TelsaNo: does the absent front-end agent's part, one verb per Core job.
 using System;
 using System.IO;
 using System.Linq;

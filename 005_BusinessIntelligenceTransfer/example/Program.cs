@@ -1,3 +1,4 @@
+// Example host of 005_BusinessIntelligenceTransfer: does the absent background service's part.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
