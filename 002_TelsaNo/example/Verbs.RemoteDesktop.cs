@@ -54,6 +54,13 @@ namespace TelsaNo.Example
             }
         }
 
+        // asks for the TCP proxy (StartTcpProxy) on the P2P channel that `signaling` opened to this device; its state and port
+        static async Task<string> RdpTcp(string server)
+        {
+            var started = (StartTcpProxyResponse)await RemoteDesktop.Rdp(server, new StartTcpProxyRequest { ChannelId = Core.Instance.LinkName, LinkName = Core.Instance.LinkName });
+            return $"{(RdpSettingState)started.Result} {started.Port}";
+        }
+
         static async Task<int> RdpStopTcp(string server) => ((StopTcpProxyResponse)await RemoteDesktop.Rdp(server, new StopTcpProxyRequest())).Result;
     }
 }

@@ -33,14 +33,15 @@ namespace RelayServer
         static readonly ConcurrentDictionary<string, Link> Links = new ConcurrentDictionary<string, Link>();
         static readonly TimeSpan RelayTimeout = TimeSpan.FromSeconds(100);
 
-        // RelayServer [port]: serves http://127.0.0.1:<port>/ (a free port when none is given) and prints that URL first
+        // RelayServer [port [address]]: serves http://<address, 127.0.0.1 when none is given>:<port>/ (a free port when none or 0 is given) and prints that URL first
         public static void Main(string[] args)
         {
-            int port = args.Length > 0 ? int.Parse(args[0]) : FreePort();
+            int port = args.Length > 0 && args[0] != "0" ? int.Parse(args[0]) : FreePort();
+            string host = args.Length > 1 ? args[1] : "127.0.0.1";
             var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Prefixes.Add($"http://{host}:{port}/");
             listener.Start();
-            Console.WriteLine($"http://127.0.0.1:{port}/");
+            Console.WriteLine($"http://{host}:{port}/");
             while (true)
             {
                 var context = listener.GetContext();

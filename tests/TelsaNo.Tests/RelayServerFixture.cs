@@ -44,11 +44,11 @@ namespace TelsaNo.Tests
             Core.Instance.SetUUIDCommand(Device);
         }
 
-        // a relay server stand-in process on a free port of 127.0.0.1, its request log going to logPath
-        public static Process StartServer(string logPath, out string url)
+        // a relay server stand-in process on a free port of 127.0.0.1 (or of address, in the network namespace ns), its request log going to logPath
+        public static Process StartServer(string logPath, out string url, string ns = null, string address = null)
         {
-            string dll = typeof(RelayServerFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "RelayServer").Value;
-            var server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            string dll = Built("RelayServer");
+            var server = Process.Start(new ProcessStartInfo(ns == null ? "dotnet" : "ip", (ns == null ? "" : $"netns exec {ns} dotnet ") + $"\"{dll}\" {(address == null ? "" : "0 " + address)}") { UseShellExecute = false, RedirectStandardOutput = true });
             var line = server.StandardOutput.ReadLineAsync();
             if (!line.Wait(TimeSpan.FromSeconds(30)) || line.Result == null)
             {
@@ -59,6 +59,9 @@ namespace TelsaNo.Tests
             server.StandardOutput.BaseStream.CopyToAsync(File.Create(logPath));
             return server;
         }
+
+        // the path of a program the tests run, as the test project names it
+        public static string Built(string name) => typeof(RelayServerFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == name).Value;
 
         public JObject Status(string link) => JObject.Parse(new WebClient().DownloadString(Url + "status?link=" + Uri.EscapeDataString(link)));
 
