@@ -130,7 +130,8 @@ namespace TelsaNo.Tests
         public void StartTcpProxyThroughTheRdpHandlerCarriesBytesToTheRdpPortAndBack()
         {
             Start("python3 " + Script("echo.py", "import socketserver as s\ns.ThreadingTCPServer.allow_reuse_address = 1\n" +
-                "s.ThreadingTCPServer(('127.0.0.1', 3389), type('E', (s.StreamRequestHandler,), {'handle': lambda h: [h.wfile.write(b) for b in iter(lambda: h.request.recv(8192), b'')]})).serve_forever()\n"));
+                "e = s.ThreadingTCPServer(('127.0.0.1', 3389), type('E', (s.StreamRequestHandler,), {'handle': lambda h: [h.wfile.write(b) for b in iter(lambda: h.request.recv(8192), b'')]}))\nprint('echo ready', flush=True)\ne.serve_forever()\n"));
+            Wait("^echo ready$");
             Example($"rdptcp {server} serve 20");
             var port = Wait(@"^rdptcp: Ready (\d+)$").Groups[1];
             var echo = Ip($"netns exec {ns} python3 " + Script("client.py", $"import socket, sys\ns = socket.create_connection(('{Address}', {port}))\n" +
