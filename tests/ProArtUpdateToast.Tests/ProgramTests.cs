@@ -46,8 +46,6 @@ namespace ProArtUpdateToast.Tests
         [InlineData("Microsoft.WindowsCalculator_11.2.0.0_x64__8wekyb3d8bbwe", "0.0.0.0")]
         public void GetUWPVersionWritesTheInstalledVersion(string package, string expected)
         {
-            // a fresh key each run: Mono now and then aborts at exit after rewriting a value of a key it loaded
-            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\BRIVERIA\ProArt Creator Hub", false);
             Assert.Equal(0, Run(package, "/GetUWPVersion"));
             using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ProArt Creator Hub"))
             {
