@@ -24,10 +24,23 @@ namespace ProArtUpdateToast.Tests
             Process.Start("chmod", "+x '" + launcher + "'").WaitForExit();
         }
 
-        private static int Run(string package, params string[] args)
+        private static string Packages(string package)
         {
             var packages = Path.Combine(Dir, "packages.txt");
             File.WriteAllText(packages, package);
+            return packages;
+        }
+
+        // Main in this process: a mono child that has just rewritten a registry value now and then aborts as it exits (see README)
+        private static int RunInProcess(string package, params string[] args)
+        {
+            Environment.SetEnvironmentVariable("WINDOWS_PACKAGES", package == null ? null : Packages(package));
+            return (int)typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args });
+        }
+
+        private static int Run(string package, params string[] args)
+        {
+            var packages = Packages(package);
             var info = new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ProArtUpdateToast.exe") }.Concat(args).Select(a => "\"" + a + "\"")))
             {
                 UseShellExecute = false,
@@ -46,7 +59,7 @@ namespace ProArtUpdateToast.Tests
         [InlineData("Microsoft.WindowsCalculator_11.2.0.0_x64__8wekyb3d8bbwe", "0.0.0.0")]
         public void GetUWPVersionWritesTheInstalledVersion(string package, string expected)
         {
-            Assert.Equal(0, Run(package, "/GetUWPVersion"));
+            Assert.Equal(0, RunInProcess(package, "/GetUWPVersion"));
             using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\ProArt Creator Hub"))
             {
                 Assert.Equal(expected, key.GetValue("UWPVersion"));
@@ -78,9 +91,7 @@ namespace ProArtUpdateToast.Tests
         [Fact]
         public void WithoutThePackageTheExitCodeComesFromTheException()
         {
-            Environment.SetEnvironmentVariable("WINDOWS_PACKAGES", null);
-            var main = typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
-            Assert.Equal(new Exception().HResult, main.Invoke(null, new object[] { new[] { "Open" } }));
+            Assert.Equal(new Exception().HResult, RunInProcess(null, "Open"));
         }
 
         [Theory]
