@@ -16,6 +16,7 @@ namespace TelsaNo.Example
     {
         public static int Main(string[] args)
         {
+            System.Threading.ThreadPool.SetMinThreads(64, 64); // the library's proxies and channels hold pool threads in blocking reads
             Core.Instance.SetNotificationInterface((eventId, content) =>
             {
                 Console.WriteLine($"notification {eventId}: {Encoding.UTF8.GetString(content ?? new byte[0])}");
