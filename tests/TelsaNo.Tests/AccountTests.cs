@@ -154,10 +154,7 @@ namespace TelsaNo.Tests
         public async Task UpdateServerUrlPointsTheNextConnectorAtTheServerGiven()
         {
             Core.Instance.RegisterCommand("cus-url", "url@example.com", "ticket", "Tests", "Tests");
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string noServer = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-            probe.Stop();
+            string noServer = $"http://127.0.0.1:{RelayServerFixture.FreePort()}/";
 
             Core.Instance.UpdateServerUrl(noServer);
             var failure = await Assert.ThrowsAsync<Exception>(() => Core.Instance.LoginCommand());

@@ -91,6 +91,16 @@ namespace TelsaNo.Tests
             }
         }
 
+        // a port nothing listens on now
+        public static int FreePort()
+        {
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
         public static bool WaitUntil(Func<bool> condition)
         {
             return SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(10));

@@ -86,19 +86,10 @@ namespace TelsaNo.Tests
             }
         }
 
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         [Fact]
         public async Task P2pProxyCarriesBytesToTheRdpServiceAndBack()
         {
-            int stunPort = FreePort();
+            int stunPort = RelayServerFixture.FreePort();
             var stun = Process.Start(new ProcessStartInfo("turnserver", $"-n --listening-ip=127.0.0.1 --listening-port={stunPort} --stun-only --no-tls --no-dtls --no-cli --no-stdout-log") { UseShellExecute = false });
             var rdp = StartRdpService();
             var udp = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
