@@ -74,8 +74,8 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
 
                 _trafficUsage = new TrafficUsageReport(clientLinkName, DateTime.UtcNow);
                 LogCritical($"[Start] Start rdp tcp proxy server: {_listenAddr}:{_listenPort}");
-                Task.Run(() => RdcAcceptHandlerTask());
                 IsStopped = false;
+                Task.Run(() => RdcAcceptHandlerTask());
                 return true;
             }
             catch (Exception e)
