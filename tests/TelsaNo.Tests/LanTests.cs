@@ -48,11 +48,11 @@ namespace TelsaNo.Tests
         {
             foreach (var process in processes)
             {
-                try { process.Kill(); } catch (InvalidOperationException) { }
+                try { process.Kill(); process.WaitForExit(5000); } catch (InvalidOperationException) { }
             }
             foreach (var pid in Ip($"netns pids {ns}").stdout.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                try { Process.GetProcessById(int.Parse(pid)).Kill(); } catch (ArgumentException) { }
+                try { var process = Process.GetProcessById(int.Parse(pid)); process.Kill(); process.WaitForExit(5000); } catch (ArgumentException) { } catch (InvalidOperationException) { } // gone before or while it is killed
             }
             Ip($"netns del {ns}");
             Directory.Delete(dir, true);
