@@ -65,13 +65,16 @@ namespace BusinessIntelligenceTransfer.Tests
 
         string Folder() => Directory.CreateDirectory(Path.Combine(_f.Root, Guid.NewGuid().ToString("N"))).FullName;
 
-        static string Abi(string dir, string ext, int ageDays, params int[] subjects)
+        static string Abi(string dir, string ext, int ageDays, params int[] subjects) =>
+            Abi(dir, ext, ageDays, Config, subjects.Select(s => (s, 1)).ToArray());
+
+        static string Abi(string dir, string ext, int ageDays, string config, params (int subject, int page)[] events)
         {
             string path = Path.Combine(dir, Guid.NewGuid().ToString("N") + ext);
             using (var aes = new AesDesktopEncryptDecrypt(Sn))
             {
-                File.WriteAllText(path, aes.Encrypt(Config) + string.Concat(subjects.Select(s => aes.Encrypt(
-                    $"{{\"EventSubject\":{s},\"EventCategory\":\"cat\",\"EventAppID\":1,\"EventAction\":1,\"EventPage\":1,\"EventCount\":1,\"EventLabel\":\"lab\"}}"))));
+                File.WriteAllText(path, aes.Encrypt(config) + string.Concat(events.Select(e => aes.Encrypt(
+                    $"{{\"EventSubject\":{e.subject},\"EventCategory\":\"cat\",\"EventAppID\":1,\"EventAction\":1,\"EventPage\":{e.page},\"EventCount\":1,\"EventLabel\":\"lab\"}}"))));
             }
             File.SetLastWriteTime(path, DateTime.Now.AddDays(-ageDays));
             return path;
@@ -153,6 +156,18 @@ namespace BusinessIntelligenceTransfer.Tests
             string second = Send(dir).Single();
             Assert.DoesNotContain(":99/", second);
             Assert.Contains(":9/", second);
+        }
+
+        [Fact]
+        public void EventWithPageZeroAndGroupWithoutOsVersionAreNotSent()
+        {
+            string dir = Folder();
+            Abi(dir, ".abi", 0, Config, (9, 1), (10, 0));
+            Abi(dir, ".abi", 0, Config.Replace("10.0", ""), (11, 1));
+            string sent = string.Concat(Send(dir));
+            Assert.Contains(":9/1/1/", sent);
+            Assert.DoesNotContain(":10/", sent);
+            Assert.DoesNotContain(":11/", sent);
         }
 
         [Fact]

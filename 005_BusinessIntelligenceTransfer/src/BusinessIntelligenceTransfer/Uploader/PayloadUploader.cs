@@ -394,11 +394,12 @@ namespace BusinessIntelligenceTransfer.Uploader
         {
             List<BITrackingEventConfigSet> invalidEventSet = new List<BITrackingEventConfigSet>();
 
-            foreach (var set in payload.Values)
+            foreach (var key in payload.Keys)
             {
-                if (string.IsNullOrEmpty(set.CallerOSVersion) || set.CallerOSVersion.Length > 64)
+                var set = payload[key];
+                if (string.IsNullOrEmpty(key.CallerOSVersion) || key.CallerOSVersion.Length > 64)
                 {
-                    invalidEventSet.Add(set);
+                    invalidEventSet.Add(key);
                     continue;
                 }
 
@@ -415,7 +416,7 @@ namespace BusinessIntelligenceTransfer.Uploader
 
                 if (set.Client_Events.Count == 0)
                 {
-                    invalidEventSet.Add(set);
+                    invalidEventSet.Add(key);
                 }
             }
 
