@@ -21,7 +21,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility
             switch (folder)
             {
                 case KnownFolder.Desktop: return Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-                case KnownFolder.Documents: return Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+                case KnownFolder.Documents: return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents");
                 case KnownFolder.Downloads: return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
                 case KnownFolder.Music: return Environment.GetFolderPath(Environment.SpecialFolder.MyMusic);
                 case KnownFolder.Pictures: return Environment.GetFolderPath(Environment.SpecialFolder.MyPictures);
