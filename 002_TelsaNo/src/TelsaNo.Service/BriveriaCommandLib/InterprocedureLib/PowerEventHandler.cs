@@ -476,21 +476,21 @@ namespace BRIVERIA.Galteno
                 }
                 powermgr_cts.Cancel();
                 powermgr_resume_cts.Cancel();
+                SetPowerManagerCanSleepFlag(true);
+                if (wowResumeChecker != null)
+                {
+                    wowResumeChecker.Dispose();
+                    wowResumeChecker = null;
+                }
+                if (wowSuspendChecker != null)
+                {
+                    wowSuspendChecker.Dispose();
+                    wowSuspendChecker = null;
+                }
             }
             catch (Exception ex)
             {
                 LogCritical("Exception", ex);
-            }
-            SetPowerManagerCanSleepFlag(true);
-            if (wowResumeChecker != null)
-            {
-                wowResumeChecker.Dispose();
-                wowResumeChecker = null;
-            }
-            if (wowSuspendChecker != null)
-            {
-                wowSuspendChecker.Dispose();
-                wowSuspendChecker = null;
             }
         }
     }
