@@ -113,8 +113,9 @@ namespace RelayServer
         // kOK when one of the device's wake records answers the wake sent to it
         static object ZaWOWVerify(Link caller, JObject request, byte[] content)
         {
-            var records = JArray.Parse(Encoding.UTF8.GetString(Convert.FromBase64String((string)Content(content)["Record"])));
-            var wake = caller.Info["wowWake"];
+            var verify = Content(content);
+            var records = JArray.Parse(Encoding.UTF8.GetString(Convert.FromBase64String((string)verify["Record"])));
+            var wake = Links.TryGetValue((string)verify["LinkName"] ?? "", out var link) ? link.Info["wowWake"] : null;
             bool verified = wake != null && records.Any(r => (string)JObject.Parse((string)r)["group_id"] == (string)wake["group_id"]);
             return new { result = verified ? 0 : 1 };
         }
