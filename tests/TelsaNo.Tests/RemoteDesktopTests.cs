@@ -53,12 +53,12 @@ namespace TelsaNo.Tests
             return RpcResponse.Unpack(((MemoryStream)response.Stream).ToArray()).Content;
         }
 
-        // The host's RDP service: an echo on a free port, set where Windows keeps the RDP port.
+        // The host's RDP service: an echo on the RDP port, 3389.
         static TcpListener StartRdpService()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
+            var listener = new TcpListener(IPAddress.Loopback, 3389);
+            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
-            Registry.LocalMachine.CreateSubKey(TerminalServerKey + @"\WinStations\RDP-Tcp").SetValue("PortNumber", ((IPEndPoint)listener.LocalEndpoint).Port, RegistryValueKind.DWord);
             Task.Run(async () =>
             {
                 while (true)
@@ -213,7 +213,7 @@ namespace TelsaNo.Tests
             var rdp = StartRdpService();
             try
             {
-                Assert.True(RdpTcpProxyServer.Instance.Start(IPAddress.Loopback, 0, "client", RdpSettingHelper.GetRdpPort()));
+                Assert.True(RdpTcpProxyServer.Instance.Start(IPAddress.Loopback, 0, "client", 3389));
                 Assert.Equal("rdp bytes over tcp", RoundTrip(RdpTcpProxyServer.Instance.ListeningPort, "rdp bytes over tcp"));
 
                 Assert.Equal(0, ((StopTcpProxyResponse)await Send(RpcRequest.Pack(new StopTcpProxyRequest()))).Result);

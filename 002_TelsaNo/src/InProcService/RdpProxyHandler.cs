@@ -95,7 +95,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.InProcService
                                                 // Ignore exception
                                             }
                                         };
-                                    rdpProxy.Start(RdpSettingHelper.GetRdpPort());
+                                    rdpProxy.Start(3389);
                                     Core.Instance.RdpRelayCount = 1;
 
                                     if (!rdpConn.IsReady)
@@ -157,7 +157,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.InProcService
                                         if (server.IsStopped)
                                         {
                                             LogCritical("[StartTcpProxy] Start RdpTcpProxyServer.");
-                                            if (server.Start(System.Net.IPAddress.Parse(localEndPoint.ToString().Split(':')[0]), 0, agentReq.LinkName, RdpSettingHelper.GetRdpPort()))
+                                            if (server.Start(System.Net.IPAddress.Parse(localEndPoint.ToString().Split(':')[0]), 0, agentReq.LinkName, 3389))
                                             {
                                                 port = server.ListeningPort;
                                             }

@@ -27,7 +27,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
                 stopped.TrySetResult(true);
             };
             LogCritical("[DoWork] Start P2P remote desktop proxy.");
-            rdpProxy.Start(RdpSettingHelper.GetRdpPort());
+            rdpProxy.Start(3389);
             return stopped.Task;
         }
 

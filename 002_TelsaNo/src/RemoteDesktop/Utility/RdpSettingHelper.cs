@@ -18,7 +18,6 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
     static class RdpSettingHelper
     {
         const string TerminalServerKey = @"SYSTEM\CurrentControlSet\Control\Terminal Server";
-        const string RdpTcpKey = TerminalServerKey + @"\WinStations\RDP-Tcp";
         const string LsaKey = @"SYSTEM\CurrentControlSet\Control\Lsa";
         const int ERROR_ACCOUNT_RESTRICTION = 1327;
 
@@ -41,14 +40,6 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(TerminalServerKey))
             {
                 return key != null && Convert.ToInt32(key.GetValue("fDenyTSConnections", 1)) == 0;
-            }
-        }
-
-        public static int GetRdpPort()
-        {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(RdpTcpKey))
-            {
-                return Convert.ToInt32(key?.GetValue("PortNumber") ?? 3389);
             }
         }
 
