@@ -43,6 +43,10 @@ namespace TelsaNo.Example
         static async Task<string> Download(string paths, string saveAs)
         {
             var data = (byte[])await Files.Fm(new DownloadRequest { ItemPaths = paths.Split(';') });
+            if (data == null)
+            {
+                return $"{FileManagerResult.NotAllowFromPath}";   // the handler answers a refused Get with no data
+            }
             File.WriteAllBytes(saveAs, data);
             return $"{data.Length} bytes to {saveAs}";
         }

@@ -1,6 +1,8 @@
 // Example host of 002_TelsaNo: does the absent front-end agent's part, one verb per Core job.
+using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using BRIVERIA.Galteno;
@@ -15,6 +17,23 @@ namespace TelsaNo.Example
     {
         public static async Task<object> Rdp<T>(string server, T request) =>
             RpcResponse.Unpack(await new WebClient().UploadDataTaskAsync($"{server}relay/{Core.Instance.LinkName}/Rdp", RpcRequest.Pack(request))).Content;
+
+        // sends <text> to the agent's local port as an RDP client would; what the RDP service sent back
+        public static string RoundTrip(RdpProxyAgent agent, string text)
+        {
+            using (var client = new TcpClient("127.0.0.1", agent.Start(0)))
+            {
+                var sent = Encoding.UTF8.GetBytes(text);
+                client.GetStream().Write(sent, 0, sent.Length);
+                var back = new byte[sent.Length];
+                for (int n = 0; n < back.Length;)
+                {
+                    n += client.GetStream().Read(back, n, back.Length - n);
+                }
+                agent.Dispose();
+                return Encoding.UTF8.GetString(back);
+            }
+        }
     }
 
     // Remote desktop verbs: Core's RDP settings and the "Rdp" handler's proxies
@@ -40,18 +59,23 @@ namespace TelsaNo.Example
             {
                 return $"StartRelayProxy: {(RdpSettingState)started.Result}";
             }
-            using (var client = new TcpClient("127.0.0.1", agent.Start(0)))
+            return RemoteDesktop.RoundTrip(agent, text);
+        }
+
+        // sends <text> through a P2P proxy (StartP2pProxy) on the channel that `signaling` opened to this device
+        static async Task<string> RdpP2p(string server, string text)
+        {
+            var request = new StartP2pProxyRequest { ChannelId = Core.Instance.LinkName, TaskId = Guid.NewGuid().ToString(), Blob = new byte[16], LinkName = Core.Instance.LinkName };
+            using (var rng = RandomNumberGenerator.Create())
             {
-                var sent = Encoding.UTF8.GetBytes(text);
-                client.GetStream().Write(sent, 0, sent.Length);
-                var back = new byte[sent.Length];
-                for (int n = 0; n < back.Length;)
-                {
-                    n += client.GetStream().Read(back, n, back.Length - n);
-                }
-                agent.Dispose();
-                return Encoding.UTF8.GetString(back);
+                rng.GetBytes(request.Blob);
             }
+            var started = (StartP2pProxyResponse)await RemoteDesktop.Rdp(server, request);
+            if (started.Result != (int)RdpSettingState.Ready)
+            {
+                return $"StartP2pProxy: {(RdpSettingState)started.Result}";
+            }
+            return RemoteDesktop.RoundTrip(new RdpProxyAgent(await Core.Instance.CreateUdtProxyChannel(request.TaskId, request.Blob)), text);
         }
 
         // asks for the TCP proxy (StartTcpProxy) on the P2P channel that `signaling` opened to this device; its state and port

@@ -553,7 +553,7 @@ namespace BRIVERIA.Galteno
             }
         }
 
-        async Task<UdtProxyChannel> CreateUdtProxyChannel(string taskId, byte[] blob)
+        internal async Task<UdtProxyChannel> CreateUdtProxyChannel(string taskId, byte[] blob)
         {
             Udt.Socket udtSocket = new Udt.Socket(AddressFamily.InterNetwork, SocketType.Stream);
             udtSocket.Bind(_signalingSender.Socket);
