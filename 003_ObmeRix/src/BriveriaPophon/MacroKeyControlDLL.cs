@@ -131,7 +131,7 @@ namespace ObmeRix
 
             if (windowHandle != IntPtr.Zero)
             {
-                int len = Encoding.Default.GetBytes(data).Length;
+                int len = data.Length;
                 COPYDATASTRUCT sendData = new COPYDATASTRUCT();
                 sendData.dwData = new IntPtr(id);
                 sendData.lpData = Marshal.StringToCoTaskMemUni(data);
