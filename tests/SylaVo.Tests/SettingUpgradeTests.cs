@@ -88,5 +88,15 @@ namespace SylaVo.Tests
                 Assert.Equal(("After Effects", "ae.dll", "GetZoom", 0), ((string)c["type"], (string)c["path"], (string)c["get"], c["left"].Count()));
             Assert.Equal("{\"singlemode\":\"1\",\"pages\":[]}", File.ReadAllText(Path.Combine(dir, "Settings", "DialSetting_default.json")));
         }
+
+        [Fact]
+        public void DialItemOfUnknownExtensionWithoutInnerContentsIsKeptAndTheRestRefreshed()
+        {
+            string dir = RunProgram(("DialSetting_1.json", "{\"pages\":[{\"name\":\"p\",\"contents\":[{\"type\":\"Unknown\",\"function\":\"X\"}," +
+                "{\"type\":\"After Effects\",\"function\":\"Zoom\"}],\"singlecontents\":[]}]}"));
+
+            JToken contents = Read(dir, "DialSetting_1.json")["pages"][0]["contents"];
+            Assert.Equal(("Unknown", "ae.dll"), ((string)contents[0]["type"], (string)contents[1]["path"]));
+        }
     }
 }

@@ -210,7 +210,7 @@ namespace SylaVo.Manager
                             content.right = new List<int>();
                             content.left = new List<int>();
 
-                            foreach (InnerContents inner in content.contents)
+                            foreach (InnerContents inner in content.contents ?? Enumerable.Empty<InnerContents>())
                             {
                                 c = config_list.FirstOrDefault(cfg => cfg.name.Equals(inner.type));
                                 if (c == null)
