@@ -98,5 +98,13 @@ namespace SylaVo.Tests
             JToken contents = Read(dir, "DialSetting_1.json")["pages"][0]["contents"];
             Assert.Equal(("Unknown", "ae.dll"), ((string)contents[0]["type"], (string)contents[1]["path"]));
         }
+
+        [Fact]
+        public void DialPageWithoutSinglecontentsIsRefreshed()
+        {
+            string dir = RunProgram(("DialSetting_1.json", "{\"pages\":[{\"name\":\"p\",\"contents\":[{\"type\":\"After Effects\",\"function\":\"Zoom\"}]}]}"));
+
+            Assert.Equal("ae.dll", (string)Read(dir, "DialSetting_1.json")["pages"][0]["contents"][0]["path"]);
+        }
     }
 }

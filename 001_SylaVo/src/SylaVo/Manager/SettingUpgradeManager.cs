@@ -239,7 +239,7 @@ namespace SylaVo.Manager
                         }
                     }
 
-                    foreach (Content singlecontent in p.singlecontents)
+                    foreach (Content singlecontent in p.singlecontents ?? Enumerable.Empty<Content>())
                     {
                         if (GlobalVariable.AE_oldName.Contains(singlecontent.type))
                         {
