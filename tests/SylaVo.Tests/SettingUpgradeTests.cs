@@ -69,6 +69,16 @@ namespace SylaVo.Tests
         }
 
         [Fact]
+        public void MacrokeyMissingFunctionDropsOnlyItsOwnExtensionsElement()
+        {
+            string dir = RunProgram(("MacroKeySetting_default.json", Template),
+                ("MacroKeySetting_1.json", "{\"name\":\"mine\",\"pages\":[{\"name\":\"Photoshop\",\"elements\":[" +
+                    "{\"id\":\"1\",\"type\":\"After Effects\",\"function\":\"Brush\"},{\"id\":\"2\",\"type\":\"Unknown\",\"function\":\"Brush\"}]}]}"));
+
+            Assert.Equal(new[] { "2" }, Read(dir, "MacroKeySetting_1.json")["pages"][0]["elements"].Select(e => (string)e["id"]));
+        }
+
+        [Fact]
         public void DialSettingIsTrimmedGetsPageSinglemodeAndIsRefreshed()
         {
             string zoom = "{\"type\":\"AfterEffects\",\"function\":\"Zoom\",\"left\":[1]}";

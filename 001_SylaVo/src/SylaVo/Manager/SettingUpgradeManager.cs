@@ -65,7 +65,7 @@ namespace SylaVo.Manager
                         p.name = GlobalVariable.AE_newName;
                     }
 
-                    List<string> deleted_function_list = new List<string>();
+                    List<JsonStruct.element> deleted_function_list = new List<JsonStruct.element>();
                     foreach (JsonStruct.element e in p.elements)
                     {
                         if (GlobalVariable.AE_oldName.Contains(e.type))
@@ -94,7 +94,7 @@ namespace SylaVo.Manager
                             else
                             {
                                 LogManager.Log(String.Format("Get function fail: {0}-{1}", e.type, e.function));
-                                deleted_function_list.Add(e.function);
+                                deleted_function_list.Add(e);
                             }
                         }
                         else
@@ -104,7 +104,7 @@ namespace SylaVo.Manager
 
                     }
 
-                    p.elements.RemoveAll(x => deleted_function_list.Contains(x.function));
+                    p.elements.RemoveAll(x => deleted_function_list.Contains(x));
 
                 }
                 #endregion
