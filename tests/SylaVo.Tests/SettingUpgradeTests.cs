@@ -69,6 +69,16 @@ namespace SylaVo.Tests
         }
 
         [Fact]
+        public void MacrokeyMissingFunctionDropsOnlyItsOwnExtensionsElement()
+        {
+            string dir = RunProgram(("MacroKeySetting_default.json", Template),
+                ("MacroKeySetting_1.json", "{\"name\":\"mine\",\"pages\":[{\"name\":\"Photoshop\",\"elements\":[" +
+                    "{\"id\":\"1\",\"type\":\"After Effects\",\"function\":\"Brush\"},{\"id\":\"2\",\"type\":\"Unknown\",\"function\":\"Brush\"}]}]}"));
+
+            Assert.Equal(new[] { "2" }, Read(dir, "MacroKeySetting_1.json")["pages"][0]["elements"].Select(e => (string)e["id"]));
+        }
+
+        [Fact]
         public void DialSettingIsTrimmedGetsPageSinglemodeAndIsRefreshed()
         {
             string zoom = "{\"type\":\"AfterEffects\",\"function\":\"Zoom\",\"left\":[1]}";
@@ -87,6 +97,24 @@ namespace SylaVo.Tests
             foreach (JToken c in new[] { page["contents"][1], page["singlecontents"][0] })
                 Assert.Equal(("After Effects", "ae.dll", "GetZoom", 0), ((string)c["type"], (string)c["path"], (string)c["get"], c["left"].Count()));
             Assert.Equal("{\"singlemode\":\"1\",\"pages\":[]}", File.ReadAllText(Path.Combine(dir, "Settings", "DialSetting_default.json")));
+        }
+
+        [Fact]
+        public void DialItemOfUnknownExtensionWithoutInnerContentsIsKeptAndTheRestRefreshed()
+        {
+            string dir = RunProgram(("DialSetting_1.json", "{\"pages\":[{\"name\":\"p\",\"contents\":[{\"type\":\"Unknown\",\"function\":\"X\"}," +
+                "{\"type\":\"After Effects\",\"function\":\"Zoom\"}],\"singlecontents\":[]}]}"));
+
+            JToken contents = Read(dir, "DialSetting_1.json")["pages"][0]["contents"];
+            Assert.Equal(("Unknown", "ae.dll"), ((string)contents[0]["type"], (string)contents[1]["path"]));
+        }
+
+        [Fact]
+        public void DialPageWithoutSinglecontentsIsRefreshed()
+        {
+            string dir = RunProgram(("DialSetting_1.json", "{\"pages\":[{\"name\":\"p\",\"contents\":[{\"type\":\"After Effects\",\"function\":\"Zoom\"}]}]}"));
+
+            Assert.Equal("ae.dll", (string)Read(dir, "DialSetting_1.json")["pages"][0]["contents"][0]["path"]);
         }
     }
 }
