@@ -60,7 +60,7 @@ namespace BusinessIntelligenceTransfer.Example
             return $"all: {status}, upload of {dirs.Count} folder(s) {(await WaitSaved(dirs) ? "ended" : "timed out")}";
         }
 
-        // The upload runs in the background after Send*Async returns; its last step writes bi.config in the folder.
+        // Send*Async returns when the upload has ended; its last step writes bi.config in the folder.
         static void MarkUnsaved(IEnumerable<string> dirs)
         {
             foreach (var config in dirs.Select(d => Path.Combine(d, ConfigUtils.CONFIG_FILE_NAME)).Where(File.Exists))

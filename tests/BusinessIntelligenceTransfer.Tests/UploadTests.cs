@@ -135,6 +135,17 @@ namespace BusinessIntelligenceTransfer.Tests
         }
 
         [Fact]
+        public void AllFoldersReturnTheUploadResult()
+        {
+            RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\BRIVERIA\BIConfig\TrackC");
+            key.SetValue("folder", Folder());
+            key.SetValue("trackid", Track("TrackC"));
+            Abi((string)key.GetValue("folder"), ".abi", 0, 9);
+            Assert.Single(Sent(() => Program.UploadAll(BusinessIntelligenceUploader.Context.CreateBIUploadManager()).Result));
+            Assert.StartsWith("all: Success,", _result);
+        }
+
+        [Fact]
         public void WriterAddsToTheSameEventWithinTenMinutes()
         {
             string db = Path.Combine(Folder(), "events.bidb");
@@ -178,6 +189,16 @@ namespace BusinessIntelligenceTransfer.Tests
             string abi = Abi(dir, ".abi", 0, 9);
             Assert.Empty(Send(dir));
             Assert.False(File.Exists(abi));
+        }
+
+        [Fact]
+        public void FailedUploadIsWhatSendReturns()
+        {
+            BusinessIntelligenceUploader.Context.Init("00TestTrack", "uuid-1", Sn, "UX123", 1, new DateTime(2024, 1, 1));
+            string dir = Folder();
+            Abi(dir, ".abi", 0, 9);
+            Send(dir);
+            Assert.StartsWith("send: Fail,", _result);
         }
 
         [Theory]

@@ -91,7 +91,7 @@ namespace BusinessIntelligenceTransfer
         {
             BIUploadStatus ret = BIUploadStatus.Fail;
 
-            return await Task.Run(() =>
+            return await Task.Run(async () =>
             {
                 Dictionary<string, string> pathMap = GetAllTrackIdAndPath();
                 if (pathMap == null)
@@ -102,7 +102,7 @@ namespace BusinessIntelligenceTransfer
                 foreach(var pathPair in pathMap)
                 {
                     // Assign new task into the TaskFactory
-                    Task.Factory.StartNew(
+                    await Task.Factory.StartNew(
                         async () =>
                         {
                             try
@@ -133,7 +133,7 @@ namespace BusinessIntelligenceTransfer
                                 // release semaphoreSlim for using later
                                 _concurrencySemaphore.Release();
                             }
-                        });
+                        }).Unwrap();
                 }
 
                 return ret;
@@ -152,7 +152,7 @@ namespace BusinessIntelligenceTransfer
                 return BIUploadStatus.PathFail;
             }
 
-            return await Task.Run(() =>
+            return await Task.Run(async () =>
             {
                 // Set UAP and Desktop path and get all required file path lists.
                 _uapBISource = UapBISource;
@@ -164,7 +164,7 @@ namespace BusinessIntelligenceTransfer
                 }
 
                 // Assign new task into the TaskFactory
-                Task.Factory.StartNew(
+                await Task.Factory.StartNew(
                     async () =>
                     {
                         try
@@ -189,7 +189,7 @@ namespace BusinessIntelligenceTransfer
                             // release semaphoreSlim for using later
                             _concurrencySemaphore.Release();
                         }
-                    });
+                    }).Unwrap();
 
                 return ret;
             });
