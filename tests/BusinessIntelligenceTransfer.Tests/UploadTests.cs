@@ -121,6 +121,26 @@ namespace BusinessIntelligenceTransfer.Tests
         }
 
         [Fact]
+        public void SendWhileAnotherUploadsLeavesItsFileListAlone()
+        {
+            string first = Folder(), second = Folder();
+            for (int i = 0; i < 5; i++)
+            {
+                Abi(first, ".abi", 0, 9);
+                Abi(second, ".abi", 0, 10);
+            }
+            var manager = BusinessIntelligenceUploader.Context.CreateBIUploadManager();
+            int before;
+            lock (_f.Received) before = _f.Received.Count;
+            var upload = manager.SendBIReportAsync(first, first);
+            SpinWait.SpinUntil(() => { lock (_f.Received) return _f.Received.Count > before; }, 10000);
+            Assert.Equal(BIUploadStatus.Success, manager.SendBIReportAsync(second, second).Result);
+            Assert.Equal(BIUploadStatus.Success, upload.Result);
+            Assert.Empty(Directory.GetFiles(first, "*.abi"));
+            Assert.Empty(Directory.GetFiles(second, "*.abi"));
+        }
+
+        [Fact]
         public void AllFoldersUploadWithTheirRegisteredTrackIds()
         {
             foreach (var id in new[] { "TrackA", "TrackB" })

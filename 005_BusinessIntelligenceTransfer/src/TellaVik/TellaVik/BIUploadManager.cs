@@ -162,6 +162,7 @@ namespace BusinessIntelligenceTransfer
                 {
                     return ret;
                 }
+                List<string> uploadFileList = _uploadFileList.ToList();
 
                 // Assign new task into the TaskFactory
                 await Task.Factory.StartNew(
@@ -175,7 +176,7 @@ namespace BusinessIntelligenceTransfer
                             await _concurrencySemaphore.WaitAsync();
 
                             // set BIRecorder to ABIHandler and execute Handle() function
-                            var results = await UploadBIByFileList(_uploadFileList, _uapBISource);
+                            var results = await UploadBIByFileList(uploadFileList, UapBISource);
                             ret = results;
 
                             return;
