@@ -106,6 +106,15 @@ namespace BusinessIntelligenceTransfer.Tests
         }
 
         [Fact]
+        public void DisposingOneManagerLeavesTheOthersUploading()
+        {
+            BusinessIntelligenceUploader.Context.CreateBIUploadManager().Dispose();
+            string dir = Folder();
+            Abi(dir, ".abi", 0, 9);
+            Assert.Single(Send(dir));
+        }
+
+        [Fact]
         public void BidbUploadSendsBatchesOf30AndDeletesRows()
         {
             string dir = Folder(), db = Path.Combine(dir, "events.bidb");

@@ -204,7 +204,7 @@ namespace BusinessIntelligenceTransfer
         {
             try
             {
-                _concurrencySemaphore.Dispose();
+                // _concurrencySemaphore is static: every manager shares it, so it outlives this one
             }
             catch (Exception)
             { }
