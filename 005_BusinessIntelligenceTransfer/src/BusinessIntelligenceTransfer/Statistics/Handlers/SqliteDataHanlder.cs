@@ -24,7 +24,11 @@ namespace BusinessIntelligenceTransfer.Statistics
                         {
                             while (statistics.ReadyToUpload)
                             {
-                                _result = uploader.SendBIPayLoad(statistics.ExtractBatchSizeData(_uploadBatchSize), fileInfo.FilePath, fileInfo.TrackID);
+                                BIUploadStatus batchResult = uploader.SendBIPayLoad(statistics.ExtractBatchSizeData(_uploadBatchSize), fileInfo.FilePath, fileInfo.TrackID);
+                                if (_result == BIUploadStatus.Success)
+                                {
+                                    _result = batchResult;
+                                }
                                 statistics.RefreshReadyFlag();
                             }
                         }
