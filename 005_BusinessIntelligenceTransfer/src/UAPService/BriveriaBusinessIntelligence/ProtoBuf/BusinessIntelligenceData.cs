@@ -13,9 +13,9 @@ namespace BusinessIntelligence.ProtoBuf
         {
             bool isEqual = false;
 
-            if ((object)x == null)
+            if ((object)x == null || (object)y == null)
             {
-                return ((object)y == null);
+                return ((object)x == (object)y);
             }
 
             // basic infomation comparing
@@ -34,6 +34,11 @@ namespace BusinessIntelligence.ProtoBuf
         public static bool operator !=(BITrackingEventDataSet x, BITrackingEventDataSet y)
         {
             bool isNotEqual = false;
+
+            if ((object)x == null || (object)y == null)
+            {
+                return ((object)x != (object)y);
+            }
 
             // basic infomation comparing
             if (x.EventSubject != y.EventSubject
@@ -166,9 +171,9 @@ namespace BusinessIntelligence.ProtoBuf
         {
             bool isEqual = false;
 
-            if ((object)x == null)
+            if ((object)x == null || (object)y == null)
             {
-                return ((object)y == null);
+                return ((object)x == (object)y);
             }
 
             // basic infomation comparing
@@ -185,6 +190,11 @@ namespace BusinessIntelligence.ProtoBuf
         public static bool operator !=(BITrackingEventConfigSet x, BITrackingEventConfigSet y)
         {
             bool isNotEqual = false;
+
+            if ((object)x == null || (object)y == null)
+            {
+                return ((object)x != (object)y);
+            }
 
             // basic infomation comparing
             if (x.UI_Language != y.UI_Language
