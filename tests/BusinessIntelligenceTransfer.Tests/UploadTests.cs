@@ -106,6 +106,15 @@ namespace BusinessIntelligenceTransfer.Tests
         }
 
         [Fact]
+        public void DisposingOneManagerLeavesTheOthersUploading()
+        {
+            BusinessIntelligenceUploader.Context.CreateBIUploadManager().Dispose();
+            string dir = Folder();
+            Abi(dir, ".abi", 0, 9);
+            Assert.Single(Send(dir));
+        }
+
+        [Fact]
         public void BidbUploadSendsBatchesOf30AndDeletesRows()
         {
             string dir = Folder(), db = Path.Combine(dir, "events.bidb");
@@ -121,6 +130,26 @@ namespace BusinessIntelligenceTransfer.Tests
         }
 
         [Fact]
+        public void SendWhileAnotherUploadsLeavesItsFileListAlone()
+        {
+            string first = Folder(), second = Folder();
+            for (int i = 0; i < 5; i++)
+            {
+                Abi(first, ".abi", 0, 9);
+                Abi(second, ".abi", 0, 10);
+            }
+            var manager = BusinessIntelligenceUploader.Context.CreateBIUploadManager();
+            int before;
+            lock (_f.Received) before = _f.Received.Count;
+            var upload = manager.SendBIReportAsync(first, first);
+            SpinWait.SpinUntil(() => { lock (_f.Received) return _f.Received.Count > before; }, 10000);
+            Assert.Equal(BIUploadStatus.Success, manager.SendBIReportAsync(second, second).Result);
+            Assert.Equal(BIUploadStatus.Success, upload.Result);
+            Assert.Empty(Directory.GetFiles(first, "*.abi"));
+            Assert.Empty(Directory.GetFiles(second, "*.abi"));
+        }
+
+        [Fact]
         public void AllFoldersUploadWithTheirRegisteredTrackIds()
         {
             foreach (var id in new[] { "TrackA", "TrackB" })
@@ -132,6 +161,17 @@ namespace BusinessIntelligenceTransfer.Tests
             }
             var sent = Sent(() => Program.UploadAll(BusinessIntelligenceUploader.Context.CreateBIUploadManager()).Result);
             Assert.Equal(new[] { "track=TrackA", "track=TrackB" }, sent.Select(s => s.Split(' ')[1]).OrderBy(s => s));
+        }
+
+        [Fact]
+        public void AllFoldersReturnTheUploadResult()
+        {
+            RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\BRIVERIA\BIConfig\TrackC");
+            key.SetValue("folder", Folder());
+            key.SetValue("trackid", Track("TrackC"));
+            Abi((string)key.GetValue("folder"), ".abi", 0, 9);
+            Assert.Single(Sent(() => Program.UploadAll(BusinessIntelligenceUploader.Context.CreateBIUploadManager()).Result));
+            Assert.StartsWith("all: Success,", _result);
         }
 
         [Fact]
@@ -178,6 +218,16 @@ namespace BusinessIntelligenceTransfer.Tests
             string abi = Abi(dir, ".abi", 0, 9);
             Assert.Empty(Send(dir));
             Assert.False(File.Exists(abi));
+        }
+
+        [Fact]
+        public void FailedUploadIsWhatSendReturns()
+        {
+            BusinessIntelligenceUploader.Context.Init("00TestTrack", "uuid-1", Sn, "UX123", 1, new DateTime(2024, 1, 1));
+            string dir = Folder();
+            Abi(dir, ".abi", 0, 9);
+            Send(dir);
+            Assert.StartsWith("send: Fail,", _result);
         }
 
         [Theory]

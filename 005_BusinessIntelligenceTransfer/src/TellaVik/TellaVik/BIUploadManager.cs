@@ -91,7 +91,7 @@ namespace BusinessIntelligenceTransfer
         {
             BIUploadStatus ret = BIUploadStatus.Fail;
 
-            return await Task.Run(() =>
+            return await Task.Run(async () =>
             {
                 Dictionary<string, string> pathMap = GetAllTrackIdAndPath();
                 if (pathMap == null)
@@ -102,7 +102,7 @@ namespace BusinessIntelligenceTransfer
                 foreach(var pathPair in pathMap)
                 {
                     // Assign new task into the TaskFactory
-                    Task.Factory.StartNew(
+                    await Task.Factory.StartNew(
                         async () =>
                         {
                             try
@@ -133,7 +133,7 @@ namespace BusinessIntelligenceTransfer
                                 // release semaphoreSlim for using later
                                 _concurrencySemaphore.Release();
                             }
-                        });
+                        }).Unwrap();
                 }
 
                 return ret;
@@ -152,7 +152,7 @@ namespace BusinessIntelligenceTransfer
                 return BIUploadStatus.PathFail;
             }
 
-            return await Task.Run(() =>
+            return await Task.Run(async () =>
             {
                 // Set UAP and Desktop path and get all required file path lists.
                 _uapBISource = UapBISource;
@@ -162,9 +162,10 @@ namespace BusinessIntelligenceTransfer
                 {
                     return ret;
                 }
+                List<string> uploadFileList = _uploadFileList.ToList();
 
                 // Assign new task into the TaskFactory
-                Task.Factory.StartNew(
+                await Task.Factory.StartNew(
                     async () =>
                     {
                         try
@@ -175,7 +176,7 @@ namespace BusinessIntelligenceTransfer
                             await _concurrencySemaphore.WaitAsync();
 
                             // set BIRecorder to ABIHandler and execute Handle() function
-                            var results = await UploadBIByFileList(_uploadFileList, _uapBISource);
+                            var results = await UploadBIByFileList(uploadFileList, UapBISource);
                             ret = results;
 
                             return;
@@ -189,7 +190,7 @@ namespace BusinessIntelligenceTransfer
                             // release semaphoreSlim for using later
                             _concurrencySemaphore.Release();
                         }
-                    });
+                    }).Unwrap();
 
                 return ret;
             });
@@ -203,7 +204,7 @@ namespace BusinessIntelligenceTransfer
         {
             try
             {
-                _concurrencySemaphore.Dispose();
+                // _concurrencySemaphore is static: every manager shares it, so it outlives this one
             }
             catch (Exception)
             { }
