@@ -4,7 +4,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -122,6 +124,28 @@ namespace TelsaNo.Tests
             Core.Instance.StreamingList["range-test"] = file;
             Assert.Equal(bytes.Skip(1000).Take(200000), Read($"http://127.0.0.1:{Core.Instance.StreamingServerPort}/Streaming/Play/range-test", 1000, 200999));
             Core.Instance.StreamingList.TryRemove("range-test", out _);
+        }
+
+        [Fact]
+        public void TheStreamingServerClosingItsEndClosesTheProxyTask()
+        {
+            Assert.True(Core.Instance.StartStreamingServer());
+            Core.Instance.StreamingList["close-test"] = file;
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (var player = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port) { ReceiveTimeout = 10000 })
+            {
+                var task = new StreamingProxyServerTask(new TcpProxyChannel(listener.AcceptTcpClient(), 8192));
+                listener.Stop();
+                task.Start(Core.Instance.StreamingServerPort);
+                var request = Encoding.ASCII.GetBytes("GET /Streaming/Play/close-test HTTP/1.1\r\nHost: localhost\r\nRange: bytes=0-99\r\nConnection: close\r\n\r\n");
+                player.GetStream().Write(request, 0, request.Length);
+                var reply = new MemoryStream();
+                player.GetStream().CopyTo(reply); // ends when the task closes the player's end
+                Assert.True(task.IsStopped);
+                Assert.Equal(bytes.Take(100), reply.ToArray().Skip((int)reply.Length - 100));
+            }
+            Core.Instance.StreamingList.TryRemove("close-test", out _);
         }
 
         [Fact]

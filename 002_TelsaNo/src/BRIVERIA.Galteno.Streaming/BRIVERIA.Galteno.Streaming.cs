@@ -150,6 +150,10 @@ namespace BRIVERIA.Galteno.Streaming
                         _trafficUsage?.IncreaseTotalByteIn(readLen);
                         await _proxy.SendAsync(buffer, 0, readLen);
                     }
+                    else
+                    {
+                        Close();
+                    }
                 }
             }
             catch (Exception ex)
