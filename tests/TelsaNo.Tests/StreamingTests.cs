@@ -48,14 +48,19 @@ namespace TelsaNo.Tests
             Directory.Delete(dir, true);
         }
 
-        static async Task<T> Send<T>(object content)
+        static async Task<FileManagerHandlerTests.Response> Handle(byte[] packed)
         {
             var handler = (IOnPremiseInProcHandler)Activator.CreateInstance(
                 Assembly.Load("TelsaNo").GetType("BRIVERIA.Galteno.Streaming.StreamingProcHandler", true));
             var response = new FileManagerHandlerTests.Response();
-            var packed = (byte[])typeof(StreamingRequest).GetMethod("Pack").MakeGenericMethod(content.GetType()).Invoke(null, new[] { content, Cusid, RelayServerFixture.Device });
             await handler.ProcessRequest(new FileManagerHandlerTests.Request { Url = "Streaming", Stream = new MemoryStream(packed) }, response, CancellationToken.None, new OnPremiseTargetRequestContext());
-            return (T)StreamingResponse.Unpack(((MemoryStream)response.Stream).ToArray()).Content;
+            return response;
+        }
+
+        static async Task<T> Send<T>(object content)
+        {
+            var packed = (byte[])typeof(StreamingRequest).GetMethod("Pack").MakeGenericMethod(content.GetType()).Invoke(null, new[] { content, Cusid, RelayServerFixture.Device });
+            return (T)StreamingResponse.Unpack(((MemoryStream)(await Handle(packed)).Stream).ToArray()).Content;
         }
 
         internal static byte[] Read(string url, int from, int to)
@@ -175,6 +180,14 @@ namespace TelsaNo.Tests
             Assert.Equal((int)StreamingStatus.ChannelFailed, (await Send<StartP2pStreamingResponse>(new StartP2pStreamingRequest { ChannelId = "none", TaskId = "p2p", FileName = file })).Result);
             Assert.Equal((int)StreamingStatus.NotFound, (await Send<StartRelayStreamingResponse>(new StartRelayStreamingRequest { TaskId = "nf", FileName = file + ".none" })).Result);
             Assert.Equal((int)StreamingStatus.NotAllowed, (await Send<StartRelayStreamingResponse>(new StartRelayStreamingRequest { TaskId = "na", FileName = typeof(Core).Assembly.Location })).Result);
+        }
+
+        [Fact]
+        public async Task ARequestOfAnUnknownCommandIsAnsweredEmpty()
+        {
+            var response = await Handle(new byte[] { 0x08, 0x63 }); // Cmd 99, a command this device does not know
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal(0, response.Stream.Length);
         }
 
         [Fact]

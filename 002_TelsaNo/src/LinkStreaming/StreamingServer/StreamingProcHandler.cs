@@ -38,7 +38,8 @@ namespace BRIVERIA.Galteno.Streaming
                     return;
                 }
 
-                t = new MemoryStream(await DoActionForResult(reqStream.ToArray(), ctx));
+                byte[] result = await DoActionForResult(reqStream.ToArray(), ctx);
+                t = result == null ? null : new MemoryStream(result);
             }
 
             response.StatusCode = System.Net.HttpStatusCode.OK;
