@@ -360,6 +360,7 @@ namespace BRIVERIA.Galteno
                 catch (Exception ex)
                 {
                     LogCritical($"[{nameof(StartStreamingServer)}] Start Streaming Server exception: " + ex.ToString());
+                    _streamingServer = null;
                     return false;
                 }
             }
