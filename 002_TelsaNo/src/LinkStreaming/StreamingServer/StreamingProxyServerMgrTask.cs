@@ -26,13 +26,18 @@ namespace BRIVERIA.Galteno.Streaming
                 relayProxyChannel.PeerLinkName = this._clientLinkName;
 
                 StreamingProxyServerTask streamingTask = new StreamingProxyServerTask(relayProxyChannel, 80 * 1024);
-                _proxyTaskList.Add(streamingTask);
-
-                LogCritical($"[DoWork] Add new proxy task, {_proxyTaskList.Count} proxy task is running");
+                lock (_proxyTaskList)
+                {
+                    _proxyTaskList.Add(streamingTask);
+                    LogCritical($"[DoWork] Add new proxy task, {_proxyTaskList.Count} proxy task is running");
+                }
                 streamingTask.Disposed += (s, e) =>
                 {
-                    _proxyTaskList.Remove(streamingTask);
-                    LogDebug($"[DoWork] {_proxyTaskList.Count} proxy task remained");
+                    lock (_proxyTaskList)
+                    {
+                        _proxyTaskList.Remove(streamingTask);
+                        LogDebug($"[DoWork] {_proxyTaskList.Count} proxy task remained");
+                    }
                 };
                 streamingTask.Start(Core.Instance.StreamingServerPort, _clientLinkName);
             });
@@ -46,12 +51,17 @@ namespace BRIVERIA.Galteno.Streaming
         public void Close([CallerMemberName]string memberName = "")
         {
             LogDebug($"[Close] Member ({memberName}) calls this function");
-            for (int cc = _proxyTaskList.Count - 1; cc >= 0; cc--)
+            StreamingProxyServerTask[] proxyTasks;
+            lock (_proxyTaskList)
             {
-                _proxyTaskList[cc].ActiveClose();
+                proxyTasks = _proxyTaskList.ToArray();
+                _proxyTaskList.Clear();
+                _proxyTaskList.Capacity = 0;
             }
-            _proxyTaskList.Clear();
-            _proxyTaskList.Capacity = 0;
+            for (int cc = proxyTasks.Length - 1; cc >= 0; cc--)
+            {
+                proxyTasks[cc].ActiveClose();
+            }
             OnStopped();
             System.GC.Collect();
         }
