@@ -182,7 +182,10 @@ namespace BRIVERIA.Galteno.Streaming
             List<StreamingProxyServerTask> taskList = null;
             if (_taskList.TryGetValue(taskId, out taskList))
             {
-                taskList.Add(task);
+                lock (taskList)
+                {
+                    taskList.Add(task);
+                }
                 LogDebug(string.Format("[AddTask] Task: {0} has existed, {1} relay proxy task is running.", taskId, taskList.Count));
                 return true;
             }
@@ -206,11 +209,14 @@ namespace BRIVERIA.Galteno.Streaming
             List<StreamingProxyServerTask> taskList = null;
             if (_taskList.TryGetValue(taskId, out taskList))
             {
-                taskList.Remove(task);
-                if (taskList.Count == 0)
+                lock (taskList)
                 {
-                    List<StreamingProxyServerTask> removedTaskList;
-                    _taskList.TryRemove(taskId, out removedTaskList);
+                    taskList.Remove(task);
+                    if (taskList.Count == 0)
+                    {
+                        List<StreamingProxyServerTask> removedTaskList;
+                        _taskList.TryRemove(taskId, out removedTaskList);
+                    }
                 }
 
                 LogDebug(string.Format("[RemoveTask] Task: {0}, {1} relay proxy task remained.", taskId, taskList.Count));
@@ -229,12 +235,17 @@ namespace BRIVERIA.Galteno.Streaming
             List<StreamingProxyServerTask> taskList = null;
             if (_taskList.TryGetValue(taskId, out taskList))
             {
-                for (int index = taskList.Count - 1; index >= 0; index--)
+                StreamingProxyServerTask[] tasks;
+                lock (taskList)
                 {
-                    taskList[index].ActiveClose();
+                    tasks = taskList.ToArray();
+                    taskList.Clear();
+                    taskList.Capacity = 0;
                 }
-                taskList.Clear();
-                taskList.Capacity = 0;
+                for (int index = tasks.Length - 1; index >= 0; index--)
+                {
+                    tasks[index].ActiveClose();
+                }
                 List<StreamingProxyServerTask> removedTask;
                 _taskList.TryRemove(taskId, out removedTask);
                 System.GC.Collect();
@@ -292,12 +303,18 @@ namespace BRIVERIA.Galteno.Streaming
 
                                 var tcpProxyChannel = new TcpProxyChannel(tcpClient, (1024 * 80));
                                 var streamingTask = new StreamingProxyServerTask(tcpProxyChannel, (1024 * 80));
-                                _proxyTaskList.Add(streamingTask);
-                                LogDebug(string.Format("[Start] Add proxy task, {0} proxy task is running", _proxyTaskList.Count));
+                                lock (_proxyTaskList)
+                                {
+                                    _proxyTaskList.Add(streamingTask);
+                                    LogDebug(string.Format("[Start] Add proxy task, {0} proxy task is running", _proxyTaskList.Count));
+                                }
                                 streamingTask.Disposed += (s, e) =>
                                 {
-                                    _proxyTaskList.Remove(streamingTask);
-                                    LogDebug(string.Format("[Start] {0} proxy task remained", _proxyTaskList.Count));
+                                    lock (_proxyTaskList)
+                                    {
+                                        _proxyTaskList.Remove(streamingTask);
+                                        LogDebug(string.Format("[Start] {0} proxy task remained", _proxyTaskList.Count));
+                                    }
                                 };
                                 streamingTask.Start(Core.Instance.StreamingServerPort, clientLinkName);
                             }
@@ -333,12 +350,17 @@ namespace BRIVERIA.Galteno.Streaming
 
             _streamingListener?.Stop();
             _streamingListener = null;
-            for (int index = _proxyTaskList.Count - 1; index >= 0; index--)
+            StreamingProxyServerTask[] proxyTasks;
+            lock (_proxyTaskList)
             {
-                _proxyTaskList[index].ActiveClose();
+                proxyTasks = _proxyTaskList.ToArray();
+                _proxyTaskList.Clear();
+                _proxyTaskList.Capacity = 0;
             }
-            _proxyTaskList.Clear();
-            _proxyTaskList.Capacity = 0;
+            for (int index = proxyTasks.Length - 1; index >= 0; index--)
+            {
+                proxyTasks[index].ActiveClose();
+            }
         }
     }
 
