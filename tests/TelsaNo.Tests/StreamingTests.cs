@@ -4,7 +4,9 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -46,14 +48,19 @@ namespace TelsaNo.Tests
             Directory.Delete(dir, true);
         }
 
-        static async Task<T> Send<T>(object content)
+        static async Task<FileManagerHandlerTests.Response> Handle(byte[] packed)
         {
             var handler = (IOnPremiseInProcHandler)Activator.CreateInstance(
                 Assembly.Load("TelsaNo").GetType("BRIVERIA.Galteno.Streaming.StreamingProcHandler", true));
             var response = new FileManagerHandlerTests.Response();
-            var packed = (byte[])typeof(StreamingRequest).GetMethod("Pack").MakeGenericMethod(content.GetType()).Invoke(null, new[] { content, Cusid, RelayServerFixture.Device });
             await handler.ProcessRequest(new FileManagerHandlerTests.Request { Url = "Streaming", Stream = new MemoryStream(packed) }, response, CancellationToken.None, new OnPremiseTargetRequestContext());
-            return (T)StreamingResponse.Unpack(((MemoryStream)response.Stream).ToArray()).Content;
+            return response;
+        }
+
+        static async Task<T> Send<T>(object content)
+        {
+            var packed = (byte[])typeof(StreamingRequest).GetMethod("Pack").MakeGenericMethod(content.GetType()).Invoke(null, new[] { content, Cusid, RelayServerFixture.Device });
+            return (T)StreamingResponse.Unpack(((MemoryStream)(await Handle(packed)).Stream).ToArray()).Content;
         }
 
         internal static byte[] Read(string url, int from, int to)
@@ -125,6 +132,28 @@ namespace TelsaNo.Tests
         }
 
         [Fact]
+        public void TheStreamingServerClosingItsEndClosesTheProxyTask()
+        {
+            Assert.True(Core.Instance.StartStreamingServer());
+            Core.Instance.StreamingList["close-test"] = file;
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (var player = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port) { ReceiveTimeout = 10000 })
+            {
+                var task = new StreamingProxyServerTask(new TcpProxyChannel(listener.AcceptTcpClient(), 8192));
+                listener.Stop();
+                task.Start(Core.Instance.StreamingServerPort);
+                var request = Encoding.ASCII.GetBytes("GET /Streaming/Play/close-test HTTP/1.1\r\nHost: localhost\r\nRange: bytes=0-99\r\nConnection: close\r\n\r\n");
+                player.GetStream().Write(request, 0, request.Length);
+                var reply = new MemoryStream();
+                player.GetStream().CopyTo(reply); // ends when the task closes the player's end
+                Assert.True(task.IsStopped);
+                Assert.Equal(bytes.Take(100), reply.ToArray().Skip((int)reply.Length - 100));
+            }
+            Core.Instance.StreamingList.TryRemove("close-test", out _);
+        }
+
+        [Fact]
         public async Task TheEleventhStreamReachesTheLimit()
         {
             ThreadPool.SetMinThreads(64, 64); // each stream holds pool threads in blocking reads
@@ -151,6 +180,14 @@ namespace TelsaNo.Tests
             Assert.Equal((int)StreamingStatus.ChannelFailed, (await Send<StartP2pStreamingResponse>(new StartP2pStreamingRequest { ChannelId = "none", TaskId = "p2p", FileName = file })).Result);
             Assert.Equal((int)StreamingStatus.NotFound, (await Send<StartRelayStreamingResponse>(new StartRelayStreamingRequest { TaskId = "nf", FileName = file + ".none" })).Result);
             Assert.Equal((int)StreamingStatus.NotAllowed, (await Send<StartRelayStreamingResponse>(new StartRelayStreamingRequest { TaskId = "na", FileName = typeof(Core).Assembly.Location })).Result);
+        }
+
+        [Fact]
+        public async Task ARequestOfAnUnknownCommandIsAnsweredEmpty()
+        {
+            var response = await Handle(new byte[] { 0x08, 0x63 }); // Cmd 99, a command this device does not know
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Equal(0, response.Stream.Length);
         }
 
         [Fact]
