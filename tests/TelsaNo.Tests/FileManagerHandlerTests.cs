@@ -57,5 +57,13 @@ namespace TelsaNo.Tests
             Assert.Equal(3, result.PathItemsContainer.PathItems[1].Size);
             Directory.Delete(dir, true);
         }
+
+        [Fact]
+        public void TheProgramsOwnFolderIsNotShared()
+        {
+            string dir = Path.GetDirectoryName(typeof(RuleManager).Assembly.Location);
+            Assert.Equal(Result.Error, RuleManager.Instance.AddOrUpdateFMRuleByCusid(dir, (int)FileManagerRights.Navigate, false, "cus-own"));
+            Assert.False(RuleManager.Instance.CheckFMRightsByCusid(dir, FileManagerRights.Navigate, "cus-own"));
+        }
     }
 }

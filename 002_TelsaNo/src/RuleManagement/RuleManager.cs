@@ -70,7 +70,7 @@ namespace BRIVERIA.Galteno.RuleManagement.Utility
             },
             new FileManagerRule()
             {
-                Path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),
+                Path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + Path.DirectorySeparatorChar,
                 Rights = (int)(FileManagerRights.Deny),
                 ApplyToSubdirectory = false,
                 IsDirectory = true
