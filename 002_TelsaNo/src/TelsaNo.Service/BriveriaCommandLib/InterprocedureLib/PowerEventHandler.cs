@@ -274,7 +274,7 @@ namespace BRIVERIA.Galteno
         {
             this.LogCritical(string.Format("SetPowerManagerCanSleepFlag={0}", can_sleep));
             this.powermgr_sleep_flag = can_sleep;
-            this.powermgr_semaphore.Release();
+            try { this.powermgr_semaphore.Release(); } catch (SemaphoreFullException) { }
         }
 
         private System.Threading.Timer wowResumeChecker;
