@@ -490,6 +490,7 @@ namespace BRIVERIA.Galteno.Sync.Core
                 else { File.Open(filename, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close(); }
             }
             catch (IOException) { result = false; }
+            catch (UnauthorizedAccessException) { result = false; }
 
             return result;
         }
