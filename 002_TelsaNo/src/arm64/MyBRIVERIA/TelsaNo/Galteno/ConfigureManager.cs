@@ -385,7 +385,7 @@ namespace BRIVERIA.Galteno
                     _configRoot = null;
                 }
 
-                if (_configRoot == null)
+                if (_configRoot == null && !System.IO.File.Exists(_configFilePath))
                 {
                     _xDocConfigure = new XDocument();
                     _configRoot = new XElement("BRIVERIAGalteno." + Source);
