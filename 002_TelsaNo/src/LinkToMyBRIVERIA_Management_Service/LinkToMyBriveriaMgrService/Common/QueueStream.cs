@@ -120,7 +120,7 @@ namespace BRIVERIA.Galteno.Common
 
         protected override void Dispose(bool disposing)
         {
-            if (_isDisposed) throw new ObjectDisposedException("Cannot access a disposed object.");
+            if (_isDisposed) return;
 
             _isDisposed = true;
             _dataAvailableEvent.Set();
