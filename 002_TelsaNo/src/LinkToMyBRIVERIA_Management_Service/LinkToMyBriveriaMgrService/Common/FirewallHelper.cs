@@ -36,7 +36,7 @@ namespace BRIVERIA.Galteno.Common
                 INetFwRule2 newRule = (INetFwRule2)Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule"));
                 newRule.Name = ruleName;
                 newRule.Grouping = _groupName;
-                newRule.ApplicationName = Process.GetCurrentProcess().ProcessName;
+                newRule.ApplicationName = Process.GetCurrentProcess().MainModule.FileName;
                 newRule.Action = NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
                 newRule.Direction = NET_FW_RULE_DIRECTION_.NET_FW_RULE_DIR_IN;
                 newRule.Protocol = (int)NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP;
