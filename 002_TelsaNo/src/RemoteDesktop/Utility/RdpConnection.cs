@@ -96,7 +96,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
 				StartInfo =
 				{
 					FileName = Environment.ExpandEnvironmentVariables(@"%SystemRoot%\system32\mstsc.exe"),
-					Arguments = "/f /admin " + rdpPath
+					Arguments = "/f /admin \"" + rdpPath + "\""
 				}
 			};
 
