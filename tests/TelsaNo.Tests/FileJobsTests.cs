@@ -200,6 +200,15 @@ namespace TelsaNo.Tests
         }
 
         [Fact]
+        public async Task DownloadQrcodefileNeedsTheGetRight()
+        {
+            Allow(P("sub"));
+            var response = await Send(Transfer, "download/qrcodefile", new byte[0], new Dictionary<string, string> { ["downloadfile"] = P("a.txt") });
+            Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode);
+            Assert.Equal(((int)FileManagerResult.UserRightDenied).ToString(), response.HttpHeaders["FM-Result"]);
+        }
+
+        [Fact]
         public async Task UploadSizeFileAndFileV2()
         {
             Allow(dir);
@@ -219,12 +228,27 @@ namespace TelsaNo.Tests
         [Fact]
         public async Task UploadQrcodefileKeepsThePartsFileName()
         {
+            Allow(dir);
             var head = "--bnd\r\nContent-Disposition: form-data; filename=\"q.txt\"\r\nContent-Type: text/plain\r\n\r\n";
             // the handler takes the trailer to be as long as the first two header lines without the second one's CR LF
             var body = Encoding.UTF8.GetBytes(head + "qr data" + new string('-', head.IndexOf('\r', 7)));
             var headers = new Dictionary<string, string> { ["tofolder"] = WebUtility.UrlEncode(dir), ["filesize"] = body.Length.ToString() };
             Assert.Equal("Upload success", await Text("upload/qrcodefile", headers, body));
             Assert.Equal("qr data", File.ReadAllText(P("q.txt")));
+        }
+
+        [Theory]
+        [InlineData((int)FileManagerRights.Read, false)]
+        public async Task UploadQrcodefileNeedsTheAddRightAndTheWholeFile(int rights, bool cut)
+        {
+            Allow(dir, rights);
+            var head = "--bnd\r\nContent-Disposition: form-data; filename=\"q.txt\"\r\nContent-Type: text/plain\r\n\r\n";
+            var body = Encoding.UTF8.GetBytes(head + "qr data" + new string('-', head.IndexOf('\r', 7)));
+            var headers = new Dictionary<string, string> { ["tofolder"] = WebUtility.UrlEncode(dir), ["filesize"] = body.Length.ToString() };
+            // cut: the stream ends inside the file's data
+            var sent = body.Take(cut ? head.Length + 3 : body.Length).ToArray();
+            Assert.Equal(HttpStatusCode.ExpectationFailed, (await Send(Transfer, "upload/qrcodefile", sent, headers)).StatusCode);
+            Assert.Equal(new[] { "a.txt", "b.txt", "c.txt" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(x => x));
         }
 
         [Theory]

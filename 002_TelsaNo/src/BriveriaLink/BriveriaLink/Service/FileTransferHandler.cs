@@ -56,8 +56,17 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                     string _targetfileName = GetHeader(request, "downloadfile");
                     LogDebug(" FilePathwithName : " + _targetfileName);
                     HttpResponseMessage customMsg;
+                    string __qrcusid;
+                    if (!request.HttpHeaders.TryGetValue("selfcusid", out __qrcusid))
+                        __qrcusid = Core.Instance.Cusid;
 
-                    if (!File.Exists(_targetfileName))
+                    if (!RuleManager.Instance.CheckFMRightsByCusid(Path.GetFullPath(_targetfileName), FileManagerRights.Get, __qrcusid))
+                    {
+                        customMsg = new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden);
+                        customMsg.Content = new StringContent("Sorry, the file is not shared.");
+                        customMsg.Content.Headers.Add("FM-Result", ((int)FileManagerResult.UserRightDenied).ToString());
+                    }
+                    else if (!File.Exists(_targetfileName))
                     {
                         LogDebug("File Not Exists");
                         customMsg = new HttpResponseMessage(System.Net.HttpStatusCode.NotFound);
@@ -639,6 +648,12 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                 var encodeTargetDirPath = GetHeader(request, "tofolder");
                 LogDebug("Get to folder : " + encodeTargetDirPath);
                 var targetDirPath = HttpUtility.UrlDecode(encodeTargetDirPath, Encoding.UTF8); // MS950 -> UTF8
+                string __cusid;
+                if (!request.HttpHeaders.TryGetValue("selfcusid", out __cusid))
+                    __cusid = Core.Instance.Cusid;
+                // the folder this device asked its QR ticket for, or one the caller may add to
+                if (targetDirPath != Core.Instance.QrcodeSavedPath && !RuleManager.Instance.CheckFMRightsByCusid(Path.GetFullPath(targetDirPath), FileManagerRights.Add, __cusid))
+                    return false;
                 var filenameinfo = targetDirPath + Path.DirectorySeparatorChar + Guid.NewGuid().ToString() + ".anywhere";
                 LogDebug("Save to : " + filenameinfo);
 

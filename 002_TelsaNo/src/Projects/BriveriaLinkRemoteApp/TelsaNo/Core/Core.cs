@@ -304,6 +304,8 @@ namespace BRIVERIA.Galteno
             _defaultTransferDir = dirPath;
         }
 
+        internal string QrcodeSavedPath { get; private set; }
+
         public async Task<string> QrcodeGetTicketAsync(string savepath, string filename, int type )
         {
             try
@@ -314,6 +316,7 @@ namespace BRIVERIA.Galteno
                     return string.Empty;
                 }
                 _connector.ZASetCusid(_cusid);
+                QrcodeSavedPath = savepath;
                 QRAction action = (QRAction)type;
                 byte[] reqbody = ZAJsonSerializer.ToJSONbin<QRCodeRequest>(new QRCodeRequest()
                 {
