@@ -225,6 +225,18 @@ namespace TelsaNo.Tests
             Assert.Equal(new[] { "UploadStart " + P("v.txt"), "UploadCompleted " + P("v.txt") }, events);
         }
 
+        [Theory]
+        [InlineData("upload/file", "../a.txt", "")]
+        [InlineData("upload/file_v2", "t.anywhere", "../a.txt")]
+        public async Task UploadNamesStayInTheCheckedFolder(string url, string tempname, string filename)
+        {
+            Allow(P("sub"));
+            var headers = new Dictionary<string, string> { ["tofolder"] = WebUtility.UrlEncode(P("sub")), ["tempname"] = tempname, ["filename"] = WebUtility.UrlEncode(filename), ["checksum"] = "0" };
+            await Send(Transfer, url, Encoding.UTF8.GetBytes("345"), headers);
+            Assert.Equal("abc", File.ReadAllText(P("a.txt")));
+            Assert.Equal("345", File.ReadAllText(P("sub/a.txt")));
+        }
+
         [Fact]
         public async Task UploadQrcodefileKeepsThePartsFileName()
         {

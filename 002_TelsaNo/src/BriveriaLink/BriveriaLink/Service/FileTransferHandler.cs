@@ -310,7 +310,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                         }
                     }
 
-                    var tempFilePath = targetDirPath + Path.DirectorySeparatorChar + encodeTempFileName;
+                    var tempFilePath = targetDirPath + Path.DirectorySeparatorChar + Path.GetFileName(encodeTempFileName);
 
                     string __cusid = string.Empty;
                     string __deviceID = string.Empty;
@@ -364,7 +364,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                             if (retry.Equals("true") && File.Exists(tempFilePath) == false)
                             {
                                 var clientfilename = GetHeader(request, "clientfilename");
-                                var filePathwithname = targetDirPath + Path.DirectorySeparatorChar + clientfilename;
+                                var filePathwithname = targetDirPath + Path.DirectorySeparatorChar + Path.GetFileName(clientfilename);
                                 if (File.Exists(filePathwithname))
                                 {
                                     var fileinfo = new FileInfo(filePathwithname);
@@ -444,7 +444,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                             var checksum = GetHeader(request, "checksum");
                             var encodeFileName = GetHeader(request, "filename"); // submit file path
 
-                            var filename = HttpUtility.UrlDecode(encodeFileName, Encoding.UTF8); // MS950 -> UTF8
+                            var filename = Path.GetFileName(HttpUtility.UrlDecode(encodeFileName, Encoding.UTF8)); // MS950 -> UTF8
                             var newFilePath = targetDirPath + Path.DirectorySeparatorChar + filename;
                             var retry_flag = GetHeader(request, "retry").Equals(string.Empty); // string.Empty represent is not retry
                             var retrylocation = retry_flag ? GetHeader(request, "Content-Length") : GetHeader(request, "retry");
@@ -514,7 +514,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
 
         private async void Rename(string encodeFileName, string targetDirPath, string tempFilePath, IOnPremiseTargetResponse response)
         {
-            var filename = HttpUtility.UrlDecode(encodeFileName, Encoding.UTF8); // MS950 -> UTF8
+            var filename = Path.GetFileName(HttpUtility.UrlDecode(encodeFileName, Encoding.UTF8)); // MS950 -> UTF8
             var newFilePath = targetDirPath + Path.DirectorySeparatorChar + filename;
             var i = 0;
             while (File.Exists(newFilePath))
@@ -591,7 +591,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                     }
                 }
 
-                using (var fstream = new FileStream(targetDirPath + Path.DirectorySeparatorChar + encodeFileName, FileMode.OpenOrCreate))
+                using (var fstream = new FileStream(targetDirPath + Path.DirectorySeparatorChar + Path.GetFileName(encodeFileName), FileMode.OpenOrCreate))
                 {
                     var retry_flag = GetHeader(request, "retry").Equals(string.Empty); // string.Empty represent is not retry
                     var retrylocation = retry_flag ? GetHeader(request, "Content-Length") : GetHeader(request, "retry");
@@ -727,7 +727,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                     var tmpfil = result[1].Split('\"');
                     LogDebug("Start rename to " + tmpfil[1]);
                     var i = 0;
-                    var newfilepathinfo = targetDirPath + Path.DirectorySeparatorChar + tmpfil[1];
+                    var newfilepathinfo = targetDirPath + Path.DirectorySeparatorChar + Path.GetFileName(tmpfil[1]);
                     while (File.Exists(newfilepathinfo))
                         newfilepathinfo = targetDirPath + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(tmpfil[1]) + $" ({i++})" +
                                       Path.GetExtension(tmpfil[1]);
