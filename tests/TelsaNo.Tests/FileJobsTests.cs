@@ -237,6 +237,16 @@ namespace TelsaNo.Tests
             Assert.Equal("345", File.ReadAllText(P("sub/a.txt")));
         }
 
+        [Theory]
+        [InlineData("sub", "4")]
+        public async Task UploadFileV2ThatIsNotStoredIsAFailure(string filename, string size)
+        {
+            Allow(dir);
+            var headers = new Dictionary<string, string> { ["tofolder"] = WebUtility.UrlEncode(dir), ["tempname"] = "t.anywhere", ["filename"] = filename, ["retry"] = size, ["checksum"] = "0" };
+            Assert.Equal(HttpStatusCode.ExpectationFailed, (await Send(Transfer, "upload/file_v2", Encoding.UTF8.GetBytes("data"), headers)).StatusCode);
+            Assert.True(Directory.Exists(P("sub")) && !File.Exists(P("new.txt")));
+        }
+
         [Fact]
         public async Task UploadQrcodefileKeepsThePartsFileName()
         {

@@ -481,7 +481,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                                 }
 
                                 // success
-                                Rename(encodeFileName, targetDirPath, tempFilePath, response);
+                                await Rename(encodeFileName, targetDirPath, tempFilePath, response);
                             
                                 if (cancellationToken.IsCancellationRequested)
                                 {
@@ -512,7 +512,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
             }
         }
 
-        private async void Rename(string encodeFileName, string targetDirPath, string tempFilePath, IOnPremiseTargetResponse response)
+        private async Task Rename(string encodeFileName, string targetDirPath, string tempFilePath, IOnPremiseTargetResponse response)
         {
             var filename = Path.GetFileName(HttpUtility.UrlDecode(encodeFileName, Encoding.UTF8)); // MS950 -> UTF8
             var newFilePath = targetDirPath + Path.DirectorySeparatorChar + filename;
