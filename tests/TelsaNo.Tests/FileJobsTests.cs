@@ -239,6 +239,7 @@ namespace TelsaNo.Tests
 
         [Theory]
         [InlineData("sub", "4")]
+        [InlineData("new.txt", "9")]
         public async Task UploadFileV2ThatIsNotStoredIsAFailure(string filename, string size)
         {
             Allow(dir);
@@ -261,6 +262,7 @@ namespace TelsaNo.Tests
 
         [Theory]
         [InlineData((int)FileManagerRights.Read, false)]
+        [InlineData(Full, true)]
         public async Task UploadQrcodefileNeedsTheAddRightAndTheWholeFile(int rights, bool cut)
         {
             Allow(dir, rights);

@@ -497,6 +497,8 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                                     kvp => kvp.Key, kvp => string.Join(" ", kvp.Value));
                                 response.Stream = await customMsg.Content.ReadAsStreamAsync().ConfigureAwait(false);
                             }
+                            else
+                                response.StatusCode = System.Net.HttpStatusCode.ExpectationFailed;
 
                             break;
                         }
@@ -733,9 +735,11 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                                       Path.GetExtension(tmpfil[1]);
 
                     File.Move(filenameinfo, newfilepathinfo);
+                    return true;
                 }
 
-                return true;
+                File.Delete(filenameinfo);
+                return false;
             }
             catch (Exception ex)
             {
