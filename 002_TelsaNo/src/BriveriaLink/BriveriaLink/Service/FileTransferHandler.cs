@@ -3,6 +3,7 @@ using BRIVERIA.Galteno.FileManager.Utility.DefinedData;
 using BRIVERIA.Galteno.RuleManagement.Utility;
 using BRIVERIA.Galteno.RuleManagement.Utility.DefinedData;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -21,7 +22,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
 {
     class FileTransferHandler : GaltenoLog, IOnPremiseInProcHandler
     {
-        static Dictionary<String, String> _checksumList = new Dictionary<String, String>();
+        static ConcurrentDictionary<String, String> _checksumList = new ConcurrentDictionary<String, String>();
         public FileTransferHandler()
         {
         }
@@ -151,7 +152,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                             {
                                 LogDebug("Get checksum from list");
                                 customMsg.Content = new StringContent(checksumResult);
-                                _checksumList.Remove(FilePath);
+                                _checksumList.TryRemove(FilePath, out _);
                             }
                             else
                             {
@@ -233,12 +234,12 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                                         var buf = await CheckSum(checksumdataStream, cancellationToken);
                                         if (_checksumList.ContainsKey(FilePath))
                                         {
-                                            _checksumList.Remove(FilePath);
+                                            _checksumList.TryRemove(FilePath, out _);
                                         }
 
                                         if (buf != String.Empty)
                                         {
-                                            _checksumList.Add(FilePath, buf);
+                                            _checksumList[FilePath] = buf;
                                         }
                                     }
                                 },
