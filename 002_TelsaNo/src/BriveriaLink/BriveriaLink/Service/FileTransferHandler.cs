@@ -3,6 +3,7 @@ using BRIVERIA.Galteno.FileManager.Utility.DefinedData;
 using BRIVERIA.Galteno.RuleManagement.Utility;
 using BRIVERIA.Galteno.RuleManagement.Utility.DefinedData;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -21,7 +22,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
 {
     class FileTransferHandler : GaltenoLog, IOnPremiseInProcHandler
     {
-        static Dictionary<String, String> _checksumList = new Dictionary<String, String>();
+        static ConcurrentDictionary<String, String> _checksumList = new ConcurrentDictionary<String, String>();
         public FileTransferHandler()
         {
         }
@@ -56,8 +57,17 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                     string _targetfileName = GetHeader(request, "downloadfile");
                     LogDebug(" FilePathwithName : " + _targetfileName);
                     HttpResponseMessage customMsg;
+                    string __qrcusid;
+                    if (!request.HttpHeaders.TryGetValue("selfcusid", out __qrcusid))
+                        __qrcusid = Core.Instance.Cusid;
 
-                    if (!File.Exists(_targetfileName))
+                    if (!RuleManager.Instance.CheckFMRightsByCusid(Path.GetFullPath(_targetfileName), FileManagerRights.Get, __qrcusid))
+                    {
+                        customMsg = new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden);
+                        customMsg.Content = new StringContent("Sorry, the file is not shared.");
+                        customMsg.Content.Headers.Add("FM-Result", ((int)FileManagerResult.UserRightDenied).ToString());
+                    }
+                    else if (!File.Exists(_targetfileName))
                     {
                         LogDebug("File Not Exists");
                         customMsg = new HttpResponseMessage(System.Net.HttpStatusCode.NotFound);
@@ -142,7 +152,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                             {
                                 LogDebug("Get checksum from list");
                                 customMsg.Content = new StringContent(checksumResult);
-                                _checksumList.Remove(FilePath);
+                                _checksumList.TryRemove(FilePath, out _);
                             }
                             else
                             {
@@ -224,12 +234,12 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                                         var buf = await CheckSum(checksumdataStream, cancellationToken);
                                         if (_checksumList.ContainsKey(FilePath))
                                         {
-                                            _checksumList.Remove(FilePath);
+                                            _checksumList.TryRemove(FilePath, out _);
                                         }
 
                                         if (buf != String.Empty)
                                         {
-                                            _checksumList.Add(FilePath, buf);
+                                            _checksumList[FilePath] = buf;
                                         }
                                     }
                                 },
@@ -301,7 +311,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                         }
                     }
 
-                    var tempFilePath = targetDirPath + Path.DirectorySeparatorChar + encodeTempFileName;
+                    var tempFilePath = targetDirPath + Path.DirectorySeparatorChar + Path.GetFileName(encodeTempFileName);
 
                     string __cusid = string.Empty;
                     string __deviceID = string.Empty;
@@ -355,7 +365,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                             if (retry.Equals("true") && File.Exists(tempFilePath) == false)
                             {
                                 var clientfilename = GetHeader(request, "clientfilename");
-                                var filePathwithname = targetDirPath + Path.DirectorySeparatorChar + clientfilename;
+                                var filePathwithname = targetDirPath + Path.DirectorySeparatorChar + Path.GetFileName(clientfilename);
                                 if (File.Exists(filePathwithname))
                                 {
                                     var fileinfo = new FileInfo(filePathwithname);
@@ -435,7 +445,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                             var checksum = GetHeader(request, "checksum");
                             var encodeFileName = GetHeader(request, "filename"); // submit file path
 
-                            var filename = HttpUtility.UrlDecode(encodeFileName, Encoding.UTF8); // MS950 -> UTF8
+                            var filename = Path.GetFileName(HttpUtility.UrlDecode(encodeFileName, Encoding.UTF8)); // MS950 -> UTF8
                             var newFilePath = targetDirPath + Path.DirectorySeparatorChar + filename;
                             var retry_flag = GetHeader(request, "retry").Equals(string.Empty); // string.Empty represent is not retry
                             var retrylocation = retry_flag ? GetHeader(request, "Content-Length") : GetHeader(request, "retry");
@@ -472,7 +482,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                                 }
 
                                 // success
-                                Rename(encodeFileName, targetDirPath, tempFilePath, response);
+                                await Rename(encodeFileName, targetDirPath, tempFilePath, response);
                             
                                 if (cancellationToken.IsCancellationRequested)
                                 {
@@ -488,6 +498,8 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                                     kvp => kvp.Key, kvp => string.Join(" ", kvp.Value));
                                 response.Stream = await customMsg.Content.ReadAsStreamAsync().ConfigureAwait(false);
                             }
+                            else
+                                response.StatusCode = System.Net.HttpStatusCode.ExpectationFailed;
 
                             break;
                         }
@@ -503,9 +515,9 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
             }
         }
 
-        private async void Rename(string encodeFileName, string targetDirPath, string tempFilePath, IOnPremiseTargetResponse response)
+        private async Task Rename(string encodeFileName, string targetDirPath, string tempFilePath, IOnPremiseTargetResponse response)
         {
-            var filename = HttpUtility.UrlDecode(encodeFileName, Encoding.UTF8); // MS950 -> UTF8
+            var filename = Path.GetFileName(HttpUtility.UrlDecode(encodeFileName, Encoding.UTF8)); // MS950 -> UTF8
             var newFilePath = targetDirPath + Path.DirectorySeparatorChar + filename;
             var i = 0;
             while (File.Exists(newFilePath))
@@ -582,7 +594,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                     }
                 }
 
-                using (var fstream = new FileStream(targetDirPath + Path.DirectorySeparatorChar + encodeFileName, FileMode.OpenOrCreate))
+                using (var fstream = new FileStream(targetDirPath + Path.DirectorySeparatorChar + Path.GetFileName(encodeFileName), FileMode.OpenOrCreate))
                 {
                     var retry_flag = GetHeader(request, "retry").Equals(string.Empty); // string.Empty represent is not retry
                     var retrylocation = retry_flag ? GetHeader(request, "Content-Length") : GetHeader(request, "retry");
@@ -639,6 +651,12 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                 var encodeTargetDirPath = GetHeader(request, "tofolder");
                 LogDebug("Get to folder : " + encodeTargetDirPath);
                 var targetDirPath = HttpUtility.UrlDecode(encodeTargetDirPath, Encoding.UTF8); // MS950 -> UTF8
+                string __cusid;
+                if (!request.HttpHeaders.TryGetValue("selfcusid", out __cusid))
+                    __cusid = Core.Instance.Cusid;
+                // the folder this device asked its QR ticket for, or one the caller may add to
+                if (targetDirPath != Core.Instance.QrcodeSavedPath && !RuleManager.Instance.CheckFMRightsByCusid(Path.GetFullPath(targetDirPath), FileManagerRights.Add, __cusid))
+                    return false;
                 var filenameinfo = targetDirPath + Path.DirectorySeparatorChar + Guid.NewGuid().ToString() + ".anywhere";
                 LogDebug("Save to : " + filenameinfo);
 
@@ -712,15 +730,17 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                     var tmpfil = result[1].Split('\"');
                     LogDebug("Start rename to " + tmpfil[1]);
                     var i = 0;
-                    var newfilepathinfo = targetDirPath + Path.DirectorySeparatorChar + tmpfil[1];
+                    var newfilepathinfo = targetDirPath + Path.DirectorySeparatorChar + Path.GetFileName(tmpfil[1]);
                     while (File.Exists(newfilepathinfo))
                         newfilepathinfo = targetDirPath + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(tmpfil[1]) + $" ({i++})" +
                                       Path.GetExtension(tmpfil[1]);
 
                     File.Move(filenameinfo, newfilepathinfo);
+                    return true;
                 }
 
-                return true;
+                File.Delete(filenameinfo);
+                return false;
             }
             catch (Exception ex)
             {
