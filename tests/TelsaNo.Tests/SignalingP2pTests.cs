@@ -208,6 +208,23 @@ namespace TelsaNo.Tests
         }
 
         [Fact]
+        public async Task P2pUploadResumesAnExistingPartialFile()
+        {
+            var channel = await Channel();
+            var data = RandomBytes(120 * 1024);
+            string path = Path.Combine(_stun.Dir, "resume1.bin");
+            File.WriteAllBytes(path, data.Take(50 * 1024).ToArray());
+            var request = new P2pUploadRequest { ChannelId = channel.ID, TaskId = Guid.NewGuid().ToString(), Blob = NewBlob(), TargetPath = path, Size = data.Length };
+            Assert.Equal((int)FileManagerResult.Success, (int)await FileManager(request));
+            using (var worker = await OpenTask(channel, request.TaskId, request.Blob))
+            {
+                Write(worker, request.Blob, data.Skip(50 * 1024).ToArray());
+                for (int i = 0; i < 50 && P2pTransferTaskManager.Instance.GetTask(request.TaskId) != null; i++) await Task.Delay(100);
+            }
+            Assert.Equal(data, File.ReadAllBytes(path));
+        }
+
+        [Fact]
         public async Task P2pUploadV2ChecksTheChecksumAndAnswersSuccess()
         {
             var channel = await Channel();
@@ -226,6 +243,28 @@ namespace TelsaNo.Tests
             }
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(_stun.Dir, "up2.bin")));
             Assert.False(File.Exists(temp));
+        }
+
+        [Fact]
+        public async Task P2pUploadV2ResumesThePartialTempFile()
+        {
+            var channel = await Channel();
+            var data = RandomBytes(110 * 1024);
+            string temp = Path.Combine(_stun.Dir, "resume2.anywhere");
+            File.WriteAllBytes(temp, data.Take(40 * 1024).ToArray());
+            var request = new P2pUploadV2Request
+            {
+                ChannelId = channel.ID, TaskId = Guid.NewGuid().ToString(), Blob = NewBlob(), TempFilePath = temp, FileName = "resume2.bin", Size = data.Length,
+                Checksum = await Checksum(data)
+            };
+            Assert.Equal((int)FileManagerResult.Success, (int)await FileManager(request));
+            using (var worker = await OpenTask(channel, request.TaskId, request.Blob))
+            {
+                worker.ReceiveTimeout = 10000;
+                Write(worker, request.Blob, data.Skip(40 * 1024).ToArray());
+                Assert.Equal("Success", Encoding.UTF8.GetString(Read(worker, request.Blob, 1)));
+            }
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(_stun.Dir, "resume2.bin")));
         }
 
         [Fact]

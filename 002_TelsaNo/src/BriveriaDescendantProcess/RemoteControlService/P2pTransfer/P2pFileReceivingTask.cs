@@ -168,7 +168,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
 
                 LogCritical( $"StartReceivingTaskV1() --> Start receiving file to [{path}] with length [{_size}]." );
 
-                using( var fStream = new FileStream( path, FileMode.OpenOrCreate, FileAccess.Write ) )
+                using( var fStream = new FileStream( path, FileMode.Append, FileAccess.Write ) )
                 {
                     using( var mStream = new MemoryStream() )
                     {
@@ -244,7 +244,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
 
                 LogCritical( $"StartReceivingTaskV2() --> Start receiving file to [{_tempFilePath}] with length [{_size}]." );
 
-                using( var fStream = new FileStream( _tempFilePath, FileMode.OpenOrCreate, FileAccess.Write ) )
+                using( var fStream = new FileStream( _tempFilePath, FileMode.Append, FileAccess.Write ) )
                 {
                     using( var mStream = new MemoryStream() )
                     {
