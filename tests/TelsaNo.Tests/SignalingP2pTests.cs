@@ -268,6 +268,28 @@ namespace TelsaNo.Tests
         }
 
         [Fact]
+        public async Task P2pUploadV2WithAWrongChecksumAnswersFailed()
+        {
+            var channel = await Channel();
+            var data = RandomBytes(90 * 1024);
+            string temp = Path.Combine(_stun.Dir, "bad.anywhere");
+            var request = new P2pUploadV2Request
+            {
+                ChannelId = channel.ID, TaskId = Guid.NewGuid().ToString(), Blob = NewBlob(), TempFilePath = temp, FileName = "bad.bin", Size = data.Length,
+                Checksum = await Checksum(data.Reverse().ToArray())
+            };
+            Assert.Equal((int)FileManagerResult.Success, (int)await FileManager(request));
+            using (var worker = await OpenTask(channel, request.TaskId, request.Blob))
+            {
+                worker.ReceiveTimeout = 10000;
+                Write(worker, request.Blob, data);
+                Assert.Equal("Failed", Encoding.UTF8.GetString(Read(worker, request.Blob, 1)));
+            }
+            Assert.False(File.Exists(temp));
+            Assert.False(File.Exists(Path.Combine(_stun.Dir, "bad.bin")));
+        }
+
+        [Fact]
         public async Task ThumbnailP2PSendsThumbnailsOfTheRequestedDimension()
         {
             var channel = await Channel();

@@ -297,6 +297,11 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
 
                     SendResultToClient( true );
                 }
+                else
+                {
+                    File.Delete( _tempFilePath );
+                    throw new InvalidDataException( $"Checksum [{checksum}] of [{_tempFilePath}] does not match [{_checksum}]." );
+                }
 
             }
             catch( OperationCanceledException ex )
