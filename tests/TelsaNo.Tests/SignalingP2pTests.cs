@@ -320,5 +320,24 @@ namespace TelsaNo.Tests
             Assert.Null(P2pTransferTaskManager.Instance.GetTask(request.TaskId));
             Assert.False(File.Exists(Path.Combine(_stun.Dir, "gone.bin")));
         }
+
+        [Fact]
+        public async Task P2pPeerResetBeforeTheReplyEndsTheTask()
+        {
+            var channel = await Channel();
+            var data = RandomBytes(100 * 1024);
+            var request = new P2pUploadV2Request
+            {
+                ChannelId = channel.ID, TaskId = Guid.NewGuid().ToString(), Blob = NewBlob(), TempFilePath = Path.Combine(_stun.Dir, "reset.anywhere"), FileName = "reset.bin", Size = data.Length,
+                Checksum = await Checksum(data)
+            };
+            Assert.Equal((int)FileManagerResult.Success, (int)await FileManager(request));
+            var worker = await OpenTask(channel, request.TaskId, request.Blob);
+            Write(worker, request.Blob, data);
+            worker.LingerState = new LingerOption(true, 0);
+            worker.Close();
+            for (int i = 0; i < 50 && P2pTransferTaskManager.Instance.GetTask(request.TaskId) != null; i++) await Task.Delay(100);
+            Assert.Null(P2pTransferTaskManager.Instance.GetTask(request.TaskId));
+        }
     }
 }

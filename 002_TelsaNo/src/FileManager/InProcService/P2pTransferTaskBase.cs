@@ -118,12 +118,12 @@ namespace BRIVERIA.Galteno.P2pTransfer
                     try
                     {
                         await DoWork(worker);
-                        OnStopped();
-                        Stopped?.Invoke(this, null);
                     }
                     catch (Exception)
                     {
                     }
+                    OnStopped();
+                    Stopped?.Invoke(this, null);
                 }
                 lock (_cancellationLock)
                 {
