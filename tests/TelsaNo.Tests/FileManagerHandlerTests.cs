@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Reflection;
@@ -56,6 +57,30 @@ namespace TelsaNo.Tests
             Assert.Equal(new[] { "sub", "a.txt" }, result.PathItemsContainer.PathItems.Select(x => x.Name));
             Assert.Equal(3, result.PathItemsContainer.PathItems[1].Size);
             Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public async Task DownloadOfOneFolderIsAZipOfIt()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(Path.Combine(dir, "sub"));
+            File.WriteAllText(Path.Combine(dir, "sub", "a.txt"), "abc");
+            RuleManager.Instance.AddOrUpdateFMRuleByCusid(dir, (int)FileManagerRights.Get, true, "cus1");
+
+            var response = await Handle(RpcRequest.Pack(new DownloadRequest { ItemPaths = new[] { Path.Combine(dir, "sub") } }, "cus1", "dev1"));
+            var blob = (byte[])RpcResponse.Unpack(((MemoryStream)response.Stream).ToArray()).Content;
+            using (var zip = new ZipArchive(new MemoryStream(blob)))
+                Assert.Equal(new[] { "sub/a.txt" }, zip.Entries.Select(x => x.FullName));
+            Directory.Delete(dir, true);
+        }
+
+        static async Task<Response> Handle(byte[] body)
+        {
+            var handler = (IOnPremiseInProcHandler)Activator.CreateInstance(
+                Assembly.Load("TelsaNo").GetType("BRIVERIA.Galteno.FileManager.InProcService.FileManagerHandler", true));
+            var response = new Response();
+            await handler.ProcessRequest(new Request { Url = "FileManager", Stream = new MemoryStream(body) }, response, CancellationToken.None, new OnPremiseTargetRequestContext());
+            return response;
         }
     }
 }

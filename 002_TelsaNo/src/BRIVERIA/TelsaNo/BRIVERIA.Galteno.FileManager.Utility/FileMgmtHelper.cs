@@ -543,7 +543,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility
         {
             try
             {
-                if(itemPaths.Length == 1)
+                if(itemPaths.Length == 1 && !Directory.Exists(itemPaths[0]))
                 {
                     // use file stream directly instead of making a zip file
                     using (FileStream itemStream = new FileStream(itemPaths[0], FileMode.Open, FileAccess.Read, FileShare.Read))
