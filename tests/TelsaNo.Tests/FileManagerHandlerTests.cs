@@ -74,6 +74,13 @@ namespace TelsaNo.Tests
             Directory.Delete(dir, true);
         }
 
+        [Fact]
+        public async Task RequestThatDoesNotUnpackGetsAnErrorReply()
+        {
+            var response = await Handle(new byte[] { 1, 2, 3 });
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+        }
+
         static async Task<Response> Handle(byte[] body)
         {
             var handler = (IOnPremiseInProcHandler)Activator.CreateInstance(

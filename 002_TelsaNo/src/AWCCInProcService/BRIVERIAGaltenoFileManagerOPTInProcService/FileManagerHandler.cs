@@ -44,10 +44,10 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                 }
 
 
-                resStream = new MemoryStream(await DoActionForResult(reqStream.ToArray(), cancellationToken));
+                resStream = new MemoryStream(await DoActionForResult(reqStream.ToArray(), cancellationToken) ?? new byte[0]);
             }
 
-            response.StatusCode = HttpStatusCode.OK;
+            response.StatusCode = resStream.Length == 0 ? HttpStatusCode.InternalServerError : HttpStatusCode.OK;
             response.HttpHeaders = new Dictionary<string, string> { { "X-TTRELAY-FILEMANAGER", "On-Premise Target" } };
             response.Stream = resStream;
             LogDebug("FileManagerHandler.ProcessRequest() <--");
