@@ -88,6 +88,22 @@ namespace TelsaNo.Tests
         }
 
         [Fact]
+        public async Task RelayDownloadStoppedAfterFailedAttemptsIsCancelled()
+        {
+            await TargetSelf(int.MaxValue);
+            var delay = FileTransferManager.Instance.RetryDelaySeconds;
+            FileTransferManager.Instance.RetryDelaySeconds = TimeSpan.FromMilliseconds(100);
+            try
+            {
+                var download = Core.Instance.StartDownloadTask(Core.Instance.CreateTransferTask(), P("missing.bin"), P("down"), null);
+                await Task.Delay(1000);
+                Assert.True(Core.Instance.StopRelayFileTask());
+                Assert.Equal((int)EX_FTMGR_RESULT.CANCELLED, await download);
+            }
+            finally { FileTransferManager.Instance.RetryDelaySeconds = delay; }
+        }
+
+        [Fact]
         public async Task RelayFileTasksAreCountedAndStopped()
         {
             int before = Core.Instance.GetRelayFileTaskCount();

@@ -146,7 +146,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
             do
             {
                 CancellationTokenSource attemptCancelSource = new CancellationTokenSource();
-                cancelToken.Register(() =>
+                CancellationTokenRegistration cancelRegistration = cancelToken.Register(() =>
                 {
                     attemptCancelSource?.Cancel();
                 });
@@ -285,6 +285,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 {
                     try
                     {
+                        cancelRegistration.Dispose();
                         attemptCancelSource?.Cancel();
                         attemptCancelSource?.Dispose();
                         if (networkChangedHandler != null)
@@ -319,7 +320,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
             do
             {
                 CancellationTokenSource attemptCancelSource = new CancellationTokenSource();
-                cancelToken.Register(() =>
+                CancellationTokenRegistration cancelRegistration = cancelToken.Register(() =>
                 {
                     attemptCancelSource?.Cancel();
                 });
@@ -429,6 +430,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 {
                     try
                     {
+                        cancelRegistration.Dispose();
                         attemptCancelSource?.Cancel();
                         attemptCancelSource?.Dispose();
                         if (networkChangedHandler != null)
