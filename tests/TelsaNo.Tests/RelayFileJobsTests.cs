@@ -80,6 +80,13 @@ namespace TelsaNo.Tests
         }
 
         [Fact]
+        public async Task RelayDownloadIntoAFolderNotWritableIsPermissionDenied()
+        {
+            await TargetSelf(int.MaxValue);
+            Assert.Equal((int)EX_FTMGR_RESULT.PERMISSION_DENIED, await Core.Instance.StartDownloadTask(Core.Instance.CreateTransferTask(), P("a.bin"), "/sys", null));
+        }
+
+        [Fact]
         public async Task RelayedSendNotificationReachesTheHost()
         {
             string link = await _relay.Login(Cusid);

@@ -260,7 +260,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                         return (int)EX_FTMGR_RESULT.CANCELLED;
                     }
                 }
-                catch (AccessViolationException vae)
+                catch (Exception vae) when (vae is AccessViolationException || vae is UnauthorizedAccessException)
                 {
                     task.Progressinfo.state = States.Error;
                     task.Progress?.Report(task.Progressinfo);
@@ -405,7 +405,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                         break;
                     }
                 }
-                catch (AccessViolationException vae)
+                catch (Exception vae) when (vae is AccessViolationException || vae is UnauthorizedAccessException)
                 {
                     task.Progressinfo.state = States.Error;
                     task.Progress?.Report(task.Progressinfo);
