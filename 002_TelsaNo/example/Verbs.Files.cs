@@ -45,7 +45,7 @@ namespace TelsaNo.Example
             var data = (byte[])await Files.Fm(new DownloadRequest { ItemPaths = paths.Split(';') });
             if (data == null)
             {
-                return $"{FileManagerResult.NotAllowFromPath}";   // the handler answers a refused Get with no data
+                return $"{FileManagerResult.NotAllowFromPath}";   // the handler answers a refused Get, or items it could not pack, with no data
             }
             File.WriteAllBytes(saveAs, data);
             return $"{data.Length} bytes to {saveAs}";

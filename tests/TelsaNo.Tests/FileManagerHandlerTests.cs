@@ -75,6 +75,18 @@ namespace TelsaNo.Tests
         }
 
         [Fact]
+        public async Task DownloadOfAMissingFileHasNoData()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+            RuleManager.Instance.AddOrUpdateFMRuleByCusid(dir, (int)FileManagerRights.Get, true, "cus1");
+
+            var response = await Handle(RpcRequest.Pack(new DownloadRequest { ItemPaths = new[] { Path.Combine(dir, "gone.txt") } }, "cus1", "dev1"));
+            Assert.Null(RpcResponse.Unpack(((MemoryStream)response.Stream).ToArray())?.Content);
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
         public async Task RequestThatDoesNotUnpackGetsAnErrorReply()
         {
             var response = await Handle(new byte[] { 1, 2, 3 });

@@ -341,9 +341,8 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                     using (MemoryStream dstStream = new MemoryStream())
                                     {
                                         long ttlLen = 0;
-                                        FileMgmtHelper.PackItemsIntoFileBinary(normalizedItemPaths.ToArray(), dstStream, out ttlLen);
-
-                                        dstBlob = dstStream.ToArray();
+                                        if (FileMgmtHelper.PackItemsIntoFileBinary(normalizedItemPaths.ToArray(), dstStream, out ttlLen) == FileManagerResult.Success)
+                                            dstBlob = dstStream.ToArray();
                                     }
                                 }
 
