@@ -245,6 +245,9 @@ namespace TelsaNo.Tests
             Assert.False(File.Exists(temp));
         }
 
+        static P2pUploadV2Request UploadV2(SignalingSender channel, string temp, string fileName, long size, string checksum) =>
+            new P2pUploadV2Request { ChannelId = channel.ID, TaskId = Guid.NewGuid().ToString(), Blob = NewBlob(), TempFilePath = temp, FileName = fileName, Size = size, Checksum = checksum };
+
         [Fact]
         public async Task P2pUploadV2ResumesThePartialTempFile()
         {
@@ -252,11 +255,7 @@ namespace TelsaNo.Tests
             var data = RandomBytes(110 * 1024);
             string temp = Path.Combine(_stun.Dir, "resume2.anywhere");
             File.WriteAllBytes(temp, data.Take(40 * 1024).ToArray());
-            var request = new P2pUploadV2Request
-            {
-                ChannelId = channel.ID, TaskId = Guid.NewGuid().ToString(), Blob = NewBlob(), TempFilePath = temp, FileName = "resume2.bin", Size = data.Length,
-                Checksum = await Checksum(data)
-            };
+            var request = UploadV2(channel, temp, "resume2.bin", data.Length, await Checksum(data));
             Assert.Equal((int)FileManagerResult.Success, (int)await FileManager(request));
             using (var worker = await OpenTask(channel, request.TaskId, request.Blob))
             {
@@ -273,11 +272,7 @@ namespace TelsaNo.Tests
             var channel = await Channel();
             var data = RandomBytes(90 * 1024);
             string temp = Path.Combine(_stun.Dir, "bad.anywhere");
-            var request = new P2pUploadV2Request
-            {
-                ChannelId = channel.ID, TaskId = Guid.NewGuid().ToString(), Blob = NewBlob(), TempFilePath = temp, FileName = "bad.bin", Size = data.Length,
-                Checksum = await Checksum(data.Reverse().ToArray())
-            };
+            var request = UploadV2(channel, temp, "bad.bin", data.Length, await Checksum(data.Reverse().ToArray()));
             Assert.Equal((int)FileManagerResult.Success, (int)await FileManager(request));
             using (var worker = await OpenTask(channel, request.TaskId, request.Blob))
             {
@@ -326,11 +321,7 @@ namespace TelsaNo.Tests
         {
             var channel = await Channel();
             var data = RandomBytes(100 * 1024);
-            var request = new P2pUploadV2Request
-            {
-                ChannelId = channel.ID, TaskId = Guid.NewGuid().ToString(), Blob = NewBlob(), TempFilePath = Path.Combine(_stun.Dir, "reset.anywhere"), FileName = "reset.bin", Size = data.Length,
-                Checksum = await Checksum(data)
-            };
+            var request = UploadV2(channel, Path.Combine(_stun.Dir, "reset.anywhere"), "reset.bin", data.Length, await Checksum(data));
             Assert.Equal((int)FileManagerResult.Success, (int)await FileManager(request));
             var worker = await OpenTask(channel, request.TaskId, request.Blob);
             Write(worker, request.Blob, data);
