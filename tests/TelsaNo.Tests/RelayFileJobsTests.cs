@@ -80,11 +80,34 @@ namespace TelsaNo.Tests
         }
 
         [Fact]
+        public async Task RelayDownloadIntoAFolderNotWritableIsPermissionDenied()
+        {
+            await TargetSelf(int.MaxValue);
+            Assert.Equal((int)EX_FTMGR_RESULT.PERMISSION_DENIED, await Core.Instance.StartDownloadTask(Core.Instance.CreateTransferTask(), P("a.bin"), "/sys", null));
+        }
+
+        [Fact]
         public async Task RelayedSendNotificationReachesTheHost()
         {
             string link = await _relay.Login(Cusid);
             Assert.Equal("", _relay.Post($"relay/{link}/SendNotification", "{\"n\":1}"));
             Assert.True(RelayServerFixture.WaitUntil(() => { lock (events) return events.Contains("SendNotification {\"n\":1}"); }));
+        }
+
+        [Fact]
+        public async Task RelayDownloadStoppedAfterFailedAttemptsIsCancelled()
+        {
+            await TargetSelf(int.MaxValue);
+            var delay = FileTransferManager.Instance.RetryDelaySeconds;
+            FileTransferManager.Instance.RetryDelaySeconds = TimeSpan.FromMilliseconds(100);
+            try
+            {
+                var download = Core.Instance.StartDownloadTask(Core.Instance.CreateTransferTask(), P("missing.bin"), P("down"), null);
+                await Task.Delay(1000);
+                Assert.True(Core.Instance.StopRelayFileTask());
+                Assert.Equal((int)EX_FTMGR_RESULT.CANCELLED, await download);
+            }
+            finally { FileTransferManager.Instance.RetryDelaySeconds = delay; }
         }
 
         [Fact]

@@ -208,6 +208,23 @@ namespace TelsaNo.Tests
         }
 
         [Fact]
+        public async Task P2pUploadResumesAnExistingPartialFile()
+        {
+            var channel = await Channel();
+            var data = RandomBytes(120 * 1024);
+            string path = Path.Combine(_stun.Dir, "resume1.bin");
+            File.WriteAllBytes(path, data.Take(50 * 1024).ToArray());
+            var request = new P2pUploadRequest { ChannelId = channel.ID, TaskId = Guid.NewGuid().ToString(), Blob = NewBlob(), TargetPath = path, Size = data.Length };
+            Assert.Equal((int)FileManagerResult.Success, (int)await FileManager(request));
+            using (var worker = await OpenTask(channel, request.TaskId, request.Blob))
+            {
+                Write(worker, request.Blob, data.Skip(50 * 1024).ToArray());
+                for (int i = 0; i < 50 && P2pTransferTaskManager.Instance.GetTask(request.TaskId) != null; i++) await Task.Delay(100);
+            }
+            Assert.Equal(data, File.ReadAllBytes(path));
+        }
+
+        [Fact]
         public async Task P2pUploadV2ChecksTheChecksumAndAnswersSuccess()
         {
             var channel = await Channel();
@@ -226,6 +243,45 @@ namespace TelsaNo.Tests
             }
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(_stun.Dir, "up2.bin")));
             Assert.False(File.Exists(temp));
+        }
+
+        static P2pUploadV2Request UploadV2(SignalingSender channel, string temp, string fileName, long size, string checksum) =>
+            new P2pUploadV2Request { ChannelId = channel.ID, TaskId = Guid.NewGuid().ToString(), Blob = NewBlob(), TempFilePath = temp, FileName = fileName, Size = size, Checksum = checksum };
+
+        [Fact]
+        public async Task P2pUploadV2ResumesThePartialTempFile()
+        {
+            var channel = await Channel();
+            var data = RandomBytes(110 * 1024);
+            string temp = Path.Combine(_stun.Dir, "resume2.anywhere");
+            File.WriteAllBytes(temp, data.Take(40 * 1024).ToArray());
+            var request = UploadV2(channel, temp, "resume2.bin", data.Length, await Checksum(data));
+            Assert.Equal((int)FileManagerResult.Success, (int)await FileManager(request));
+            using (var worker = await OpenTask(channel, request.TaskId, request.Blob))
+            {
+                worker.ReceiveTimeout = 10000;
+                Write(worker, request.Blob, data.Skip(40 * 1024).ToArray());
+                Assert.Equal("Success", Encoding.UTF8.GetString(Read(worker, request.Blob, 1)));
+            }
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(_stun.Dir, "resume2.bin")));
+        }
+
+        [Fact]
+        public async Task P2pUploadV2WithAWrongChecksumAnswersFailed()
+        {
+            var channel = await Channel();
+            var data = RandomBytes(90 * 1024);
+            string temp = Path.Combine(_stun.Dir, "bad.anywhere");
+            var request = UploadV2(channel, temp, "bad.bin", data.Length, await Checksum(data.Reverse().ToArray()));
+            Assert.Equal((int)FileManagerResult.Success, (int)await FileManager(request));
+            using (var worker = await OpenTask(channel, request.TaskId, request.Blob))
+            {
+                worker.ReceiveTimeout = 10000;
+                Write(worker, request.Blob, data);
+                Assert.Equal("Failed", Encoding.UTF8.GetString(Read(worker, request.Blob, 1)));
+            }
+            Assert.False(File.Exists(temp));
+            Assert.False(File.Exists(Path.Combine(_stun.Dir, "bad.bin")));
         }
 
         [Fact]
@@ -258,6 +314,21 @@ namespace TelsaNo.Tests
             for (int i = 0; i < 50 && P2pTransferTaskManager.Instance.GetTask(request.TaskId) != null; i++) await Task.Delay(100);
             Assert.Null(P2pTransferTaskManager.Instance.GetTask(request.TaskId));
             Assert.False(File.Exists(Path.Combine(_stun.Dir, "gone.bin")));
+        }
+
+        [Fact]
+        public async Task P2pPeerResetBeforeTheReplyEndsTheTask()
+        {
+            var channel = await Channel();
+            var data = RandomBytes(100 * 1024);
+            var request = UploadV2(channel, Path.Combine(_stun.Dir, "reset.anywhere"), "reset.bin", data.Length, await Checksum(data));
+            Assert.Equal((int)FileManagerResult.Success, (int)await FileManager(request));
+            var worker = await OpenTask(channel, request.TaskId, request.Blob);
+            Write(worker, request.Blob, data);
+            worker.LingerState = new LingerOption(true, 0);
+            worker.Close();
+            for (int i = 0; i < 50 && P2pTransferTaskManager.Instance.GetTask(request.TaskId) != null; i++) await Task.Delay(100);
+            Assert.Null(P2pTransferTaskManager.Instance.GetTask(request.TaskId));
         }
     }
 }

@@ -44,10 +44,10 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                 }
 
 
-                resStream = new MemoryStream(await DoActionForResult(reqStream.ToArray(), cancellationToken));
+                resStream = new MemoryStream(await DoActionForResult(reqStream.ToArray(), cancellationToken) ?? new byte[0]);
             }
 
-            response.StatusCode = HttpStatusCode.OK;
+            response.StatusCode = resStream.Length == 0 ? HttpStatusCode.InternalServerError : HttpStatusCode.OK;
             response.HttpHeaders = new Dictionary<string, string> { { "X-TTRELAY-FILEMANAGER", "On-Premise Target" } };
             response.Stream = resStream;
             LogDebug("FileManagerHandler.ProcessRequest() <--");
@@ -341,9 +341,8 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                     using (MemoryStream dstStream = new MemoryStream())
                                     {
                                         long ttlLen = 0;
-                                        FileMgmtHelper.PackItemsIntoFileBinary(normalizedItemPaths.ToArray(), dstStream, out ttlLen);
-
-                                        dstBlob = dstStream.ToArray();
+                                        if (FileMgmtHelper.PackItemsIntoFileBinary(normalizedItemPaths.ToArray(), dstStream, out ttlLen) == FileManagerResult.Success)
+                                            dstBlob = dstStream.ToArray();
                                     }
                                 }
 

@@ -168,7 +168,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
 
                 LogCritical( $"StartReceivingTaskV1() --> Start receiving file to [{path}] with length [{_size}]." );
 
-                using( var fStream = new FileStream( path, FileMode.OpenOrCreate, FileAccess.Write ) )
+                using( var fStream = new FileStream( path, FileMode.Append, FileAccess.Write ) )
                 {
                     using( var mStream = new MemoryStream() )
                     {
@@ -244,7 +244,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
 
                 LogCritical( $"StartReceivingTaskV2() --> Start receiving file to [{_tempFilePath}] with length [{_size}]." );
 
-                using( var fStream = new FileStream( _tempFilePath, FileMode.OpenOrCreate, FileAccess.Write ) )
+                using( var fStream = new FileStream( _tempFilePath, FileMode.Append, FileAccess.Write ) )
                 {
                     using( var mStream = new MemoryStream() )
                     {
@@ -296,6 +296,11 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                     await Core.Instance.SendNotificationAsync( "UploadCompleted", Encoding.UTF8.GetBytes( _localFilePath ) );
 
                     SendResultToClient( true );
+                }
+                else
+                {
+                    File.Delete( _tempFilePath );
+                    throw new InvalidDataException( $"Checksum [{checksum}] of [{_tempFilePath}] does not match [{_checksum}]." );
                 }
 
             }

@@ -146,7 +146,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
             do
             {
                 CancellationTokenSource attemptCancelSource = new CancellationTokenSource();
-                cancelToken.Register(() =>
+                CancellationTokenRegistration cancelRegistration = cancelToken.Register(() =>
                 {
                     attemptCancelSource?.Cancel();
                 });
@@ -260,7 +260,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                         return (int)EX_FTMGR_RESULT.CANCELLED;
                     }
                 }
-                catch (AccessViolationException vae)
+                catch (Exception vae) when (vae is AccessViolationException || vae is UnauthorizedAccessException)
                 {
                     task.Progressinfo.state = States.Error;
                     task.Progress?.Report(task.Progressinfo);
@@ -285,6 +285,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 {
                     try
                     {
+                        cancelRegistration.Dispose();
                         attemptCancelSource?.Cancel();
                         attemptCancelSource?.Dispose();
                         if (networkChangedHandler != null)
@@ -319,7 +320,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
             do
             {
                 CancellationTokenSource attemptCancelSource = new CancellationTokenSource();
-                cancelToken.Register(() =>
+                CancellationTokenRegistration cancelRegistration = cancelToken.Register(() =>
                 {
                     attemptCancelSource?.Cancel();
                 });
@@ -404,7 +405,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                         break;
                     }
                 }
-                catch (AccessViolationException vae)
+                catch (Exception vae) when (vae is AccessViolationException || vae is UnauthorizedAccessException)
                 {
                     task.Progressinfo.state = States.Error;
                     task.Progress?.Report(task.Progressinfo);
@@ -429,6 +430,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 {
                     try
                     {
+                        cancelRegistration.Dispose();
                         attemptCancelSource?.Cancel();
                         attemptCancelSource?.Dispose();
                         if (networkChangedHandler != null)
