@@ -177,6 +177,17 @@ namespace TelsaNo.Tests
         }
 
         [Fact]
+        public async Task SetupWithAnUnparsableClientAddressAnswersTheReceiversFailure()
+        {
+            var response = ZAJsonSerializer.DeserializeJSonbin<SignalingResponse>(await Signal(new SignalingRequest
+            {
+                RequestCmd = SignalingReqCmd.SETUP, RequestID = "bad-ip-client", RecordID = "r1", PublicIP = "not-an-ip", PublicPort = "1", LocalIP = "", LocalPort = ""
+            }));
+            Assert.False(response.Result);
+            Assert.Contains("FormatException", response.ExceptionReason);
+        }
+
+        [Fact]
         public async Task P2pDownloadSendsTheFileBytes()
         {
             var channel = await Channel();

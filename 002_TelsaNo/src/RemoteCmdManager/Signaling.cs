@@ -282,7 +282,7 @@ namespace BRIVERIA.Galteno.Signaling
             lock (_closeLock)
             {
                 LogDebug($"[Close] member ({memberName}) calls this function");
-                _signalingCTS.Cancel();
+                _signalingCTS?.Cancel();
 
                 if (_punchTimer != null)
                 {
@@ -1058,7 +1058,7 @@ namespace BRIVERIA.Galteno.Signaling
         ~SignalingReceiver()
         {
             Close();
-            _signalingCTS.Dispose();
+            _signalingCTS?.Dispose();
         }
     }
 }
