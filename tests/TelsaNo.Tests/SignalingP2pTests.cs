@@ -188,6 +188,33 @@ namespace TelsaNo.Tests
         }
 
         [Fact]
+        public async Task ReceiverCreatedAgainAfterCloseConnectsTheNextSender()
+        {
+            var receiver = new SignalingReceiver();
+            for (int i = 0; i < 2; i++)
+            {
+                var sender = new SignalingSender();
+                Assert.True(await sender.Create("127.0.0.1", "3478", "again-client", new ReasonCollection()));
+                Assert.True(await receiver.Create("127.0.0.1", "3478", new SignalingRequest
+                {
+                    RequestID = "again-client", PublicIP = "127.0.0.1", PublicPort = sender.PublicEndPoint.Port.ToString(), LocalIP = "", LocalPort = ""
+                }, "again-server", new ReasonCollection()));
+                Assert.True(receiver.Start());
+                var response = new SignalingResponse
+                {
+                    PublicIP = "127.0.0.1", PublicPort = receiver.PublicEndPoint.Port.ToString(), LocalIP = "", LocalPort = "", LinkName = receiver.ID,
+                    Token = BRIVERIA.Galteno.Signaling.Security.SignalingSecurity.ConvertToUNSecureString(receiver.Token),
+                    SecretKey = BRIVERIA.Galteno.Signaling.Security.SignalingSecurity.ConvertToUNSecureString(receiver.SecretKey)
+                };
+                Assert.True(await Task.Run(() => sender.Start(response, new ReasonCollection())));
+                for (int j = 0; j < 50 && !receiver.IsConnected; j++) await Task.Delay(100);
+                Assert.True(receiver.IsConnected);
+                sender.Close();
+                receiver.Close();
+            }
+        }
+
+        [Fact]
         public async Task P2pDownloadSendsTheFileBytes()
         {
             var channel = await Channel();

@@ -150,6 +150,9 @@ namespace BRIVERIA.Galteno.Signaling
                 _clientEndPoint = (signalingRequest.PublicIP != string.Empty) ? new IPEndPoint(IPAddress.Parse(signalingRequest.PublicIP), Convert.ToInt32(signalingRequest.PublicPort)) : null;
                 _clientLocalEndPoint = (signalingRequest.LocalIP != string.Empty) ? new IPEndPoint(IPAddress.Parse(signalingRequest.LocalIP), Convert.ToInt32(signalingRequest.LocalPort)) : null;
                 _stunEndPoint = new IPEndPoint(IPAddress.Parse(stunServerHost), Convert.ToInt32(stunServerPort));
+                _publicEndPoint = null;
+                _clientNewEndPoint = null;
+                _udtListenSocket = null;
 
                 _signalingCTS = new CancellationTokenSource();
 
@@ -848,6 +851,7 @@ namespace BRIVERIA.Galteno.Signaling
 
                 _udtListenSocket.Close();
                 _udtListenSocket.Dispose();
+                _udtListenSocket = null;
 
                 // Confirm connect must be true
                 if (useLocal)
