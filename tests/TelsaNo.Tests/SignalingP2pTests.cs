@@ -188,6 +188,18 @@ namespace TelsaNo.Tests
         }
 
         [Fact]
+        public async Task SenderCreatedAgainAfterCloseAdvertisesItsNewSocket()
+        {
+            var sender = new SignalingSender();
+            Assert.True(await sender.Create("127.0.0.1", "3478", "again-client", new ReasonCollection()));
+            var first = sender.PublicEndPoint;
+            sender.Close();
+            Assert.True(await sender.Create("127.0.0.1", "3478", "again-client", new ReasonCollection()));
+            Assert.NotEqual(first, sender.PublicEndPoint);
+            sender.Close();
+        }
+
+        [Fact]
         public async Task ReceiverCreatedAgainAfterCloseConnectsTheNextSender()
         {
             var receiver = new SignalingReceiver();

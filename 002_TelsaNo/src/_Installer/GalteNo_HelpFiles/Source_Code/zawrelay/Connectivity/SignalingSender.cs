@@ -154,6 +154,7 @@ namespace BRIVERIA.Galteno.Signaling
             {
                 _id = id;
                 _stunEndPoint = new IPEndPoint(IPAddress.Parse(stunServerHost), Convert.ToInt32(stunServerPort));
+                _publicEndPoint = null;
                 _signalingCTS = new CancellationTokenSource();
 
                 _socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
@@ -221,6 +222,7 @@ namespace BRIVERIA.Galteno.Signaling
             _serverId = response.LinkName;
             _serverEndPoint = !string.IsNullOrEmpty(response.PublicIP) ? new IPEndPoint(IPAddress.Parse(response.PublicIP), Convert.ToInt32(response.PublicPort)) : null;
             _serverLocalEndPoint = !string.IsNullOrEmpty(response.LocalIP) ? new IPEndPoint(IPAddress.Parse(response.LocalIP), Convert.ToInt32(response.LocalPort)) : null;
+            _serverNewEndPoint = null;
             _secureData = new SignalingSecureData(SignalingSecurity.ConvertToSecureString(response.Token), SignalingSecurity.ConvertToSecureString(response.SecretKey));
             _status = SenderStatus.Start;
 
