@@ -150,9 +150,12 @@ namespace TelsaNo.Tests
             Assert.Equal(0, await Core.Instance.WOWVerify(link, record("other", 0)));
             Assert.Equal(0, await Core.Instance.WOWVerify("never-woken", record(group, 0)));
             Assert.Equal(0, await Core.Instance.WOWVerify(record(group, 5)));
+            Assert.Equal(0, await Core.Instance.WOWVerify(record(group, 24 * 60)));
 
             string events = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Packages", "B9ECED6F.ASUSPCAssistant_qmba6cd70vzyy", "LocalState", "wow_event.json");
             Directory.CreateDirectory(Path.GetDirectoryName(events));
+            File.WriteAllLines(events, new[] { record(group, 24 * 60) });
+            Assert.Equal(0, await Core.Instance.WOWVerify());
             File.WriteAllLines(events, new[] { record(group, 0) });
             Assert.Equal(1, await Core.Instance.WOWVerify());
             Assert.False(File.Exists(events));

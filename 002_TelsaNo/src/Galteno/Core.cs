@@ -471,7 +471,7 @@ namespace BRIVERIA.Galteno
                             string is_modern_standby = ((JValue)ar.Property("is_modern_standby").Value).ToString();
 
                             DateTime time = Convert.ToDateTime(wnstimestamp);
-                            if ((DateTime.UtcNow.TimeOfDay.TotalSeconds - time.TimeOfDay.TotalSeconds) < 60)
+                            if ((DateTime.UtcNow - time).TotalSeconds < 60)
                             {
                                 rec_list.Add(record);
                             }
@@ -541,7 +541,7 @@ namespace BRIVERIA.Galteno
                                 DateTime utcnow = DateTime.UtcNow;
                                 if (sent_toast == "1")
                                 {
-                                    if ((utcnow.TimeOfDay.TotalSeconds - wns_time.TimeOfDay.TotalSeconds) < 60)
+                                    if ((utcnow - wns_time).TotalSeconds < 60)
                                     {
                                         rec_list.Add(rec);
                                     }
