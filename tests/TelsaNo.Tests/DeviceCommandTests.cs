@@ -161,6 +161,12 @@ namespace TelsaNo.Tests
             Assert.False(File.Exists(events));
         }
 
+        [Fact]
+        public void PingHostTriesTheNextHostWhenTheFirstDoesNotResolve()
+        {
+            Assert.True(NetworkEventManger.PingHost(new System.Collections.Generic.List<string> { "no-such-host.invalid", "127.0.0.1" }));
+        }
+
         // the device's own NIC class entry: a Realtek Ethernet card (VEN_10EC, IfType 6) whose RtHwCapability has the wake bit
         [Fact]
         public async Task WowConfigAndWowDisableConfigureTheRealtekEthernetCardThroughTheAgentService()

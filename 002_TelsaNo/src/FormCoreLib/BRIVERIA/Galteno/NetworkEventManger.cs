@@ -276,14 +276,17 @@ namespace BRIVERIA.Galteno
                 pinger = new Ping();
                 foreach (var nameOrAddress in nameOrAddressList)
                 {
-                    pinged = pinger.Send(nameOrAddress).Status == IPStatus.Success;
+                    try
+                    {
+                        pinged = pinger.Send(nameOrAddress).Status == IPStatus.Success;
+                    }
+                    catch (Exception e) when (e is PingException || e is System.Net.Sockets.SocketException)
+                    {
+                        LogDebugStatic(e, "NetworkEventManger", "[PingHost]");
+                    }
                     if (pinged)
                         break;
                 }
-            }
-            catch (PingException e)
-            {
-                LogDebugStatic(e, "NetworkEventManger", "[PingHost]");
             }
             finally
             {
