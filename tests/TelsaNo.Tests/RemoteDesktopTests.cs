@@ -226,6 +226,35 @@ namespace TelsaNo.Tests
         }
 
         [Fact]
+        public async Task StopTcpProxyDuringASessionFreesItsPort()
+        {
+            var rdp = StartRdpService();
+            try
+            {
+                Assert.True(RdpTcpProxyServer.Instance.Start(IPAddress.Loopback, 0, "client", 3389));
+                int port = RdpTcpProxyServer.Instance.ListeningPort;
+                using (var client = new TcpClient())
+                {
+                    client.Connect(IPAddress.Loopback, port);
+                    client.ReceiveTimeout = 10000;
+                    client.GetStream().Write(new byte[] { 1 }, 0, 1);
+                    Assert.Equal(1, client.GetStream().Read(new byte[1], 0, 1));
+
+                    await Send(RpcRequest.Pack(new StopTcpProxyRequest()));
+                    Assert.Equal(0, client.GetStream().Read(new byte[1], 0, 1));
+                }
+                await Task.Delay(500);
+
+                Assert.True(RdpTcpProxyServer.Instance.Start(IPAddress.Loopback, port, "client", 3389));
+            }
+            finally
+            {
+                RdpTcpProxyServer.Instance.ActiveClose();
+                rdp.Stop();
+            }
+        }
+
+        [Fact]
         public async Task StopOfATcpProxyThatIsNotRunningSucceeds()
         {
             var result = (StopTcpProxyResponse)await Send(RpcRequest.Pack(new StopTcpProxyRequest()));

@@ -183,8 +183,12 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
                     LogDebug($"[RdcAcceptHandlerTask] Start ActivityCheckerTask");
                     Task.Run(() => ActivityCheckerTask());
                     await ForwardProc();
-                    _rdcListener = new TcpListener(_listenAddr, _listenPort);
-                    _rdcListener.Start(1);
+                    lock (_cancelLock)
+                    {
+                        if (IsStopped) break;
+                        _rdcListener = new TcpListener(_listenAddr, _listenPort);
+                        _rdcListener.Start(1);
+                    }
                 }
             }
             catch (Exception e)
