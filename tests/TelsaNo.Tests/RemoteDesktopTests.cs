@@ -254,6 +254,32 @@ namespace TelsaNo.Tests
             }
         }
 
+        // The RDP service ends the session: the proxy ends the client's connection too.
+        [Fact]
+        public void TcpProxyClosesTheClientWhenTheRdpServiceCloses()
+        {
+            var rdp = new TcpListener(IPAddress.Loopback, 3389);
+            rdp.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            rdp.Start();
+            try
+            {
+                Assert.True(RdpTcpProxyServer.Instance.Start(IPAddress.Loopback, 0, "client", 3389));
+                using (var client = new TcpClient())
+                {
+                    client.Connect(IPAddress.Loopback, RdpTcpProxyServer.Instance.ListeningPort);
+                    rdp.AcceptTcpClient().Close();
+                    client.ReceiveTimeout = 10000;
+
+                    Assert.Equal(0, client.GetStream().Read(new byte[1], 0, 1));
+                }
+            }
+            finally
+            {
+                RdpTcpProxyServer.Instance.ActiveClose();
+                rdp.Stop();
+            }
+        }
+
         [Fact]
         public async Task StopOfATcpProxyThatIsNotRunningSucceeds()
         {

@@ -252,7 +252,9 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
                                 _trafficUsage?.IncreaseTotalByteIn(count);
                                 _activityCheckEvent?.Set();
                             }
+                            else break;
                         }
+                        forwardCancelEvent?.Set();
                     }
                     catch (Exception e)
                     {
