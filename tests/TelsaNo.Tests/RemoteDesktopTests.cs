@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -183,11 +185,88 @@ namespace TelsaNo.Tests
             var closing = await Core.Instance.CreateRdpRelayConnector(ticket, null, 1);
             var other = await Core.Instance.CreateRdpRelayConnector(await Core.Instance.GetWebSocketTicket(), ticket.Ticket, 0);
             var closed = new TaskCompletionSource<bool>();
-            other.AddMessageHandler((s, e) => closed.TrySetResult(e.Data.Type == System.Net.WebSockets.WebSocketMessageType.Close));
+            other.AddMessageHandler((s, e) => closed.TrySetResult(e.Data.Type == WebSocketMessageType.Close));
 
             closing.Close();
 
             Assert.True(closed.Task.Wait(10000) && closed.Task.Result);
+        }
+
+        // Core's relay connector, the channel of the WebSocket RDP proxies, paired with a peer's; what the peer receives: texts, "binary" for a binary message
+        async Task<WebSocketRelayConnector> PairWithCoreRelayConnector(string cusid, BlockingCollection<string> received)
+        {
+            await _relay.Login(cusid);
+            var ticket = await Core.Instance.GetWebSocketTicket();
+            Assert.True(await Core.Instance.WsRelayConnector.CreateRdpRelayConnectionAsync(_relay.Url, cusid, ticket.Ticket, ticket.Code, "", 0));
+            var peer = await Core.Instance.CreateRdpRelayConnector(await Core.Instance.GetWebSocketTicket(), ticket.Ticket, 1);
+            peer.AddMessageHandler((s, e) => received.Add(e.Data.Type == WebSocketMessageType.Text ? e.Data.Text : "binary"));
+            return peer;
+        }
+
+        // A Reconnect restarts the proxy and is not sent back; its local RDP client's leaving asks for one.
+        [Fact]
+        public async Task WebSocketRdpProxyRestartsOnReconnectAndAsksForOneWhenItsClientLeaves()
+        {
+            var received = new BlockingCollection<string>();
+            var peer = await PairWithCoreRelayConnector("cus-wsproxy", received);
+            try
+            {
+                WebSocketRdpProxy.Instance.Start();
+                await peer.SendAsync(Encoding.UTF8.GetBytes("Reconnect"), WebSocketMessageType.Text, true);
+                await Task.Delay(500);
+                using (var client = new TcpClient("127.0.0.1", 3390))
+                {
+                    client.GetStream().Write(new byte[1], 0, 1);
+                    Assert.True(received.TryTake(out string first, 10000));
+                    Assert.Equal("binary", first);
+                }
+
+                Assert.True(received.TryTake(out string second, 10000));
+                Assert.Equal("Reconnect", second);
+            }
+            finally
+            {
+                Core.Instance.WsRelayConnector.Close();
+                WebSocketRdpProxy.Instance.Stop();
+                WebSocketRdpServerForwarder.Instance.Stop();
+                peer.Close();
+            }
+        }
+
+        // A Reconnect reconnects the forwarder to the RDP service and is not sent back; the service's leaving asks for one.
+        [Fact]
+        public async Task WebSocketRdpServerForwarderReconnectsOnReconnectAndAsksForOneWhenTheServiceLeaves()
+        {
+            var rdp = new TcpListener(IPAddress.Loopback, 3389);
+            rdp.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            rdp.Start();
+            var received = new BlockingCollection<string>();
+            var peer = await PairWithCoreRelayConnector("cus-wsforwarder", received);
+            try
+            {
+                WebSocketRdpServerForwarder.Instance.ConnectAsync();
+                using (rdp.AcceptTcpClient())
+                {
+                    await peer.SendAsync(Encoding.UTF8.GetBytes("Reconnect"), WebSocketMessageType.Text, true);
+                    using (var service = rdp.AcceptTcpClient())
+                    {
+                        service.GetStream().Write(new byte[1], 0, 1);
+                        Assert.True(received.TryTake(out string first, 10000));
+                        Assert.Equal("binary", first);
+                    }
+                }
+
+                Assert.True(received.TryTake(out string second, 10000));
+                Assert.Equal("Reconnect", second);
+            }
+            finally
+            {
+                Core.Instance.WsRelayConnector.Close();
+                WebSocketRdpProxy.Instance.Stop();
+                WebSocketRdpServerForwarder.Instance.Stop();
+                peer.Close();
+                rdp.Stop();
+            }
         }
 
         [Fact]

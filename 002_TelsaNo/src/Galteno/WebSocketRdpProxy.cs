@@ -61,6 +61,7 @@ namespace BRIVERIA.Galteno {
 				Core.Instance.WsRelayConnector.RemoveMessageHandler(OnWebSocketMessage);
 				Core.Instance.WsRelayConnector.AddMessageHandler(OnWebSocketMessage);
 
+				CancellationToken token = _rdp_proxy_local_listen_task_cts.Token;
 				_rdp_proxy_local_listen_task = Task.Run(async delegate () {
 					try {
 						byte[] buffer = new byte[8192];
@@ -68,13 +69,14 @@ namespace BRIVERIA.Galteno {
 						while(_rdp_client != null && _rdp_client.Connected) {
 							int bytesRead = await _rdp_client.GetStream().ReadAsync(buffer, 0, buffer.Length, _rdp_proxy_local_listen_task_cts.Token);
 							if(bytesRead == 0)
-								continue;
+								throw new System.IO.EndOfStreamException();
 							await Core.Instance.WsRelayConnector.SendAsync(buffer.Take(bytesRead).ToArray(), WebSocketMessageType.Binary, true);
 						}
 					}
 					catch(Exception e) {
 						LogDebug(string.Format("rdp_proxy_local_listen_task: _session_id={0}, ex={1}", _session_id, e.Message));
-						await Core.Instance.WsRelayConnector.SendAsync(Encoding.UTF8.GetBytes("Reconnect"), WebSocketMessageType.Text, true);
+						if(!token.IsCancellationRequested)
+							await Core.Instance.WsRelayConnector.SendAsync(Encoding.UTF8.GetBytes("Reconnect"), WebSocketMessageType.Text, true);
 					}
 				}, _rdp_proxy_local_listen_task_cts.Token);
 			}

@@ -58,6 +58,7 @@ namespace BRIVERIA.Galteno {
 				Core.Instance.WsRelayConnector.RemoveMessageHandler(OnWebSocketMessageForward);
 				Core.Instance.WsRelayConnector.AddMessageHandler(OnWebSocketMessageForward);
 
+				CancellationToken token = _rdp_proxy_client_task_cts.Token;
 				await _rdp_proxy_client.ConnectAsync(IPAddress.Loopback, 3389);
 
 				_rdp_proxy_client_task = Task.Run(async delegate () {
@@ -66,13 +67,14 @@ namespace BRIVERIA.Galteno {
 						while(_rdp_proxy_client != null && _rdp_proxy_client.Connected) {
 							int bytesRead = await _rdp_proxy_client.GetStream().ReadAsync(buffer, 0, buffer.Length, _rdp_proxy_client_task_cts.Token);
 							if(bytesRead == 0)
-								continue;
+								throw new System.IO.EndOfStreamException();
 							await Core.Instance.WsRelayConnector.SendAsync(buffer.Take(bytesRead).ToArray(), WebSocketMessageType.Binary, true);
 						}
 					}
 					catch(Exception e) {
 						LogDebug(string.Format("rdp_proxy_client_task: session_id={0}, ex={1}", _session_id, e.Message));
-						await Core.Instance.WsRelayConnector.SendAsync(Encoding.UTF8.GetBytes("Reconnect"), WebSocketMessageType.Text, true);
+						if(!token.IsCancellationRequested)
+							await Core.Instance.WsRelayConnector.SendAsync(Encoding.UTF8.GetBytes("Reconnect"), WebSocketMessageType.Text, true);
 					}
 				}, _rdp_proxy_client_task_cts.Token);
 			}
