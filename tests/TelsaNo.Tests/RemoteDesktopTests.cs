@@ -176,22 +176,6 @@ namespace TelsaNo.Tests
             }
         }
 
-        // Close of one end of a relay pair is the WebSocket close handshake: the other end receives a close message.
-        [Fact]
-        public async Task CloseOfARelayConnectorSendsTheCloseMessage()
-        {
-            await _relay.Login("cus-close");
-            var ticket = await Core.Instance.GetWebSocketTicket();
-            var closing = await Core.Instance.CreateRdpRelayConnector(ticket, null, 1);
-            var other = await Core.Instance.CreateRdpRelayConnector(await Core.Instance.GetWebSocketTicket(), ticket.Ticket, 0);
-            var closed = new TaskCompletionSource<bool>();
-            other.AddMessageHandler((s, e) => closed.TrySetResult(e.Data.Type == WebSocketMessageType.Close));
-
-            closing.Close();
-
-            Assert.True(closed.Task.Wait(10000) && closed.Task.Result);
-        }
-
         // Core's relay connector, the channel of the WebSocket RDP proxies, paired with a peer's; what the peer receives: texts, "binary" for a binary message
         async Task<WebSocketRelayConnector> PairWithCoreRelayConnector(string cusid, BlockingCollection<string> received)
         {

@@ -246,6 +246,8 @@ namespace BRIVERIA.Galteno {
 
 			bool acuiredSendSem = false;
 			try {
+				_cancelTokenSrc.Cancel();
+
 				await _sendSem.WaitAsync();
 				acuiredSendSem = true;
 
@@ -255,10 +257,8 @@ namespace BRIVERIA.Galteno {
 				}
 				else {
 					if(_client.State == WebSocketState.Open)
-						_client.CloseOutputAsync(closeStatus, closeDescription, CancellationToken.None).GetAwaiter().GetResult();
+						_client.CloseAsync(closeStatus, closeDescription, CancellationToken.None).GetAwaiter().GetResult();
 				}
-
-				_cancelTokenSrc.Cancel();
 			}
 			catch(Exception e) {
 				if(e is WebSocketException) {
