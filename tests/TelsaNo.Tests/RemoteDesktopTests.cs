@@ -187,6 +187,22 @@ namespace TelsaNo.Tests
             return peer;
         }
 
+        // the peer's next message, within 10 s
+        static string Next(BlockingCollection<string> received)
+        {
+            Assert.True(received.TryTake(out string next, 10000));
+            return next;
+        }
+
+        // both WebSocket RDP proxies stopped, Core's relay connector and the peer's closed
+        static void StopWebSocketRdp(WebSocketRelayConnector peer)
+        {
+            Core.Instance.WsRelayConnector.Close();
+            WebSocketRdpProxy.Instance.Stop();
+            WebSocketRdpServerForwarder.Instance.Stop();
+            peer.Close();
+        }
+
         // A Reconnect restarts the proxy and is not sent back; its local RDP client's leaving asks for one.
         [Fact]
         public async Task WebSocketRdpProxyRestartsOnReconnectAndAsksForOneWhenItsClientLeaves()
@@ -201,19 +217,14 @@ namespace TelsaNo.Tests
                 using (var client = new TcpClient("127.0.0.1", 3390))
                 {
                     client.GetStream().Write(new byte[1], 0, 1);
-                    Assert.True(received.TryTake(out string first, 10000));
-                    Assert.Equal("binary", first);
+                    Assert.Equal("binary", Next(received));
                 }
 
-                Assert.True(received.TryTake(out string second, 10000));
-                Assert.Equal("Reconnect", second);
+                Assert.Equal("Reconnect", Next(received));
             }
             finally
             {
-                Core.Instance.WsRelayConnector.Close();
-                WebSocketRdpProxy.Instance.Stop();
-                WebSocketRdpServerForwarder.Instance.Stop();
-                peer.Close();
+                StopWebSocketRdp(peer);
             }
         }
 
@@ -235,20 +246,15 @@ namespace TelsaNo.Tests
                     using (var service = rdp.AcceptTcpClient())
                     {
                         service.GetStream().Write(new byte[1], 0, 1);
-                        Assert.True(received.TryTake(out string first, 10000));
-                        Assert.Equal("binary", first);
+                        Assert.Equal("binary", Next(received));
                     }
                 }
 
-                Assert.True(received.TryTake(out string second, 10000));
-                Assert.Equal("Reconnect", second);
+                Assert.Equal("Reconnect", Next(received));
             }
             finally
             {
-                Core.Instance.WsRelayConnector.Close();
-                WebSocketRdpProxy.Instance.Stop();
-                WebSocketRdpServerForwarder.Instance.Stop();
-                peer.Close();
+                StopWebSocketRdp(peer);
                 rdp.Stop();
             }
         }
