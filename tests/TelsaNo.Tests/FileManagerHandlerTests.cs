@@ -41,15 +41,7 @@ namespace TelsaNo.Tests
             File.WriteAllText(Path.Combine(dir, "a.txt"), "abc");
             RuleManager.Instance.AddOrUpdateFMRuleByCusid(dir, (int)FileManagerRights.Navigate, true, "cus1");
 
-            var handler = (IOnPremiseInProcHandler)Activator.CreateInstance(
-                Assembly.Load("TelsaNo").GetType("BRIVERIA.Galteno.FileManager.InProcService.FileManagerHandler", true));
-            var request = new Request
-            {
-                Url = "FileManager",
-                Stream = new MemoryStream(RpcRequest.Pack(new NavigateRequest { DirectoryPath = dir, Order = OrderType.AscByName }, "cus1", "dev1"))
-            };
-            var response = new Response();
-            await handler.ProcessRequest(request, response, CancellationToken.None, new OnPremiseTargetRequestContext());
+            var response = await Handle(RpcRequest.Pack(new NavigateRequest { DirectoryPath = dir, Order = OrderType.AscByName }, "cus1", "dev1"));
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             var result = (NavigateResult)RpcResponse.Unpack(((MemoryStream)response.Stream).ToArray()).Content;
