@@ -99,7 +99,7 @@ namespace ProArtUpdateToast
 
                 int package_count = packages.Count();
 
-                Log(classname, string.Format("UWP package count: {0}", package_count), 101);
+                Log(classname, string.Format("UWP package count: {0}", package_count));
 
                 if(package_count == 0)
                 {
@@ -117,9 +117,9 @@ namespace ProArtUpdateToast
 
                 if(proart_uwp_package != null)
                 {
-                    Log(classname, "UWP Name: " + proart_uwp_package.Id.Name, 112);
-                    Log(classname, "UWP FamilyName: " + proart_uwp_package.Id.FamilyName, 113);
-                    Log(classname, "UWP Version: " + string.Format("{0}.", proart_uwp_package.Id.Version.Major) + string.Format("{0}.", proart_uwp_package.Id.Version.Minor) + string.Format("{0}.", proart_uwp_package.Id.Version.Build) + string.Format("{0}", proart_uwp_package.Id.Version.Revision), 114);
+                    Log(classname, "UWP Name: " + proart_uwp_package.Id.Name);
+                    Log(classname, "UWP FamilyName: " + proart_uwp_package.Id.FamilyName);
+                    Log(classname, "UWP Version: " + string.Format("{0}.", proart_uwp_package.Id.Version.Major) + string.Format("{0}.", proart_uwp_package.Id.Version.Minor) + string.Format("{0}.", proart_uwp_package.Id.Version.Build) + string.Format("{0}", proart_uwp_package.Id.Version.Revision));
 
                     uwp_version = string.Format("{0}.", proart_uwp_package.Id.Version.Major) + string.Format("{0}.", proart_uwp_package.Id.Version.Minor) + string.Format("{0}.", proart_uwp_package.Id.Version.Build) + string.Format("{0}", proart_uwp_package.Id.Version.Revision);
 
@@ -128,13 +128,13 @@ namespace ProArtUpdateToast
                 else
                 {
                     uwp_version = "";
-                    Log(classname, "Can't find ProArt UWP package.", 132);
+                    Log(classname, "Can't find ProArt UWP package.");
                 }
             }
             catch (Exception e)
             {
                 uwp_version = "";
-                Log(classname, "Exception: " + e.Message, 138);
+                Log(classname, "Exception: " + e.Message);
             }
 
             return ret;
@@ -168,7 +168,7 @@ namespace ProArtUpdateToast
                     args = "";
                 }
 
-                Log(classname, "args=" + args, 163);
+                Log(classname, "args=" + args);
 
                 Process p = new Process();
 
@@ -182,14 +182,14 @@ namespace ProArtUpdateToast
             }
             catch (Exception e)
             {
-                Log(classname, "Exception: " + e.Message, 175);
+                Log(classname, "Exception: " + e.Message);
             }
         }
         static int Main(string[] args)
         {
             int return_code = 0;
 
-            Log(classname, "Start ProArtUpdate Toast program", 182);
+            Log(classname, "Start ProArtUpdate Toast program");
 
             CultureInfo ci = System.Threading.Thread.CurrentThread.CurrentUICulture = System.Globalization.CultureInfo.InvariantCulture;
             System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = ci;
@@ -199,7 +199,7 @@ namespace ProArtUpdateToast
 
                 if (args.Length >= 1)
                 {
-                    Log(classname, "args[0]=" + args[0], 192);
+                    Log(classname, "args[0]=" + args[0]);
 
                     find_uwp = FindProArtUWPPackages();
 
@@ -218,7 +218,7 @@ namespace ProArtUpdateToast
                         }
                         catch(Exception e)
                         {
-                            Log(classname, "Exception: " + e.Message, 209);
+                            Log(classname, "Exception: " + e.Message);
                         }
 
                         return return_code;
@@ -240,19 +240,19 @@ namespace ProArtUpdateToast
                                     {
                                         return_code = 1;
 
-                                        Log(classname, string.Format("GetUWPInstallState: {0}", return_code), 229);
+                                        Log(classname, string.Format("GetUWPInstallState: {0}", return_code));
                                     }
                                 }
                                 else
                                 {
-                                    Log(classname, "Send notification to UWP version: " + uwp_version, 234);
+                                    Log(classname, "Send notification to UWP version: " + uwp_version);
 
                                     SendNotification(args);
                                 }
                             }
                             else
                             {
-                                Log(classname, "Can't support UWP version: " + uwp_version, 239);
+                                Log(classname, "Can't support UWP version: " + uwp_version);
                             }
                         }
 
@@ -262,12 +262,12 @@ namespace ProArtUpdateToast
             }
             catch (Exception e)
             {
-                Log(classname, "Exception: " + e.Message, 245);
+                Log(classname, "Exception: " + e.Message);
                 return_code = e.HResult;
             }
             finally
             {
-                Log(classname, "Exit ProArtUpdate Toast program [return_code=0x" + return_code.ToString("X8") + "]", 250);
+                Log(classname, "Exit ProArtUpdate Toast program [return_code=0x" + return_code.ToString("X8") + "]");
             }
 
             return return_code;
