@@ -174,7 +174,7 @@ namespace ProArtUpdateToast
 
                 ProcessStartInfo pinfo = new ProcessStartInfo();
                 pinfo.UseShellExecute = true;
-                pinfo.FileName = pinfo.FileName = "shell:appsFolder\\" + "B9ECED6F.ProArtCreatorCenter_qmba6cd70vzyy!" + "ProArtCreatorCenter";
+                pinfo.FileName = "shell:appsFolder\\" + "B9ECED6F.ProArtCreatorCenter_qmba6cd70vzyy!" + "ProArtCreatorCenter";
                 pinfo.Arguments = args;
                 p.StartInfo = pinfo;
                 p.Start();
