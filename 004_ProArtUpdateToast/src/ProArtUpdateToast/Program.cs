@@ -39,7 +39,7 @@ namespace ProArtUpdateToast
         public static int CompareVersion(string current_version, string target_version)
         {
             int ret = 0;
-            char[] delimeter = new char[] { '.' };
+            char[] delimiter = new char[] { '.' };
 
             if (current_version.StartsWith("V") || current_version.StartsWith("v"))
             {
@@ -51,8 +51,8 @@ namespace ProArtUpdateToast
                 target_version = target_version.Substring(1);
             }
 
-            string[] current_version_split = current_version.Split(delimeter);
-            string[] target_version_split = target_version.Split(delimeter);
+            string[] current_version_split = current_version.Split(delimiter);
+            string[] target_version_split = target_version.Split(delimiter);
 
             int max_length = current_version_split.Length > target_version_split.Length ? current_version_split.Length : target_version_split.Length;
 
