@@ -97,7 +97,7 @@ namespace ObmeRix
 
         public static void SendMessageTimeoutWithStruct(string className, int functionId, string uuid, out IntPtr result)
         {
-            LogManager.Log($"SendMessageTimeoutWithStruct : className = {className}, functionId = {functionId}", "SendMessageTimeoutWithStruct", 65);
+            LogManager.Log($"SendMessageTimeoutWithStruct : className = {className}, functionId = {functionId}");
             IntPtr windowHandle = FindWindow(className, null);
             result = IntPtr.Zero;
 
@@ -125,7 +125,7 @@ namespace ObmeRix
         }
         public static void SendMessageTimeoutWithResult(string className, int functionId, string data, out IntPtr result, int id = 0)
         {
-            LogManager.Log($"SendMessageTimeoutWithResult : className = {className}, functionId = {functionId}, data = {data}, id = {id}", "SendMessageTimeoutWithResult", 95);
+            LogManager.Log($"SendMessageTimeoutWithResult : className = {className}, functionId = {functionId}, data = {data}, id = {id}");
             IntPtr windowHandle = FindWindow(className, null);
             result = IntPtr.Zero;
 
@@ -150,14 +150,14 @@ namespace ObmeRix
             {
                 StringBuilder temp = new StringBuilder(255);
                 GetPrivateProfileString(sectionName, keyName, "0", temp, 255, colorFilePath);
-                LogManager.Log($"[ReadColorIni] GetPrivateProfileString section = {sectionName}, key = {keyName}, value = {temp.ToString()}", "ReadColorIni", 120);
+                LogManager.Log($"[ReadColorIni] GetPrivateProfileString section = {sectionName}, key = {keyName}, value = {temp.ToString()}");
                 try
                 {
                     return (ulong)Convert.ToUInt64(temp.ToString(), 16);
                 }
                 catch (Exception ex)
                 {
-                    LogManager.Log(ex.Message, "ReadColorIni", 128);
+                    LogManager.Log(ex.Message);
                 }
 
             }
@@ -297,7 +297,7 @@ namespace ObmeRix
             }
             catch (System.Exception ex)
             {
-                LogManager.Log(ex.Message, "AddBitmapImageToResource", 232);
+                LogManager.Log(ex.Message);
             }
         }
         public static void AddColorToResource(string key, ulong color)

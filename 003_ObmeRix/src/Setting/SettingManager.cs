@@ -41,7 +41,7 @@ namespace ObmeRix.Setting
 
             IntPtr result = IntPtr.Zero;
             Utility.SendMessageTimeoutWithResult(Utility.AgentClassName, (int)Utility.AgentFunctionId.ApplySetting, macroKeyJson, out result);
-            LogManager.Log("Apply result:" + result.ToString(), "WriteSetting", 33);
+            LogManager.Log("Apply result:" + result.ToString());
             if (result != IntPtr.Zero)
                 return true;
             else
@@ -61,7 +61,7 @@ namespace ObmeRix.Setting
             }
             catch (Exception ex)
             {
-                LogManager.Log(ex.Message, "GetFunctionDataByTypeAndID", 52);
+                LogManager.Log(ex.Message);
             }
 
             return functionData;

@@ -15,7 +15,7 @@ namespace ObmeRix.Component.Common
         {
 
             InitializeComponent();
-            LogManager.Log("ReadConfig_Value", ".ctor", 17);
+            LogManager.Log("ReadConfig_Value");
             ReadConfig_Value();
         }
         private void PreferenceDialogWindow_Loaded(object sender, RoutedEventArgs e)
@@ -47,7 +47,7 @@ namespace ObmeRix.Component.Common
             }
             catch (Exception ex)
             {
-                LogManager.Log(ex.Message, "OnSaveBtnClick", 46);
+                LogManager.Log(ex.Message);
             }
 
             if (SettingManager.WriteSetting())
@@ -78,7 +78,7 @@ namespace ObmeRix.Component.Common
             }
             catch (Exception e)
             {
-                LogManager.Log(e.Message, "ReadConfig_Value", 73);
+                LogManager.Log(e.Message);
             }
 
         }
