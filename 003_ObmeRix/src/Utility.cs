@@ -117,7 +117,7 @@ namespace ObmeRix
                 IntPtr data = Marshal.AllocCoTaskMem(Marshal.SizeOf(sendData));
                 Marshal.StructureToPtr(sendData, data, false);
 
-                SendMessageTimeout(windowHandle, WM_COPYDATA, functionId, data, 0, 1000, out result);
+                SendMessageTimeout(windowHandle, WM_COPYDATA, functionId, data, SMTO_NORMAL, 1000, out result);
 
                 Marshal.FreeCoTaskMem(data);
                 Marshal.FreeCoTaskMem(sendptr);
@@ -137,7 +137,7 @@ namespace ObmeRix
                 sendData.lpData = Marshal.StringToCoTaskMemUni(data);
                 sendData.cbData = 2 * len + 1;
 
-                SendMessageTimeout(windowHandle, WM_COPYDATA, functionId, ref sendData, 0, 1000, out result);
+                SendMessageTimeout(windowHandle, WM_COPYDATA, functionId, ref sendData, SMTO_NORMAL, 1000, out result);
 
                 Marshal.FreeCoTaskMem(sendData.lpData);
             }

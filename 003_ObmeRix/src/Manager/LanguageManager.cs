@@ -252,11 +252,10 @@ namespace ObmeRix.Manager
         public static void NotifyControlPanelLanguageChange()
         {
             string langKey = GetCurrentCultureLanguageKey();
-            Utility.SendMessageTimeoutWithResult("CLASS_BRIVERIA_MACROKEY_MAIN",
-                16,
+            Utility.SendMessageTimeoutWithResult(Utility.ControlPanelClassName,
+                (int)Utility.AgentFunctionId.Language_change,
                 langKey,
-                out _,
-                0);
+                out _);
             LogManager.Log($"NotifyControlPanelLanguageChange:{langKey}");
         }
     }
