@@ -153,7 +153,7 @@ namespace ObmeRix
                 LogManager.Log($"[ReadColorIni] GetPrivateProfileString section = {sectionName}, key = {keyName}, value = {temp.ToString()}");
                 try
                 {
-                    return (ulong)Convert.ToUInt64(temp.ToString(), 16);
+                    return Convert.ToUInt64(temp.ToString(), 16);
                 }
                 catch (Exception ex)
                 {

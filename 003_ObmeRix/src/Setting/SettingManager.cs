@@ -283,7 +283,7 @@ namespace ObmeRix.Setting
         public element(MacrokeyComponentType component, string id, int x, int y, int width, int height)
         {
             this.id = id;
-            this.component = ((Enum)component).ToString("D");
+            this.component = component.ToString("D");
 
             this.rect = new string[] { x.ToString(), y.ToString(), width.ToString(), height.ToString() };
             this.type = "";
@@ -305,7 +305,7 @@ namespace ObmeRix.Setting
         public element(MacrokeyComponentType component, string id, string[] rect, ComboItemData data)
         {
             this.id = id;
-            this.component = ((Enum)component).ToString("D");
+            this.component = component.ToString("D");
 
             this.rect = rect;
             this.type = data.function_type;
