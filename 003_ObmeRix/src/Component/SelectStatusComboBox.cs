@@ -7,13 +7,11 @@ namespace ObmeRix.Component
     {
         public void ChangeToSelectedStatus()
         {
-            Style style = FindResource("StyleSelectedFunctionComboBox") as Style;
-            Style = style;
+            Style = FindResource("StyleSelectedFunctionComboBox") as Style;
         }
         public void ChangeToUnselectedStatus()
         {
-            Style style = FindResource("StyleFunctionComboBox") as Style;
-            Style = style;
+            Style = FindResource("StyleFunctionComboBox") as Style;
         }
     }
 }

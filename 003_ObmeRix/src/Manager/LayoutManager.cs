@@ -57,18 +57,16 @@ namespace ObmeRix.Manager
 
         public static void UpdateLayoutArray(int column, int row, int width, int height)
         {
-            var updateArray = layoutArray;
             for (int i = column; i < column + width; i++)
             {
                 for (int j = row; j < row + height; j++)
                 {
-                    if (!updateArray[i, j])
+                    if (!layoutArray[i, j])
                     {
-                        updateArray[i, j] = true;
+                        layoutArray[i, j] = true;
                     }
                 }
             }
-            layoutArray = updateArray;
         }
 
         public static bool CheckIfLayoutEmpty()
@@ -91,18 +89,16 @@ namespace ObmeRix.Manager
             if (x >= 0 && y >= 0 && width > 0 && height > 0 && (x + width) <= layoutArray.GetLength(0)
                  && (y + height) <= layoutArray.GetLength(1))
             {
-                var parsedArray = layoutArray;
                 for (int i = x; i < x + width; i++)
                 {
                     for (int j = y; j < y + height; j++)
                     {
-                        if (parsedArray[i, j])
+                        if (layoutArray[i, j])
                         {
                             return CheckLayoutValidResult.Overlap;
                         }
                     }
                 }
-                layoutArray = parsedArray;
                 return CheckLayoutValidResult.Valid;
             }
             return CheckLayoutValidResult.Outside;

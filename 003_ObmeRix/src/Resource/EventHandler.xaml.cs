@@ -27,8 +27,7 @@ namespace ObmeRix.Resource
             Border border = cbi.Template.FindName("ComboBoxBorder", cbi) as Border;
             border.Background = Application.Current.FindResource("ComboboxHoverBackgroundBrush") as SolidColorBrush;
 
-            ItemsControl items = ItemsControl.ItemsControlFromItemContainer(cbi);
-            ComboBox comboBox = items as ComboBox;
+            ComboBox comboBox = ItemsControl.ItemsControlFromItemContainer(cbi) as ComboBox;
 
             int ItemsCount = comboBox.Items.Count;
             for (int i = 0; i < ItemsCount; i++)

@@ -69,7 +69,7 @@ namespace ObmeRix.Setting
 
         public static string GetFunctionResourceKey(string function_type, string function_id)
         {
-            return string.Format("{0}_{1}_Name", function_type, function_id); ;
+            return string.Format("{0}_{1}_Name", function_type, function_id);
         }
 
         public static Function GetFunctionFromConfig(string extension_name, string id)
