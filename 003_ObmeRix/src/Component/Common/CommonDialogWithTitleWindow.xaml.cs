@@ -14,7 +14,7 @@ namespace ObmeRix.Component.Common
             InitializeComponent();
         }
 
-        private void CommonDialogWindow_Loaded(object sender, RoutedEventArgs e)
+        private void CommonDialogWithTitleWindow_Loaded(object sender, RoutedEventArgs e)
         {
             if (Application.Current.MainWindow.WindowState == WindowState.Maximized)
             {
