@@ -148,12 +148,12 @@ namespace ObmeRix
             string colorFilePath = GlobalVariable.appExeFolderPath + GlobalVariable.imgFolderPath + GlobalVariable.colorIniPath;
             if (File.Exists(colorFilePath))
             {
-                StringBuilder temp = new StringBuilder(255);
-                GetPrivateProfileString(sectionName, keyName, "0", temp, 255, colorFilePath);
-                LogManager.Log($"[ReadColorIni] GetPrivateProfileString section = {sectionName}, key = {keyName}, value = {temp.ToString()}");
+                StringBuilder value = new StringBuilder(255);
+                GetPrivateProfileString(sectionName, keyName, "0", value, 255, colorFilePath);
+                LogManager.Log($"[ReadColorIni] GetPrivateProfileString section = {sectionName}, key = {keyName}, value = {value.ToString()}");
                 try
                 {
-                    return Convert.ToUInt64(temp.ToString(), 16);
+                    return Convert.ToUInt64(value.ToString(), 16);
                 }
                 catch (Exception ex)
                 {
@@ -340,20 +340,20 @@ namespace ObmeRix
                                                                              endRed),
                                          1.0)
                     };
-            LinearGradientBrush temp = new LinearGradientBrush(gsc);
+            LinearGradientBrush brush = new LinearGradientBrush(gsc);
             if (vertical)
             {
-                temp.StartPoint = new System.Windows.Point(0.5, 0.0);
-                temp.EndPoint = new System.Windows.Point(0.5, 1.0);
+                brush.StartPoint = new System.Windows.Point(0.5, 0.0);
+                brush.EndPoint = new System.Windows.Point(0.5, 1.0);
             }
             if (!Application.Current.Resources.Contains(key))
-                Application.Current.Resources.Add(key, temp);
+                Application.Current.Resources.Add(key, brush);
         }
 
         public static bool IsDefaultApp(string pagename)
         {
-            string tempString = pagename.ToLower();
-            if (tempString == "photoshop" || tempString == "after effects" || tempString == "lightroom classic" || tempString == "premiere pro" || tempString == "illustrator" || tempString == "system")
+            string lowerPageName = pagename.ToLower();
+            if (lowerPageName == "photoshop" || lowerPageName == "after effects" || lowerPageName == "lightroom classic" || lowerPageName == "premiere pro" || lowerPageName == "illustrator" || lowerPageName == "system")
             {
                 return true;
             }

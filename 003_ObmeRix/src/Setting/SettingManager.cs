@@ -53,11 +53,11 @@ namespace ObmeRix.Setting
             FunctionData functionData = new FunctionData();
             try
             {
-                string refStr = string.Format("{0}_{1}_Name", function_type, function_id);
-                string refStr2 = string.Format("{0}_{1}_Icon", function_type, function_id);
+                string nameKey = string.Format("{0}_{1}_Name", function_type, function_id);
+                string iconKey = string.Format("{0}_{1}_Icon", function_type, function_id);
 
-                functionData.funcName = (string)Application.Current.FindResource(refStr);
-                functionData.image = (ImageSource)Application.Current.FindResource(refStr2);
+                functionData.funcName = (string)Application.Current.FindResource(nameKey);
+                functionData.image = (ImageSource)Application.Current.FindResource(iconKey);
             }
             catch (Exception ex)
             {
