@@ -207,7 +207,7 @@ namespace ObmeRix.Manager
         public static string GetCurrentCultureLanguageKey()
         {
             string langKey;
-            switch (currentCultureInfo.TwoLetterISOLanguageName.ToString()) {
+            switch (currentCultureInfo.TwoLetterISOLanguageName) {
                 case "zh":
                     if (currentCultureInfo.ToString() == "zh-CN" || currentCultureInfo.ToString() == "zh-SG") {
                         langKey = "zh-CN";
@@ -237,7 +237,7 @@ namespace ObmeRix.Manager
                     }
                     break;
                 default:
-                    langKey = currentCultureInfo.TwoLetterISOLanguageName.ToString();
+                    langKey = currentCultureInfo.TwoLetterISOLanguageName;
                     break;
             }
             return langKey;
