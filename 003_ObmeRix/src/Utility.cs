@@ -97,7 +97,7 @@ namespace ObmeRix
 
         public static void SendMessageTimeoutWithStruct(string className, int functionId, string uuid, out IntPtr result)
         {
-            LogManager.Log($"SendMessageTimeoutWithStruct : className = {className}, functionId = {functionId}", "SendMessageTimeoutWithStruct", 65);
+            LogManager.Log($"SendMessageTimeoutWithStruct : className = {className}, functionId = {functionId}");
             IntPtr windowHandle = FindWindow(className, null);
             result = IntPtr.Zero;
 
@@ -117,7 +117,7 @@ namespace ObmeRix
                 IntPtr data = Marshal.AllocCoTaskMem(Marshal.SizeOf(sendData));
                 Marshal.StructureToPtr(sendData, data, false);
 
-                SendMessageTimeout(windowHandle, WM_COPYDATA, functionId, data, 0, 1000, out result);
+                SendMessageTimeout(windowHandle, WM_COPYDATA, functionId, data, SMTO_NORMAL, 1000, out result);
 
                 Marshal.FreeCoTaskMem(data);
                 Marshal.FreeCoTaskMem(sendptr);
@@ -125,7 +125,7 @@ namespace ObmeRix
         }
         public static void SendMessageTimeoutWithResult(string className, int functionId, string data, out IntPtr result, int id = 0)
         {
-            LogManager.Log($"SendMessageTimeoutWithResult : className = {className}, functionId = {functionId}, data = {data}, id = {id}", "SendMessageTimeoutWithResult", 95);
+            LogManager.Log($"SendMessageTimeoutWithResult : className = {className}, functionId = {functionId}, data = {data}, id = {id}");
             IntPtr windowHandle = FindWindow(className, null);
             result = IntPtr.Zero;
 
@@ -137,7 +137,7 @@ namespace ObmeRix
                 sendData.lpData = Marshal.StringToCoTaskMemUni(data);
                 sendData.cbData = 2 * len + 1;
 
-                SendMessageTimeout(windowHandle, WM_COPYDATA, functionId, ref sendData, 0, 1000, out result);
+                SendMessageTimeout(windowHandle, WM_COPYDATA, functionId, ref sendData, SMTO_NORMAL, 1000, out result);
 
                 Marshal.FreeCoTaskMem(sendData.lpData);
             }
@@ -148,16 +148,16 @@ namespace ObmeRix
             string colorFilePath = GlobalVariable.appExeFolderPath + GlobalVariable.imgFolderPath + GlobalVariable.colorIniPath;
             if (File.Exists(colorFilePath))
             {
-                StringBuilder temp = new StringBuilder(255);
-                GetPrivateProfileString(sectionName, keyName, "0", temp, 255, colorFilePath);
-                LogManager.Log($"[ReadColorIni] GetPrivateProfileString section = {sectionName}, key = {keyName}, value = {temp.ToString()}", "ReadColorIni", 120);
+                StringBuilder value = new StringBuilder(255);
+                GetPrivateProfileString(sectionName, keyName, "0", value, 255, colorFilePath);
+                LogManager.Log($"[ReadColorIni] GetPrivateProfileString section = {sectionName}, key = {keyName}, value = {value.ToString()}");
                 try
                 {
-                    return (ulong)Convert.ToUInt64(temp.ToString(), 16);
+                    return Convert.ToUInt64(value.ToString(), 16);
                 }
                 catch (Exception ex)
                 {
-                    LogManager.Log(ex.Message, "ReadColorIni", 128);
+                    LogManager.Log(ex.Message);
                 }
 
             }
@@ -297,7 +297,7 @@ namespace ObmeRix
             }
             catch (System.Exception ex)
             {
-                LogManager.Log(ex.Message, "AddBitmapImageToResource", 232);
+                LogManager.Log(ex.Message);
             }
         }
         public static void AddColorToResource(string key, ulong color)
@@ -340,20 +340,20 @@ namespace ObmeRix
                                                                              endRed),
                                          1.0)
                     };
-            LinearGradientBrush temp = new LinearGradientBrush(gsc);
+            LinearGradientBrush brush = new LinearGradientBrush(gsc);
             if (vertical)
             {
-                temp.StartPoint = new System.Windows.Point(0.5, 0.0);
-                temp.EndPoint = new System.Windows.Point(0.5, 1.0);
+                brush.StartPoint = new System.Windows.Point(0.5, 0.0);
+                brush.EndPoint = new System.Windows.Point(0.5, 1.0);
             }
             if (!Application.Current.Resources.Contains(key))
-                Application.Current.Resources.Add(key, temp);
+                Application.Current.Resources.Add(key, brush);
         }
 
         public static bool IsDefaultApp(string pagename)
         {
-            string tempString = pagename.ToLower();
-            if (tempString == "photoshop" || tempString == "after effects" || tempString == "lightroom classic" || tempString == "premiere pro" || tempString == "illustrator" || tempString == "system")
+            string lowerPageName = pagename.ToLower();
+            if (lowerPageName == "photoshop" || lowerPageName == "after effects" || lowerPageName == "lightroom classic" || lowerPageName == "premiere pro" || lowerPageName == "illustrator" || lowerPageName == "system")
             {
                 return true;
             }

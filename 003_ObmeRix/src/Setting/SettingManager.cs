@@ -41,7 +41,7 @@ namespace ObmeRix.Setting
 
             IntPtr result = IntPtr.Zero;
             Utility.SendMessageTimeoutWithResult(Utility.AgentClassName, (int)Utility.AgentFunctionId.ApplySetting, macroKeyJson, out result);
-            LogManager.Log("Apply result:" + result.ToString(), "WriteSetting", 33);
+            LogManager.Log("Apply result:" + result.ToString());
             if (result != IntPtr.Zero)
                 return true;
             else
@@ -53,15 +53,15 @@ namespace ObmeRix.Setting
             FunctionData functionData = new FunctionData();
             try
             {
-                string refStr = string.Format("{0}_{1}_Name", function_type, function_id);
-                string refStr2 = string.Format("{0}_{1}_Icon", function_type, function_id);
+                string nameKey = string.Format("{0}_{1}_Name", function_type, function_id);
+                string iconKey = string.Format("{0}_{1}_Icon", function_type, function_id);
 
-                functionData.funcName = (string)Application.Current.FindResource(refStr);
-                functionData.image = (ImageSource)Application.Current.FindResource(refStr2);
+                functionData.funcName = (string)Application.Current.FindResource(nameKey);
+                functionData.image = (ImageSource)Application.Current.FindResource(iconKey);
             }
             catch (Exception ex)
             {
-                LogManager.Log(ex.Message, "GetFunctionDataByTypeAndID", 52);
+                LogManager.Log(ex.Message);
             }
 
             return functionData;
@@ -69,7 +69,7 @@ namespace ObmeRix.Setting
 
         public static string GetFunctionResourceKey(string function_type, string function_id)
         {
-            return string.Format("{0}_{1}_Name", function_type, function_id); ;
+            return string.Format("{0}_{1}_Name", function_type, function_id);
         }
 
         public static Function GetFunctionFromConfig(string extension_name, string id)
@@ -283,7 +283,7 @@ namespace ObmeRix.Setting
         public element(MacrokeyComponentType component, string id, int x, int y, int width, int height)
         {
             this.id = id;
-            this.component = ((Enum)component).ToString("D");
+            this.component = component.ToString("D");
 
             this.rect = new string[] { x.ToString(), y.ToString(), width.ToString(), height.ToString() };
             this.type = "";
@@ -305,7 +305,7 @@ namespace ObmeRix.Setting
         public element(MacrokeyComponentType component, string id, string[] rect, ComboItemData data)
         {
             this.id = id;
-            this.component = ((Enum)component).ToString("D");
+            this.component = component.ToString("D");
 
             this.rect = rect;
             this.type = data.function_type;

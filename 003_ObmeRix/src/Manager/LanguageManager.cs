@@ -207,7 +207,7 @@ namespace ObmeRix.Manager
         public static string GetCurrentCultureLanguageKey()
         {
             string langKey;
-            switch (currentCultureInfo.TwoLetterISOLanguageName.ToString()) {
+            switch (currentCultureInfo.TwoLetterISOLanguageName) {
                 case "zh":
                     if (currentCultureInfo.ToString() == "zh-CN" || currentCultureInfo.ToString() == "zh-SG") {
                         langKey = "zh-CN";
@@ -237,7 +237,7 @@ namespace ObmeRix.Manager
                     }
                     break;
                 default:
-                    langKey = currentCultureInfo.TwoLetterISOLanguageName.ToString();
+                    langKey = currentCultureInfo.TwoLetterISOLanguageName;
                     break;
             }
             return langKey;
@@ -252,11 +252,10 @@ namespace ObmeRix.Manager
         public static void NotifyControlPanelLanguageChange()
         {
             string langKey = GetCurrentCultureLanguageKey();
-            Utility.SendMessageTimeoutWithResult("CLASS_BRIVERIA_MACROKEY_MAIN",
-                16,
+            Utility.SendMessageTimeoutWithResult(Utility.ControlPanelClassName,
+                (int)Utility.AgentFunctionId.Language_change,
                 langKey,
-                out _,
-                0);
+                out _);
             LogManager.Log($"NotifyControlPanelLanguageChange:{langKey}");
         }
     }
