@@ -19,7 +19,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
         private IProxyChannel _proxy;
         private int _rdsPort;
         private TcpClient _rds;
-        private bool _sessionHasRecoreded = false;
+        private bool _sessionHasRecorded = false;
         private long _lastAckRcvTicks;
         private int _rdsCloseTimeout;
         private int _proxyCloseTimeout;
@@ -61,7 +61,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
             _cancelLock = new object();
             _stopLock = new object();
             _isStopped = true;
-            _sessionHasRecoreded = false;
+            _sessionHasRecorded = false;
             _proxy = proxy ?? throw new ArgumentNullException(nameof(proxy));
             _proxy.OnReceivedMessage += ControlMessageHandler;
         }
@@ -162,7 +162,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
                     _rds.Close();
                     _rds = null;
                 }
-                if (_sessionHasRecoreded is true)
+                if (_sessionHasRecorded is true)
                 {
                     // Revert default session state.
                     if (BRIVERIA.Galteno.Common.SessionRestoreManager.Instance.ReactiveCurrentSessionIfRequired())
@@ -197,11 +197,11 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
                     if (_rds == null ||
                         _rds.Connected == false)
                     {
-                        if (_sessionHasRecoreded == false)
+                        if (_sessionHasRecorded == false)
                         {
                             // Record default session state after RDP is accepted.
                             BRIVERIA.Galteno.Common.SessionRestoreManager.Instance.RecordCurrentSessionState();
-                            _sessionHasRecoreded = true;
+                            _sessionHasRecorded = true;
                         }
                         _rds = new TcpClient();
                         await _rds.ConnectAsync(IPAddress.Loopback, _rdsPort);

@@ -47,7 +47,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
         private int _rdpPort;
         private ManualResetEventSlim _activityCheckEvent;
 
-        private bool _sessionHasRecoreded;
+        private bool _sessionHasRecorded;
         private SessionRestoreManager _sessionRestore;
         private TrafficUsageReport _trafficUsage;
 
@@ -133,9 +133,9 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
                     {
                         LogCritical($"[Close] Tcp exception: {e}");
                     }
-                    if (_sessionHasRecoreded)
+                    if (_sessionHasRecorded)
                     {
-                        _sessionHasRecoreded = false;
+                        _sessionHasRecorded = false;
                         Task.Run(() =>
                         {
                             try
@@ -173,11 +173,11 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
                     _rdcListener.Stop();
                     _rdcListener = null;
                     LogCritical($"[RdcAcceptHandlerTask] Accepted tcp connection: {_rdc.Client.RemoteEndPoint}, count: {++acceptedCount}");
-                    if (!_sessionHasRecoreded)
+                    if (!_sessionHasRecorded)
                     {
                         LogCritical($"[RdcAcceptHandlerTask] Record current session state start");
                         _sessionRestore.RecordCurrentSessionState();
-                        _sessionHasRecoreded = true;
+                        _sessionHasRecorded = true;
                         LogDebug($"[RdcAcceptHandlerTask] Record current session state end");
                     }
                     LogDebug($"[RdcAcceptHandlerTask] Start ActivityCheckerTask");
