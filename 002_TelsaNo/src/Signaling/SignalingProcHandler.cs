@@ -65,14 +65,14 @@ namespace BRIVERIA.Galteno.Signaling
             catch (Exception ex)
             {
                 LogCritical("[ProcessRequest] Exception", ex);
-                ZACommandWrapper.Connectivity.SignalingResponse serverResponsServe
+                ZACommandWrapper.Connectivity.SignalingResponse failResponse
                     = new ZACommandWrapper.Connectivity.SignalingResponse()
                     {
                         Result = false,
                         FailReason = ZACommandWrapper.Connectivity.Fail.EXCEPTION,
                         ExceptionReason = ex.ToString(),
                     };
-                jsonBinResponse = ZACommandWrapper.Connectivity.ZAJsonSerializer.ToJSONbin(serverResponsServe);
+                jsonBinResponse = ZACommandWrapper.Connectivity.ZAJsonSerializer.ToJSONbin(failResponse);
             }
             finally
             {

@@ -47,11 +47,11 @@ namespace BRIVERIA.Galteno.Signaling
                 };
             }
 
-            ReasonCollection fail = new ReasonCollection();
+            ReasonCollection reasonCollection = new ReasonCollection();
             SignalingReceiver receiver = new SignalingReceiver();
             receiver.Connected += (s, e) => { Connected?.Invoke(s, e); };
             receiver.Disconnected += (s, e) => { Disconnected?.Invoke(s, e); };
-            if (await receiver.Create(stunServerHost, stunServerPort, signalingRequest, id, fail).ConfigureAwait(false))
+            if (await receiver.Create(stunServerHost, stunServerPort, signalingRequest, id, reasonCollection).ConfigureAwait(false))
             {
                 receiver.FailClosed -= ReceiverFailClosedHandler;
                 receiver.FailClosed += ReceiverFailClosedHandler;
@@ -78,12 +78,12 @@ namespace BRIVERIA.Galteno.Signaling
                 else
                 {
                     LogCritical("[Start] start receiver failed");
-                    fail.Fail |= (byte)ReceiverEnum.Fail.Start;
+                    reasonCollection.Fail |= (byte)ReceiverEnum.Fail.Start;
                     return new SignalingResponse()
                     {
                         Result = false,
-                        FailReason = fail.Fail,
-                        ExceptionReason = fail.Exception,
+                        FailReason = reasonCollection.Fail,
+                        ExceptionReason = reasonCollection.Exception,
                         NatType = receiver.NatType,
                         NICount = receiver.NICount,
                         NIType = receiver.NIType
@@ -96,8 +96,8 @@ namespace BRIVERIA.Galteno.Signaling
                 return new SignalingResponse()
                 {
                     Result = false,
-                    FailReason = fail.Fail,
-                    ExceptionReason = fail.Exception,
+                    FailReason = reasonCollection.Fail,
+                    ExceptionReason = reasonCollection.Exception,
                     NatType = receiver.NatType,
                     NICount = receiver.NICount,
                     NIType = receiver.NIType

@@ -20,7 +20,7 @@ namespace BRIVERIA.Galteno.Streaming
         public async Task ProcessRequest(IOnPremiseTargetRequest request, IOnPremiseTargetResponse response, CancellationToken cancellationToken, OnPremiseTargetRequestContext ctx)
         {
             LogDebug("[ProcessRequest] Start ----->");
-            MemoryStream t;
+            MemoryStream responseStream;
             using (MemoryStream reqStream = new MemoryStream())
             {
                 // get request data from thttp/relay
@@ -39,7 +39,7 @@ namespace BRIVERIA.Galteno.Streaming
                 }
 
                 byte[] result = await DoActionForResult(reqStream.ToArray(), ctx);
-                t = result == null ? null : new MemoryStream(result);
+                responseStream = result == null ? null : new MemoryStream(result);
             }
 
             response.StatusCode = System.Net.HttpStatusCode.OK;
@@ -47,7 +47,7 @@ namespace BRIVERIA.Galteno.Streaming
             {
                 { "X-TTRELAY-RDPPROXY", "On-Premise Target" },
             };
-            response.Stream = t == null ? new MemoryStream(System.Text.Encoding.UTF8.GetBytes("")) : t;
+            response.Stream = responseStream == null ? new MemoryStream(System.Text.Encoding.UTF8.GetBytes("")) : responseStream;
 
             LogDebug("[ProcessRequest] End <-----");
         }
@@ -156,7 +156,7 @@ namespace BRIVERIA.Galteno.Streaming
                                 StreamingStatus resultStatus = StreamingStatus.Ready;
                                 string resultFileNameId = string.Empty, resultTicket = string.Empty;
 
-                                WebSocketRelayConnector wSRelayConnector = null;
+                                WebSocketRelayConnector wsRelayConnector = null;
                                 RelayProxyChannel relayProxyChannel = null;
                                 StreamingProxyServerTask streamingTask = null;
 
@@ -169,10 +169,10 @@ namespace BRIVERIA.Galteno.Streaming
                                         if (reqContent.Request == 0 || !StreamingRelayProxyServerMgr.Instance.CheckTask(reqContent.TaskId))
                                         {
                                             WebSocketTicket ticket = await Core.Instance.GetWebSocketTicket();
-                                            wSRelayConnector = await Core.Instance.CreateRelayConnector(ticket, reqContent.Ticket, 0, "StreamingRelay", "StreamingBind");
-                                            if (wSRelayConnector != null)
+                                            wsRelayConnector = await Core.Instance.CreateRelayConnector(ticket, reqContent.Ticket, 0, "StreamingRelay", "StreamingBind");
+                                            if (wsRelayConnector != null)
                                             {
-                                                relayProxyChannel = new RelayProxyChannel(wSRelayConnector);
+                                                relayProxyChannel = new RelayProxyChannel(wsRelayConnector);
                                                 streamingTask = new StreamingProxyServerTask(relayProxyChannel, 64 * 1024);
 
                                                 LogDebug($"[{nameof(DoActionForResult)}] Add new relay proxy task.");
@@ -182,8 +182,8 @@ namespace BRIVERIA.Galteno.Streaming
                                                     try
                                                     {
                                                         relayProxyChannel?.Dispose();
-                                                        if (wSRelayConnector.State != System.Net.WebSockets.WebSocketState.Closed)
-                                                            wSRelayConnector?.Close();
+                                                        if (wsRelayConnector.State != System.Net.WebSockets.WebSocketState.Closed)
+                                                            wsRelayConnector?.Close();
                                                         StreamingRelayProxyServerMgr.Instance.RemoveTask(reqContent.TaskId, streamingTask);
                                                         LogDebug($"[{nameof(DoActionForResult)}] Remove relay proxy task.");
                                                     }

@@ -22,10 +22,10 @@ namespace BRIVERIA.Galteno.Streaming
         {
             return Task.Run(() =>
             {
-                UdtProxyChannel relayProxyChannel = new UdtProxyChannel(worker, Blob, 80 * 1024);
-                relayProxyChannel.PeerLinkName = this._clientLinkName;
+                UdtProxyChannel udtProxyChannel = new UdtProxyChannel(worker, Blob, 80 * 1024);
+                udtProxyChannel.PeerLinkName = this._clientLinkName;
 
-                StreamingProxyServerTask streamingTask = new StreamingProxyServerTask(relayProxyChannel, 80 * 1024);
+                StreamingProxyServerTask streamingTask = new StreamingProxyServerTask(udtProxyChannel, 80 * 1024);
                 lock (_proxyTaskList)
                 {
                     _proxyTaskList.Add(streamingTask);
@@ -58,9 +58,9 @@ namespace BRIVERIA.Galteno.Streaming
                 _proxyTaskList.Clear();
                 _proxyTaskList.Capacity = 0;
             }
-            for (int cc = proxyTasks.Length - 1; cc >= 0; cc--)
+            for (int index = proxyTasks.Length - 1; index >= 0; index--)
             {
-                proxyTasks[cc].ActiveClose();
+                proxyTasks[index].ActiveClose();
             }
             OnStopped();
             System.GC.Collect();
