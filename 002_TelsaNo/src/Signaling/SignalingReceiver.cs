@@ -203,7 +203,7 @@ namespace BRIVERIA.Galteno.Signaling
                         {
                             _publicEndPoint = result.PublicEndPoint;
                             LogCritical("[Create] NAT type: " + result.NetType.ToString());
-                            NatType = (STUN_NatType)(byte)result.NetType;
+                            NatType = (STUN_NatType)result.NetType;
                         }
                     } while (tryStunCount < 3 && _publicEndPoint == null);
                 }).ConfigureAwait(false);
@@ -543,7 +543,7 @@ namespace BRIVERIA.Galteno.Signaling
             var hpCts = new CancellationTokenSource((useLocal) ? _receiveLocalTimeout : _receiveTimeout);
 
             IPEndPoint senderEndpointAny = new IPEndPoint(IPAddress.Any, 0);
-            EndPoint senderRemote = (EndPoint)senderEndpointAny;
+            EndPoint senderRemote = senderEndpointAny;
             byte[] receiveBuffer = new byte[1024];
 
             int receiveCount = 0;

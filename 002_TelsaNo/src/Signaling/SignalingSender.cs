@@ -183,7 +183,7 @@ namespace BRIVERIA.Galteno.Signaling
                         if (result != null)
                         {
                             _publicEndPoint = result.PublicEndPoint;
-                            NatType = (STUN_NatType)(byte)result.NetType;
+                            NatType = (STUN_NatType)result.NetType;
                         }
                     }
                 }).ConfigureAwait(false);

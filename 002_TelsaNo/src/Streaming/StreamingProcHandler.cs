@@ -63,7 +63,7 @@ namespace BRIVERIA.Galteno.Streaming
                     if (request == null)
                     {
                         LogCritical($"RpcRequest.Unpack failed. Return null.");
-                        return (byte[])null;
+                        return null;
                     }
                     LogCritical($"{nameof(DoActionForResult)}() --> RpcType [{request.Cmd}] is matched.");
 
@@ -373,12 +373,12 @@ namespace BRIVERIA.Galteno.Streaming
                             break;
                     }
 
-                    return (byte[])null;
+                    return null;
                 }
                 catch (Exception ex)
                 {
                     LogCritical($"{nameof(DoActionForResult)}() -> Error occurs.", ex);
-                    return (byte[])null;
+                    return null;
                 }
             });
         }
