@@ -100,9 +100,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
 				}
 			};
 
-			bool check = proc.Start();
-
-			if (check)
+			if (proc.Start())
 			{
 				/// We must wait a little time, or we cannot find our rdp file.
 				Thread.Sleep(TimeSpan.FromSeconds(1));

@@ -76,7 +76,6 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
                 _isStopped = false;
                 _cancelSource = new CancellationTokenSource();
                 _rdsPort = rdpPort;
-                _lastAckRcvTicks = DateTime.UtcNow.Ticks;
                 if (_proxy is UdtProxyChannel)
                 {
                     var peerLinkName = ((UdtProxyChannel)_proxy).PeerLinkName;

@@ -262,7 +262,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
                     stream.Read(cipherData, 0, cipherData.Length);
 
                     var plainData = P2pTransSecurityHelper.Decrypt(_blob, cipherData, cipherData.Length);
-                    var task = Task.Run(() => OnReceivedMessage?.Invoke(Encoding.UTF8.GetString(plainData)));
+                    Task.Run(() => OnReceivedMessage?.Invoke(Encoding.UTF8.GetString(plainData)));
 
                     _parsedState = 0;
                     _parsedSize = 5;

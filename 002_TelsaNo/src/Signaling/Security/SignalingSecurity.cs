@@ -163,12 +163,11 @@ namespace BRIVERIA.Galteno.Signaling.Security
                 AES.Key = keyBytes;
                 AES.IV = ivBytes;
 
-                byte[] transform = source;
                 using (MemoryStream memStream = new MemoryStream())
                 {
                     using (CryptoStream crypStream = new CryptoStream(memStream, AES.CreateEncryptor(), CryptoStreamMode.Write))
                     {
-                        crypStream.Write(transform, 0, transform.Length);
+                        crypStream.Write(source, 0, source.Length);
                         crypStream.FlushFinalBlock();
                         result = memStream.ToArray();
                     }
@@ -196,12 +195,11 @@ namespace BRIVERIA.Galteno.Signaling.Security
                 AES.Key = keyBytes;
                 AES.IV = ivBytes;
 
-                byte[] transform = source;
                 using (MemoryStream memStream = new MemoryStream())
                 {
                     using (CryptoStream crypStream = new CryptoStream(memStream, AES.CreateDecryptor(), CryptoStreamMode.Write))
                     {
-                        crypStream.Write(transform, 0, transform.Length);
+                        crypStream.Write(source, 0, source.Length);
                         crypStream.FlushFinalBlock();
                         result = memStream.ToArray();
                     }
