@@ -219,13 +219,13 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
                 // State: 2, parse rest of data for message.
                 if (_parsedState == 0)
                 {
-                    var type = (uint)stream.ReadByte();
+                    var type = (UdtProxyDataType)stream.ReadByte();
 
-                    if (type == 0)
+                    if (type == UdtProxyDataType.Binary)
                     {
                         _parsedState = 1;
                     }
-                    else if (type == 1)
+                    else if (type == UdtProxyDataType.Message)
                     {
                         _parsedState = 2;
                     }
