@@ -219,13 +219,13 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
                 // State: 2, parse rest of data for message.
                 if (_parsedState == 0)
                 {
-                    var type = (uint)stream.ReadByte();
+                    var type = (UdtProxyDataType)stream.ReadByte();
 
-                    if (type == 0)
+                    if (type == UdtProxyDataType.Binary)
                     {
                         _parsedState = 1;
                     }
-                    else if (type == 1)
+                    else if (type == UdtProxyDataType.Message)
                     {
                         _parsedState = 2;
                     }
@@ -262,7 +262,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
                     stream.Read(cipherData, 0, cipherData.Length);
 
                     var plainData = P2pTransSecurityHelper.Decrypt(_blob, cipherData, cipherData.Length);
-                    var task = Task.Run(() => OnReceivedMessage?.Invoke(Encoding.UTF8.GetString(plainData)));
+                    Task.Run(() => OnReceivedMessage?.Invoke(Encoding.UTF8.GetString(plainData)));
 
                     _parsedState = 0;
                     _parsedSize = 5;
