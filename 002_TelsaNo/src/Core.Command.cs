@@ -269,26 +269,26 @@ namespace BRIVERIA.Galteno
                             System.IO.File.WriteAllText(_WowLogPath, $"ClientCapability.WakeOnLan ON/WakeOnLanWNS");
                         }
                     }
-                    else if (NetworkEventManger.Instance.SupportIntelWoW || NetworkEventManger.Instance.SupportRtkWIFIWoW || NetworkEventManger.Instance.SupportQualcommWoW || NetworkEventManger.Instance.SupportRtkEthWoW)
+                    else if (NetworkEventManager.Instance.SupportIntelWoW || NetworkEventManager.Instance.SupportRtkWIFIWoW || NetworkEventManager.Instance.SupportQualcommWoW || NetworkEventManager.Instance.SupportRtkEthWoW)
                     {
                         _ClientCapabilities = _ClientCapabilities | ZACommandWrapper.Connectivity.ClientCapability.WakeOnLan;
                         LogDebug("Set ClientCapability.WakeOnLanS3");
                         lock (_WowLogLocker)
                         {
                             System.IO.File.WriteAllText(_WowLogPath, $"ClientCapability.WakeOnLan ON/WakeOnLanS3:");
-                            if (NetworkEventManger.Instance.SupportIntelWoW)
+                            if (NetworkEventManager.Instance.SupportIntelWoW)
                             {
                                 System.IO.File.AppendAllText(_WowLogPath, $"\nSupportIntelWoW");
                             }
-                            if (NetworkEventManger.Instance.SupportRtkWIFIWoW)
+                            if (NetworkEventManager.Instance.SupportRtkWIFIWoW)
                             {
                                 System.IO.File.AppendAllText(_WowLogPath, $"\nSupportRtkWIFIWoW");
                             }
-                            if (NetworkEventManger.Instance.SupportRtkEthWoW)
+                            if (NetworkEventManager.Instance.SupportRtkEthWoW)
                             {
                                 System.IO.File.AppendAllText(_WowLogPath, $"\nSupportRtkEthWoW");
                             }
-                            if (NetworkEventManger.Instance.SupportQualcommWoW)
+                            if (NetworkEventManager.Instance.SupportQualcommWoW)
                             {
                                 System.IO.File.AppendAllText(_WowLogPath, $"\nSupportQualcommWoW");
                             }
@@ -554,10 +554,10 @@ namespace BRIVERIA.Galteno
                 }
                 if ((updateCap & ZACommandWrapper.Connectivity.ClientCapability.WakeOnLan) > 0)
                 {
-                    if (NetworkEventManger.Instance.SupportIntelWoW ||
-                        NetworkEventManger.Instance.SupportRtkWIFIWoW ||
-                        NetworkEventManger.Instance.SupportQualcommWoW ||
-                        NetworkEventManger.Instance.SupportRtkEthWoW)
+                    if (NetworkEventManager.Instance.SupportIntelWoW ||
+                        NetworkEventManager.Instance.SupportRtkWIFIWoW ||
+                        NetworkEventManager.Instance.SupportQualcommWoW ||
+                        NetworkEventManager.Instance.SupportRtkEthWoW)
                         _ClientCapabilities = _ClientCapabilities | ZACommandWrapper.Connectivity.ClientCapability.WakeOnLan;
                     else
                         _ClientCapabilities = _ClientCapabilities & ~ZACommandWrapper.Connectivity.ClientCapability.WakeOnLan;

@@ -50,13 +50,13 @@ namespace BRIVERIA.Galteno
                     string toolName_qualcomm = "BriveriaLinkQualcommWiFiConf.exe";
                     string toolName_rtkEth = "BriveriaLinkRealtekEthConf.exe";
                     string toolName_rtkWifi = "BriveriaLinkRealtekWiFiConf.exe";
-                    if (NetworkEventManger.Instance.SupportRtkEthWoW || NetworkEventManger.Instance.SupportRtkWIFIWoW)
+                    if (NetworkEventManager.Instance.SupportRtkEthWoW || NetworkEventManager.Instance.SupportRtkWIFIWoW)
                     {
                         RpcClient = InitializeFunc();
                     }
 
                     Task taskIntel = null;
-                    if (NetworkEventManger.Instance.SupportIntelWoW)
+                    if (NetworkEventManager.Instance.SupportIntelWoW)
                     {
                         LogInfo("SupportIntelWoW");
                         string strIntelPath = AppDomain.CurrentDomain.BaseDirectory + toolName_intel + " disable";
@@ -79,7 +79,7 @@ namespace BRIVERIA.Galteno
                     }
 
                     Task taskQualcomm = null;
-                    if (NetworkEventManger.Instance.SupportQualcommWoW)
+                    if (NetworkEventManager.Instance.SupportQualcommWoW)
                     {
                         LogInfo("SupportQualcommWoW");
                         string strQualcommPath = AppDomain.CurrentDomain.BaseDirectory + toolName_qualcomm + " disable";
@@ -102,7 +102,7 @@ namespace BRIVERIA.Galteno
                     }
 
                     Task taskRtkEth = null;
-                    if (NetworkEventManger.Instance.SupportRtkEthWoW)
+                    if (NetworkEventManager.Instance.SupportRtkEthWoW)
                     {
                         LogInfo("SupportRtkEthWoW");
                         string strRtkEthPath = AppDomain.CurrentDomain.BaseDirectory + toolName_rtkEth + " disable";
@@ -136,7 +136,7 @@ namespace BRIVERIA.Galteno
                     }
 
                     Task taskRtkWIFI = null;
-                    if (NetworkEventManger.Instance.SupportRtkWIFIWoW)
+                    if (NetworkEventManager.Instance.SupportRtkWIFIWoW)
                     {
                         LogInfo("SupportRtkWoW");
                         string strRtkPath = AppDomain.CurrentDomain.BaseDirectory + toolName_rtkWifi + " disable";
@@ -164,22 +164,22 @@ namespace BRIVERIA.Galteno
                         });
                     }
 
-                    if (NetworkEventManger.Instance.SupportIntelWoW)
+                    if (NetworkEventManager.Instance.SupportIntelWoW)
                     {
                         taskIntel?.Wait();
                     }
 
-                    if (NetworkEventManger.Instance.SupportQualcommWoW)
+                    if (NetworkEventManager.Instance.SupportQualcommWoW)
                     {
                         taskQualcomm?.Wait();
                     }
 
-                    if (NetworkEventManger.Instance.SupportRtkEthWoW)
+                    if (NetworkEventManager.Instance.SupportRtkEthWoW)
                     {
                         taskRtkEth?.Wait();
                     }
 
-                    if (NetworkEventManger.Instance.SupportRtkWIFIWoW)
+                    if (NetworkEventManager.Instance.SupportRtkWIFIWoW)
                     {
                         taskRtkWIFI?.Wait();
                     }

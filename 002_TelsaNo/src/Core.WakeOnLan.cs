@@ -139,10 +139,10 @@ namespace BRIVERIA.Galteno
                     _wpk = string.Empty;
                     return false;
                 }
-                if (!NetworkEventManger.Instance.SupportIntelWoW &&
-                   !NetworkEventManger.Instance.SupportRtkWIFIWoW &&
-                   !NetworkEventManger.Instance.SupportQualcommWoW &&
-                   !NetworkEventManger.Instance.SupportRtkEthWoW &&
+                if (!NetworkEventManager.Instance.SupportIntelWoW &&
+                   !NetworkEventManager.Instance.SupportRtkWIFIWoW &&
+                   !NetworkEventManager.Instance.SupportQualcommWoW &&
+                   !NetworkEventManager.Instance.SupportRtkEthWoW &&
                    !PowerEventHandler.Instance.SupportAOAC
                    )
                 {
@@ -188,7 +188,7 @@ namespace BRIVERIA.Galteno
 
                 LogCritical("WOWConfig SleepMode = " + mode.ToString());
                 var cardlist = "";
-                foreach (NetworkAdapter nic in NetworkEventManger.Instance.nicList)
+                foreach (NetworkAdapter nic in NetworkEventManager.Instance.nicList)
                 {
                     if (nic.wowCapability == true)
                     {
@@ -229,13 +229,13 @@ namespace BRIVERIA.Galteno
 
                             string kap_hash = Convert.ToBase64String(targetbyte);
 
-                            if (NetworkEventManger.Instance.SupportRtkEthWoW || NetworkEventManger.Instance.SupportRtkWIFIWoW)
+                            if (NetworkEventManager.Instance.SupportRtkEthWoW || NetworkEventManager.Instance.SupportRtkWIFIWoW)
                             {
                                 RpcClient = InitializeFunc();
                             }
 
                             Task Intel_Task = null;
-                            if (NetworkEventManger.Instance.SupportIntelWoW)
+                            if (NetworkEventManager.Instance.SupportIntelWoW)
                             {
                                 LogInfo("SupportIntelWoW");
                                 Intel_Task = Task.Run(() =>
@@ -254,7 +254,7 @@ namespace BRIVERIA.Galteno
                             }
 
                             Task Qualcomm_Task = null;
-                            if (NetworkEventManger.Instance.SupportQualcommWoW)
+                            if (NetworkEventManager.Instance.SupportQualcommWoW)
                             {
                                 LogCritical("SupportQualcommWoW");
                                 LogInfo($"Set bQualcommWowWorkaroundEnable = true");
@@ -282,7 +282,7 @@ namespace BRIVERIA.Galteno
 
 
                             Task RtkETH_Task = null;
-                            if (NetworkEventManger.Instance.SupportRtkEthWoW)
+                            if (NetworkEventManager.Instance.SupportRtkEthWoW)
                             {
                                 LogCritical("SupportRtkEthWoW");
 
@@ -316,7 +316,7 @@ namespace BRIVERIA.Galteno
                             }
 
                             Task RtkWIFI_Task = null;
-                            if (NetworkEventManger.Instance.SupportRtkWIFIWoW)
+                            if (NetworkEventManager.Instance.SupportRtkWIFIWoW)
                             {
                                 LogCritical("SupportRtkWIFIWoW");
 
@@ -349,19 +349,19 @@ namespace BRIVERIA.Galteno
                                 });
                             }
 
-                            if (NetworkEventManger.Instance.SupportIntelWoW)
+                            if (NetworkEventManager.Instance.SupportIntelWoW)
                             {
                                 Intel_Task?.Wait();
                             }
-                            if (NetworkEventManger.Instance.SupportQualcommWoW)
+                            if (NetworkEventManager.Instance.SupportQualcommWoW)
                             {
                                 Qualcomm_Task?.Wait();
                             }
-                            if (NetworkEventManger.Instance.SupportRtkEthWoW)
+                            if (NetworkEventManager.Instance.SupportRtkEthWoW)
                             {
                                 RtkETH_Task?.Wait();
                             }
-                            if (NetworkEventManger.Instance.SupportRtkWIFIWoW)
+                            if (NetworkEventManager.Instance.SupportRtkWIFIWoW)
                             {
                                 RtkWIFI_Task?.Wait();
                             }

@@ -164,7 +164,7 @@ namespace TelsaNo.Tests
         [Fact]
         public void PingHostTriesTheNextHostWhenTheFirstDoesNotResolve()
         {
-            Assert.True(NetworkEventManger.PingHost(new System.Collections.Generic.List<string> { "no-such-host.invalid", "127.0.0.1" }));
+            Assert.True(NetworkEventManager.PingHost(new System.Collections.Generic.List<string> { "no-such-host.invalid", "127.0.0.1" }));
         }
 
         // the device's own NIC class entry: a Realtek Ethernet card (VEN_10EC, IfType 6) whose RtHwCapability has the wake bit
@@ -180,7 +180,7 @@ namespace TelsaNo.Tests
                 nic.SetValue("DriverVersion", "10.1");
                 nic.SetValue("RtHwCapability", 8, RegistryValueKind.DWord);
             }
-            var manager = NetworkEventManger.Instance;
+            var manager = NetworkEventManager.Instance;
             try
             {
                 manager.NetworkChecker();
@@ -197,7 +197,7 @@ namespace TelsaNo.Tests
             finally
             {
                 Registry.LocalMachine.DeleteSubKeyTree(nics);
-                typeof(NetworkEventManger).GetProperty("SupportRtkEthWoW").SetValue(manager, false);
+                typeof(NetworkEventManager).GetProperty("SupportRtkEthWoW").SetValue(manager, false);
                 manager.nicList.Clear();
                 await Core.Instance.UpdateCapability(ClientCapability.WakeOnLan);
             }

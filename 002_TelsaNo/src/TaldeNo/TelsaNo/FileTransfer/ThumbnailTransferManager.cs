@@ -176,7 +176,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                     attemptCancelSource?.Cancel();
                 };
 
-                NetworkEventManger.Instance.NetworkChangedEvent += networkChangedHandler;
+                NetworkEventManager.Instance.NetworkChangedEvent += networkChangedHandler;
 
                 ThumbnailStreamInfo downStream = null;
 
@@ -331,7 +331,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                         attemptCancelSource?.Dispose();
 
                         if (networkChangedHandler != null)
-                            NetworkEventManger.Instance.NetworkChangedEvent -= networkChangedHandler;
+                            NetworkEventManager.Instance.NetworkChangedEvent -= networkChangedHandler;
 
                         task.udtTransfer.Cancel();
 

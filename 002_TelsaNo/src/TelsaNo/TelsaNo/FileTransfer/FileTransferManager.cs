@@ -155,7 +155,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                     LogDebug($"UploadFileAsync() -> Cancel current attempt for uploading since network changed.");
                     attemptCancelSource?.Cancel();
                 });
-                NetworkEventManger.Instance.NetworkChangedEvent += networkChangedHandler;
+                NetworkEventManager.Instance.NetworkChangedEvent += networkChangedHandler;
 
                 string requestId = string.Empty;
 
@@ -289,7 +289,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                         attemptCancelSource?.Cancel();
                         attemptCancelSource?.Dispose();
                         if (networkChangedHandler != null)
-                            NetworkEventManger.Instance.NetworkChangedEvent -= networkChangedHandler;
+                            NetworkEventManager.Instance.NetworkChangedEvent -= networkChangedHandler;
 
                         if (requestId != string.Empty)
                             await task.relayTransfer.CancelDownloadFileAsync(task.TargetLink, requestId);
@@ -329,7 +329,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                     LogDebug($"UploadFileAsync() -> Cancel current attempt for uploading since network changed.");
                     attemptCancelSource?.Cancel();
                 });
-                NetworkEventManger.Instance.NetworkChangedEvent += networkChangedHandler;
+                NetworkEventManager.Instance.NetworkChangedEvent += networkChangedHandler;
                 try
                 {
                     //Get the file information
@@ -434,7 +434,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                         attemptCancelSource?.Cancel();
                         attemptCancelSource?.Dispose();
                         if (networkChangedHandler != null)
-                            NetworkEventManger.Instance.NetworkChangedEvent -= networkChangedHandler;
+                            NetworkEventManager.Instance.NetworkChangedEvent -= networkChangedHandler;
                     }
                     catch (Exception e)
                     {

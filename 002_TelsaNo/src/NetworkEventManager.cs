@@ -9,9 +9,9 @@ using System.Threading.Tasks;
 
 namespace BRIVERIA.Galteno
 {
-    internal class NetworkEventManger : GaltenoLog
+    internal class NetworkEventManager : GaltenoLog
     {
-        public static NetworkEventManger Instance { get { return LazyInstance.Value; } }
+        public static NetworkEventManager Instance { get { return LazyInstance.Value; } }
 
         [DllImport("BriveriaLinkIntelWiFiHelper.dll", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         private static extern bool IntelWifiIsRemoteWakeSupported(IntPtr pNetID, int size);
@@ -28,7 +28,7 @@ namespace BRIVERIA.Galteno
         readonly object nic_ip_list_locker = new object();
         public Dictionary<string, System.Net.IPAddress> NIC_IPList { get; private set; } = new Dictionary<string, System.Net.IPAddress>();
 
-        public NetworkEventManger()
+        public NetworkEventManager()
         {
             try
             {
@@ -196,7 +196,7 @@ namespace BRIVERIA.Galteno
 
         private void NetworkChange_NetworkAvailabilityChanged(object sender, System.Net.NetworkInformation.NetworkAvailabilityEventArgs e)
         {
-            LogDebugStatic(null, "NetworkEventManger", $"NetworkChange_NetworkAvailabilityChanged={e.IsAvailable}");
+            LogDebugStatic(null, "NetworkEventManager", $"NetworkChange_NetworkAvailabilityChanged={e.IsAvailable}");
             NetworkChecker();
         }
 
@@ -210,12 +210,12 @@ namespace BRIVERIA.Galteno
                     isChage = NIC_IPList.Where(x => x.Key == item.Key && x.Value.ToString() == item.Value.ToString()).ToList().Count <= 0;
                     if (isChage)
                     {
-                        LogDebugStatic(null, "NetworkEventManger", "NIC address changed: (" + item.Key + ", " + item.Value.ToString() + ")");
+                        LogDebugStatic(null, "NetworkEventManager", "NIC address changed: (" + item.Key + ", " + item.Value.ToString() + ")");
                         try
                         {
                             var p = NIC_IPList.Where(x => x.Key == item.Key).ToList();
                             if (p.Count > 0)
-                                LogDebugStatic(null, "NetworkEventManger", "Old NIC address: (" + p[0].Key + ", " + p[0].Value.ToString() + ")");
+                                LogDebugStatic(null, "NetworkEventManager", "Old NIC address: (" + p[0].Key + ", " + p[0].Value.ToString() + ")");
                         }
                         catch { }
                         break;
@@ -226,7 +226,7 @@ namespace BRIVERIA.Galteno
 
             try
             {
-                LogDebugStatic(null, "NetworkEventManger", "Update NIC IP List");
+                LogDebugStatic(null, "NetworkEventManager", "Update NIC IP List");
                 lock (nic_ip_list_locker)
                 {
                     NIC_IPList = NetworkInformation.GetNicIdAndLocalAddress();
@@ -236,7 +236,7 @@ namespace BRIVERIA.Galteno
 
             try
             {
-                LogDebugStatic(null, "NetworkEventManger", $"NetworkChange_NetworkAddressChanged={isChage}");
+                LogDebugStatic(null, "NetworkEventManager", $"NetworkChange_NetworkAddressChanged={isChage}");
                 if ( isChage)
                     NetworkChecker();
             }
@@ -282,7 +282,7 @@ namespace BRIVERIA.Galteno
                     }
                     catch (Exception e) when (e is PingException || e is System.Net.Sockets.SocketException)
                     {
-                        LogDebugStatic(e, "NetworkEventManger", "[PingHost]");
+                        LogDebugStatic(e, "NetworkEventManager", "[PingHost]");
                     }
                     if (pinged)
                         break;
@@ -294,13 +294,13 @@ namespace BRIVERIA.Galteno
                     pinger.Dispose();
             }
 
-            LogDebugStatic(null, "NetworkEventManger", $"pingable={pinged}");
+            LogDebugStatic(null, "NetworkEventManager", $"pingable={pinged}");
 
             return pinged;
         }
 
         #region Static
-        private static readonly Lazy<NetworkEventManger> LazyInstance = new Lazy<NetworkEventManger>(() => { return new NetworkEventManger(); });
+        private static readonly Lazy<NetworkEventManager> LazyInstance = new Lazy<NetworkEventManager>(() => { return new NetworkEventManager(); });
         #endregion
     }
 }
