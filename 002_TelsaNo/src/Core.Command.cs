@@ -420,7 +420,7 @@ namespace BRIVERIA.Galteno
                             {
                                 foreach (var dir in _sharedDir)
                                 {
-                                    int result = FileManagerAddOrUpdateRuleByCusid(dir, (int)GaltenoAgent.CSlimWin.FMemRight.FMFullControl, true, Instance.Cusid);
+                                    int result = FileManagerAddOrUpdateRuleByCusid(dir, (int)GaltenoAgent.FileManagerAccess.Right.FullControl, true, Instance.Cusid);
                                     LogDebug($"FileManagerAddOrUpdateRule = ({dir}, {result})");
                                 }
                             }
