@@ -76,10 +76,10 @@ namespace BRIVERIA.Galteno {
 				return false;
 			}
 
-			bool acuiredSendSem = false;
+			bool acquiredSendSem = false;
 			try {
 				await _sendSem.WaitAsync(_cancelTokenSrc.Token);
-				acuiredSendSem = true;
+				acquiredSendSem = true;
 
 				await _client.SendAsync(new ArraySegment<byte>(buffer), type, endOfMessage, _cancelTokenSrc.Token);
 
@@ -97,7 +97,7 @@ namespace BRIVERIA.Galteno {
 				}
 			}
 			finally {
-				if(acuiredSendSem)
+				if(acquiredSendSem)
 					_sendSem?.Release();
 			}
 
@@ -244,12 +244,12 @@ namespace BRIVERIA.Galteno {
 			if(_disposeCalled)
 				return;
 
-			bool acuiredSendSem = false;
+			bool acquiredSendSem = false;
 			try {
 				_cancelTokenSrc.Cancel();
 
 				await _sendSem.WaitAsync();
-				acuiredSendSem = true;
+				acquiredSendSem = true;
 
 				if(rcvCloseMessage) {
 					if(_client.State == WebSocketState.Open || _client.State == WebSocketState.CloseReceived)
@@ -269,7 +269,7 @@ namespace BRIVERIA.Galteno {
 				}
 			}
 			finally {
-				if(acuiredSendSem)
+				if(acquiredSendSem)
 					_sendSem?.Release();
 			}
 		}

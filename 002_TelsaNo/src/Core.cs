@@ -91,7 +91,7 @@ namespace BRIVERIA.Galteno
 
         [DllImport("BriveriaLinkRemoteAgentInterface.dll", CallingConvention = CallingConvention.Cdecl)]
         [return: MarshalAs(UnmanagedType.BStr)]
-        private static extern string ZaCmdFunc(int cmd, int target, [MarshalAs(UnmanagedType.BStr)] string requset);
+        private static extern string ZaCmdFunc(int cmd, int target, [MarshalAs(UnmanagedType.BStr)] string request);
 
         static readonly Lazy<Core> LazyInstance = new Lazy<Core>(() => new Core());
         public static Core Instance

@@ -10,7 +10,7 @@ namespace BRIVERIA.Galteno
 
     public enum VendorType
     {
-        Uknown,
+        Unknown,
         RTK,
         INTEL,
         QCOM

@@ -16,7 +16,7 @@ namespace BRIVERIA.Galteno
 
         [DllImport("BriveriaLinkRemoteAgentInterface.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "ZaCmdFunc")]
         [return: MarshalAs(UnmanagedType.BStr)]
-        private static extern string ZaCmdFunc(int cmd, int target, [MarshalAs(UnmanagedType.BStr)] string requset);
+        private static extern string ZaCmdFunc(int cmd, int target, [MarshalAs(UnmanagedType.BStr)] string request);
 
         private static readonly Lazy<GaltenoAgent> LazyInstance = new Lazy<GaltenoAgent>(() => new GaltenoAgent());
 

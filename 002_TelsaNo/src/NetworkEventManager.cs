@@ -67,7 +67,7 @@ namespace BRIVERIA.Galteno
                                 var targetNics = nics.Where(x => x.Id == netCfgInstanceId).ToList();
                                 if (targetNics != null && targetNics.Count > 0)
                                 {
-                                    VendorType type = VendorType.Uknown;
+                                    VendorType type = VendorType.Unknown;
                                     bool devWowFeature = false;
                                     if (deviceInstanceID.Contains("VEN_10EC"))
                                     {
@@ -143,7 +143,7 @@ namespace BRIVERIA.Galteno
                                         LogInfo($"Set SupportQualcommWoW = {SupportQualcommWoW}");
                                     }
 
-                                    if (type != VendorType.Uknown)
+                                    if (type != VendorType.Unknown)
                                     {
                                         var adapter = new NetworkAdapter();
                                         adapter.type = type;
@@ -202,13 +202,13 @@ namespace BRIVERIA.Galteno
 
         private void NetworkChange_NetworkAddressChanged(object sender, EventArgs e)
         {
-            bool isChage = false;
+            bool isChanged = false;
             try
             {
                 foreach (var item in NetworkInformation.GetNicIdAndLocalAddress())
                 {
-                    isChage = NIC_IPList.Where(x => x.Key == item.Key && x.Value.ToString() == item.Value.ToString()).ToList().Count <= 0;
-                    if (isChage)
+                    isChanged = NIC_IPList.Where(x => x.Key == item.Key && x.Value.ToString() == item.Value.ToString()).ToList().Count <= 0;
+                    if (isChanged)
                     {
                         LogDebugStatic(null, "NetworkEventManager", "NIC address changed: (" + item.Key + ", " + item.Value.ToString() + ")");
                         try
@@ -236,8 +236,8 @@ namespace BRIVERIA.Galteno
 
             try
             {
-                LogDebugStatic(null, "NetworkEventManager", $"NetworkChange_NetworkAddressChanged={isChage}");
-                if ( isChage)
+                LogDebugStatic(null, "NetworkEventManager", $"NetworkChange_NetworkAddressChanged={isChanged}");
+                if ( isChanged)
                     NetworkChecker();
             }
             catch { }

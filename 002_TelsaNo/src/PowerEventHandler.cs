@@ -16,12 +16,12 @@ namespace BRIVERIA.Galteno
 
         [DllImport("api-ms-win-power-base-l1-1-0.dll", SetLastError = true)]
         [return: MarshalAs(UnmanagedType.U1)]
-        static extern bool GetPwrCapabilities(out SYSTEM_POWER_CAPABILITIES systemPowerCapabilites);
+        static extern bool GetPwrCapabilities(out SYSTEM_POWER_CAPABILITIES systemPowerCapabilities);
 
-        private static SYSTEM_POWER_CAPABILITIES systemPowerCapabilites;
+        private static SYSTEM_POWER_CAPABILITIES systemPowerCapabilities;
 
         [DllImport("api-ms-win-power-base-l1-1-0.dll", SetLastError = true)]
-        static extern uint PowerRegisterSuspendResumeNotification(uint flags, ref DEVICE_NOTIFY_SUBSCRIBE_PARAMETERS receipient, ref IntPtr registrationHandle);
+        static extern uint PowerRegisterSuspendResumeNotification(uint flags, ref DEVICE_NOTIFY_SUBSCRIBE_PARAMETERS recipient, ref IntPtr registrationHandle);
         [DllImport("api-ms-win-power-base-l1-1-0.dll", SetLastError = true)]
         static extern uint PowerUnregisterSuspendResumeNotification(IntPtr registrationHandle);
         private DEVICE_NOTIFY_SUBSCRIBE_PARAMETERS _recipient;
@@ -59,8 +59,8 @@ namespace BRIVERIA.Galteno
 
             try
             {
-                PowerEventHandler.GetPwrCapabilities(out systemPowerCapabilites);
-                SupportAOAC = systemPowerCapabilites.AoAc;
+                PowerEventHandler.GetPwrCapabilities(out systemPowerCapabilities);
+                SupportAOAC = systemPowerCapabilities.AoAc;
             }
             catch (Exception ex)
             {
@@ -179,7 +179,7 @@ namespace BRIVERIA.Galteno
                         LogCritical("PowerManagerTask( " + this.powermgr_sleep_flag.ToString() + " )");
                         if (this.powermgr_sleep_flag)
                         {
-                            SystemSleepManager.ResotreSleep();
+                            SystemSleepManager.RestoreSleep();
                         }
                         else
                         {

@@ -10,7 +10,7 @@ namespace BRIVERIA.Galteno
         {
             System = 0x00000001,
             Display = 0x00000002,
-            Continus = 0x80000000
+            Continuous = 0x80000000
         }
         [DllImport("kernel32.dll")]
         static extern uint SetThreadExecutionState(ExecutionFlag flags);
@@ -20,7 +20,7 @@ namespace BRIVERIA.Galteno
         {
             get;
             private set;
-        } = ExecutionFlag.Continus;
+        } = ExecutionFlag.Continuous;
 
         public static void PreventSleep(bool includeDisplay = true)
         {
@@ -36,9 +36,9 @@ namespace BRIVERIA.Galteno
 
                     // Trick 2: Call Windows API
                     if (includeDisplay)
-                        setting = ExecutionFlag.System | ExecutionFlag.Display | ExecutionFlag.Continus;
+                        setting = ExecutionFlag.System | ExecutionFlag.Display | ExecutionFlag.Continuous;
                     else
-                        setting = ExecutionFlag.System | ExecutionFlag.Continus;
+                        setting = ExecutionFlag.System | ExecutionFlag.Continuous;
 
                     uint preState = SetThreadExecutionState(setting);
                     GaltenoLog.LogDebugStatic(null, "SystemSleepManager", "SetThreadExecutionState return: 0x" + preState.ToString("X8"));
@@ -50,14 +50,14 @@ namespace BRIVERIA.Galteno
             }
         }
 
-        public static void ResotreSleep()
+        public static void RestoreSleep()
         {
-            GaltenoLog.LogDebugStatic(null, "SystemSleepManager", "ResotreSleep");
+            GaltenoLog.LogDebugStatic(null, "SystemSleepManager", "RestoreSleep");
             try
             {
                 lock (setting_lock)
                 {             
-                    setting = ExecutionFlag.Continus;
+                    setting = ExecutionFlag.Continuous;
 
                     uint preState = SetThreadExecutionState(setting);
                     GaltenoLog.LogDebugStatic(null, "SystemSleepManager", "SetThreadExecutionState return: 0x" + preState.ToString("X8"));

@@ -244,8 +244,8 @@ namespace BRIVERIA.Galteno.Common
                 {
                     if (localMachineKey != null)
                     {
-                        Object localMachinObj = localMachineKey.GetValue("DisableLockWorkstation");
-                        if (localMachinObj != null && ((int)localMachinObj) == 1)
+                        Object localMachineObj = localMachineKey.GetValue("DisableLockWorkstation");
+                        if (localMachineObj != null && ((int)localMachineObj) == 1)
                         {
                             LogDebug("IsLockWorkstationDisabled() -> Key [" + localMachineKey.Name + "\\DisableLockWorkstation] is set.", null, false, 282);
                             return true;
