@@ -346,7 +346,7 @@ namespace BRIVERIA.Galteno
                 }
                 catch (Exception e)
                 {
-                    LogFatalCritical(e, "Get user windows account pc name exception occured", false, 1371);
+                    LogFatalCritical(e, "Get user windows account pc name exception occured");
                 }
                 LogCritical("The pc name is [" + UserAccount + "]");
                 LogCritical("The pc capabilities is [" + _ClientCapabilities.ToString() + "]");

@@ -50,7 +50,7 @@ namespace BRIVERIA.Galteno.Common
             }
             catch (Exception ex)
             {
-                LogDebugStatic(ex, _className, "AddRuleAllowTcpInPort() -> Error occurs.", false, 55);
+                LogDebugStatic(ex, _className, "AddRuleAllowTcpInPort() -> Error occurs.");
             }
 
             return ret;
@@ -75,7 +75,7 @@ namespace BRIVERIA.Galteno.Common
             }
             catch (Exception ex)
             {
-                LogDebugStatic(ex, _className, "RemoveRuleAllowTcpInPort() -> Error occurs.", false, 74);
+                LogDebugStatic(ex, _className, "RemoveRuleAllowTcpInPort() -> Error occurs.");
             }
 
             return ret;

@@ -42,7 +42,7 @@ namespace BRIVERIA.Galteno.Common
                     _procSessionId = Process.GetCurrentProcess().SessionId;
                     if (_procSessionId == -1)
                     {
-                        LogError("RecordCurrentSessionState() -> Failed to get session id of current process.", null, false, 49);
+                        LogError("RecordCurrentSessionState() -> Failed to get session id of current process.");
                         return;
                     }
 
@@ -50,22 +50,22 @@ namespace BRIVERIA.Galteno.Common
                     bool ret = GetSessionState(_procSessionId, out state);
                     if (!ret)
                     {
-                        LogError("RecordCurrentSessionState() -> Failed to get state of current session.", null, false, 57);
+                        LogError("RecordCurrentSessionState() -> Failed to get state of current session.");
                         return;
                     }
 
                     if (state == WTS_CONNECTSTATE_CLASS.WTSActive)
                     {
-                        LogInfo("RecordCurrentSessionState() -> Current session requires restoring.", null, false, 63);
+                        LogInfo("RecordCurrentSessionState() -> Current session requires restoring.");
                         _restoreRequired = true;
                         return;
                     }
 
-                    LogInfo("RecordCurrentSessionState() -> Current session does not require restoring.", null, false, 68);
+                    LogInfo("RecordCurrentSessionState() -> Current session does not require restoring.");
                 }
                 catch (Exception ex)
                 {
-                    LogError(string.Format("RecordCurrentSessionState() -> Error occurs. {0}", ex), null, false, 72);
+                    LogError(string.Format("RecordCurrentSessionState() -> Error occurs. {0}", ex));
                 }
             }
 
@@ -79,13 +79,13 @@ namespace BRIVERIA.Galteno.Common
             {
                 if (--_recordTimes < 0)
                 {
-                    LogWarning("ReactiveCurrentSessionIfRequired() -> Protect recording times less than zero. SOMETHING WRONG.", null, false, 88);
+                    LogWarning("ReactiveCurrentSessionIfRequired() -> Protect recording times less than zero. SOMETHING WRONG.");
                     _recordTimes = 0;
                 }
 
                 if (!_restoreRequired)
                 {
-                    LogInfo("ReactiveCurrentSessionIfRequired() -> Not required.", null, false, 94);
+                    LogInfo("ReactiveCurrentSessionIfRequired() -> Not required.");
                     result = true;
                 }
                 else
@@ -96,7 +96,7 @@ namespace BRIVERIA.Galteno.Common
                     }
                     catch (Exception ex)
                     {
-                        LogError(string.Format("ReactiveCurrentSessionIfRequired() -> Error occurs. {0}", ex), null, false, 201);
+                        LogError(string.Format("ReactiveCurrentSessionIfRequired() -> Error occurs. {0}", ex));
                     }
                 }
             }
@@ -112,7 +112,7 @@ namespace BRIVERIA.Galteno.Common
         {
             if (IsLockWorkstationDisabled())
             {
-                LogInfo("ReactiveCurrentSessionIfRequired() -> Lock workstation has been disabled.", null, false, 104);
+                LogInfo("ReactiveCurrentSessionIfRequired() -> Lock workstation has been disabled.");
                 return false;
             }
 
@@ -121,27 +121,27 @@ namespace BRIVERIA.Galteno.Common
             WTS_CONNECTSTATE_CLASS state;
             if(!GetSessionState(_procSessionId, out state))
             {
-                LogInfo("ReactiveCurrentSessionIfRequired() -> Failed to query process's session state." + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"), null, false, 115);
+                LogInfo("ReactiveCurrentSessionIfRequired() -> Failed to query process's session state." + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"));
                 return false;
             }
 
             if (state == WTS_CONNECTSTATE_CLASS.WTSActive)
             {
-                LogInfo("ReactiveCurrentSessionIfRequired() -> Session is already active.", null, false, 122);
+                LogInfo("ReactiveCurrentSessionIfRequired() -> Session is already active.");
                 return true;
             }
 
             int activeSession = WtsApiHelper.WTSGetActiveConsoleSessionId();
             if (activeSession == -1)
             {
-                LogInfo("ReactiveCurrentSessionIfRequired() -> No session attached to the physical console.", null, false, 131);
+                LogInfo("ReactiveCurrentSessionIfRequired() -> No session attached to the physical console.");
                 return false;
             }
 
             WTS_CONNECTSTATE_CLASS consoleState;
             if(!GetSessionState(activeSession, out consoleState))
             {
-                LogInfo("ReactiveCurrentSessionIfRequired() -> Failed to query current console session state." + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"), null, false, 138);
+                LogInfo("ReactiveCurrentSessionIfRequired() -> Failed to query current console session state." + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"));
                 return false;
             }
 
@@ -149,13 +149,13 @@ namespace BRIVERIA.Galteno.Common
             {
                 if(!WtsApiHelper.LockWorkStation())
                 {
-                    LogError("ReactiveCurrentSessionIfRequired() -> Failed to lock work station. " + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"), null, false, 151);
+                    LogError("ReactiveCurrentSessionIfRequired() -> Failed to lock work station. " + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"));
                     return false;
                 }
 
                 if (!WtsApiHelper.WTSConnectSessionW(_procSessionId, activeSession, "", true))
                 {
-                    LogError("ReactiveCurrentSessionIfRequired() -> " + string.Format("Failed to attach console [{0}] to current user session [{1}]. ", activeSession, _procSessionId) + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"), null, false, 161);
+                    LogError("ReactiveCurrentSessionIfRequired() -> " + string.Format("Failed to attach console [{0}] to current user session [{1}]. ", activeSession, _procSessionId) + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"));
                     return false;
                 }
 
@@ -168,24 +168,24 @@ namespace BRIVERIA.Galteno.Common
                         {
                             if (WtsApiHelper.LockWorkStation())
                             {
-                                LogInfo("ReactiveCurrentSessionIfRequired() -> Console has been reattach to current session.", null, false, 178);
+                                LogInfo("ReactiveCurrentSessionIfRequired() -> Console has been reattach to current session.");
                                 return true;
                             }
                             else
                             {
-                                LogError("ReactiveCurrentSessionIfRequired() -> Failed to lock work station. " + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"), null, false, 183);
+                                LogError("ReactiveCurrentSessionIfRequired() -> Failed to lock work station. " + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"));
                             }
                         }
                     }
                     else
                     {
-                        LogError("ReactiveCurrentSessionIfRequired() -> Failed to query process's session state after attempt to reactive." + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"), null, false, 187);
+                        LogError("ReactiveCurrentSessionIfRequired() -> Failed to query process's session state after attempt to reactive." + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"));
                     }
 
                     Thread.Sleep(2000);
                 }
 
-                LogError("ReactiveCurrentSessionIfRequired() -> Max retry has been reached.", null, false, 193);
+                LogError("ReactiveCurrentSessionIfRequired() -> Max retry has been reached.");
                 WtsApiHelper.LockWorkStation();
             }
 
@@ -199,7 +199,7 @@ namespace BRIVERIA.Galteno.Common
             uint len;
             if (!WtsApiHelper.WTSQuerySessionInformation(WtsApiHelper.WTS_CURRENT_SERVER_HANDLE, sessionId, WTS_INFO_CLASS.WTSConnectState, out temp, out len))
             {
-                LogError("GetSessionState() -> Failed to query information of console session. " + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"), null, false, 224);
+                LogError("GetSessionState() -> Failed to query information of console session. " + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"));
                 return false;
             }
 
@@ -223,7 +223,7 @@ namespace BRIVERIA.Galteno.Common
                         Object currentUserObj = currentUserKey.GetValue("DisableLockWorkstation");
                         if (currentUserObj != null && ((int)currentUserObj) == 1)
                         {
-                            LogDebug("IsLockWorkstationDisabled() -> Key [" + currentUserKey.Name + "\\DisableLockWorkstation] is set.", null, false, 254);
+                            LogDebug("IsLockWorkstationDisabled() -> Key [" + currentUserKey.Name + "\\DisableLockWorkstation] is set.");
                             return true;
                         }
 
@@ -233,7 +233,7 @@ namespace BRIVERIA.Galteno.Common
             }
             catch (Exception ex)
             {
-                LogWarning(string.Format("Error occurs. {0}", ex), null, false, 265);
+                LogWarning(string.Format("Error occurs. {0}", ex));
             }
 
             try
@@ -247,7 +247,7 @@ namespace BRIVERIA.Galteno.Common
                         Object localMachineObj = localMachineKey.GetValue("DisableLockWorkstation");
                         if (localMachineObj != null && ((int)localMachineObj) == 1)
                         {
-                            LogDebug("IsLockWorkstationDisabled() -> Key [" + localMachineKey.Name + "\\DisableLockWorkstation] is set.", null, false, 282);
+                            LogDebug("IsLockWorkstationDisabled() -> Key [" + localMachineKey.Name + "\\DisableLockWorkstation] is set.");
                             return true;
                         }
 
@@ -257,7 +257,7 @@ namespace BRIVERIA.Galteno.Common
             }
             catch (Exception ex)
             {
-                LogWarning(string.Format("Error occurs. {0}", ex), null, false, 293);
+                LogWarning(string.Format("Error occurs. {0}", ex));
             }
 
             return false;

@@ -20,7 +20,7 @@ namespace BRIVERIA.Galteno.Notification
     {
         public async Task ProcessRequest(IOnPremiseTargetRequest request, IOnPremiseTargetResponse response, CancellationToken cancellationToken, OnPremiseTargetRequestContext ctx)
         {
-            LogDebug("[ProcessRequest] NotificationReqProcHandler Start ----->", null, false, 19);
+            LogDebug("[ProcessRequest] NotificationReqProcHandler Start ----->");
             try
             {
                 HttpResponseMessage httpResp = new HttpResponseMessage();
@@ -42,10 +42,10 @@ namespace BRIVERIA.Galteno.Notification
             }
             catch(Exception e)
             {
-                LogError("[ProcessRequest] NotificationReqProcHandler Exception : " + e.ToString(), null, false, 43);
+                LogError("[ProcessRequest] NotificationReqProcHandler Exception : " + e.ToString());
                 response.StatusCode = HttpStatusCode.ExpectationFailed;
             }
-            LogDebug("[ProcessRequest] NotificationReqProcHandler End <-----", null, false, 46);
+            LogDebug("[ProcessRequest] NotificationReqProcHandler End <-----");
         }
 
         private async Task<byte[]> DoActionForResult(byte[] reqData, OnPremiseTargetRequestContext ctx)
@@ -58,7 +58,7 @@ namespace BRIVERIA.Galteno.Notification
                     dataStr = Encoding.UTF8.GetString(reqData);
                 }
 
-                LogDebug("[DoActionForResult] Get NotificationReqProcHandler: " + dataStr, null, false, 59);
+                LogDebug("[DoActionForResult] Get NotificationReqProcHandler: " + dataStr);
                 Core.Instance.SendNotificationAsync("SendNotification", reqData);
 
                 return default(byte[]);
