@@ -72,31 +72,31 @@ namespace BRIVERIA.Galteno.Common
             _restoreRequired = false;
         }
 
-        public bool ReactiveCurrentSessionIfRequired()
+        public bool ReactivateCurrentSessionIfRequired()
         {
             bool result = false;
             lock (_restoreLock)
             {
                 if (--_recordTimes < 0)
                 {
-                    LogWarning("ReactiveCurrentSessionIfRequired() -> Protect recording times less than zero. SOMETHING WRONG.");
+                    LogWarning("ReactivateCurrentSessionIfRequired() -> Protect recording times less than zero. SOMETHING WRONG.");
                     _recordTimes = 0;
                 }
 
                 if (!_restoreRequired)
                 {
-                    LogInfo("ReactiveCurrentSessionIfRequired() -> Not required.");
+                    LogInfo("ReactivateCurrentSessionIfRequired() -> Not required.");
                     result = true;
                 }
                 else
                 {
                     try
                     {
-                        result = ReactiveCurrentSession();
+                        result = ReactivateCurrentSession();
                     }
                     catch (Exception ex)
                     {
-                        LogError(string.Format("ReactiveCurrentSessionIfRequired() -> Error occurs. {0}", ex));
+                        LogError(string.Format("ReactivateCurrentSessionIfRequired() -> Error occurs. {0}", ex));
                     }
                 }
             }
@@ -108,11 +108,11 @@ namespace BRIVERIA.Galteno.Common
             return result;
         }
 
-        private bool ReactiveCurrentSession()
+        private bool ReactivateCurrentSession()
         {
             if (IsLockWorkstationDisabled())
             {
-                LogInfo("ReactiveCurrentSessionIfRequired() -> Lock workstation has been disabled.");
+                LogInfo("ReactivateCurrentSessionIfRequired() -> Lock workstation has been disabled.");
                 return false;
             }
 
@@ -121,27 +121,27 @@ namespace BRIVERIA.Galteno.Common
             WTS_CONNECTSTATE_CLASS state;
             if(!GetSessionState(_procSessionId, out state))
             {
-                LogInfo("ReactiveCurrentSessionIfRequired() -> Failed to query process's session state." + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"));
+                LogInfo("ReactivateCurrentSessionIfRequired() -> Failed to query process's session state." + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"));
                 return false;
             }
 
             if (state == WTS_CONNECTSTATE_CLASS.WTSActive)
             {
-                LogInfo("ReactiveCurrentSessionIfRequired() -> Session is already active.");
+                LogInfo("ReactivateCurrentSessionIfRequired() -> Session is already active.");
                 return true;
             }
 
             int activeSession = WtsApiHelper.WTSGetActiveConsoleSessionId();
             if (activeSession == -1)
             {
-                LogInfo("ReactiveCurrentSessionIfRequired() -> No session attached to the physical console.");
+                LogInfo("ReactivateCurrentSessionIfRequired() -> No session attached to the physical console.");
                 return false;
             }
 
             WTS_CONNECTSTATE_CLASS consoleState;
             if(!GetSessionState(activeSession, out consoleState))
             {
-                LogInfo("ReactiveCurrentSessionIfRequired() -> Failed to query current console session state." + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"));
+                LogInfo("ReactivateCurrentSessionIfRequired() -> Failed to query current console session state." + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"));
                 return false;
             }
 
@@ -149,13 +149,13 @@ namespace BRIVERIA.Galteno.Common
             {
                 if(!WtsApiHelper.LockWorkStation())
                 {
-                    LogError("ReactiveCurrentSessionIfRequired() -> Failed to lock work station. " + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"));
+                    LogError("ReactivateCurrentSessionIfRequired() -> Failed to lock work station. " + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"));
                     return false;
                 }
 
                 if (!WtsApiHelper.WTSConnectSessionW(_procSessionId, activeSession, "", true))
                 {
-                    LogError("ReactiveCurrentSessionIfRequired() -> " + string.Format("Failed to attach console [{0}] to current user session [{1}]. ", activeSession, _procSessionId) + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"));
+                    LogError("ReactivateCurrentSessionIfRequired() -> " + string.Format("Failed to attach console [{0}] to current user session [{1}]. ", activeSession, _procSessionId) + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"));
                     return false;
                 }
 
@@ -168,24 +168,24 @@ namespace BRIVERIA.Galteno.Common
                         {
                             if (WtsApiHelper.LockWorkStation())
                             {
-                                LogInfo("ReactiveCurrentSessionIfRequired() -> Console has been reattach to current session.");
+                                LogInfo("ReactivateCurrentSessionIfRequired() -> Console has been reattach to current session.");
                                 return true;
                             }
                             else
                             {
-                                LogError("ReactiveCurrentSessionIfRequired() -> Failed to lock work station. " + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"));
+                                LogError("ReactivateCurrentSessionIfRequired() -> Failed to lock work station. " + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"));
                             }
                         }
                     }
                     else
                     {
-                        LogError("ReactiveCurrentSessionIfRequired() -> Failed to query process's session state after attempt to reactive." + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"));
+                        LogError("ReactivateCurrentSessionIfRequired() -> Failed to query process's session state after attempt to reactive." + "Error code=0x" + WtsApiHelper.GetLastError().ToString("X8"));
                     }
 
                     Thread.Sleep(2000);
                 }
 
-                LogError("ReactiveCurrentSessionIfRequired() -> Max retry has been reached.");
+                LogError("ReactivateCurrentSessionIfRequired() -> Max retry has been reached.");
                 WtsApiHelper.LockWorkStation();
             }
 

@@ -141,7 +141,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
                             try
                             {
                                 LogDebug($"[Close] Reactive current session start");
-                                if (_sessionRestore.ReactiveCurrentSessionIfRequired())
+                                if (_sessionRestore.ReactivateCurrentSessionIfRequired())
                                 {
                                     LogCritical($"[Close] Successfully reactive current session.");
                                 }

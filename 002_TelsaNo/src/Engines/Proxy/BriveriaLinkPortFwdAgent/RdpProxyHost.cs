@@ -165,7 +165,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
                 if (_sessionHasRecoreded is true)
                 {
                     // Revert default session state.
-                    if (BRIVERIA.Galteno.Common.SessionRestoreManager.Instance.ReactiveCurrentSessionIfRequired())
+                    if (BRIVERIA.Galteno.Common.SessionRestoreManager.Instance.ReactivateCurrentSessionIfRequired())
                         LogInfo($"Dispose() -> Successfully reactive current session.");
                     else
                         LogWarning($"Dispose() -> Failed to reactive current session.");
