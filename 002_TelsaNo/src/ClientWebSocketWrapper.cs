@@ -212,7 +212,7 @@ namespace BRIVERIA.Galteno {
 						}
 						else {
 							LogDebug("MessageReceivingLoop() -> [" + _id + "] Receive close message.");
-							closeStatus = (WebSocketCloseStatus)(rcvResult.CloseStatus ?? (WebSocketCloseStatus.NormalClosure));
+							closeStatus = rcvResult.CloseStatus ?? WebSocketCloseStatus.NormalClosure;
 							closeDescription = rcvResult.CloseStatusDescription;
 							rcvCloseMessage = true;
 

@@ -743,15 +743,15 @@ namespace BRIVERIA.Galteno
 
                 // Parse result for response
                 JObject obj = JObject.Parse(extension_data);
-                string http_status_reason = ((object)obj["http_status_reason"]).ToString();
-                string return_code = ((object)obj["return_code"]).ToString();
+                string http_status_reason = obj["http_status_reason"].ToString();
+                string return_code = obj["return_code"].ToString();
                 LogDebug("Return Code [" + return_code + "], Reason [" + http_status_reason + "]");
                 if (return_code != "0")
                 {
                     LogDebug("ZA command [CreateWebSocket] - Cannot get ticket code.");
                     return null;
                 }
-                string code = ((object)obj["ticketcode"]).ToString();
+                string code = obj["ticketcode"].ToString();
 
                 return new WebSocketTicket(response.Ticket, code);
             }

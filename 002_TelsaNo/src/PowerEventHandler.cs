@@ -45,14 +45,14 @@ namespace BRIVERIA.Galteno
         {
             powermgr_cts = new CancellationTokenSource();
             powermgr_resume_cts = new CancellationTokenSource();
-            powermgr_task = Task.Run((Action)(() =>
+            powermgr_task = Task.Run(() =>
             {
                 this.PowerManagerTask();
-            }), this.powermgr_cts.Token);
-            powermgr_resume_task = Task.Run((Action)(() =>
+            }, this.powermgr_cts.Token);
+            powermgr_resume_task = Task.Run(() =>
             {
                 this.PowerManagerResumeTaskAsync();
-            }), this.powermgr_cts.Token);
+            }, this.powermgr_cts.Token);
 
             wowResumeChecker = new System.Threading.Timer(this.OnWowResumeCheckerEventAsync, this, Timeout.Infinite, Timeout.Infinite);
             wowSuspendChecker = new System.Threading.Timer(this.OnWowSuspendCheckerEvent, this, Timeout.Infinite, Timeout.Infinite);

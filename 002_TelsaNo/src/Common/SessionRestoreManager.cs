@@ -203,7 +203,7 @@ namespace BRIVERIA.Galteno.Common
                 return false;
             }
 
-            state = (WTS_CONNECTSTATE_CLASS)(Enum.ToObject(typeof(WTS_CONNECTSTATE_CLASS), Marshal.ReadInt32(temp)));
+            state = (WTS_CONNECTSTATE_CLASS)Marshal.ReadInt32(temp);
             WtsApiHelper.WTSFreeMemory(temp);
             temp = IntPtr.Zero;
 
