@@ -15,6 +15,7 @@ using System.Threading.Tasks;
 using Thinktecture.Relay.OnPremiseConnector;
 using ZACommandWrapper;
 using ZACommandWrapper.Connectivity;
+using ZACommandWrapper.Connectivity.Util;
 using BRIVERIA.Galteno.RemoteDesktop.Utility;
 using System.Net;
 using System.Net.Sockets;
@@ -126,7 +127,7 @@ namespace BRIVERIA.Galteno
                                     GCHandle pinObject = GCHandle.Alloc(RTKBytes, GCHandleType.Pinned);
                                     IntPtr pdata = pinObject.AddrOfPinnedObject();
                                     uint result = 0;
-                                    RpcGaltenoAgentRequest(RpcClient, 3, RTKBytes.Length, pdata, ref result);
+                                    RpcGaltenoAgentRequest(RpcClient, (int)D0i3Behavior.kRtkEthConf, RTKBytes.Length, pdata, ref result);
                                     pinObject.Free();
                                     pdata = IntPtr.Zero;
                                 }
@@ -156,7 +157,7 @@ namespace BRIVERIA.Galteno
                                     GCHandle pinObject = GCHandle.Alloc(RTKBytes, GCHandleType.Pinned);
                                     IntPtr pdata = pinObject.AddrOfPinnedObject();
                                     uint result = 0;
-                                    RpcGaltenoAgentRequest(RpcClient, 2, RTKBytes.Length, pdata, ref result);
+                                    RpcGaltenoAgentRequest(RpcClient, (int)D0i3Behavior.kRtkWiFiConf, RTKBytes.Length, pdata, ref result);
                                     pinObject.Free();
                                     pdata = IntPtr.Zero;
                                 }

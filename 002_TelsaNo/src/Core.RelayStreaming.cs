@@ -111,7 +111,7 @@ namespace BRIVERIA.Galteno
                             }
                         });
 
-                        PlayVideo(((IPEndPoint)_localStreamingServer.LocalEndpoint).Port, port_key, result, channelType: 1);
+                        PlayVideo(((IPEndPoint)_localStreamingServer.LocalEndpoint).Port, port_key, result, channelType: (int)StreamingChannelType.Relay);
                     }
                     catch (Exception ex)
                     {

@@ -84,9 +84,9 @@ namespace BRIVERIA.Galteno
                                             LogInfo("RTK iftype = " + ifType.ToString());
                                             LogInfo("Type:RTK devWowFeature = " + devWowFeature.ToString());
 
-                                            if (devWowFeature && ifType == 71)
+                                            if (devWowFeature && ifType == (int)NetworkInterfaceType.Wireless80211)
                                                 SupportRtkWIFIWoW = true;
-                                            else if (devWowFeature && ifType == 6)
+                                            else if (devWowFeature && ifType == (int)NetworkInterfaceType.Ethernet)
                                                 SupportRtkEthWoW = true;
                                         }
                                     }
@@ -100,7 +100,7 @@ namespace BRIVERIA.Galteno
                                             LogInfo("Intel device = " + deviceInstanceID);
                                             LogInfo("Intel iftype = " + ifType.ToString());
                                             LogInfo("Type:INTEL devWowFeature = " + devWowFeature.ToString());
-                                            if (devWowFeature && ifType == 71)
+                                            if (devWowFeature && ifType == (int)NetworkInterfaceType.Wireless80211)
                                                 SupportIntelWoW = true;
                                         }
                                         catch (Exception ex)

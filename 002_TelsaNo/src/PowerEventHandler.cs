@@ -81,7 +81,7 @@ namespace BRIVERIA.Galteno
         {
             try
             {
-                _registrationHandle = new IntPtr(0);
+                _registrationHandle = IntPtr.Zero;
                 _recipient = new DEVICE_NOTIFY_SUBSCRIBE_PARAMETERS();
                 _recipient.Callback = new DeviceNotifyCallbackRoutine(DeviceNotifyCallback);
                 _recipient.Context = IntPtr.Zero;
