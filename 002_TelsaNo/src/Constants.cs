@@ -34,8 +34,7 @@ namespace BRIVERIA.Galteno
 
         internal static string GetAPI_WebAPIQueryCountry()
         {
-            var url = WebAPIServer + WebAPIVersion + WebAPIQueryCountry;
-            return url;
+            return WebAPIServer + WebAPIVersion + WebAPIQueryCountry;
         }
 
         #endregion variable

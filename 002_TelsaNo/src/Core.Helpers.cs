@@ -242,7 +242,7 @@ namespace BRIVERIA.Galteno
                         changedString = originalString.Replace("userdefault", Instance.DefaultTransferDirectory);
                     }
 
-                    LogDebug($"=============={"Target path is changed to ["}{changedString}].");
+                    LogDebug($"==============Target path is changed to [{changedString}].");
 
 
                     Process proc = Process.Start(new ProcessStartInfo

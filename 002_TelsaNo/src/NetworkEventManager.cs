@@ -170,8 +170,7 @@ namespace BRIVERIA.Galteno
 
             if (IsNetworkAvailable())
             {
-                bool available = false;
-                available = PingHost(addressList);
+                bool available = PingHost(addressList);
                 if (available != IsAvailable)
                 {
                     lock (this)

@@ -136,8 +136,7 @@ namespace BRIVERIA.Galteno {
 					_ws.Options?.AddSubProtocol(SubProtocol);
 					_ws.Options?.AddSubProtocol(linkName ?? "");
 
-					Task<bool> connectTask = _ws.ConnectAsync();
-					if (!(await connectTask)) {
+					if (!(await _ws.ConnectAsync())) {
 						LogWarning("CreateRelayConnectionAsync() -> Failed to connect to WebSocket relay server.");
 						return false;
 					}
