@@ -433,12 +433,12 @@ namespace BRIVERIA.Galteno
                             {
                                 try
                                 {
-                                    int interval = -1;
+                                    int capability = -1;
                                     string value = s.ToString().Remove(0, "IsWowCapAbilityChangeRequest:".Length);
                                     LogDebug("Get wow cap:" + value);
-                                    if (Int32.TryParse(value, out interval))
+                                    if (Int32.TryParse(value, out capability))
                                     {
-                                        if ((interval & (int)ZACommandWrapper.Connectivity.ClientCapability.WakeOnLan) > 0)
+                                        if ((capability & (int)ZACommandWrapper.Connectivity.ClientCapability.WakeOnLan) > 0)
                                         {
                                             current_wow_s3_enable = true;
                                             Task task = Task.Run(async () =>
@@ -749,9 +749,9 @@ namespace BRIVERIA.Galteno
                 var pr = await _connector.SendZACommand(ZACommandWrapper.Connectivity.ReqCommand.Logout, _cusid, "Server", reqContent, "resvered", "resvered");
                 if (pr.ReturnCode == ZACommandWrapper.ProtocolErrorCode.ERR_SUCCESS)
                 {
-                    ZACommandWrapper.Connectivity.LogoutResponse resp_email = ZACommandWrapper.Connectivity.ZAJsonSerializer.DeserializeJSonbin<ZACommandWrapper.Connectivity.LogoutResponse>(pr.DataContent);
+                    ZACommandWrapper.Connectivity.LogoutResponse logoutResp = ZACommandWrapper.Connectivity.ZAJsonSerializer.DeserializeJSonbin<ZACommandWrapper.Connectivity.LogoutResponse>(pr.DataContent);
                     LogCritical("Logout Command retstring =" + pr.ResponseString);
-                    LogDebug("logoutResp.result =" + resp_email.result.ToString());
+                    LogDebug("logoutResp.result =" + logoutResp.result.ToString());
                 }
                 else
                 {

@@ -428,7 +428,7 @@ namespace BRIVERIA.Galteno
 
         internal string GetComputerSerialNumber()
         {
-            string manufacturer = string.Empty;
+            string serialNumber = string.Empty;
 
             try
             {
@@ -438,7 +438,7 @@ namespace BRIVERIA.Galteno
                     {
                         foreach (PropertyData objProp in objMgmt.Properties)
                         {
-                            manufacturer = objProp.Value.ToString();
+                            serialNumber = objProp.Value.ToString();
                         }
                     }
                 }
@@ -448,12 +448,12 @@ namespace BRIVERIA.Galteno
                 LogCritical($"Exception", ex);
             }
 
-            if (string.IsNullOrEmpty(manufacturer))
+            if (string.IsNullOrEmpty(serialNumber))
             {
-                manufacturer = Guid.NewGuid().ToString();
+                serialNumber = Guid.NewGuid().ToString();
             }
 
-            return manufacturer;
+            return serialNumber;
         }
         internal string GetModelName()
         {
@@ -482,7 +482,7 @@ namespace BRIVERIA.Galteno
 
         internal string GetVolumeSerialNumber()
         {
-            string volumeGuid = string.Empty;
+            string volumeSerialNumber = string.Empty;
 
             try
             {
@@ -495,10 +495,10 @@ namespace BRIVERIA.Galteno
                     {
                         foreach (PropertyData objProp in objMgmt.Properties)
                         {
-                            volumeGuid = objProp.Value.ToString();
-                            if (!string.IsNullOrEmpty(volumeGuid))
+                            volumeSerialNumber = objProp.Value.ToString();
+                            if (!string.IsNullOrEmpty(volumeSerialNumber))
                             {
-                                return volumeGuid;
+                                return volumeSerialNumber;
                             }
                         }
                     }
@@ -509,12 +509,12 @@ namespace BRIVERIA.Galteno
                 LogCritical($"Exception", ex);
             }
 
-            if (string.IsNullOrEmpty(volumeGuid))
+            if (string.IsNullOrEmpty(volumeSerialNumber))
             {
-                volumeGuid = "none";
+                volumeSerialNumber = "none";
             }
 
-            return volumeGuid;
+            return volumeSerialNumber;
         }
 
         internal string GetDeviceId()

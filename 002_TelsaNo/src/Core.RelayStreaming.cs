@@ -29,21 +29,21 @@ namespace BRIVERIA.Galteno
             {
                 if (Path.GetExtension(fileName).Equals(".mp4"))
                 {
-                    string result = Guid.NewGuid().ToString();
+                    string taskId = Guid.NewGuid().ToString();
                     try
                     {
-                        var key_wSRelayConnector = await CreateWebSocketRelayConnector(result, fileName, 1);
-                        WebSocketRelayConnector wSRelayConnector = key_wSRelayConnector.Item1;
-                        string port_key = key_wSRelayConnector.Item2;
+                        var connectorAndFileNameId = await CreateWebSocketRelayConnector(taskId, fileName, 1);
+                        WebSocketRelayConnector wSRelayConnector = connectorAndFileNameId.Item1;
+                        string fileNameId = connectorAndFileNameId.Item2;
 
                         _localStreamingServer = new TcpListener(IPAddress.Loopback, 0);
                         _localStreamingServer.Start();
                         _ = Task.Run(async () =>
                         {
-                            TcpClient store_server = _localStreamingServer.AcceptTcpClient();
-                            LogCritical($"[PlayStreamingByRelay] Tcp connection: {store_server.Client.RemoteEndPoint} accepted");
+                            TcpClient client = _localStreamingServer.AcceptTcpClient();
+                            LogCritical($"[PlayStreamingByRelay] Tcp connection: {client.Client.RemoteEndPoint} accepted");
                             RelayProxyChannel relayProxyChannel = new RelayProxyChannel(wSRelayConnector);
-                            StreamingProxyClientTask streamingTask = new StreamingProxyClientTask(store_server, relayProxyChannel, 65536);
+                            StreamingProxyClientTask streamingTask = new StreamingProxyClientTask(client, relayProxyChannel, 65536);
                             this._streamingReqs.Add(streamingTask);
                             LogDebug($"[PlayStreamingByRelay] {_streamingReqs.Count} tcp connection is running");
                             streamingTask.Disposed += (s, e) =>
@@ -65,18 +65,18 @@ namespace BRIVERIA.Galteno
 
                             while (true)
                             {
-                                TcpClient store_server_new = null;
+                                TcpClient newClient = null;
                                 try
                                 {
-                                    store_server_new = _localStreamingServer.AcceptTcpClient();
-                                    LogCritical($"[PlayStreamingByRelay] New tcp connection: {store_server_new.Client.RemoteEndPoint} accepted");
+                                    newClient = _localStreamingServer.AcceptTcpClient();
+                                    LogCritical($"[PlayStreamingByRelay] New tcp connection: {newClient.Client.RemoteEndPoint} accepted");
                                     try
                                     {
-                                        Tuple<WebSocketRelayConnector, string> key_wSRelayNewConnector = await CreateWebSocketRelayConnector(result, fileName, 0);
-                                        WebSocketRelayConnector wSRelayNewConnector = key_wSRelayNewConnector.Item1;
+                                        Tuple<WebSocketRelayConnector, string> newConnectorAndFileNameId = await CreateWebSocketRelayConnector(taskId, fileName, 0);
+                                        WebSocketRelayConnector wSRelayNewConnector = newConnectorAndFileNameId.Item1;
 
                                         RelayProxyChannel relayProxyNewChannel = new RelayProxyChannel(wSRelayNewConnector);
-                                        StreamingProxyClientTask streamingNewTask = new StreamingProxyClientTask(store_server_new, relayProxyNewChannel, 65536);
+                                        StreamingProxyClientTask streamingNewTask = new StreamingProxyClientTask(newClient, relayProxyNewChannel, 65536);
                                         this._streamingReqs.Add(streamingNewTask);
                                         LogDebug($"[PlayStreamingByRelay] {_streamingReqs.Count} tcp connection is running");
                                         streamingNewTask.Disposed += (s, e) =>
@@ -99,7 +99,7 @@ namespace BRIVERIA.Galteno
                                     catch (Exception ex)
                                     {
                                         LogCritical($"[PlayStreamingByRelay] Create relay proxy new channel exception occured: {ex.ToString()}");
-                                        store_server_new?.Close();
+                                        newClient?.Close();
                                     }
 
                                 }
@@ -111,7 +111,7 @@ namespace BRIVERIA.Galteno
                             }
                         });
 
-                        PlayVideo(((IPEndPoint)_localStreamingServer.LocalEndpoint).Port, port_key, result, channelType: (int)StreamingChannelType.Relay);
+                        PlayVideo(((IPEndPoint)_localStreamingServer.LocalEndpoint).Port, fileNameId, taskId, channelType: (int)StreamingChannelType.Relay);
                     }
                     catch (Exception ex)
                     {

@@ -468,18 +468,18 @@ namespace BRIVERIA.Galteno
         }
         public async Task<bool> UpdateRdpCapability()
         {
-            bool b = false, c = false;
+            bool loginAllowedUpdated = false, noPasswordAllowedUpdated = false;
             if (((_ClientCapabilities & ClientCapability.RDP_SUPPORT_LOGIN_ALLOWED) != 0) != RdpCheckLoginAllowed())
             {
-                b = await UpdateCapability(ClientCapability.RDP_SUPPORT_LOGIN_ALLOWED);
+                loginAllowedUpdated = await UpdateCapability(ClientCapability.RDP_SUPPORT_LOGIN_ALLOWED);
             }
 
             if (((_ClientCapabilities & ClientCapability.RDP_SUPPORT_NO_PASSWORD_ALLOWED) != 0) != RdpCheckNoPasswordAllowed())
             {
-                c = await UpdateCapability(ClientCapability.RDP_SUPPORT_NO_PASSWORD_ALLOWED);
+                noPasswordAllowedUpdated = await UpdateCapability(ClientCapability.RDP_SUPPORT_NO_PASSWORD_ALLOWED);
             }
 
-            return b && c;
+            return loginAllowedUpdated && noPasswordAllowedUpdated;
         }
         #endregion
 

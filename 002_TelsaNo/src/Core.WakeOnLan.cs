@@ -28,7 +28,7 @@ namespace BRIVERIA.Galteno
     {
         private void PlayVideo(string serverAddr, string fileNameId, string taskId, int channelType)
         {
-            string filePath = String.Format(@"<!DOCTYPE html>                                                                                                        
+            string html = String.Format(@"<!DOCTYPE html>                                                                                                        
 <html>                                                                                                                 
 <body>                                                                                                                 
 <h1>Video Streaming</h1>                                                                                               
@@ -37,7 +37,7 @@ namespace BRIVERIA.Galteno
 </video>                                                                                                               
 </body>                                                                                                                
 </html>", serverAddr, fileNameId);
-            System.IO.File.WriteAllText(System.IO.Path.GetTempPath() + @"Player.html", filePath);
+            System.IO.File.WriteAllText(System.IO.Path.GetTempPath() + @"Player.html", html);
 
             var p = new Process();
             p.StartInfo.FileName = "chrome";
@@ -184,7 +184,7 @@ namespace BRIVERIA.Galteno
                 DateTime now = DateTime.Now;
                 now = now.ToUniversalTime();
 
-                var tst = now.Ticks.ToString();
+                var timestamp = now.Ticks.ToString();
 
                 LogCritical("WOWConfig SleepMode = " + mode.ToString());
                 var cardlist = "";
@@ -203,7 +203,7 @@ namespace BRIVERIA.Galteno
                     }
                 }
                 LogInfo("WOWConfig cardlist = " + cardlist);
-                byte[] requestOut = ZAJsonSerializer.ToJSONbin<WOWConfigRequest>(new WOWConfigRequest(LinkName, _wpk, tst, cardlist, uri, mode));
+                byte[] requestOut = ZAJsonSerializer.ToJSONbin<WOWConfigRequest>(new WOWConfigRequest(LinkName, _wpk, timestamp, cardlist, uri, mode));
                 var result = await _connector.SendZACommand(ReqCommand.WOWConfig, "ServerUUID", "Server", requestOut, "resvered", "resvered");
                 if (result.ReturnCode == ProtocolErrorCode.Success)
                 {
@@ -219,7 +219,7 @@ namespace BRIVERIA.Galteno
                             string toolName_intel = "BriveriaLinkIntelWiFiConf.exe";
                             string toolName_qualcomm = "BriveriaLinkQualcommWiFiConf.exe";
                             string serverAddress = new Uri(current_serverURL).Host;
-                            string kap_auth = LinkName + "_" + tst;
+                            string kap_auth = LinkName + "_" + timestamp;
                             byte[] targetbyte;
                             using (SHA256 mySHA256 = SHA256.Create())
                             {
