@@ -347,21 +347,21 @@ namespace BRIVERIA.Galteno
                 {
                     if (System.IO.File.Exists(_configFilePath))
                     {
-                        var tmpStr_Load = string.Empty;
+                        var text = string.Empty;
 
-                        var constr = System.IO.File.ReadAllBytes(_configFilePath);
+                        var content = System.IO.File.ReadAllBytes(_configFilePath);
                         if (cryptography_enable)
                         {
-                            tmpStr_Load = DecryptStringFromBytes_Aes(constr);
+                            text = DecryptStringFromBytes_Aes(content);
                         }
                         else
                         {
-                            tmpStr_Load = System.Text.Encoding.UTF8.GetString(constr);
+                            text = System.Text.Encoding.UTF8.GetString(content);
                         }
 
-                        if (tmpStr_Load != null)
+                        if (text != null)
                         {
-                            _xDocConfigure = XDocument.Parse(tmpStr_Load);
+                            _xDocConfigure = XDocument.Parse(text);
                             _configRoot = _xDocConfigure.Root;
                         }
                         else
@@ -372,9 +372,9 @@ namespace BRIVERIA.Galteno
                     }
                     else
                     {
-                        var constr = System.IO.File.ReadAllBytes(_configFilePath);
-                        var tmpStr_Load = System.Text.Encoding.UTF8.GetString(constr);
-                        _xDocConfigure = XDocument.Parse(tmpStr_Load);
+                        var content = System.IO.File.ReadAllBytes(_configFilePath);
+                        var text = System.Text.Encoding.UTF8.GetString(content);
+                        _xDocConfigure = XDocument.Parse(text);
                         _configRoot = _xDocConfigure.Root;
                     }
                 }
@@ -472,12 +472,12 @@ namespace BRIVERIA.Galteno
 
                     byte[] iv_hash = new byte[16];
 
-                    byte[] key_hash_revert = key_hash.Reverse().ToArray();
+                    byte[] key_hash_reversed = key_hash.Reverse().ToArray();
 
                     Array.Copy(key_hash, iv_hash, 16);
 
                     aesAlg.IV = iv_hash;
-                    aesAlg.Key = key_hash_revert;
+                    aesAlg.Key = key_hash_reversed;
 
                     crypt.Dispose();
 
@@ -522,11 +522,11 @@ namespace BRIVERIA.Galteno
                     byte[] key_hash = crypt.ComputeHash(computer_id);
                     byte[] iv_hash = new byte[16];
 
-                    byte[] key_hash_revert = key_hash.Reverse().ToArray();
+                    byte[] key_hash_reversed = key_hash.Reverse().ToArray();
 
                     Array.Copy(key_hash, iv_hash, 16);
                     aesAlg.IV = iv_hash;
-                    aesAlg.Key = key_hash_revert;
+                    aesAlg.Key = key_hash_reversed;
 
                     crypt.Dispose();
                     //Create a decrytor to perform the stream transform.

@@ -57,31 +57,31 @@ namespace BRIVERIA.Galteno
         {
             try
             {
-                string PurposeCountryCode = string.Empty;
+                string countryCode = string.Empty;
 
                 LogDebug($"use_msft_geo_location = {use_msft_geo_location}");
 
                 if (use_msft_geo_location == false)
                 {
-                    PurposeCountryCode = await GetCountryCodeFromWebAPI();
+                    countryCode = await GetCountryCodeFromWebAPI();
                 }
                 else
                 {
-                    PurposeCountryCode = "-";
+                    countryCode = "-";
                 }
 
-                if (string.IsNullOrEmpty(PurposeCountryCode) || PurposeCountryCode == "-")
+                if (string.IsNullOrEmpty(countryCode) || countryCode == "-")
                 {
-                    PurposeCountryCode = GetCountryCodeFromGalteno();
+                    countryCode = GetCountryCodeFromGalteno();
                 }
-                if (string.IsNullOrEmpty(PurposeCountryCode) || PurposeCountryCode == "-")
+                if (string.IsNullOrEmpty(countryCode) || countryCode == "-")
                 {
-                    PurposeCountryCode = await GetGeolocation(20000, 10000);
+                    countryCode = await GetGeolocation(20000, 10000);
                 }
 
                 lock (_currentCountryCode_lock)
                 {
-                    _currentCountryCode = PurposeCountryCode.ToUpper().TrimEnd('\0');
+                    _currentCountryCode = countryCode.ToUpper().TrimEnd('\0');
                 }
             }
             catch (Exception)

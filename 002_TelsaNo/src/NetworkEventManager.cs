@@ -44,20 +44,20 @@ namespace BRIVERIA.Galteno
         {
             string basePath = @"SYSTEM\CurrentControlSet\Control\Class\{4d36e972-e325-11ce-bfc1-08002be10318}";
 
-            using (Microsoft.Win32.RegistryKey tKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(basePath))
+            using (Microsoft.Win32.RegistryKey classKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(basePath))
             {
                 var nics = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces();
-                if (nics != null && tKey != null)
+                if (nics != null && classKey != null)
                 {
                     nicList.Clear();
-                    foreach (string regKey in tKey.GetSubKeyNames())
+                    foreach (string regKey in classKey.GetSubKeyNames())
                     {
                         try
                         {
                             if (regKey == "Properties" || regKey == "Configuration")
                                 continue;
 
-                            Microsoft.Win32.RegistryKey registryKey = tKey.OpenSubKey(regKey);
+                            Microsoft.Win32.RegistryKey registryKey = classKey.OpenSubKey(regKey);
                             if (registryKey != null)
                             {
                                 string netCfgInstanceId = (string)registryKey.GetValue("NetCfgInstanceId");
