@@ -164,7 +164,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
                 if (_sessionHasRecorded is true)
                 {
                     // Revert default session state.
-                    if (BRIVERIA.Galteno.Common.SessionRestoreManager.Instance.ReactiveCurrentSessionIfRequired())
+                    if (BRIVERIA.Galteno.Common.SessionRestoreManager.Instance.ReactivateCurrentSessionIfRequired())
                         LogInfo($"Dispose() -> Successfully reactive current session.");
                     else
                         LogWarning($"Dispose() -> Failed to reactive current session.");
