@@ -369,9 +369,9 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                 }
                                 else
                                 {
-                                    string stblatt = Directory.GetParent(mrqst.TargetPath).FullName;
-                                    string evblatt = Path.GetFileName(mrqst.TargetPath);
-                                    normalizedDestPath = Path.Combine(stblatt, evblatt);
+                                    string parentDirPath = Directory.GetParent(mrqst.TargetPath).FullName;
+                                    string fileName = Path.GetFileName(mrqst.TargetPath);
+                                    normalizedDestPath = Path.Combine(parentDirPath, fileName);
 
                                     LogDebug($"Normalize target path [{mrqst.TargetPath}] into [{normalizedDestPath}]");
                                 }
@@ -466,9 +466,9 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                 }
                                 else
                                 {
-                                    string stblatt = Directory.GetParent(mrqst.TempFilePath).FullName;
-                                    string evblatt = Path.GetFileName(mrqst.TempFilePath);
-                                    normalizedTempPath = Path.Combine(stblatt, evblatt);
+                                    string parentDirPath = Directory.GetParent(mrqst.TempFilePath).FullName;
+                                    string fileName = Path.GetFileName(mrqst.TempFilePath);
+                                    normalizedTempPath = Path.Combine(parentDirPath, fileName);
 
                                     LogDebug($"Normalize target path [{mrqst.TempFilePath}] into [{normalizedTempPath}]");
                                 }
@@ -498,7 +498,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                             break;
                         case RpcType.Thumbnail:
                             int maxThumbnailsSizeInBytes = 512 * 1024; // 512KB
-                            bool isRequestTaskResourceInited = false;
+                            bool isThumbnailTaskLimitReached = false;
                             int currentRequestThumbnailTaskCount = 0;
                             try
                             {
@@ -534,7 +534,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                     {
                                         if (thumbnailTaskCount + mrqst.Paths.Length > thumbnailTaskUpperBound)
                                         {
-                                            isRequestTaskResourceInited = true;
+                                            isThumbnailTaskLimitReached = true;
                                         }
                                         else
                                         {
@@ -543,7 +543,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                         }
                                     }
 
-                                    if (isRequestTaskResourceInited)
+                                    if (isThumbnailTaskLimitReached)
                                     {
                                         mrsp.Result = (int)ErrorCode.ALL_REQUEST_THREAD_IS_USING;
                                     }
@@ -624,7 +624,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                             }
                             finally
                             {
-                                if (!isRequestTaskResourceInited)
+                                if (!isThumbnailTaskLimitReached)
                                 {
                                     lock (thumbnailTaskCountLockObj)
                                     {
@@ -654,14 +654,14 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                 {
                                     mrsp.Result = (int)ErrorCode.DIMENSION_OUT_OF_SZIE;
                                     LogDebug($"Dimension[{mrqst.Dimension}] Out Of Range");
-                                    goto strJumpForThumbP2pMrspHndl;
+                                    goto packThumbP2pResponse;
                                 }
 
                                 if (mrqst.Paths == null || mrqst.Paths.Length == 0)
                                 {
                                     mrsp.Result = (int)ErrorCode.NO_REQUEST_DATA;
                                     LogDebug($"Paths null or empty");
-                                    goto strJumpForThumbP2pMrspHndl;
+                                    goto packThumbP2pResponse;
                                 }
 
                                 srcRsp.ThumbnailReturnInfosCount = mrqst.Paths.Length;
@@ -697,7 +697,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                 }
 
                                 if (mrsp.Result != (int)ErrorCode.ALL_OK)
-                                    goto strJumpForThumbP2pMrspHndl;
+                                    goto packThumbP2pResponse;
 
                                 srcRsp.ThumbnailReturnInfos = thbInfos.ToArray();
                                 srcRsp.Result = (int)ErrorCode.ALL_OK;
@@ -735,7 +735,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                     mrsp.Result = (int)ErrorCode.WRONG_PARAMETERS;
                                 }
 
-                            strJumpForThumbP2pMrspHndl:
+                            packThumbP2pResponse:
                                 ret = RpcResponse.Pack<ThumbsP2PResponse>(RpcType.ThumbnailP2P, mrsp);
                                 LogDebug($"RpcResponse size [{ret.Length}], Request Count [{mrqst.Paths?.Length}]");
                                 LogCritical($"[RpcType.ThumbnailP2P] response result = {mrsp?.Result}");
