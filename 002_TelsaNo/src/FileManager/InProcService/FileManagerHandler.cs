@@ -250,7 +250,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                     }
                                     else
                                     {
-                                        navResult = new NavigateResult { Result = 5, PathItemsContainer = null };
+                                        navResult = new NavigateResult { Result = (int)FileManagerResult.NotAllowFromPath, PathItemsContainer = null };
                                     }
                                 }
 
