@@ -68,7 +68,7 @@ namespace BRIVERIA.Galteno.P2pTransfer
         {
             get
             {
-                return _channelId; ;
+                return _channelId;
             }
         }
         public byte[] Blob

@@ -310,7 +310,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                 ret = RpcResponse.Pack<int>(RpcType.Upload, (int)res);
                                 LogCritical($"[RpcType.Upload] response result = {res}");
                             }
-                            break; ;
+                            break;
                         case RpcType.Download:
                             {
                                 DownloadRequest mrqst = req.Content as DownloadRequest;
@@ -349,7 +349,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                 ret = RpcResponse.Pack<byte[]>(RpcType.Download, dstBlob);
                                 LogCritical($"[RpcType.Download] response");
                             }
-                            break; ;
+                            break;
                         case RpcType.P2pUpload:
                             {
                                 P2pUploadRequest mrqst = req.Content as P2pUploadRequest;

@@ -518,7 +518,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
             var percentage = currentSize * 100 / totalSize;
             if (percentage != Convert.ToInt64(progressInfo.percentage))
             {
-                progressInfo.percentage = Convert.ToDouble(percentage); ;
+                progressInfo.percentage = Convert.ToDouble(percentage);
                 if (progressInfo.percentage == 100)
                     progressInfo.state = States.Completed;
                 progress?.Report( progressInfo);
