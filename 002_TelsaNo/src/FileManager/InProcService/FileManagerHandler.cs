@@ -519,7 +519,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                 #endregion
                                 if (mrqst.Dimension > 256 || mrqst.Dimension <= 0)
                                 {
-                                    mrsp.Result = (int)ErrorCode.DIMENSION_OUT_OF_SZIE;
+                                    mrsp.Result = (int)ErrorCode.DIMENSION_OUT_OF_SIZE;
                                     LogDebug($"Dimension[{mrqst.Dimension}] Out Of Range");
                                 }
                                 else if (mrqst.Paths == null || mrqst.Paths.Length == 0)
@@ -585,7 +585,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                                 }
                                                 else
                                                 {
-                                                    thbInfo.Result = (int)ErrorCode.NO_PEMISSION_TO_PATH;
+                                                    thbInfo.Result = (int)ErrorCode.NO_PERMISSION_TO_PATH;
                                                 }
 
                                                 if (thbInfo.Img != null && thbInfo.Img.Length != 0 && (thbInfo.Img.Length + totalRspThumbsize) > maxThumbnailsSizeInBytes) //512 * 1024 = 512KB
@@ -652,7 +652,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                 srcRsp.ThumbnailReturnInfosCount = 0;
                                 if (mrqst.Dimension > 256 || mrqst.Dimension <= 0)
                                 {
-                                    mrsp.Result = (int)ErrorCode.DIMENSION_OUT_OF_SZIE;
+                                    mrsp.Result = (int)ErrorCode.DIMENSION_OUT_OF_SIZE;
                                     LogDebug($"Dimension[{mrqst.Dimension}] Out Of Range");
                                     goto packThumbP2pResponse;
                                 }
@@ -690,7 +690,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                     }
                                     else
                                     {
-                                        thbInfo.Result = (int)ErrorCode.NO_PEMISSION_TO_PATH;
+                                        thbInfo.Result = (int)ErrorCode.NO_PERMISSION_TO_PATH;
                                     }
                                     thbInfo.Path = p;
                                     thbInfos.Add(thbInfo);

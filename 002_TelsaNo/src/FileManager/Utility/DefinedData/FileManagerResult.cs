@@ -25,11 +25,11 @@ namespace BRIVERIA.Galteno.FileManager.Utility.DefinedData
     {
         ALL_OK = 0,
         WRONG_PARAMETERS = 1,
-        DIMENSION_OUT_OF_SZIE = 2,
+        DIMENSION_OUT_OF_SIZE = 2,
         NO_REQUEST_DATA = 3,
         ALL_REQUEST_THREAD_IS_USING = 4,
         TARGET_NO_RESULT_SET = 5,
-        NO_PEMISSION_TO_PATH = 6
+        NO_PERMISSION_TO_PATH = 6
     }
 
     public enum TaskCancelState
