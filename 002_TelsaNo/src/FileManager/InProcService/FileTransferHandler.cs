@@ -46,7 +46,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
         /// </summary>
         public async Task Download(IOnPremiseTargetRequest request, IOnPremiseTargetResponse response, CancellationToken cancellationToken)
         {
-            string FilePath;
+            string filePath;
             try
             {
                 
@@ -54,20 +54,20 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                 if (request.Url.Split('/')[1].Equals("qrcodefile"))
                 {
                     LogDebug("Get into download/qrcodefile");
-                    string _targetfileName = GetHeader(request, "downloadfile");
-                    LogDebug(" FilePathwithName : " + _targetfileName);
+                    string targetFileName = GetHeader(request, "downloadfile");
+                    LogDebug(" FilePathwithName : " + targetFileName);
                     HttpResponseMessage customMsg;
-                    string __qrcusid;
-                    if (!request.HttpHeaders.TryGetValue("selfcusid", out __qrcusid))
-                        __qrcusid = Core.Instance.Cusid;
+                    string qrCusid;
+                    if (!request.HttpHeaders.TryGetValue("selfcusid", out qrCusid))
+                        qrCusid = Core.Instance.Cusid;
 
-                    if (!RuleManager.Instance.CheckFMRightsByCusid(Path.GetFullPath(_targetfileName), FileManagerRights.Get, __qrcusid))
+                    if (!RuleManager.Instance.CheckFMRightsByCusid(Path.GetFullPath(targetFileName), FileManagerRights.Get, qrCusid))
                     {
                         customMsg = new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden);
                         customMsg.Content = new StringContent("Sorry, the file is not shared.");
                         customMsg.Content.Headers.Add("FM-Result", ((int)FileManagerResult.UserRightDenied).ToString());
                     }
-                    else if (!File.Exists(_targetfileName))
+                    else if (!File.Exists(targetFileName))
                     {
                         LogDebug("File Not Exists");
                         customMsg = new HttpResponseMessage(System.Net.HttpStatusCode.NotFound);
@@ -78,12 +78,12 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                     }
                     else
                     {
-                        var fstream = File.Open(_targetfileName, FileMode.Open, FileAccess.Read, FileShare.Read);
+                        var fstream = File.Open(targetFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
 
                         customMsg = new HttpResponseMessage(System.Net.HttpStatusCode.OK);
                         customMsg.Content = new StreamContent(fstream, 81920);
                         customMsg.Content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment");
-                        customMsg.Content.Headers.ContentDisposition.FileName = Path.GetFileName(_targetfileName);
+                        customMsg.Content.Headers.ContentDisposition.FileName = Path.GetFileName(targetFileName);
                         customMsg.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
                     }
 
@@ -94,44 +94,44 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                     return;
                 }
 
-                FilePath = GetHeader(request, "fromfile");
-                FilePath = HttpUtility.UrlDecode(FilePath, Encoding.UTF8);
+                filePath = GetHeader(request, "fromfile");
+                filePath = HttpUtility.UrlDecode(filePath, Encoding.UTF8);
 
 
-                string __cusid = string.Empty;
-                string __deviceID = string.Empty;
+                string cusid = string.Empty;
+                string deviceId = string.Empty;
 
-                if (!request.HttpHeaders.TryGetValue("selfcusid", out __cusid))
+                if (!request.HttpHeaders.TryGetValue("selfcusid", out cusid))
                 {
-                    __cusid = Core.Instance.Cusid;
+                    cusid = Core.Instance.Cusid;
                     LogDebug("FileTransferHandler.Download() --> selfcusid not found in headers. Apply provider's Cusid to CheckFMRightsByCusid().");
                 }
-                request.HttpHeaders.TryGetValue("deviceID", out __deviceID);
+                request.HttpHeaders.TryGetValue("deviceID", out deviceId);
 
-                var __res = RuleManager.Instance.VerifyPermission(FeatureType.FileManager, __cusid, __deviceID);
-                if (__res != RuleResult.Success)
+                var permission = RuleManager.Instance.VerifyPermission(FeatureType.FileManager, cusid, deviceId);
+                if (permission != RuleResult.Success)
                 {
-                    LogCritical($"FileTransferHandler.Download() --> Access denied [{__res}].");
+                    LogCritical($"FileTransferHandler.Download() --> Access denied [{permission}].");
 
-                    var customMsg_1 = new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden);
-                    var customHeaders_1 = customMsg_1.Headers.ToDictionary(kvp => kvp.Key, kvp => string.Join(" ", kvp.Value));
-                    customHeaders_1.Add("FM-Result", ((int)FileManagerResult.UserRightDenied).ToString());
+                    var customMsg = new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden);
+                    var customHeaders = customMsg.Headers.ToDictionary(kvp => kvp.Key, kvp => string.Join(" ", kvp.Value));
+                    customHeaders.Add("FM-Result", ((int)FileManagerResult.UserRightDenied).ToString());
 
-                    response.StatusCode = customMsg_1.StatusCode;
-                    response.HttpHeaders = customHeaders_1;
+                    response.StatusCode = customMsg.StatusCode;
+                    response.HttpHeaders = customHeaders;
 
                     return;
                 }
 
                 // Check user file manager rights
-                if (!RuleManager.Instance.CheckFMRightsByCusid(Path.GetFullPath(FilePath), FileManagerRights.Get, __cusid))
+                if (!RuleManager.Instance.CheckFMRightsByCusid(Path.GetFullPath(filePath), FileManagerRights.Get, cusid))
                 {
-                    var customMsg_2 = new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden);
-                    var customHeaders_2 = customMsg_2.Headers.ToDictionary(kvp => kvp.Key, kvp => string.Join(" ", kvp.Value));
-                    customHeaders_2.Add("FM-Result", ((int)FileManagerResult.UserRightDenied).ToString());
+                    var customMsg = new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden);
+                    var customHeaders = customMsg.Headers.ToDictionary(kvp => kvp.Key, kvp => string.Join(" ", kvp.Value));
+                    customHeaders.Add("FM-Result", ((int)FileManagerResult.UserRightDenied).ToString());
 
-                    response.StatusCode = customMsg_2.StatusCode;
-                    response.HttpHeaders = customHeaders_2;
+                    response.StatusCode = customMsg.StatusCode;
+                    response.HttpHeaders = customHeaders;
 
                     return;
                 }
@@ -139,7 +139,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                 // with filename
                 if (request.Url.Split('/').Count() > 1)
                 {
-                    LogCritical("Get into download with filepath : " + FilePath);
+                    LogCritical("Get into download with filepath : " + filePath);
                     switch (request.Url.Split('/')[1])
                     {
                         // Get file checksum
@@ -148,17 +148,17 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                             LogCritical("Get into download/checksum");
                             var customMsg = new HttpResponseMessage(System.Net.HttpStatusCode.OK);
                             var checksumResult = String.Empty;
-                            if (_checksumList.TryGetValue(FilePath, out checksumResult))
+                            if (_checksumList.TryGetValue(filePath, out checksumResult))
                             {
                                 LogDebug("Get checksum from list");
                                 customMsg.Content = new StringContent(checksumResult);
-                                _checksumList.TryRemove(FilePath, out _);
+                                _checksumList.TryRemove(filePath, out _);
                             }
                             else
                             {
                                 LogDebug("Get checksum by count");
                                 using (var dataStream =
-                                    File.Open(FilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
+                                    File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                                 {
                                     customMsg.Content = new StringContent(await CheckSum(dataStream, cancellationToken));
                                 }
@@ -184,7 +184,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                         {
                             LogCritical("Get into download/size");
                             // Get PC file size
-                            var fileinfo = new FileInfo(FilePath);
+                            var fileinfo = new FileInfo(filePath);
                             var customMsg = new HttpResponseMessage(System.Net.HttpStatusCode.OK);
 
                             customMsg.Content = new StringContent($"{fileinfo.Length}");
@@ -201,7 +201,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                         {
                             LogCritical("Get into download/file");
                             HttpResponseMessage customMsg = null;
-                            var fstream = File.Open(FilePath, FileMode.Open, FileAccess.Read,
+                            var fstream = File.Open(filePath, FileMode.Open, FileAccess.Read,
                                 FileShare.Read); // must use filestream
 
                             // Retry filestream
@@ -216,7 +216,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                             customMsg.Content = new StreamContent(fstream, 81920);
                             customMsg.Content.Headers.ContentDisposition =
                                 new ContentDispositionHeaderValue("attachment");
-                            customMsg.Content.Headers.ContentDisposition.FileName = Path.GetFileName(FilePath);
+                            customMsg.Content.Headers.ContentDisposition.FileName = Path.GetFileName(filePath);
                             customMsg.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
 
                             response.StatusCode = customMsg.StatusCode;
@@ -227,19 +227,19 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
 
                             Task.Run(async () =>
                                 {
-                                    using (var checksumdataStream = File.Open(FilePath, FileMode.Open,
+                                    using (var checksumdataStream = File.Open(filePath, FileMode.Open,
                                         FileAccess.Read,
                                         FileShare.Read))
                                     {
-                                        var buf = await CheckSum(checksumdataStream, cancellationToken);
-                                        if (_checksumList.ContainsKey(FilePath))
+                                        var checksum = await CheckSum(checksumdataStream, cancellationToken);
+                                        if (_checksumList.ContainsKey(filePath))
                                         {
-                                            _checksumList.TryRemove(FilePath, out _);
+                                            _checksumList.TryRemove(filePath, out _);
                                         }
 
-                                        if (buf != String.Empty)
+                                        if (checksum != String.Empty)
                                         {
-                                            _checksumList[FilePath] = buf;
+                                            _checksumList[filePath] = checksum;
                                         }
                                     }
                                 },
@@ -313,40 +313,40 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
 
                     var tempFilePath = targetDirPath + Path.DirectorySeparatorChar + Path.GetFileName(encodeTempFileName);
 
-                    string __cusid = string.Empty;
-                    string __deviceID = string.Empty;
+                    string cusid = string.Empty;
+                    string deviceId = string.Empty;
 
-                    if (!request.HttpHeaders.TryGetValue("selfcusid", out __cusid))
+                    if (!request.HttpHeaders.TryGetValue("selfcusid", out cusid))
                     {
-                        __cusid = Core.Instance.Cusid;
+                        cusid = Core.Instance.Cusid;
                         LogDebug("FileTransferHandler.Upload() --> selfcusid not found in headers. Apply provider's Cusid to CheckFMRightsByCusid().");
                     }
-                    request.HttpHeaders.TryGetValue("deviceID", out __deviceID);
+                    request.HttpHeaders.TryGetValue("deviceID", out deviceId);
 
-                    var __res = RuleManager.Instance.VerifyPermission(FeatureType.FileManager, __cusid, __deviceID);
-                    if (__res != RuleResult.Success)
+                    var permission = RuleManager.Instance.VerifyPermission(FeatureType.FileManager, cusid, deviceId);
+                    if (permission != RuleResult.Success)
                     {
-                        LogCritical($"FileTransferHandler.Upload() --> Access denied [{__res}].");
+                        LogCritical($"FileTransferHandler.Upload() --> Access denied [{permission}].");
 
-                        var customMsg_2 = new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden);
-                        var customHeaders_2 = customMsg_2.Headers.ToDictionary(kvp => kvp.Key, kvp => string.Join(" ", kvp.Value));
-                        customHeaders_2.Add("FM-Result", ((int)FileManagerResult.UserRightDenied).ToString());
+                        var customMsg = new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden);
+                        var customHeaders = customMsg.Headers.ToDictionary(kvp => kvp.Key, kvp => string.Join(" ", kvp.Value));
+                        customHeaders.Add("FM-Result", ((int)FileManagerResult.UserRightDenied).ToString());
 
-                        response.StatusCode = customMsg_2.StatusCode;
-                        response.HttpHeaders = customHeaders_2;
+                        response.StatusCode = customMsg.StatusCode;
+                        response.HttpHeaders = customHeaders;
 
                         return;
                     }
 
                     // Check user file manager rights
-                    if (!RuleManager.Instance.CheckFMRightsByCusid(Path.GetFullPath(targetDirPath), FileManagerRights.Add, __cusid))
+                    if (!RuleManager.Instance.CheckFMRightsByCusid(Path.GetFullPath(targetDirPath), FileManagerRights.Add, cusid))
                     {
-                        var customMsg_3 = new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden);
-                        var customHeaders_3 = customMsg_3.Headers.ToDictionary(kvp => kvp.Key, kvp => string.Join(" ", kvp.Value));
-                        customHeaders_3.Add("FM-Result", ((int)FileManagerResult.AddRightDenied).ToString());
+                        var customMsg = new HttpResponseMessage(System.Net.HttpStatusCode.Forbidden);
+                        var customHeaders = customMsg.Headers.ToDictionary(kvp => kvp.Key, kvp => string.Join(" ", kvp.Value));
+                        customHeaders.Add("FM-Result", ((int)FileManagerResult.AddRightDenied).ToString());
 
-                        response.StatusCode = customMsg_3.StatusCode;
-                        response.HttpHeaders = customHeaders_3;
+                        response.StatusCode = customMsg.StatusCode;
+                        response.HttpHeaders = customHeaders;
 
                         return;
                     }
@@ -447,15 +447,15 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
 
                             var filename = Path.GetFileName(HttpUtility.UrlDecode(encodeFileName, Encoding.UTF8)); // MS950 -> UTF8
                             var newFilePath = targetDirPath + Path.DirectorySeparatorChar + filename;
-                            var retry_flag = GetHeader(request, "retry").Equals(string.Empty); // string.Empty represent is not retry
-                            var retrylocation = retry_flag ? GetHeader(request, "Content-Length") : GetHeader(request, "retry");
-                            var _totalFileSize = Convert.ToUInt64(retrylocation);
+                            var isNotRetry = GetHeader(request, "retry").Equals(string.Empty); // string.Empty represent is not retry
+                            var retrylocation = isNotRetry ? GetHeader(request, "Content-Length") : GetHeader(request, "retry");
+                            var totalFileSize = Convert.ToUInt64(retrylocation);
 
-                            if (!File.Exists(tempFilePath) && !retry_flag)
+                            if (!File.Exists(tempFilePath) && !isNotRetry)
                                 await Core.Instance.SendNotificationAsync("UploadStart", Encoding.UTF8.GetBytes(newFilePath));
 
-                            LogDebug($"Relay Upload() --> Expected newFilePath(retry = {retry_flag}): {newFilePath}");
-                            LogCritical($"Relay Upload() --> Start receiving file to [{tempFilePath}] with length [{_totalFileSize}].");
+                            LogDebug($"Relay Upload() --> Expected newFilePath(retry = {isNotRetry}): {newFilePath}");
+                            LogCritical($"Relay Upload() --> Start receiving file to [{tempFilePath}] with length [{totalFileSize}].");
 
                             var newSource = new CancellationTokenSource();
                             var newToken = newSource.Token;
@@ -464,19 +464,19 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                             if (await UploadFile(request, newToken))
                             {
                                 LogDebug("Get into upload/file_v2");
-                                var buf = String.Empty;
+                                var providerChecksum = String.Empty;
 
                                 using (var fstream = File.Open(tempFilePath, FileMode.Open, FileAccess.Read, FileShare.Read)
                                 ) // must use filestream
                                 {
-                                    buf = await CheckSum(fstream, cancellationToken);
+                                    providerChecksum = await CheckSum(fstream, cancellationToken);
                                 }
 
-                                LogDebug("Checksum : " + buf);
+                                LogDebug("Checksum : " + providerChecksum);
 
-                                if (checksum.Equals("0") == false && checksum.Equals(buf) == false)
+                                if (checksum.Equals("0") == false && checksum.Equals(providerChecksum) == false)
                                 {
-                                    LogCritical("Checksum comparation failed. Client Checksum = [" + checksum + ", Provider Checksum = [" + buf + "]]");
+                                    LogCritical("Checksum comparation failed. Client Checksum = [" + checksum + ", Provider Checksum = [" + providerChecksum + "]]");
                                     response.StatusCode = System.Net.HttpStatusCode.ExpectationFailed;
                                     return;
                                 }
@@ -490,7 +490,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                                     return;
                                 }
                                 var customMsg = new HttpResponseMessage(System.Net.HttpStatusCode.OK);
-                                customMsg.Content = new StringContent(buf);
+                                customMsg.Content = new StringContent(providerChecksum);
                                 customMsg.Content.Headers.ContentType = new MediaTypeHeaderValue("text/plain");
 
                                 response.StatusCode = customMsg.StatusCode;
@@ -596,8 +596,8 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
 
                 using (var fstream = new FileStream(targetDirPath + Path.DirectorySeparatorChar + Path.GetFileName(encodeFileName), FileMode.OpenOrCreate))
                 {
-                    var retry_flag = GetHeader(request, "retry").Equals(string.Empty); // string.Empty represent is not retry
-                    var retrylocation = retry_flag ? GetHeader(request, "Content-Length") : GetHeader(request, "retry");
+                    var isNotRetry = GetHeader(request, "retry").Equals(string.Empty); // string.Empty represent is not retry
+                    var retrylocation = isNotRetry ? GetHeader(request, "Content-Length") : GetHeader(request, "retry");
                     var totalLength = Convert.ToUInt64(retrylocation);
                     var currentPosition = Convert.ToUInt64(fstream.Length);
 
@@ -651,11 +651,11 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                 var encodeTargetDirPath = GetHeader(request, "tofolder");
                 LogDebug("Get to folder : " + encodeTargetDirPath);
                 var targetDirPath = HttpUtility.UrlDecode(encodeTargetDirPath, Encoding.UTF8); // MS950 -> UTF8
-                string __cusid;
-                if (!request.HttpHeaders.TryGetValue("selfcusid", out __cusid))
-                    __cusid = Core.Instance.Cusid;
+                string cusid;
+                if (!request.HttpHeaders.TryGetValue("selfcusid", out cusid))
+                    cusid = Core.Instance.Cusid;
                 // the folder this device asked its QR ticket for, or one the caller may add to
-                if (targetDirPath != Core.Instance.QrcodeSavedPath && !RuleManager.Instance.CheckFMRightsByCusid(Path.GetFullPath(targetDirPath), FileManagerRights.Add, __cusid))
+                if (targetDirPath != Core.Instance.QrcodeSavedPath && !RuleManager.Instance.CheckFMRightsByCusid(Path.GetFullPath(targetDirPath), FileManagerRights.Add, cusid))
                     return false;
                 var filenameinfo = targetDirPath + Path.DirectorySeparatorChar + Guid.NewGuid().ToString() + ".anywhere";
                 LogDebug("Save to : " + filenameinfo);
