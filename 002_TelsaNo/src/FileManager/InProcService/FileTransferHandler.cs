@@ -560,7 +560,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                                 offset += md5.TransformBlock(buffer, 0, buffer.Length, buffer, 0);
                             }
 
-                            return BitConverter.ToString(md5.Hash).Replace("-", "").ToString();
+                            return BitConverter.ToString(md5.Hash).Replace("-", "");
                         }
                     }
                     catch (OperationCanceledException)
