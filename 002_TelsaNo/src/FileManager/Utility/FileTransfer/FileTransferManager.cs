@@ -176,9 +176,9 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                     {
                         File.Create(UpdatePathIfAlreadyExist(Path.Combine(task.TargetDirPath, Path.GetFileName(task.FilePath)))).Close();
 
-                        task.Progressinfo.percentage = 100;
-                        task.Progressinfo.state = States.Completed;
-                        task.Progress?.Report(task.Progressinfo);
+                        task.ProgressInfo.percentage = 100;
+                        task.ProgressInfo.state = States.Completed;
+                        task.Progress?.Report(task.ProgressInfo);
 
                         return (int)EX_FTMGR_RESULT.SUCCESS;
                     }
@@ -223,7 +223,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
 
                                 fs.Write(buffer, 0, readLen);
                                 currentSize = fs.Length;
-                                ReportProgress(currentSize, downSize, task.Progressinfo, task.Progress);
+                                ReportProgress(currentSize, downSize, task.ProgressInfo, task.Progress);
                             }
                         }
                         finally
@@ -242,8 +242,8 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 }
                 catch (TaskCanceledException cancelException)
                 {
-                    task.Progressinfo.state = States.Cancel;
-                    task.Progress?.Report(task.Progressinfo);
+                    task.ProgressInfo.state = States.Cancel;
+                    task.Progress?.Report(task.ProgressInfo);
                     LogDebug($"DownloadFileAsync() -> Cancel downloading [{task.FilePath}] from link [{task.TargetLink}] to [{task.TargetDirPath}].", cancelException);
                     if (cancelToken.IsCancellationRequested)
                     {
@@ -252,8 +252,8 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 }
                 catch (OperationCanceledException cancelException)
                 {
-                    task.Progressinfo.state = States.Cancel;
-                    task.Progress?.Report(task.Progressinfo);
+                    task.ProgressInfo.state = States.Cancel;
+                    task.Progress?.Report(task.ProgressInfo);
                     LogDebug($"DownloadFileAsync() -> Cancel downloading [{task.FilePath}] from link [{task.TargetLink}] to [{task.TargetDirPath}].", cancelException);
                     if (cancelToken.IsCancellationRequested)
                     {
@@ -262,23 +262,23 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 }
                 catch (Exception vae) when (vae is AccessViolationException || vae is UnauthorizedAccessException)
                 {
-                    task.Progressinfo.state = States.Error;
-                    task.Progress?.Report(task.Progressinfo);
+                    task.ProgressInfo.state = States.Error;
+                    task.Progress?.Report(task.ProgressInfo);
                     LogDebug($"DownloadFileAsync() -> Denied downloading [{task.FilePath}] from link [{task.TargetLink}] to [{task.TargetDirPath}].", vae);
                     return (int)EX_FTMGR_RESULT.PERMISSION_DENIED;
                 }
                 catch (HttpRequestException e)
                 {
                     ret = (int)Ex.TYPE.DL_HTTP_ERROR;
-                    task.Progressinfo.state = States.Error;
-                    task.Progress?.Report(task.Progressinfo);
+                    task.ProgressInfo.state = States.Error;
+                    task.Progress?.Report(task.ProgressInfo);
                     LogDebug($"DownloadFileAsync() -> Failed to download [{task.FilePath}] from link [{task.TargetLink}] to [{task.TargetDirPath}] since HTTP error.", e);
                 }
                 catch (Exception e)
                 {
                     ret = (int)EX_FTMGR_RESULT.UNKNOWN_ERROR;
-                    task.Progressinfo.state = States.Error;
-                    task.Progress?.Report(task.Progressinfo);
+                    task.ProgressInfo.state = States.Error;
+                    task.Progress?.Report(task.ProgressInfo);
                     LogCritical($"DownloadFileAsync() -> Error occurs while downloading [{task.FilePath}] from link [{task.TargetLink}] to [{task.TargetDirPath}].", e);
                 }
                 finally
@@ -352,9 +352,9 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                             if (serverFileSize == -1)
                             {
                                 LogDebug($"UploadFileAsync() -> End upload [{task.FilePath}] because upload already finished.");
-                                task.Progressinfo.percentage = 100;
-                                task.Progressinfo.state = States.Completed;
-                                task.Progress?.Report(task.Progressinfo);
+                                task.ProgressInfo.percentage = 100;
+                                task.ProgressInfo.state = States.Completed;
+                                task.Progress?.Report(task.ProgressInfo);
                                 return (int)EX_FTMGR_RESULT.SUCCESS;
                             }
 
@@ -364,7 +364,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                                 fs.Seek(0, SeekOrigin.End);
                         }
 
-                        _ = Task.Run(async () => { await CheckUploadProgress(task: task, tempFilePath: tempFilePath, totalSize: filesize, progressinfo: task.Progressinfo, cancelAttemptSource: attemptCancelSource); });
+                        _ = Task.Run(async () => { await CheckUploadProgress(task: task, tempFilePath: tempFilePath, totalSize: filesize, progressinfo: task.ProgressInfo, cancelAttemptSource: attemptCancelSource); });
 
                         LogDebug($"UploadFileAsync() -> Start uploading [{task.FilePath}] to [{task.TargetDirPath}] on link [{task.TargetLink}].");
                         if (task.udtTransfer.IsChannelConnected)
@@ -376,17 +376,17 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                             await task.relayTransfer.SendUploadFile2Async(task.TargetLink, fs, Path.GetFileName(task.FilePath), tempFilePath, filesize, fileChecksum, attemptCancelSource.Token);
                         }
 
-                        task.Progressinfo.percentage = 100;
-                        task.Progressinfo.state = States.Completed;
-                        task.Progress?.Report(task.Progressinfo);
+                        task.ProgressInfo.percentage = 100;
+                        task.ProgressInfo.state = States.Completed;
+                        task.Progress?.Report(task.ProgressInfo);
 
                         return (int)EX_FTMGR_RESULT.SUCCESS;
                     }
                 }
                 catch (TaskCanceledException cancelException)
                 {
-                    task.Progressinfo.state = States.Cancel;
-                    task.Progress?.Report(task.Progressinfo);
+                    task.ProgressInfo.state = States.Cancel;
+                    task.Progress?.Report(task.ProgressInfo);
                     LogDebug($"UploadFileAsync() -> Cancel uploading [{task.FilePath}] to [{task.TargetDirPath}] on link [{task.TargetLink}].", cancelException);
                     if (cancelToken.IsCancellationRequested)
                     {
@@ -396,8 +396,8 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 }
                 catch (OperationCanceledException cancelException)
                 {
-                    task.Progressinfo.state = States.Cancel;
-                    task.Progress?.Report(task.Progressinfo);
+                    task.ProgressInfo.state = States.Cancel;
+                    task.Progress?.Report(task.ProgressInfo);
                     LogDebug($"UploadFileAsync() -> Cancel uploading [{task.FilePath}] to [{task.TargetDirPath}] on link [{task.TargetLink}].", cancelException);
                     if (cancelToken.IsCancellationRequested)
                     {
@@ -407,23 +407,23 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 }
                 catch (Exception vae) when (vae is AccessViolationException || vae is UnauthorizedAccessException)
                 {
-                    task.Progressinfo.state = States.Error;
-                    task.Progress?.Report(task.Progressinfo);
+                    task.ProgressInfo.state = States.Error;
+                    task.Progress?.Report(task.ProgressInfo);
                     LogDebug($"UploadFileAsync() -> Denied uploading [{task.FilePath}] to [{task.TargetDirPath}] on link [{task.TargetLink}].", vae);
                     return (int)EX_FTMGR_RESULT.ACCESS_DENIED;
                 }
                 catch (HttpRequestException e)
                 {
                     ret = (int)Ex.TYPE.UL_HTTP_ERROR;
-                    task.Progressinfo.state = States.Error;
-                    task.Progress?.Report(task.Progressinfo);
+                    task.ProgressInfo.state = States.Error;
+                    task.Progress?.Report(task.ProgressInfo);
                     LogDebug($"UploadFileAsync() -> Failed to upload [{task.FilePath}] to [{task.TargetDirPath}] on link [{task.TargetLink}] since HTTP error.", e);
                 }
                 catch (Exception e)
                 {
                     ret = (int)EX_FTMGR_RESULT.UNKNOWN_ERROR;
-                    task.Progressinfo.state = States.Error;
-                    task.Progress?.Report(task.Progressinfo);
+                    task.ProgressInfo.state = States.Error;
+                    task.Progress?.Report(task.ProgressInfo);
                     LogCritical($"UploadFileAsync() -> Error occurs while uploading [{task.FilePath}] to [{task.TargetDirPath}] on link [{task.TargetLink}].", e);
                 }
                 finally
@@ -474,8 +474,8 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
             LogDebug($"DisplayCurrentTasks() -->");
             foreach (string key in _tasks.Keys)
             {
-                LogDebug($"  Task ID [{key}]  Type [{_tasks[key].Type}]  State [{_tasks[key].Progressinfo.state}]" +
-                                           $"  [{_tasks[key].Progressinfo.percentage}%]  FilePath [{_tasks[key].FilePath}].");
+                LogDebug($"  Task ID [{key}]  Type [{_tasks[key].Type}]  State [{_tasks[key].ProgressInfo.state}]" +
+                                           $"  [{_tasks[key].ProgressInfo.percentage}%]  FilePath [{_tasks[key].FilePath}].");
             }
         }
 

@@ -23,6 +23,6 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
 
         public IProgress<IProgressInfo> Progress;
 
-        public ProgressInfo Progressinfo = new ProgressInfo() { percentage = 0, state = States.Waiting };
+        public ProgressInfo ProgressInfo = new ProgressInfo() { percentage = 0, state = States.Waiting };
     }
 }

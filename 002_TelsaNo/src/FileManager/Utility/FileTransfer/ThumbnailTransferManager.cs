@@ -201,7 +201,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
 
                         fileSize = downStream.Size;
 
-                        using (Stream stream = downStream._toStream)
+                        using (Stream stream = downStream.Stream)
                         {
                             byte[] buffer = new byte[2 * 1024 * 1024];
                             memoryStream.Seek(0, SeekOrigin.End);
@@ -214,7 +214,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                                 }
 
                                 int readLen = 0;
-                                if (!Task.Run(() => readLen = downStream._toStream.Read(buffer, 0, buffer.Length)).Wait(_downloadTimeoutSeconds))
+                                if (!Task.Run(() => readLen = downStream.Stream.Read(buffer, 0, buffer.Length)).Wait(_downloadTimeoutSeconds))
                                 {
                                     throw new TimeoutException(
                                     $"Timeout [{_downloadTimeoutSeconds}] reached while receiving remote file stream.");
@@ -232,7 +232,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
 
                                 LogDebug($"Download status : [{currentPosition}/{fileSize}]");
 
-                                ReportProgress(currentPosition, fileSize, task.Progressinfo, task.Progress);
+                                ReportProgress(currentPosition, fileSize, task.ProgressInfo, task.Progress);
                             }
                         }
 
@@ -266,8 +266,8 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 }
                 catch (TaskCanceledException e)
                 {
-                    task.Progressinfo.state = States.Cancel;
-                    task.Progress?.Report(task.Progressinfo);
+                    task.ProgressInfo.state = States.Cancel;
+                    task.Progress?.Report(task.ProgressInfo);
 
                     LogDebug($"DownloadFileAsync() -> Cancel downloading from link [{task.TargetLink}].", e);
                     if (cancelToken.IsCancellationRequested)
@@ -278,8 +278,8 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 }
                 catch (OperationCanceledException e)
                 {
-                    task.Progressinfo.state = States.Cancel;
-                    task.Progress?.Report(task.Progressinfo);
+                    task.ProgressInfo.state = States.Cancel;
+                    task.Progress?.Report(task.ProgressInfo);
 
                     LogDebug($"DownloadFileAsync() -> Cancel downloading from link [{task.TargetLink}].", e);
                     if (cancelToken.IsCancellationRequested)
@@ -290,8 +290,8 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 }
                 catch (AccessViolationException e)
                 {
-                    task.Progressinfo.state = States.Error;
-                    task.Progress?.Report(task.Progressinfo);
+                    task.ProgressInfo.state = States.Error;
+                    task.Progress?.Report(task.ProgressInfo);
 
                     LogDebug($"DownloadFileAsync() -> Denied downloading from link [{task.TargetLink}].", e);
                     ret.FileManagerResult = (int)BRIVERIA.Galteno.FileManager.Utility.DefinedData.FileManagerResult.PATH_NOT_EXIST_ERR;
@@ -301,15 +301,15 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 {
                     ret.FileManagerResult = (int)BRIVERIA.Galteno.FileManager.Utility.DefinedData.FileManagerResult.REMOTE_HOST_UNREACHABLE;
 
-                    task.Progressinfo.state = States.Error;
-                    task.Progress?.Report(task.Progressinfo);
+                    task.ProgressInfo.state = States.Error;
+                    task.Progress?.Report(task.ProgressInfo);
 
                     LogDebug($"DownloadFileAsync() -> Failed to download from link [{task.TargetLink}] since HTTP error.", e);
                 }
                 catch (ArgumentException e)
                 {
-                    task.Progressinfo.state = States.Error;
-                    task.Progress?.Report(task.Progressinfo);
+                    task.ProgressInfo.state = States.Error;
+                    task.Progress?.Report(task.ProgressInfo);
 
                     LogDebug($"DownloadFileAsync() -> Failed to download from link [{task.TargetLink}] since invalid parameter.", e);
                     return ret;
@@ -318,8 +318,8 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 {
                     ret.FileManagerResult = (int)BRIVERIA.Galteno.FileManager.Utility.DefinedData.FileManagerResult.UNKNOWN_ERR;
 
-                    task.Progressinfo.state = States.Error;
-                    task.Progress?.Report(task.Progressinfo);
+                    task.ProgressInfo.state = States.Error;
+                    task.Progress?.Report(task.ProgressInfo);
 
                     LogCritical($"DownloadFileAsync() -> Error occurs while downloading from link [{task.TargetLink}].", e);
                 }
@@ -377,8 +377,8 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
             foreach (string id in _tasks.Keys)
             {
                 LogDebug($"  Task ID [{id}]  Type [{_tasks[id].Type}]" +
-                    $"  State [{_tasks[id].Progressinfo.state}]" +
-                    $"  [{_tasks[id].Progressinfo.percentage}%].");
+                    $"  State [{_tasks[id].ProgressInfo.state}]" +
+                    $"  [{_tasks[id].ProgressInfo.percentage}%].");
             }
 
             LogDebug($"DisplayCurrentTasks() <--");

@@ -9,7 +9,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
         public string TargetLink;
         public string[] FilePaths;
         public int Dimension;
-        public ProgressInfo Progressinfo = new ProgressInfo() { percentage = 0, state = States.Waiting };
+        public ProgressInfo ProgressInfo = new ProgressInfo() { percentage = 0, state = States.Waiting };
 
         public RelayTransferClient relayTransfer;
         public UdtTransferClient udtTransfer;

@@ -3,7 +3,7 @@ using System.Net.Http;
 
 namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
 {
-    public class TranferInfo
+    public class TransferInfo
     {
         public System.Guid TaskId;
         public string FromPath;

@@ -46,7 +46,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
             {
                 throw new FileNotFoundException($"Thumbnails are not available [{resp.Result}].");
             }
-            return new ThumbnailStreamInfo { _toStream = await ConnectAsync(req.TaskId, req.Blob), Size = resp.Size, Checksum = resp.Checksum };
+            return new ThumbnailStreamInfo { Stream = await ConnectAsync(req.TaskId, req.Blob), Size = resp.Size, Checksum = resp.Checksum };
         }
 
         public async Task SendUploadFileStream(string targetLink, Stream fileStream, string fileName, string tempFilePath, long fileSize, string checksum, CancellationToken cancelToken)
