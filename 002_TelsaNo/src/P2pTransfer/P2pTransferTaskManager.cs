@@ -53,7 +53,7 @@ namespace BRIVERIA.Galteno.P2pTransfer
                 LogCritical($"AddTask() --> Add task ID [{task.Id}] with type [{task.Type}].");
 
 
-                if (!CreateChannelAsTaskDispacher(task.ChannelId))
+                if (!CreateChannelAsTaskDispatcher(task.ChannelId))
                 {
                     throw new InvalidOperationException("Failed to create channel as task dispacher.");
                 }
@@ -186,7 +186,7 @@ namespace BRIVERIA.Galteno.P2pTransfer
         }
 
         #region Old Code
-        private bool CreateChannelAsTaskDispacher(string channelId)
+        private bool CreateChannelAsTaskDispatcher(string channelId)
         {
             Udt.Socket channel = null;
             try
@@ -195,7 +195,7 @@ namespace BRIVERIA.Galteno.P2pTransfer
                 {
                     if (_channels.TryGetValue(channelId, out channel) == true && channel != null)
                     {
-                        LogCritical($"CreateChannelAsTaskDispacher() --> Detect channel [" + channelId + "] exists.");
+                        LogCritical($"CreateChannelAsTaskDispatcher() --> Detect channel [" + channelId + "] exists.");
                         return true;
                     }
 
@@ -206,7 +206,7 @@ namespace BRIVERIA.Galteno.P2pTransfer
 
                     EventHandler<string> closed = (s, id) =>
                     {
-                        LogCritical($"CreateChannelAsTaskDispacher() --> Detect channel has lost connection.");
+                        LogCritical($"CreateChannelAsTaskDispatcher() --> Detect channel has lost connection.");
                         RemoveChannel(channelId);
                     };
                     if (!SignalingReceiverManager.Instance.RegisterFailClosedHandler(channelId, closed))
@@ -214,13 +214,13 @@ namespace BRIVERIA.Galteno.P2pTransfer
                         throw new InvalidOperationException("Failed to register closed handler of SignalingReceiver [" + channelId + "].");
                     }
 
-                    int RetryCount = 0;
+                    int retryCount = 0;
                     do
                     {
                         channel = new Udt.Socket(AddressFamily.InterNetwork, SocketType.Stream);
                         channel.Bind(SignalingReceiverManager.Instance.GetSocket(channelId));
                         channel.Listen(100);
-                        LogDebug($"CreateChannelAsTaskDispacher() --> channel.State [{channel.State}].");
+                        LogDebug($"CreateChannelAsTaskDispatcher() --> channel.State [{channel.State}].");
 
                         if (channel.State == Udt.SocketState.Listening)
                         {
@@ -229,8 +229,8 @@ namespace BRIVERIA.Galteno.P2pTransfer
 
                         channel.Close();
                         Thread.Sleep(1000);
-                    } while (RetryCount++ < 20);
-                    if (RetryCount >= 20)
+                    } while (retryCount++ < 20);
+                    if (retryCount >= 20)
                     {
                         throw new Exception("Max retry count exceeds 20 times.");
                     }
@@ -249,7 +249,7 @@ namespace BRIVERIA.Galteno.P2pTransfer
             }
             catch (Exception ex)
             {
-                LogFatalCritical(ex, $"CreateChannelAsTaskDispacher() --> Error occurs.");
+                LogFatalCritical(ex, $"CreateChannelAsTaskDispatcher() --> Error occurs.");
                 return false;
             }
         }
