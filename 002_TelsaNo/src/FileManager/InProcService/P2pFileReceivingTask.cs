@@ -63,7 +63,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
         /// <summary>
         /// State of the data unwrapping
         /// </summary>
-        private int _unwrapingState = 0;
+        private int _unwrappingState = 0;
         private bool isProcessed = false;
 
         /// <summary>
@@ -185,13 +185,13 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
 
                             mStream.Write( buffer, 0, receivedLength );
 
-                            var unwrapedData = UnwrapDataFromStream( mStream );
+                            var unwrappedData = UnwrapDataFromStream( mStream );
 
-                            if( unwrapedData != null )
+                            if( unwrappedData != null )
                             {
-                                await fStream.WriteAsync( unwrapedData, 0, unwrapedData.Length, CancellationToken );
+                                await fStream.WriteAsync( unwrappedData, 0, unwrappedData.Length, CancellationToken );
 
-                                totalRcv += unwrapedData.Length;
+                                totalRcv += unwrappedData.Length;
 
                                 ReportProgress( totalRcv, _size, ProgressInfo, _progress );
                             }
@@ -260,13 +260,13 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
 
                             mStream.Write( buffer, 0, receivedLength );
 
-                            var unwrapedData = UnwrapDataFromStream( mStream );
+                            var unwrappedData = UnwrapDataFromStream( mStream );
 
-                            if( unwrapedData != null )
+                            if( unwrappedData != null )
                             {
-                                await fStream.WriteAsync( unwrapedData, 0, unwrapedData.Length, CancellationToken );
+                                await fStream.WriteAsync( unwrappedData, 0, unwrappedData.Length, CancellationToken );
 
-                                totalRcv += unwrapedData.Length;
+                                totalRcv += unwrappedData.Length;
 
                                 ReportProgress( totalRcv, _size, ProgressInfo, _progress );
                             }
@@ -368,12 +368,12 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
         {
             var encryptedData = P2pTransSecurityHelper.Encrypt( Blob, data, count );
 
-            var wrapedData = new byte[4 + encryptedData.Length];
+            var wrappedData = new byte[4 + encryptedData.Length];
 
-            BitConverter.GetBytes( encryptedData.Length ).CopyTo( wrapedData, 0 );
-            encryptedData.CopyTo( wrapedData, 4 );
+            BitConverter.GetBytes( encryptedData.Length ).CopyTo( wrappedData, 0 );
+            encryptedData.CopyTo( wrappedData, 4 );
 
-            return wrapedData;
+            return wrappedData;
         }
 
         /// <summary>
@@ -392,12 +392,12 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
             {
                 isProcessed = true;
 
-                if( _unwrapingState == 0 )
+                if( _unwrappingState == 0 )
                 {
                     var sizeBlock = new byte[4];
                     mStream.Read( sizeBlock, 0, sizeBlock.Length );
 
-                    _unwrapingState = 1;
+                    _unwrappingState = 1;
                     _nextRequiredSize = BitConverter.ToInt32( sizeBlock, 0 );
                 }
                 else
@@ -416,7 +416,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                         data = data.Concat( decryptedData ).ToArray();
                     }
 
-                    _unwrapingState = 0;
+                    _unwrappingState = 0;
                     _nextRequiredSize = 4;
                 }
             }

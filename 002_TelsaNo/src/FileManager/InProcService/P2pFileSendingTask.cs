@@ -124,9 +124,9 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
 
                         var bytesRead = await fStream.ReadAsync( buffer, 0, buffer.Length, CancellationToken );
 
-                        var wrapedData = WrapData( buffer, bytesRead );
+                        var wrappedData = WrapData( buffer, bytesRead );
 
-                        _worker.Send( wrapedData, 0, wrapedData.Length );
+                        _worker.Send( wrappedData, 0, wrappedData.Length );
 
                         totalSend += bytesRead;
 
@@ -199,12 +199,12 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
         {
             var encryptedData = P2pTransSecurityHelper.Encrypt( Blob, data, count );
 
-            var wrapedData = new byte[4 + encryptedData.Length];
+            var wrappedData = new byte[4 + encryptedData.Length];
 
-            BitConverter.GetBytes( encryptedData.Length ).CopyTo( wrapedData, 0 );
-            encryptedData.CopyTo( wrapedData, 4 );
+            BitConverter.GetBytes( encryptedData.Length ).CopyTo( wrappedData, 0 );
+            encryptedData.CopyTo( wrappedData, 4 );
 
-            return wrapedData;
+            return wrappedData;
         }
     }
 }

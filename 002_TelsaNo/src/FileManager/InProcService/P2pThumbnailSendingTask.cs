@@ -120,9 +120,9 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                     byte[] sendBuffer = new byte[sendSize];
                     Array.Copy( _thumbnailImg, totalSend, sendBuffer, 0, sendSize );
 
-                    byte[] wrapedData = WrapData( sendBuffer, sendSize );
+                    byte[] wrappedData = WrapData( sendBuffer, sendSize );
 
-                    _worker.Send( wrapedData, 0, wrapedData.Length );
+                    _worker.Send( wrappedData, 0, wrappedData.Length );
 
                     totalSend += sendSize;
 
@@ -183,12 +183,12 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
         {
             var encryptedData = P2pTransSecurityHelper.Encrypt( Blob, data, count );
 
-            var wrapedData = new byte[4 + encryptedData.Length];
+            var wrappedData = new byte[4 + encryptedData.Length];
 
-            BitConverter.GetBytes( encryptedData.Length ).CopyTo( wrapedData, 0 );
-            encryptedData.CopyTo( wrapedData, 4 );
+            BitConverter.GetBytes( encryptedData.Length ).CopyTo( wrappedData, 0 );
+            encryptedData.CopyTo( wrappedData, 4 );
 
-            return wrapedData;
+            return wrappedData;
         }
     }
 }
