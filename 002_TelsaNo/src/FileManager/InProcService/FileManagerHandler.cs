@@ -503,8 +503,6 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                             try
                             {
                                 #region Begin
-                                DateTime startTime = DateTime.UtcNow;
-                                string strCreateTime = startTime.ToString("yyyy/MM/dd HH:mm:ss");
                                 int totalRspThumbsize = 0;
                                 int respThumbsNum = 0;
 

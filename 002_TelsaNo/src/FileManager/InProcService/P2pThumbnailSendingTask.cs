@@ -100,8 +100,6 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
         /// <returns></returns>
         private async Task StartSendingTask()
         {
-            var Date_Time = DateTime.UtcNow.ToString( "yyyy/MM/dd HH:mm:ss" );
-
             try
             {
                 _worker.SendTimeout = 40 * 1000;
