@@ -73,7 +73,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
         {
             ThumbnailTransferTask task = null;
             ThumbnailReturnAllInfo ret = new ThumbnailReturnAllInfo();
-            ret.FileManagerResult = (int)BRIVERIA.Galteno.FileManager.Utility.DefinedData.FileManagerResult.UNKNOWN_ERR;
+            ret.FileManagerResult = (int)FileManagerResult.UNKNOWN_ERR;
             ret.ThumbnailReturnInfos = new ThumbnailReturnInfo[0];
 
             try
@@ -94,11 +94,11 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                     ret = await DownloadFileAsync(task);
 
                     LogDebug($"StartTask() -> Transfer task ID [{task.Id}] Type [{task.Type}] is "
-                        + ((ret.FileManagerResult == (int)BRIVERIA.Galteno.FileManager.Utility.DefinedData.FileManagerResult.NO_ERR ?
+                        + ((ret.FileManagerResult == (int)FileManagerResult.NO_ERR ?
                             "successful" :
-                            ret.FileManagerResult == (int)BRIVERIA.Galteno.FileManager.Utility.DefinedData.FileManagerResult.TRANSFER_CANCELLED ?
+                            ret.FileManagerResult == (int)FileManagerResult.TRANSFER_CANCELLED ?
                                 "cancelled" :
-                                ((BRIVERIA.Galteno.FileManager.Utility.DefinedData.FileManagerResult)ret.FileManagerResult).ToString()) + "."));
+                                ((FileManagerResult)ret.FileManagerResult).ToString()) + "."));
                 }
                 else
                 {
@@ -155,7 +155,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
         public async Task<ThumbnailReturnAllInfo> DownloadFileAsync(ThumbnailTransferTask task)
         {
             ThumbnailReturnAllInfo ret = new ThumbnailReturnAllInfo();
-            ret.FileManagerResult = (int)BRIVERIA.Galteno.FileManager.Utility.DefinedData.FileManagerResult.UNKNOWN_ERR;
+            ret.FileManagerResult = (int)FileManagerResult.UNKNOWN_ERR;
             ret.ThumbnailReturnInfos = new ThumbnailReturnInfo[0];
 
             CancellationToken cancelToken = task.CancelSource.Token;
@@ -195,7 +195,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                         }
                         else
                         {
-                            ret.FileManagerResult = (int)BRIVERIA.Galteno.FileManager.Utility.DefinedData.FileManagerResult.UDT_CONNECT_ERR;
+                            ret.FileManagerResult = (int)FileManagerResult.UDT_CONNECT_ERR;
                             return ret;
                         }
 
@@ -251,7 +251,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                                 ret.ThumbnailReturnInfos = msg.ThumbnailReturnInfos;
                             }
 
-                            ret.FileManagerResult = (int)BRIVERIA.Galteno.FileManager.Utility.DefinedData.FileManagerResult.NO_ERR;
+                            ret.FileManagerResult = (int)FileManagerResult.NO_ERR;
                             break;
                         }
                         LogDebug($"Checksum NOT match [Local:{hash}]/[Remote{downStream.Checksum}], retry downloading...");
@@ -260,7 +260,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
 
                     if (checksumVerified)
                     {
-                        ret.FileManagerResult = (int)BRIVERIA.Galteno.FileManager.Utility.DefinedData.FileManagerResult.NO_ERR;
+                        ret.FileManagerResult = (int)FileManagerResult.NO_ERR;
                         return ret;
                     }
                 }
@@ -272,7 +272,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                     LogDebug($"DownloadFileAsync() -> Cancel downloading from link [{task.TargetLink}].", e);
                     if (cancelToken.IsCancellationRequested)
                     {
-                        ret.FileManagerResult = (int)BRIVERIA.Galteno.FileManager.Utility.DefinedData.FileManagerResult.TRANSFER_CANCELLED;
+                        ret.FileManagerResult = (int)FileManagerResult.TRANSFER_CANCELLED;
                         return ret;
                     }
                 }
@@ -284,7 +284,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                     LogDebug($"DownloadFileAsync() -> Cancel downloading from link [{task.TargetLink}].", e);
                     if (cancelToken.IsCancellationRequested)
                     {
-                        ret.FileManagerResult = (int)BRIVERIA.Galteno.FileManager.Utility.DefinedData.FileManagerResult.TRANSFER_CANCELLED;
+                        ret.FileManagerResult = (int)FileManagerResult.TRANSFER_CANCELLED;
                         return ret;
                     }
                 }
@@ -294,12 +294,12 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                     task.Progress?.Report(task.ProgressInfo);
 
                     LogDebug($"DownloadFileAsync() -> Denied downloading from link [{task.TargetLink}].", e);
-                    ret.FileManagerResult = (int)BRIVERIA.Galteno.FileManager.Utility.DefinedData.FileManagerResult.PATH_NOT_EXIST_ERR;
+                    ret.FileManagerResult = (int)FileManagerResult.PATH_NOT_EXIST_ERR;
                     return ret;
                 }
                 catch (HttpRequestException e)
                 {
-                    ret.FileManagerResult = (int)BRIVERIA.Galteno.FileManager.Utility.DefinedData.FileManagerResult.REMOTE_HOST_UNREACHABLE;
+                    ret.FileManagerResult = (int)FileManagerResult.REMOTE_HOST_UNREACHABLE;
 
                     task.ProgressInfo.state = States.Error;
                     task.Progress?.Report(task.ProgressInfo);
@@ -316,7 +316,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 }
                 catch (Exception e)
                 {
-                    ret.FileManagerResult = (int)BRIVERIA.Galteno.FileManager.Utility.DefinedData.FileManagerResult.UNKNOWN_ERR;
+                    ret.FileManagerResult = (int)FileManagerResult.UNKNOWN_ERR;
 
                     task.ProgressInfo.state = States.Error;
                     task.Progress?.Report(task.ProgressInfo);
@@ -348,7 +348,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
 
             if (cancelToken.IsCancellationRequested)
             {
-                ret.FileManagerResult = (int)BRIVERIA.Galteno.FileManager.Utility.DefinedData.FileManagerResult.TRANSFER_CANCELLED;
+                ret.FileManagerResult = (int)FileManagerResult.TRANSFER_CANCELLED;
             }
 
             return ret;
