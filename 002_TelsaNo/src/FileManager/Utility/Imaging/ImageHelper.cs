@@ -155,7 +155,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.Imaging
             {
                 for (int i = 0; i <= srcData.Height - 1; i++)
                 {
-                    byte[] rgbData = new byte[4 * srcData.Width - 1 + 1];
+                    byte[] rgbData = new byte[4 * srcData.Width];
                     Marshal.Copy(new IntPtr(srcData.Scan0.ToInt64() + srcData.Stride * i), rgbData, 0, 4 * srcData.Width);
                     Marshal.Copy(rgbData, 0, new IntPtr(dstData.Scan0.ToInt64() + dstData.Stride * i), 4 * srcData.Width);
                 }
