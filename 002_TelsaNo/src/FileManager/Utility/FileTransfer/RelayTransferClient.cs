@@ -367,12 +367,11 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
             {
                 if (response.IsSuccessStatusCode && response.Headers.TryGetValues("requestid", out IEnumerable<string> requestId))
                 {
-                    var content = new DownloadFileContent
+                    return new DownloadFileContent
                     {
                         RequestId = requestId.First(),
                         Stream = await response.Content.ReadAsStreamAsync()
                     };
-                    return content;
                 }
                 else if (response.StatusCode == HttpStatusCode.Forbidden)
                 {
