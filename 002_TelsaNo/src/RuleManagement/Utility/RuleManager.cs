@@ -545,7 +545,7 @@ namespace BRIVERIA.Galteno.RuleManagement.Utility
             }
 
             string comparePath = path.ToLower();
-            int int_checkRights = (int)checkRights;
+            int checkRightsValue = (int)checkRights;
 
             List<FileManagerRule> allRules = null;
 
@@ -576,7 +576,7 @@ namespace BRIVERIA.Galteno.RuleManagement.Utility
             var right = allRules.FirstOrDefault(x => comparePath == x.Path.ToLower());
             if (right != null)
             {
-                if ((int_checkRights & right.Rights) == int_checkRights)
+                if ((checkRightsValue & right.Rights) == checkRightsValue)
                 {
                     LogDebug("CheckFMRightsByCusid() -> return true");
                     return true;
@@ -607,7 +607,7 @@ namespace BRIVERIA.Galteno.RuleManagement.Utility
                     }
                 }
 
-                if ((int_checkRights & right.Rights & implicitRight) == int_checkRights)
+                if ((checkRightsValue & right.Rights & implicitRight) == checkRightsValue)
                 {
                     LogDebug("CheckFMRightsByCusid() -> return true");
                     return true;
