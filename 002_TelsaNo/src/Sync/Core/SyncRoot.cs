@@ -292,7 +292,7 @@ namespace BRIVERIA.Galteno.Sync.Core
             return syncItem;
         }
 
-        public bool DestorySyncItem(string id)
+        public bool DestroySyncItem(string id)
         {
             bool result = false;
 
@@ -302,7 +302,7 @@ namespace BRIVERIA.Galteno.Sync.Core
             if (_items.TryGetValue(id, out syncItem))
             {
                 string fullname = _path + syncItem.FullName;
-                LogDebug($"DestorySyncItem() -> Request to delete item [{id}] at [{fullname}].");
+                LogDebug($"DestroySyncItem() -> Request to delete item [{id}] at [{fullname}].");
 
                 try
                 {
@@ -313,14 +313,14 @@ namespace BRIVERIA.Galteno.Sync.Core
 
                     if (!_items.TryRemove(id, out existSyncItem) || !SyncRepository.Instance.DeleteSyncItemRecordById(Id, id))
                     {
-                        LogDebug($"DestorySyncItem() -> Failed to delete record [{fullname}] from DB.");
+                        LogDebug($"DestroySyncItem() -> Failed to delete record [{fullname}] from DB.");
                         result = false;
                     }
                     else { result = true; }
                 }
                 catch (Exception e)
                 {
-                    LogDebug($"DestorySyncItem() -> Failed to delete item [{fullname}] on disk. {e}");
+                    LogDebug($"DestroySyncItem() -> Failed to delete item [{fullname}] on disk. {e}");
                     result = false;
                 }
             }
@@ -411,9 +411,9 @@ namespace BRIVERIA.Galteno.Sync.Core
             }
 
             var remotes = new List<SyncItem>();
-            var _remotes = await BRIVERIA.Galteno.Core.Instance.QuerySyncItemsInfoFromRemote(Id, @"\", 0, DateTime.UtcNow.Ticks);
+            var remoteItems = await BRIVERIA.Galteno.Core.Instance.QuerySyncItemsInfoFromRemote(Id, @"\", 0, DateTime.UtcNow.Ticks);
 
-            if (_remotes != null) { remotes.AddRange(_remotes); }
+            if (remoteItems != null) { remotes.AddRange(remoteItems); }
 
             var differences = locals.Except(remotes, new SyncItemFullNameComparer(true));
 
