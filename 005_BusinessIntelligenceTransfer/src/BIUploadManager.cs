@@ -70,7 +70,7 @@ namespace BusinessIntelligenceTransfer
                         }
                         catch (Exception e)
                         {
-                            BILog.LogCritical(_className, "[GetAllTrackIdAndPath] exception: " + e.ToString(), 81);
+                            BILog.LogCritical(_className, "[GetAllTrackIdAndPath] exception: " + e.ToString());
                         }
                     }
                 }
@@ -126,7 +126,7 @@ namespace BusinessIntelligenceTransfer
                             }
                             catch (Exception e)
                             {
-                                BILog.LogCritical(_className, "[SendBIAllReportAsync] Exception: " + e.ToString(), 126);
+                                BILog.LogCritical(_className, "[SendBIAllReportAsync] Exception: " + e.ToString());
                             }
                             finally
                             {
@@ -183,7 +183,7 @@ namespace BusinessIntelligenceTransfer
                         }
                         catch (Exception e)
                         {
-                            BILog.LogCritical(_className, "[SendBIReportAsync] exception: " + e.ToString(), 167);
+                            BILog.LogCritical(_className, "[SendBIReportAsync] exception: " + e.ToString());
                         }
                         finally
                         {
@@ -309,7 +309,7 @@ namespace BusinessIntelligenceTransfer
                     }
                     else
                     {
-                        BILog.Log(_className, "[GetAllAbiFileList] Detect Symbolic directory. Do nothing.", 285);
+                        BILog.Log(_className, "[GetAllAbiFileList] Detect Symbolic directory. Do nothing.");
                     }
                 }
 
@@ -322,7 +322,7 @@ namespace BusinessIntelligenceTransfer
                     }
                     else
                     {
-                        BILog.Log(_className, "[GetAllAbiFileList] Detect Symbolic directory. Do nothing.", 298);
+                        BILog.Log(_className, "[GetAllAbiFileList] Detect Symbolic directory. Do nothing.");
                     }
                 }
 
@@ -366,7 +366,7 @@ namespace BusinessIntelligenceTransfer
             }
             catch (Exception e)
             {
-                BILog.LogCritical(_className, "[GetAllAbiFileList] exception: " + e.ToString(), 339);
+                BILog.LogCritical(_className, "[GetAllAbiFileList] exception: " + e.ToString());
                 ret = BIUploadStatus.Fail;
             }
 
@@ -384,7 +384,7 @@ namespace BusinessIntelligenceTransfer
                 {
                     if (CommonUtils.IsSymbolicDir(path))
                     {
-                        BILog.Log(_className, "[GetAllAbiFileListByPath] Detect Symbolic directory. Do nothing.", 357);
+                        BILog.Log(_className, "[GetAllAbiFileListByPath] Detect Symbolic directory. Do nothing.");
                         return allFilesPaths;
                     }
 
@@ -437,7 +437,7 @@ namespace BusinessIntelligenceTransfer
             }
             catch (Exception e)
             {
-                BILog.LogCritical(_className, "[GetAllAbiFileListByPath] exception: " + e.ToString(), 406);
+                BILog.LogCritical(_className, "[GetAllAbiFileListByPath] exception: " + e.ToString());
                 allFilesPaths = null;
             }
 
