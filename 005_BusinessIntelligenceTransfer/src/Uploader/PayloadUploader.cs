@@ -370,12 +370,12 @@ namespace BusinessIntelligenceTransfer.Uploader
         {
             try
             {
-                if (string.IsNullOrWhiteSpace(BusinessIntelligenceUploader.Context.ClientRandomUUID) || (BusinessIntelligenceUploader.Context.ClientRandomUUID.Length > 70))
+                if (string.IsNullOrWhiteSpace(BusinessIntelligenceUploader.Context.ClientRandomUUID) || (BusinessIntelligenceUploader.Context.ClientRandomUUID.Length > CommonUtils.DEVICE_UUID_LEN))
                 {
                     BILog.Log(_className, $"[ValidateDeviceInfo] Invalid DeviceUUID: {BusinessIntelligenceUploader.Context.ClientRandomUUID}");
                     return false;
                 }
-                if (BusinessIntelligenceUploader.Context.ClientDeviceModel.Length > 64)
+                if (BusinessIntelligenceUploader.Context.ClientDeviceModel.Length > CommonUtils.MODEL_LEN)
                 {
                     BILog.Log(_className, $"[ValidateDeviceInfo] Invalid Model: {BusinessIntelligenceUploader.Context.ClientDeviceModel}");
                     return false;
@@ -397,7 +397,7 @@ namespace BusinessIntelligenceTransfer.Uploader
             foreach (var key in payload.Keys)
             {
                 var set = payload[key];
-                if (string.IsNullOrEmpty(key.CallerOSVersion) || key.CallerOSVersion.Length > 64)
+                if (string.IsNullOrEmpty(key.CallerOSVersion) || key.CallerOSVersion.Length > CommonUtils.OS_VERSION_LEN)
                 {
                     invalidEventSet.Add(key);
                     continue;
@@ -406,7 +406,7 @@ namespace BusinessIntelligenceTransfer.Uploader
                 var needRemoveData = new List<BITrackingEventDataSet>();
                 foreach (var data in set.Client_Events)
                 {
-                    if (string.IsNullOrEmpty(data.EventCategory) || data.EventCategory.Length > 1024 || data.EventAction == 0 || data.EventSubject == 0 || data.EventPage == 0)
+                    if (string.IsNullOrEmpty(data.EventCategory) || data.EventCategory.Length > CommonUtils.CATEGORY_LEN || data.EventAction == 0 || data.EventSubject == 0 || data.EventPage == 0)
                     {
                         needRemoveData.Add(data);
                     }
