@@ -305,7 +305,7 @@ namespace BusinessIntelligenceTransfer
                     if (!CommonUtils.IsSymbolicDir(_uapBISource))
                     {
                         needSearchPaths.AddRange(Directory.GetFiles(_uapBISource, "*" + ABI).ToList());
-                        needSearchPaths.AddRange(Directory.GetFiles(_uapBISource, "*" + ".bidb").ToList());
+                        needSearchPaths.AddRange(Directory.GetFiles(_uapBISource, "*" + SqliteHelper.BIDB).ToList());
                     }
                     else
                     {
@@ -318,7 +318,7 @@ namespace BusinessIntelligenceTransfer
                     if (!CommonUtils.IsSymbolicDir(_desktopBISource))
                     {
                         needSearchPaths.AddRange(Directory.GetFiles(_desktopBISource, "*" + ABI).ToList());
-                        needSearchPaths.AddRange(Directory.GetFiles(_desktopBISource, "*" + ".bidb").ToList());
+                        needSearchPaths.AddRange(Directory.GetFiles(_desktopBISource, "*" + SqliteHelper.BIDB).ToList());
                     }
                     else
                     {
@@ -333,7 +333,7 @@ namespace BusinessIntelligenceTransfer
 
                 foreach (var file in needSearchPaths)
                 {
-                    if (file.Contains(".bidb"))
+                    if (file.Contains(SqliteHelper.BIDB))
                     {
                         _uploadFileList.Add(file);
                         continue; //skip .bidb file
@@ -421,7 +421,7 @@ namespace BusinessIntelligenceTransfer
 
                 if (Directory.Exists(path))
                 {
-                    paths = Directory.GetFiles(path, "*" + ".bidb").ToList();
+                    paths = Directory.GetFiles(path, "*" + SqliteHelper.BIDB).ToList();
                 }
 
                 if (paths.Count > 0)

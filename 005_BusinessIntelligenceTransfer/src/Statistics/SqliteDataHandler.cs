@@ -12,7 +12,7 @@ namespace BusinessIntelligenceTransfer.Statistics
 
         public override async Task<BIUploadStatus> Handle(BIFileInfo fileInfo)
         {
-            if (fileInfo.FilePath.Contains(".bidb"))
+            if (fileInfo.FilePath.Contains(SqliteHelper.BIDB))
             {
                 using (SemanticsStatistics statistics = new SemanticsStatistics(fileInfo.FilePath, fileInfo.ClientSerialNumber))
                 {

@@ -98,7 +98,7 @@ namespace BusinessIntelligenceTransfer.Uploader
                 BITrackingClientReportData uploadPayload = new BITrackingClientReportData(1);
                 uploadPayload.Track_ID = string.IsNullOrEmpty(trackid) ? _trackID : trackid;
 
-                if (recordFile.Contains(".bidb"))
+                if (recordFile.Contains(SqliteHelper.BIDB))
                 {
                     _uploadGuidList = Payload2GuidList(payload);
                 }
@@ -304,7 +304,7 @@ namespace BusinessIntelligenceTransfer.Uploader
         {
             try
             {
-                if (fn.Contains(".bidb"))
+                if (fn.Contains(SqliteHelper.BIDB))
                 {
                     SqliteHelper sqlite = new SqliteHelper();
                     sqlite.DeleteSQLiteRecordByGuid(_uploadGuidList, fn);
