@@ -23,8 +23,8 @@ namespace BusinessIntelligenceTransfer.Uploader
         public const string MANUFACTURER_TAG = "obrodor";
 
         public static readonly Dictionary<int, string> _serverRegMap = new Dictionary<int, string>() {
-            { 0,  "WW" },
-            { 1,  "CN" },
+            { (int)BIServerType.WW,  "WW" },
+            { (int)BIServerType.China,  "CN" },
         };
 
         public static string GetSystemTimeZone()
@@ -285,7 +285,7 @@ namespace BusinessIntelligenceTransfer.Uploader
         public static void RecordLastBIServer(int biServerType)
         {
             // Only WW and CN server 1/0
-            if (0 != biServerType && 1 != biServerType)
+            if ((int)BIServerType.WW != biServerType && (int)BIServerType.China != biServerType)
             {
                 return;
             }
@@ -305,7 +305,7 @@ namespace BusinessIntelligenceTransfer.Uploader
         // Read latest which bi server
         public static int GetLastBIServer()
         {
-            var ret = 0; //Default WW server
+            var ret = (int)BIServerType.WW; //Default WW server
 
             try
             {
@@ -316,7 +316,7 @@ namespace BusinessIntelligenceTransfer.Uploader
                     var lastReg = keyRegistry.GetValue("biregionrecord").ToString();
                     if (!string.IsNullOrWhiteSpace(lastReg) && "CN" == lastReg)
                     {
-                        ret = 1; // CN server
+                        ret = (int)BIServerType.China; // CN server
                     }
                 }
             }
