@@ -21,7 +21,7 @@ namespace BusinessIntelligenceTransfer
         private List<string> _uploadFileList;      // all business intelligene report name list
 
         // Object for locking the Task
-        private static SemaphoreSlim _concurrencySemaphore = new SemaphoreSlim(1, 1);
+        private static SemaphoreSlim _concurrencySemaphore = new SemaphoreSlim(_maxConcurrency, _maxConcurrency);
 
         // Set the maximum concurrency to be used by our tasks
         const int _maxConcurrency = 1;           // Maximum one for sending data to BI server
