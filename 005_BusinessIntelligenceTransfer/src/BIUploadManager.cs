@@ -4,7 +4,6 @@ using BusinessIntelligenceTransfer.Statistics;
 using BusinessIntelligenceTransfer.Uploader;
 using Microsoft.Win32;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -43,7 +42,6 @@ namespace BusinessIntelligenceTransfer
             _desktopBISource = string.Empty;
             _clientSerialNumber = clientSerialNumber;
             _uploadFileList = new List<string>();
-            ConcurrentStack<BIUploadStatus> UploadFileResults = new ConcurrentStack<BIUploadStatus>();
             _isDebugBI = isDebugBI;
         }
 
@@ -118,8 +116,7 @@ namespace BusinessIntelligenceTransfer
                                 if (AbiFileList != null)
                                 {
                                     // set BIRecorder to ABIHandler and execute Handle() function
-                                    var results = await UploadBIByFileList(AbiFileList, path, trackId);
-                                    ret = results;
+                                    ret = await UploadBIByFileList(AbiFileList, path, trackId);
                                 }
 
                                 return;
@@ -176,8 +173,7 @@ namespace BusinessIntelligenceTransfer
                             await _concurrencySemaphore.WaitAsync();
 
                             // set BIRecorder to ABIHandler and execute Handle() function
-                            var results = await UploadBIByFileList(uploadFileList, UapBISource);
-                            ret = results;
+                            ret = await UploadBIByFileList(uploadFileList, UapBISource);
 
                             return;
                         }

@@ -22,8 +22,7 @@ namespace BusinessIntelligenceTransfer.Statistics
                 string trimmedHashSource = hashSource.Trim();
                 byte[] data = Encoding.UTF8.GetBytes(trimmedHashSource);
                 _sha256 = SHA256.Create();
-                string tempHash = BitConverter.ToString(_sha256.ComputeHash(data));
-                _outHash = tempHash.Replace("-", "");
+                _outHash = BitConverter.ToString(_sha256.ComputeHash(data)).Replace("-", "");
             }
             catch (Exception)
             {

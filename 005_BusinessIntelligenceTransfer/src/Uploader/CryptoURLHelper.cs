@@ -43,7 +43,6 @@ namespace BusinessIntelligenceTransfer.Uploader
 
         public byte[] GetCode2(string source, string IH)
         {
-            string result = string.Empty;
             byte[] decrypted = null;
             byte[] ihbytes = UTF8Encoding.UTF8.GetBytes(IH);
             try
@@ -92,9 +91,7 @@ namespace BusinessIntelligenceTransfer.Uploader
 
             var decryptData = rsaCryptoServiceProvider.Decrypt(System.Convert.FromBase64String(encryptedContent), false);
 
-            var result = UTF8Encoding.UTF8.GetString(decryptData);
-
-            return result;
+            return UTF8Encoding.UTF8.GetString(decryptData);
         }
 
         private byte[] AESEncrypt(byte[] source, byte[] key)

@@ -273,9 +273,7 @@ namespace BusinessIntelligenceTransfer.Uploader
 			HttpContent content = new ByteArrayContent(reportBuf);
 			content.Headers.ContentType = new MediaTypeHeaderValue("application/x-protobuf");
 
-			var requestMessage = _singleHttpClient.PostAsync(dbiURL, content);
-
-			var wait_response = requestMessage.Result;
+			var wait_response = _singleHttpClient.PostAsync(dbiURL, content).Result;
 			if (wait_response.IsSuccessStatusCode)
 			{				
                 var responseString = wait_response.Content.ReadAsStringAsync().Result; //need wait unitl response
