@@ -20,7 +20,7 @@ namespace BusinessIntelligenceTransfer.Statistics
 
                     if (_result == BIUploadStatus.Success)
                     {
-                        using (BusinessIntelligenceTransfer.Uploader.PayloadUploader uploader = new PayloadUploader(fileInfo.IsDebugBI, 3))
+                        using (PayloadUploader uploader = new PayloadUploader(fileInfo.IsDebugBI, 3))
                         {
                             while (statistics.ReadyToUpload)
                             {
