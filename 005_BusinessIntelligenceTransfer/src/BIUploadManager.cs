@@ -61,9 +61,9 @@ namespace BusinessIntelligenceTransfer
                         {
                             RegistryKey subKey = localMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\BIConfig\" + subKeyName);
                             string currentPath = subKey.GetValue("folder") as string;
-                            string currentTale = subKey.GetValue("trackid") as string;
+                            string currentTrackId = subKey.GetValue("trackid") as string;
                             string path = currentPath.ToString();
-                            string abitrackid = currentTale.ToString();
+                            string abitrackid = currentTrackId.ToString();
                             pathMap.Add(abitrackid, path);
                         }
                         catch (Exception e)

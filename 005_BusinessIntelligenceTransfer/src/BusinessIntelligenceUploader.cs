@@ -39,11 +39,11 @@ namespace BusinessIntelligenceTransfer
             _checkCode = string.Empty;
         }
 
-        public void Init(string TrackID, string UUID, string SerialNumber, string DeviceMode, int ProductType, DateTime ManufacturingDate)
+        public void Init(string TrackID, string UUID, string SerialNumber, string DeviceModel, int ProductType, DateTime ManufacturingDate)
         {
             _TrackID = TrackID;
             _clientRandomUUID = UUID;
-            _clientDeviceModel = DeviceMode;
+            _clientDeviceModel = DeviceModel;
             _clientDeviceProductType = ProductType;
             _clientManufacturingDate = ManufacturingDate;
             _clientSerialNumber = SerialNumber;

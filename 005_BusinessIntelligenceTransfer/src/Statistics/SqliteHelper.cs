@@ -11,7 +11,7 @@ namespace BusinessIntelligenceTransfer.Statistics
     public class SqliteHelper
     {
         const string _className = nameof(SqliteHelper);
-        const string _connctPrefix = "data source=";
+        const string _connectionPrefix = "data source=";
         const string _selectAllBIDataScript = @"SELECT * FROM BIData";
         const string _deleteBIDataByGuidScript = @"DELETE FROM BIData WHERE GUID IN @Guids";
         const string _deleteOneBIDataByGuidScript = @"DELETE FROM BIData WHERE GUID = @Guid";
@@ -85,7 +85,7 @@ CREATE TABLE IF NOT EXISTS BIData (
             BIUploadStatus status = BIUploadStatus.Fail;
             try
             {
-                using (var conn = new SQLiteConnection(_connctPrefix + dbPath))
+                using (var conn = new SQLiteConnection(_connectionPrefix + dbPath))
                 {
                     conn.Open();
 
@@ -155,7 +155,7 @@ CREATE TABLE IF NOT EXISTS BIData (
         {
             try
             {
-                using (var conn = new SQLiteConnection(_connctPrefix + dbPath))
+                using (var conn = new SQLiteConnection(_connectionPrefix + dbPath))
                 {
                     conn.Open();
 
@@ -179,7 +179,7 @@ CREATE TABLE IF NOT EXISTS BIData (
             BIUploadStatus status = BIUploadStatus.Success;
             try
             {
-                using (var conn = new SQLiteConnection(_connctPrefix + dbPath))
+                using (var conn = new SQLiteConnection(_connectionPrefix + dbPath))
                 {
                     if (data == null)
                     {

@@ -81,9 +81,9 @@ namespace BusinessIntelligence.ProtoBuf
         public override int GetHashCode()
         {
             int hashCode = 0;
-            foreach (var filed in typeof(BITrackingEventDataSet).GetFields())
+            foreach (var field in typeof(BITrackingEventDataSet).GetFields())
             {
-                hashCode ^= filed.GetHashCode();
+                hashCode ^= field.GetHashCode();
             }
             return hashCode;
         }
@@ -233,9 +233,9 @@ namespace BusinessIntelligence.ProtoBuf
         public override int GetHashCode()
         {
             int hashCode = 0;
-            foreach (var filed in typeof(BITrackingEventConfigSet).GetFields())
+            foreach (var field in typeof(BITrackingEventConfigSet).GetFields())
             {
-                hashCode ^= filed.GetHashCode();
+                hashCode ^= field.GetHashCode();
             }
             return hashCode;
         }
