@@ -72,11 +72,11 @@ namespace BusinessIntelligenceTransfer.Statistics
                     string line = string.Empty;
                     using (StreamReader reader = new StreamReader(_filePath))
                     {
-                        AesDesktopEncryptDecrypt aesDIP = new AesDesktopEncryptDecrypt(_clientSerialNumber);
+                        AesDesktopEncryptDecrypt aes = new AesDesktopEncryptDecrypt(_clientSerialNumber);
 
                         while ((line = reader?.ReadLine()) != null)
                         {
-                            string decryptResult = aesDIP.Decrypt(line);
+                            string decryptResult = aes.Decrypt(line);
                             string postProcessSource = PostProcessSpecialCharacter(decryptResult);
                             MergeStatisticsRecord(postProcessSource, GetRecordType(postProcessSource));
 
@@ -214,7 +214,7 @@ namespace BusinessIntelligenceTransfer.Statistics
         RecordType GetRecordType(string info)
         {
             bool isValid = false;
-            int uncase = 0;
+            int recordTypeIndex = 0;
 
             string[] classify = new string[]{
                 nameof(BITrackingEventDataSet.EventSubject),//顯示event紀錄字串明細
@@ -234,7 +234,7 @@ namespace BusinessIntelligenceTransfer.Statistics
                     break;
                 }
 
-                uncase += 1;
+                recordTypeIndex += 1;
             }
 
             if (!isValid)
@@ -242,7 +242,7 @@ namespace BusinessIntelligenceTransfer.Statistics
                 return RecordType.UNKNOWN;
             }
 
-            return (RecordType)uncase;
+            return (RecordType)recordTypeIndex;
         }
 
         void MergeStatisticsRecord(string recordInfo, RecordType type = RecordType.UNKNOWN)
@@ -311,16 +311,16 @@ namespace BusinessIntelligenceTransfer.Statistics
         //Count Duplicate value add to Where method check value
         bool CountIndex(BITrackingEventDataSet sv, BITrackingEventDataSet ev)
         {
-            bool flag = sv == ev;
+            bool isSame = sv == ev;
 
-            if (flag)
+            if (isSame)
             {
                 resultIndex = index;
             }
 
             index++;
 
-            return flag;
+            return isSame;
         }
 
         void RemoveFile()

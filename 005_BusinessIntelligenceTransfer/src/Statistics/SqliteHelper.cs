@@ -243,8 +243,8 @@ CREATE TABLE IF NOT EXISTS BIData (
             strBld.Append(";");
             strBld.Append(biData.CallerAppVer);
             strBld.Append(";");
-            AesDesktopEncryptDecrypt aesDIP = new AesDesktopEncryptDecrypt(sn);
-            if (aesDIP.Decrypt(hash).Equals(strBld.ToString()))
+            AesDesktopEncryptDecrypt aes = new AesDesktopEncryptDecrypt(sn);
+            if (aes.Decrypt(hash).Equals(strBld.ToString()))
             {
                 verifyResult = true;
             }

@@ -114,7 +114,7 @@ namespace BusinessIntelligenceTransfer.Uploader
                 ConfigUtils.FilterBlacklist(payload);
 
                 //Generate Code;
-                string code2 = string.Empty;
+                string hashSource = string.Empty;
                 uploadPayload.Track_ProtocolVer = _trackProtocolVer;
                 uploadPayload.Track_Serial_Count = BusinessIntelligenceUploader.Context.TrackSerialCount;
                 uploadPayload.Client_utcDateTime = System.IO.File.GetLastWriteTimeUtc(recordFile);
@@ -125,7 +125,7 @@ namespace BusinessIntelligenceTransfer.Uploader
                 uploadPayload.Client_CallerAppName = BusinessIntelligenceUploader.Context.ClientCallerAppName;
                 uploadPayload.Client_ManufacturingDate = BusinessIntelligenceUploader.Context.ClientManufacturingDate;
                 uploadPayload.BITrackingEventGroups = payload.Select(kvp => new BITrackingEventConfigSet(kvp.Key, kvp.Value.Client_Events)).ToList();
-                uploadPayload.Code = GetSha256HashCode(uploadPayload.SerialNumber, uploadPayload.Client_RandomUUID, uploadPayload.Client_CallerAppName, uploadPayload.Client_utcDateTime, out code2);
+                uploadPayload.Code = GetSha256HashCode(uploadPayload.SerialNumber, uploadPayload.Client_RandomUUID, uploadPayload.Client_CallerAppName, uploadPayload.Client_utcDateTime, out hashSource);
                 uploadPayload.Code2 = ConfigUtils.ControlConfig.ConfigVersion.ToString();
                 uploadPayload.Code3 = BusinessIntelligenceUploader.Context.CheckCode;
 
@@ -155,13 +155,13 @@ namespace BusinessIntelligenceTransfer.Uploader
         /// SN : Serial Number
         /// UUID : Device UUID
         /// Client : Client Caller Name
-        /// base64code : source string of the hash
+        /// hashSource : source string of the hash
         /// return : hash data code
         /// </summary>        
-        private byte[] GetSha256HashCode(string SN, string UUID, string Caller, DateTime Time, out string base64code)
+        private byte[] GetSha256HashCode(string SN, string UUID, string Caller, DateTime Time, out string hashSource)
 		{
             byte[] outbytes = null;
-            base64code = string.Empty;
+            hashSource = string.Empty;
             try
             {
                 string tmpCode = SN + UUID + Caller + Time.ToString("MM\\/dd\\/yyyy HH:mm:ss:fff");                
@@ -169,7 +169,7 @@ namespace BusinessIntelligenceTransfer.Uploader
                 SHA256CryptoServiceProvider sha256 = new SHA256CryptoServiceProvider();
                 byte[] bytes = Encoding.UTF8.GetBytes(tmpCode);
                 outbytes = sha256.ComputeHash(bytes);
-                base64code = tmpCode;
+                hashSource = tmpCode;
             }
             catch (Exception)
             {
@@ -273,10 +273,10 @@ namespace BusinessIntelligenceTransfer.Uploader
 			HttpContent content = new ByteArrayContent(reportBuf);
 			content.Headers.ContentType = new MediaTypeHeaderValue("application/x-protobuf");
 
-			var wait_response = _singleHttpClient.PostAsync(dbiURL, content).Result;
-			if (wait_response.IsSuccessStatusCode)
+			var response = _singleHttpClient.PostAsync(dbiURL, content).Result;
+			if (response.IsSuccessStatusCode)
 			{				
-                var responseString = wait_response.Content.ReadAsStringAsync().Result; //need wait unitl response
+                var responseString = response.Content.ReadAsStringAsync().Result; //need wait unitl response
                 try
                 {
                     var controlCodeDtoResult = JsonSerializer.DeserializeJSon<ControlCodeDto>(responseString);
@@ -321,10 +321,10 @@ namespace BusinessIntelligenceTransfer.Uploader
             List<string> guids = new List<string>();
             foreach (var configset in payload.Values)
             {
-                foreach (var eventlist in configset.Client_Events)
+                foreach (var eventData in configset.Client_Events)
                 {
-                    guids.Add(eventlist.GUID);
-                    eventlist.GUID = string.Empty;
+                    guids.Add(eventData.GUID);
+                    eventData.GUID = string.Empty;
                 }
             }
             return guids;
@@ -418,9 +418,9 @@ namespace BusinessIntelligenceTransfer.Uploader
                 }
             }
 
-            foreach (var iterator in invalidEventSet)
+            foreach (var invalidKey in invalidEventSet)
             {
-                payload.Remove(iterator);
+                payload.Remove(invalidKey);
             }
         }
 
