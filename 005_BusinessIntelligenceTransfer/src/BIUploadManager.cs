@@ -4,7 +4,6 @@ using BusinessIntelligenceTransfer.Statistics;
 using BusinessIntelligenceTransfer.Uploader;
 using Microsoft.Win32;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -21,7 +20,7 @@ namespace BusinessIntelligenceTransfer
         private List<string> _uploadFileList;      // all business intelligene report name list
 
         // Object for locking the Task
-        private static SemaphoreSlim _concurrencySemaphore = new SemaphoreSlim(1, 1);
+        private static SemaphoreSlim _concurrencySemaphore = new SemaphoreSlim(_maxConcurrency, _maxConcurrency);
 
         // Set the maximum concurrency to be used by our tasks
         const int _maxConcurrency = 1;           // Maximum one for sending data to BI server
@@ -43,7 +42,6 @@ namespace BusinessIntelligenceTransfer
             _desktopBISource = string.Empty;
             _clientSerialNumber = clientSerialNumber;
             _uploadFileList = new List<string>();
-            ConcurrentStack<BIUploadStatus> UploadFileResults = new ConcurrentStack<BIUploadStatus>();
             _isDebugBI = isDebugBI;
         }
 
@@ -63,14 +61,14 @@ namespace BusinessIntelligenceTransfer
                         {
                             RegistryKey subKey = localMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\BIConfig\" + subKeyName);
                             string currentPath = subKey.GetValue("folder") as string;
-                            string currentTale = subKey.GetValue("trackid") as string;
+                            string currentTrackId = subKey.GetValue("trackid") as string;
                             string path = currentPath.ToString();
-                            string abitrackid = currentTale.ToString();
+                            string abitrackid = currentTrackId.ToString();
                             pathMap.Add(abitrackid, path);
                         }
                         catch (Exception e)
                         {
-                            BILog.LogCritical(_className, "[GetAllTrackIdAndPath] exception: " + e.ToString(), 81);
+                            BILog.LogCritical(_className, "[GetAllTrackIdAndPath] exception: " + e.ToString());
                         }
                     }
                 }
@@ -118,15 +116,14 @@ namespace BusinessIntelligenceTransfer
                                 if (AbiFileList != null)
                                 {
                                     // set BIRecorder to ABIHandler and execute Handle() function
-                                    var results = await UploadBIByFileList(AbiFileList, path, trackId);
-                                    ret = results;
+                                    ret = await UploadBIByFileList(AbiFileList, path, trackId);
                                 }
 
                                 return;
                             }
                             catch (Exception e)
                             {
-                                BILog.LogCritical(_className, "[SendBIAllReportAsync] Exception: " + e.ToString(), 126);
+                                BILog.LogCritical(_className, "[SendBIAllReportAsync] Exception: " + e.ToString());
                             }
                             finally
                             {
@@ -176,14 +173,13 @@ namespace BusinessIntelligenceTransfer
                             await _concurrencySemaphore.WaitAsync();
 
                             // set BIRecorder to ABIHandler and execute Handle() function
-                            var results = await UploadBIByFileList(uploadFileList, UapBISource);
-                            ret = results;
+                            ret = await UploadBIByFileList(uploadFileList, UapBISource);
 
                             return;
                         }
                         catch (Exception e)
                         {
-                            BILog.LogCritical(_className, "[SendBIReportAsync] exception: " + e.ToString(), 167);
+                            BILog.LogCritical(_className, "[SendBIReportAsync] exception: " + e.ToString());
                         }
                         finally
                         {
@@ -305,11 +301,11 @@ namespace BusinessIntelligenceTransfer
                     if (!CommonUtils.IsSymbolicDir(_uapBISource))
                     {
                         needSearchPaths.AddRange(Directory.GetFiles(_uapBISource, "*" + ABI).ToList());
-                        needSearchPaths.AddRange(Directory.GetFiles(_uapBISource, "*" + ".bidb").ToList());
+                        needSearchPaths.AddRange(Directory.GetFiles(_uapBISource, "*" + SqliteHelper.BIDB).ToList());
                     }
                     else
                     {
-                        BILog.Log(_className, "[GetAllAbiFileList] Detect Symbolic directory. Do nothing.", 285);
+                        BILog.Log(_className, "[GetAllAbiFileList] Detect Symbolic directory. Do nothing.");
                     }
                 }
 
@@ -318,11 +314,11 @@ namespace BusinessIntelligenceTransfer
                     if (!CommonUtils.IsSymbolicDir(_desktopBISource))
                     {
                         needSearchPaths.AddRange(Directory.GetFiles(_desktopBISource, "*" + ABI).ToList());
-                        needSearchPaths.AddRange(Directory.GetFiles(_desktopBISource, "*" + ".bidb").ToList());
+                        needSearchPaths.AddRange(Directory.GetFiles(_desktopBISource, "*" + SqliteHelper.BIDB).ToList());
                     }
                     else
                     {
-                        BILog.Log(_className, "[GetAllAbiFileList] Detect Symbolic directory. Do nothing.", 298);
+                        BILog.Log(_className, "[GetAllAbiFileList] Detect Symbolic directory. Do nothing.");
                     }
                 }
 
@@ -333,7 +329,7 @@ namespace BusinessIntelligenceTransfer
 
                 foreach (var file in needSearchPaths)
                 {
-                    if (file.Contains(".bidb"))
+                    if (file.Contains(SqliteHelper.BIDB))
                     {
                         _uploadFileList.Add(file);
                         continue; //skip .bidb file
@@ -366,7 +362,7 @@ namespace BusinessIntelligenceTransfer
             }
             catch (Exception e)
             {
-                BILog.LogCritical(_className, "[GetAllAbiFileList] exception: " + e.ToString(), 339);
+                BILog.LogCritical(_className, "[GetAllAbiFileList] exception: " + e.ToString());
                 ret = BIUploadStatus.Fail;
             }
 
@@ -384,7 +380,7 @@ namespace BusinessIntelligenceTransfer
                 {
                     if (CommonUtils.IsSymbolicDir(path))
                     {
-                        BILog.Log(_className, "[GetAllAbiFileListByPath] Detect Symbolic directory. Do nothing.", 357);
+                        BILog.Log(_className, "[GetAllAbiFileListByPath] Detect Symbolic directory. Do nothing.");
                         return allFilesPaths;
                     }
 
@@ -421,7 +417,7 @@ namespace BusinessIntelligenceTransfer
 
                 if (Directory.Exists(path))
                 {
-                    paths = Directory.GetFiles(path, "*" + ".bidb").ToList();
+                    paths = Directory.GetFiles(path, "*" + SqliteHelper.BIDB).ToList();
                 }
 
                 if (paths.Count > 0)
@@ -437,7 +433,7 @@ namespace BusinessIntelligenceTransfer
             }
             catch (Exception e)
             {
-                BILog.LogCritical(_className, "[GetAllAbiFileListByPath] exception: " + e.ToString(), 406);
+                BILog.LogCritical(_className, "[GetAllAbiFileListByPath] exception: " + e.ToString());
                 allFilesPaths = null;
             }
 
