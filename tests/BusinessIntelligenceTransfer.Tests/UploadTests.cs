@@ -211,6 +211,22 @@ namespace BusinessIntelligenceTransfer.Tests
         }
 
         [Fact]
+        public void RecordsThatDoNotParseAreSkippedAndTheRestIsSent()
+        {
+            string dir = Folder();
+            string abi = Abi(dir, ".abi", 0, "{\"UI_Language\":", (10, 1));
+            string good = Abi(dir, ".abi", 0, 9);
+            using (var aes = new AesDesktopEncryptDecrypt(Sn))
+            {
+                File.AppendAllText(abi, File.ReadAllText(good) + aes.Encrypt("{\"EventSubject\":"));
+            }
+            File.Delete(good);
+            string sent = Send(dir).Single();
+            Assert.Contains("en-US/10.0:9/1/1/cat/labx1", sent);
+            Assert.DoesNotContain(":10/", sent);
+        }
+
+        [Fact]
         public void BadTrackIdChecksumDeletesFileUnsent()
         {
             BusinessIntelligenceUploader.Context.Init("00TestTrack", "uuid-1", Sn, "UX123", 1, new DateTime(2024, 1, 1));

@@ -268,8 +268,12 @@ namespace BusinessIntelligenceTransfer.Statistics
         {
             BITrackingEventConfigSet config = new BITrackingEventConfigSet();
             config = GiftBoxRecordCast(config, recordInfo);
-            //New configuration add to dictionary, else find key point to config.
-            if (!_statisticsContainer.ContainsKey(config))
+            //New configuration add to dictionary, else find key point to config; a record that does not cast leaves no current config.
+            if (config == null)
+            {
+                _currentConfig = null;
+            }
+            else if (!_statisticsContainer.ContainsKey(config))
             {
                 _currentConfig = config;
                 _statisticsContainer.Add(_currentConfig, new BITrackingEventConfigSet());
@@ -292,6 +296,10 @@ namespace BusinessIntelligenceTransfer.Statistics
                 resultIndex = index = 0;
                 BITrackingEventDataSet ev = new BITrackingEventDataSet();
                 ev = GiftBoxRecordCast(ev, recordInfo);
+                if (ev == null)
+                {
+                    return;
+                }
                 //如果計算類別數量> 0代表已經有統計次數 : 原始次數 + 1新增次數.            
                 if (_statisticsContainer[_currentConfig].Client_Events.Where(sv => CountIndex(sv, ev)).ToList().Count > 0)
                 {
