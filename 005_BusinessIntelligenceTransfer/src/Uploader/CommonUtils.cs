@@ -86,11 +86,13 @@ namespace BusinessIntelligenceTransfer.Uploader
             try
             {
                 // Check Status =TooManyRequests => Server do not upload
-                var httpClient = new HttpClient();
-                HttpResponseMessage resp = httpClient.GetAsync(dbiURL).Result;
-                if (resp.IsSuccessStatusCode || resp.StatusCode == (System.Net.HttpStatusCode)429)
+                using (var httpClient = new HttpClient())
+                using (HttpResponseMessage resp = httpClient.GetAsync(dbiURL).Result)
                 {
-                    return true;
+                    if (resp.IsSuccessStatusCode || resp.StatusCode == (System.Net.HttpStatusCode)429)
+                    {
+                        return true;
+                    }
                 }
             }
             catch (Exception) { }
