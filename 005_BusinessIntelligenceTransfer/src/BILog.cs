@@ -32,9 +32,15 @@ namespace BusinessIntelligenceTransfer
                 byte[] data = Encoding.Unicode.GetBytes(msg);
                 if (data.Length > 10240) { return; }
                 GCHandle pin = GCHandle.Alloc(data, GCHandleType.Pinned);
-                IntPtr pdata = pin.AddrOfPinnedObject();
-                TraceOutput(data.Length, pdata);
-                pin.Free();
+                try
+                {
+                    IntPtr pdata = pin.AddrOfPinnedObject();
+                    TraceOutput(data.Length, pdata);
+                }
+                finally
+                {
+                    pin.Free();
+                }
             }
             catch { }
         }
@@ -46,9 +52,15 @@ namespace BusinessIntelligenceTransfer
                 byte[] data = Encoding.Unicode.GetBytes(msg);
                 if (data.Length > 10240) { return; }
                 GCHandle pin = GCHandle.Alloc(data, GCHandleType.Pinned);
-                IntPtr pdata = pin.AddrOfPinnedObject();
-                TraceOutputCritical(data.Length, pdata);
-                pin.Free();
+                try
+                {
+                    IntPtr pdata = pin.AddrOfPinnedObject();
+                    TraceOutputCritical(data.Length, pdata);
+                }
+                finally
+                {
+                    pin.Free();
+                }
             }
             catch { }
         }
