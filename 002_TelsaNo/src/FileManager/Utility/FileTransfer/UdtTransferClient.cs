@@ -106,11 +106,19 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
         async Task<Stream> ConnectAsync(string taskId, byte[] blob)
         {
             _worker = new Udt.Socket(AddressFamily.InterNetwork, SocketType.Stream);
-            _worker.Bind(_channel.Socket);
-            await Task.Run(() => _worker.Connect(_channel.ServerEndPoint));
-            if (!Core.Instance.Verification(_worker, taskId, blob))
+            try
             {
-                throw new InvalidOperationException($"Verification of P2P task [{taskId}] is failed.");
+                _worker.Bind(_channel.Socket);
+                await Task.Run(() => _worker.Connect(_channel.ServerEndPoint));
+                if (!Core.Instance.Verification(_worker, taskId, blob))
+                {
+                    throw new InvalidOperationException($"Verification of P2P task [{taskId}] is failed.");
+                }
+            }
+            catch
+            {
+                _worker.Close();
+                throw;
             }
             return new UdtTransferStream(_worker, blob);
         }
