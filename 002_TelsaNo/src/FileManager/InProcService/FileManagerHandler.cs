@@ -802,7 +802,7 @@ namespace BRIVERIA.Galteno.FileManager.InProcService
                                     md5.TransformFinalBlock(buffer, 0, count);
                                     break;
                                 }
-                                offset += md5.TransformBlock(buffer, 0, buffer.Length, buffer, 0);
+                                offset += md5.TransformBlock(buffer, 0, count, buffer, 0);
                             }
                             return BitConverter.ToString(md5.Hash).Replace("-", string.Empty);
                         }

@@ -557,7 +557,7 @@ namespace BRIVERIA.Galteno.FileManager.InprocService
                                     break;
                                 }
 
-                                offset += md5.TransformBlock(buffer, 0, buffer.Length, buffer, 0);
+                                offset += md5.TransformBlock(buffer, 0, readLen, buffer, 0);
                             }
 
                             return BitConverter.ToString(md5.Hash).Replace("-", "");

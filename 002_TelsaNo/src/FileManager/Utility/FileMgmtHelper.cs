@@ -796,7 +796,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility
                             md5.TransformFinalBlock(buffer, 0, bytesRead);
                             break;
                         }
-                        offset += md5.TransformBlock(buffer, 0, buffer.Length, buffer, 0);
+                        offset += md5.TransformBlock(buffer, 0, bytesRead, buffer, 0);
                     }
 
                     return BitConverter.ToString(md5.Hash).Replace("-", "");
