@@ -250,6 +250,7 @@ namespace BRIVERIA.Galteno
                         CreateNoWindow = true,
                         WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
                         UseShellExecute = false,
+                        RedirectStandardOutput = true,
                         FileName = "B9ECED6F.ASUSPCAssistant.BriveriaMyBRIVERIANotification.exe",
                         Arguments = $"-Link /file ReceiveCompleted {QuoteArgument(DeviceName)} {StripArgument(FileCount)} {QuoteArgument(changedString)}"
                     });
@@ -257,6 +258,7 @@ namespace BRIVERIA.Galteno
                     {
                         LogCritical("[RunAsToastNotifierTool] Output: " + e.Data);
                     };
+                    proc.BeginOutputReadLine();
                     LogCritical($"[RunAsToastNotifierTool] Wait for exit => {proc.StartInfo.Arguments}");
                     proc.WaitForExit();
                     LogCritical($"[RunAsToastNotifierTool] Finished!");
@@ -269,6 +271,7 @@ namespace BRIVERIA.Galteno
                         CreateNoWindow = true,
                         WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
                         UseShellExecute = false,
+                        RedirectStandardOutput = true,
                         FileName = "B9ECED6F.ASUSPCAssistant.BriveriaMyBRIVERIANotification.exe",
                         Arguments = $"-Link /remote wow"
                     });
@@ -276,6 +279,7 @@ namespace BRIVERIA.Galteno
                     {
                         LogCritical("[RunAsToastNotifierTool] Output: " + e.Data);
                     };
+                    proc.BeginOutputReadLine();
                     LogCritical($"[RunAsToastNotifierTool] Wait for exit => {proc.StartInfo.Arguments}");
                     proc.WaitForExit();
                     LogCritical($"[RunAsToastNotifierTool] Finished!");
@@ -288,6 +292,7 @@ namespace BRIVERIA.Galteno
                         CreateNoWindow = true,
                         WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
                         UseShellExecute = false,
+                        RedirectStandardOutput = true,
                         FileName = "B9ECED6F.ASUSPCAssistant.BriveriaMyBRIVERIANotification.exe",
                         Arguments = $"-Link /remote togglestatus {StripArgument(ToggleStatus)}"
                     });
@@ -295,6 +300,7 @@ namespace BRIVERIA.Galteno
                     {
                         LogCritical("[RunAsToastNotifierTool] Output: " + e.Data);
                     };
+                    proc.BeginOutputReadLine();
                     LogCritical($"[RunAsToastNotifierTool] Wait for exit => {proc.StartInfo.Arguments}");
                     proc.WaitForExit();
                     LogCritical($"[RunAsToastNotifierTool] Finished!");

@@ -58,7 +58,7 @@ namespace TelsaNo.Tests
             Directory.CreateDirectory(dir);
             string record = Path.Combine(dir, "args");
             string tool = Path.Combine(dir, "B9ECED6F.ASUSPCAssistant.BriveriaMyBRIVERIANotification.exe");
-            File.WriteAllText(tool, $"#!/bin/sh\nprintf '%s\\n' \"$@\" > {record}.tmp && mv {record}.tmp {record}\n");
+            File.WriteAllText(tool, $"#!/bin/sh\necho shown\nprintf '%s\\n' \"$@\" > {record}.tmp && mv {record}.tmp {record}\n");
             System.Diagnostics.Process.Start("chmod", $"+x {tool}").WaitForExit();
             Environment.SetEnvironmentVariable("PATH", dir + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
 
@@ -66,6 +66,9 @@ namespace TelsaNo.Tests
             Assert.True(await Core.Instance.SendNotificationForUWP(json));
             for (int i = 0; i < 50 && !File.Exists(record); i++) await Task.Delay(100);
             Assert.Equal(new[] { "-Link", "/file", "ReceiveCompleted", "Desk A", "2", "/tmp/a b.txt" }, File.ReadAllLines(record));
+            string trace = Environment.GetEnvironmentVariable("TELSANO_TRACE_LOG");
+            for (int i = 0; i < 50 && !File.ReadAllText(trace).Contains("[RunAsToastNotifierTool] Output: shown"); i++) await Task.Delay(100);
+            Assert.Contains("[RunAsToastNotifierTool] Output: shown", File.ReadAllText(trace));
             Directory.Delete(dir, true);
         }
     }
