@@ -797,7 +797,6 @@ namespace BRIVERIA.Galteno
                     current_stunserver = "203.0.113.20";
                 }
 
-                current_serverURL = Constants.zA_default_baseUrl.AbsoluteUri;
                 this.StopConnector();
                 wow_tsk?.Wait();
                 stop_watch_dog_tsk?.Wait();
