@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using BRIVERIA.Galteno;
@@ -168,7 +169,12 @@ namespace TelsaNo.Tests
                 Assert.Equal(1, Core.Instance.RdpRelayCount);
 
                 Assert.Equal("rdp bytes over the relay", RoundTrip(agent.Start(0), "rdp bytes over the relay"));
+                string trace = Environment.GetEnvironmentVariable("TELSANO_TRACE_LOG");
+                Func<int> closed = () => Regex.Matches(File.ReadAllText(trace), "Connection to RDP service is closed on remote device").Count;
+                int before = closed();
                 agent.Dispose();
+                // the host's answer to the agent's request to close the conversation is awaited and arrives
+                Assert.True(RelayServerFixture.WaitUntil(() => closed() > before));
             }
             finally
             {

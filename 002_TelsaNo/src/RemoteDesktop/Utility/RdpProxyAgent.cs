@@ -345,7 +345,8 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
             lock (_sqnLock)
                 sqn = _sqn++ % Byte.MaxValue;
             var control = new RdpProxyControl();
-            _chControls.Add(sqn, control);
+            lock (_chControls)
+                _chControls.Add(sqn, control);
             try
             {
                 var reqMessage = new RdpProxyMessage()
@@ -359,12 +360,13 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
 
                 var jsonStr = ZAJsonSerializer.ToJSON(reqMessage);
                 await _proxy.SendMessageAsync(jsonStr);
-                await control.WaitAsync(_msgSendTimeout, _cancelSource.Token);
+                await control.WaitAsync(_msgSendTimeout * 1000, _cancelSource?.Token ?? CancellationToken.None);
             }
             catch (Exception ex)
             {
                 LogError($"SendControlMessageAsync() -> Error occurs. {ex}");
-                _chControls.Remove(sqn);
+                lock (_chControls)
+                    _chControls.Remove(sqn);
             }
             return control;
         }
@@ -435,10 +437,13 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
                         await _proxy.SendMessageAsync(ZAJsonSerializer.ToJSON(response));
                         break;
                     case RdpProxyMsgType.Response:
-                        if (_chControls.TryGetValue(rcvMessage.Sequence.Value, out var control))
+                        lock (_chControls)
                         {
-                            _chControls.Remove(rcvMessage.Sequence.Value);
-                            control.Complete((RdpProxyResultCode)rcvMessage.Code.Value);
+                            if (_chControls.TryGetValue(rcvMessage.Sequence.Value, out var control))
+                            {
+                                _chControls.Remove(rcvMessage.Sequence.Value);
+                                control.Complete((RdpProxyResultCode)rcvMessage.Code.Value);
+                            }
                         }
                         break;
                 }

@@ -233,9 +233,10 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
             try
             {
                 var buff = new byte[8192];
-                while (_rds != null && !IsSocketClosed(_rds.Client))
+                TcpClient rds;
+                while ((rds = _rds) != null && !IsSocketClosed(rds.Client))
                 {
-                    var readBytes = await _rds.GetStream().ReadAsync(buff, 0, buff.Length);
+                    var readBytes = await rds.GetStream().ReadAsync(buff, 0, buff.Length);
                     if (readBytes == 0)
                         continue;
                     await _proxy.SendAsync(buff, 0, readBytes);
@@ -304,7 +305,8 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
             lock (_sqnLock)
                 sqn = _sqn++ % Byte.MaxValue;
             var control = new RdpProxyControl();
-            _chControls.Add(sqn, control);
+            lock (_chControls)
+                _chControls.Add(sqn, control);
             try
             {
                 var reqMessage = new RdpProxyMessage()
@@ -318,12 +320,13 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
 
                 var jsonStr = ZAJsonSerializer.ToJSON(reqMessage);
                 await _proxy.SendMessageAsync(jsonStr);
-                await control.WaitAsync(_msgSendTimeout, _cancelSource.Token);
+                await control.WaitAsync(_msgSendTimeout * 1000, _cancelSource?.Token ?? CancellationToken.None);
             }
             catch (Exception ex)
             {
                 LogError($"SendControlMessageAsync() -> Error occurs. {ex}");
-                _chControls.Remove(sqn);
+                lock (_chControls)
+                    _chControls.Remove(sqn);
             }
             return control;
         }
@@ -387,10 +390,13 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
                         _lastAckRcvTicks = DateTime.UtcNow.Ticks;
                         break;
                     case RdpProxyMsgType.Response:
-                        if (_chControls.TryGetValue(rcvMessage.Sequence.Value, out var control))
+                        lock (_chControls)
                         {
-                            _chControls.Remove(rcvMessage.Sequence.Value);
-                            control.Complete((RdpProxyResultCode)rcvMessage.Code.Value);
+                            if (_chControls.TryGetValue(rcvMessage.Sequence.Value, out var control))
+                            {
+                                _chControls.Remove(rcvMessage.Sequence.Value);
+                                control.Complete((RdpProxyResultCode)rcvMessage.Code.Value);
+                            }
                         }
                         break;
                 }
