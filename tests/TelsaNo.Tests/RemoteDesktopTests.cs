@@ -49,11 +49,18 @@ namespace TelsaNo.Tests
 
         static async Task<object> Send(byte[] request)
         {
+            return RpcResponse.Unpack((await Answer(request)).ToArray()).Content;
+        }
+
+        // the body the "Rdp" handler answers the request with
+        static async Task<MemoryStream> Answer(byte[] request)
+        {
             var handler = (IOnPremiseInProcHandler)Activator.CreateInstance(
                 Assembly.Load("TelsaNo").GetType("BRIVERIA.Galteno.RemoteDesktop.InProcService.RdpProxyHandler", true));
             var response = new FileManagerHandlerTests.Response();
             await handler.ProcessRequest(new FileManagerHandlerTests.Request { Url = "Rdp", Stream = new MemoryStream(request) }, response, CancellationToken.None, new OnPremiseTargetRequestContext());
-            return RpcResponse.Unpack(((MemoryStream)response.Stream).ToArray()).Content;
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            return (MemoryStream)response.Stream;
         }
 
         // The host's RDP service: an echo on the RDP port, 3389.
@@ -73,8 +80,8 @@ namespace TelsaNo.Tests
             return listener;
         }
 
-        // what an RDP client connected to the port gets back for the text it sends
-        static string RoundTrip(int port, string text)
+        // what an RDP client connected to the port gets back for the text it sends, then runs whileConnected
+        static string RoundTrip(int port, string text, Action whileConnected = null)
         {
             using (var client = new TcpClient())
             {
@@ -85,6 +92,7 @@ namespace TelsaNo.Tests
                 var back = new byte[sent.Length];
                 for (int n = 0; n < back.Length;)
                     n += client.GetStream().Read(back, n, back.Length - n);
+                whileConnected?.Invoke();
                 return Encoding.UTF8.GetString(back);
             }
         }
@@ -168,12 +176,11 @@ namespace TelsaNo.Tests
                 Assert.Equal((int)RdpSettingState.Ready, started.Result);
                 Assert.Equal(1, Core.Instance.RdpRelayCount);
 
-                Assert.Equal("rdp bytes over the relay", RoundTrip(agent.Start(0), "rdp bytes over the relay"));
                 string trace = Environment.GetEnvironmentVariable("TELSANO_TRACE_LOG");
                 Func<int> closed = () => Regex.Matches(File.ReadAllText(trace), "Connection to RDP service is closed on remote device").Count;
                 int before = closed();
-                agent.Dispose();
-                // the host's answer to the agent's request to close the conversation is awaited and arrives
+                // disposed while its RDP client is connected: the host's answer to its request to close the conversation is awaited and arrives
+                Assert.Equal("rdp bytes over the relay", RoundTrip(agent.Start(0), "rdp bytes over the relay", agent.Dispose));
                 Assert.True(RelayServerFixture.WaitUntil(() => closed() > before));
             }
             finally
@@ -378,6 +385,12 @@ namespace TelsaNo.Tests
 
             Assert.Equal(0, result.Result);
             Assert.True(RdpTcpProxyServer.Instance.IsStopped);
+        }
+
+        [Fact]
+        public async Task RequestThatDoesNotUnpackIsAnsweredWithAnEmptyBody()
+        {
+            Assert.Equal(0, (await Answer(Encoding.UTF8.GetBytes("not a request"))).Length);
         }
 
         public static IEnumerable<object[]> StartRequests => new[]

@@ -36,7 +36,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.InProcService
                     return;
                 }
 
-                var bufMemStr = new MemoryStream(await DoActionForResult(reqStream.ToArray(), ctx));
+                var bufMemStr = new MemoryStream(await DoActionForResult(reqStream.ToArray(), ctx) ?? new byte[0]);
                 response.StatusCode = System.Net.HttpStatusCode.OK;
                 response.HttpHeaders = new Dictionary<string, string> { { "X-TTRELAY-RDPPROXY", "On-Premise Target" } };
                 response.Stream = bufMemStr;
