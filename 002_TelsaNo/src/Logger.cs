@@ -51,6 +51,11 @@ namespace BRIVERIA.Galteno
         {
             try
             {
+                if (!IsLoggingEnabled)
+                {
+                    return;
+                }
+
                 var byData = Encoding.Unicode.GetBytes(msg);
                 if (byData.Length > (10 * 1024))
                 {
@@ -58,9 +63,15 @@ namespace BRIVERIA.Galteno
                 }
 
                 GCHandle gch = GCHandle.Alloc(byData, GCHandleType.Pinned);
-                var ptr = gch.AddrOfPinnedObject();
-                TraceOutput(byData.Length, ptr);
-                gch.Free();
+                try
+                {
+                    var ptr = gch.AddrOfPinnedObject();
+                    TraceOutput(byData.Length, ptr);
+                }
+                finally
+                {
+                    gch.Free();
+                }
             }
             catch { }
         }
@@ -69,6 +80,11 @@ namespace BRIVERIA.Galteno
         {
             try
             {
+                if (!IsLoggingEnabled)
+                {
+                    return;
+                }
+
                 var byData = Encoding.Unicode.GetBytes(msg);
                 if (byData.Length > (10 * 1024))
                 {
@@ -76,9 +92,15 @@ namespace BRIVERIA.Galteno
                 }
 
                 GCHandle gch = GCHandle.Alloc(byData, GCHandleType.Pinned);
-                var ptr = gch.AddrOfPinnedObject();
-                TraceOutputCritical(byData.Length, ptr);
-                gch.Free();
+                try
+                {
+                    var ptr = gch.AddrOfPinnedObject();
+                    TraceOutputCritical(byData.Length, ptr);
+                }
+                finally
+                {
+                    gch.Free();
+                }
             }
             catch { }
         }
