@@ -288,7 +288,7 @@ namespace BRIVERIA.Galteno
             try
             {
                 result = DisconnectDevice(string.Empty);
-                result = _connector == null || StopRelayFileTask();
+                result &= _connector == null || StopRelayFileTask();
             }
             catch (Exception ex)
             {
