@@ -232,6 +232,8 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                         }
 
                         isDLFileComplete = await task.relayTransfer.CompareDownloadFileChecksumAsync(task.TargetLink, task.FilePath, fs, attemptCancelSource.Token);
+                        if (!isDLFileComplete)
+                            fs.SetLength(0); // the next attempt downloads the whole file again
                     }
 
                     if (isDLFileComplete)
