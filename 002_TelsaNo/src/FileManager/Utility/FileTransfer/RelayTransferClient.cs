@@ -468,7 +468,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
             catch(Exception e)
             {
                 LogCritical("CalculateChecksum() -> Failed to calculate checksum of [" + stream.Name +"]. Exception", e);
-                return string.Empty;
+                throw;
             }
         }
 
