@@ -21,7 +21,7 @@ namespace BRIVERIA.Galteno.Extensions
 
 			if (File.Exists(sourceFullPath))
 			{
-                using (var str = archive.CreateEntry(entryName, CompressionLevel.Fastest).Open())
+                using (var str = archive.CreateEntry(entryName, level).Open())
                 using (var fs = new FileStream(sourceFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     fs.CopyTo(str);
