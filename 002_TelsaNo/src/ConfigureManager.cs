@@ -335,7 +335,11 @@ namespace BRIVERIA.Galteno
 
         internal void Reload(string source = null)
         {
-            Init(source);
+            // under the lock of the reads and writes, so that no reload replaces the document while another caller changes or saves it
+            lock (_configureLock)
+            {
+                Init(source);
+            }
         }
 
         private void Load()
