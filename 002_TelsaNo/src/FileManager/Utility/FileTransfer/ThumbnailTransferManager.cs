@@ -164,7 +164,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
             do
             {
                 CancellationTokenSource attemptCancelSource = new CancellationTokenSource();
-                cancelToken.Register(() =>
+                CancellationTokenRegistration cancelRegistration = cancelToken.Register(() =>
                 {
                     attemptCancelSource?.Cancel();
                 });
@@ -327,6 +327,7 @@ namespace BRIVERIA.Galteno.FileManager.Utility.FileTransfer
                 {
                     try
                     {
+                        cancelRegistration.Dispose();
                         attemptCancelSource?.Cancel();
                         attemptCancelSource?.Dispose();
 
