@@ -128,6 +128,9 @@ namespace TelsaNo.Tests
             Assert.True(Core.Instance.StartStreamingServer());
             Core.Instance.StreamingList["range-test"] = file;
             Assert.Equal(bytes.Skip(1000).Take(200000), Read($"http://127.0.0.1:{Core.Instance.StreamingServerPort}/Streaming/Play/range-test", 1000, 200999));
+            var past = (HttpWebRequest)WebRequest.Create($"http://127.0.0.1:{Core.Instance.StreamingServerPort}/Streaming/Play/range-test");
+            past.AddRange(bytes.Length, bytes.Length + 10);
+            Assert.Equal(HttpStatusCode.RequestedRangeNotSatisfiable, ((HttpWebResponse)Assert.Throws<WebException>(() => past.GetResponse()).Response).StatusCode);
             Core.Instance.StreamingList.TryRemove("range-test", out _);
         }
 

@@ -93,7 +93,18 @@ namespace BRIVERIA.Galteno.Streaming
                     httpResponseMessage.StatusCode = HttpStatusCode.PartialContent;
                     FileStream inputStream = fileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.Read);
 
-                    httpResponseMessage.Content = new ByteRangeStreamContent(inputStream, rangeHeader, GetMimeNameFromExt(fileInfo.Extension), readStreamBufferSize);
+                    try
+                    {
+                        httpResponseMessage.Content = new ByteRangeStreamContent(inputStream, rangeHeader, GetMimeNameFromExt(fileInfo.Extension), readStreamBufferSize);
+                    }
+                    catch (InvalidByteRangeException)
+                    {
+                        inputStream.Dispose();
+                        httpResponseMessage.StatusCode = HttpStatusCode.RequestedRangeNotSatisfiable;
+                        httpResponseMessage.Content = new StreamContent(Stream.Null);
+                        httpResponseMessage.Content.Headers.ContentRange = new ContentRangeHeaderValue(fileSize);
+                        httpResponseMessage.Content.Headers.ContentType = GetMimeNameFromExt(fileInfo.Extension);
+                    }
 
                     return httpResponseMessage;
                 }
