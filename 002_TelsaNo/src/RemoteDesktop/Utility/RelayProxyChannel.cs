@@ -84,7 +84,10 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
                 throw new ObjectDisposedException("Relay proxy channel has already disposed.");
             }
 
-            await _connector.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true);
+            if (!await _connector.SendAsync(Encoding.UTF8.GetBytes(message), WebSocketMessageType.Text, true))
+            {
+                throw new WebSocketException("Failed to send message to relay server.");
+            }
         }
 
         private void DataReceived(object sender, WebSocketDataEventArgs e)

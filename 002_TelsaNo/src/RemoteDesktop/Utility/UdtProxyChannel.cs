@@ -104,6 +104,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
             catch (Exception e)
             {
                 LogError($"SendAsync() -> error occurs. {e}");
+                throw;
             }
         }
 
@@ -124,6 +125,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
             catch (Exception e)
             {
                 LogError($"SendAsync() -> error occurs. {e}");
+                throw;
             }
         }
 
@@ -145,6 +147,7 @@ namespace BRIVERIA.Galteno.RemoteDesktop.Utility
             catch (Exception e)
             {
                 LogError($"SendAsync() -> error occurs. {e}");
+                throw;
             }
         }
 
