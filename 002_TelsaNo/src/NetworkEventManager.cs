@@ -166,7 +166,11 @@ namespace BRIVERIA.Galteno
 
         public void NetworkChecker()
         {
-            GetNetworkAdapters();
+            // the availability and address events call this on their own threads: one at a time clears and fills the adapter list
+            lock (nicList)
+            {
+                GetNetworkAdapters();
+            }
 
             if (IsNetworkAvailable())
             {
