@@ -94,7 +94,9 @@ namespace BRIVERIA.Galteno.Sync.Core
             if (_cancelTokenSrc == null)
             {
                 _cancelTokenSrc = new CancellationTokenSource();
-                Task.Run(() => ScanSyncItemsRoutine(_cancelTokenSrc.Token));
+                _scanFinished.Reset(); // a Stop right after this start waits for this run, not the last one's set event
+                CancellationToken cancelToken = _cancelTokenSrc.Token;
+                Task.Run(() => ScanSyncItemsRoutine(cancelToken));
             }
 
             if (_watcher == null)
