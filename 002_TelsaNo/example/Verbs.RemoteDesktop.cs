@@ -26,12 +26,18 @@ namespace TelsaNo.Example
                 var sent = Encoding.UTF8.GetBytes(text);
                 client.GetStream().Write(sent, 0, sent.Length);
                 var back = new byte[sent.Length];
-                for (int n = 0; n < back.Length;)
+                int n = 0;
+                while (n < back.Length)
                 {
-                    n += client.GetStream().Read(back, n, back.Length - n);
+                    int read = client.GetStream().Read(back, n, back.Length - n);
+                    if (read == 0)
+                    {
+                        break; // the RDP service closed: what it sent so far
+                    }
+                    n += read;
                 }
                 agent.Dispose();
-                return Encoding.UTF8.GetString(back);
+                return Encoding.UTF8.GetString(back, 0, n);
             }
         }
     }
@@ -53,10 +59,21 @@ namespace TelsaNo.Example
         static async Task<string> RdpRelay(string server, string text)
         {
             var ticket = await Core.Instance.GetWebSocketTicket();
-            var agent = new RdpProxyAgent(new RelayProxyChannel(await Core.Instance.CreateRdpRelayConnector(ticket, null, 1)));
-            var started = (StartRelayProxyResponse)await RemoteDesktop.Rdp(server, new StartRelayProxyRequest { Ticket = ticket.Ticket });
+            var connector = await Core.Instance.CreateRdpRelayConnector(ticket, null, 1);
+            var agent = new RdpProxyAgent(new RelayProxyChannel(connector));
+            StartRelayProxyResponse started;
+            try
+            {
+                started = (StartRelayProxyResponse)await RemoteDesktop.Rdp(server, new StartRelayProxyRequest { Ticket = ticket.Ticket });
+            }
+            catch
+            {
+                connector.Close();
+                throw;
+            }
             if (started.Result != (int)RdpSettingState.Ready)
             {
+                connector.Close(); // the agent never started: its relay connection goes unused
                 return $"StartRelayProxy: {(RdpSettingState)started.Result}";
             }
             return RemoteDesktop.RoundTrip(agent, text);
