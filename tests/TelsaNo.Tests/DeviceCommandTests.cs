@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using BRIVERIA.Galteno;
 using BRIVERIA.Galteno.FileManager.Utility.DefinedData;
@@ -232,13 +231,11 @@ namespace TelsaNo.Tests
             Assert.True(RelayServerFixture.WaitUntil(() => SignalingReceiverManager.Instance.IsConnected(link)));
             Assert.True(RelayServerFixture.WaitUntil(() => _relay.Status(link)["signalingInfo"] != null));
 
-            string trace = Environment.GetEnvironmentVariable("TELSANO_TRACE_LOG");
-            Func<int> removeErrors = () => Regex.Matches(File.ReadAllText(trace), "RemoveTask\\(\\) --> Error occurs").Count;
-            int before = removeErrors();
+            int before = RelayServerFixture.Traced("RemoveTask() --> Error occurs");
             var thumbs = await Core.Instance.StartDownloadThumbnailTask(Core.Instance.CreateTransferThumbnailTask(), new[] { image }, 32, null);
             Assert.Equal((int)FileManagerResult.NO_ERR, thumbs.FileManagerResult);
             Assert.Equal(32, thumbs.ThumbnailReturnInfos.Single().FinalHeight);
-            Assert.Equal(before, removeErrors());
+            Assert.Equal(before, RelayServerFixture.Traced("RemoveTask() --> Error occurs"));
 
             Assert.Equal((int)EX_FTMGR_RESULT.SUCCESS, await Core.Instance.StartDownloadTask(Core.Instance.CreateTransferTask(), file, into, null));
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(into, "big.bin")));

@@ -66,9 +66,7 @@ namespace TelsaNo.Tests
             Assert.True(await Core.Instance.SendNotificationForUWP(json));
             for (int i = 0; i < 50 && !File.Exists(record); i++) await Task.Delay(100);
             Assert.Equal(new[] { "-Link", "/file", "ReceiveCompleted", "Desk A", "2", "/tmp/a b.txt" }, File.ReadAllLines(record));
-            string trace = Environment.GetEnvironmentVariable("TELSANO_TRACE_LOG");
-            for (int i = 0; i < 50 && !File.ReadAllText(trace).Contains("[RunAsToastNotifierTool] Output: shown"); i++) await Task.Delay(100);
-            Assert.Contains("[RunAsToastNotifierTool] Output: shown", File.ReadAllText(trace));
+            Assert.True(RelayServerFixture.WaitUntil(() => RelayServerFixture.Traced("[RunAsToastNotifierTool] Output: shown") > 0));
             Directory.Delete(dir, true);
         }
     }

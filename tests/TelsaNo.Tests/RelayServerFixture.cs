@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using BRIVERIA.Galteno;
@@ -100,6 +101,9 @@ namespace TelsaNo.Tests
             probe.Stop();
             return port;
         }
+
+        // how often Core's trace log (TELSANO_TRACE_LOG) holds the text
+        public static int Traced(string text) => Regex.Matches(File.ReadAllText(Environment.GetEnvironmentVariable("TELSANO_TRACE_LOG")), Regex.Escape(text)).Count;
 
         public static bool WaitUntil(Func<bool> condition)
         {

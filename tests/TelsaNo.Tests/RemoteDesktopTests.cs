@@ -8,7 +8,6 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Reflection;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using BRIVERIA.Galteno;
@@ -176,12 +175,10 @@ namespace TelsaNo.Tests
                 Assert.Equal((int)RdpSettingState.Ready, started.Result);
                 Assert.Equal(1, Core.Instance.RdpRelayCount);
 
-                string trace = Environment.GetEnvironmentVariable("TELSANO_TRACE_LOG");
-                Func<int> closed = () => Regex.Matches(File.ReadAllText(trace), "Connection to RDP service is closed on remote device").Count;
-                int before = closed();
+                int before = RelayServerFixture.Traced("Connection to RDP service is closed on remote device");
                 // disposed while its RDP client is connected: the host's answer to its request to close the conversation is awaited and arrives
                 Assert.Equal("rdp bytes over the relay", RoundTrip(agent.Start(0), "rdp bytes over the relay", agent.Dispose));
-                Assert.True(RelayServerFixture.WaitUntil(() => closed() > before));
+                Assert.True(RelayServerFixture.WaitUntil(() => RelayServerFixture.Traced("Connection to RDP service is closed on remote device") > before));
             }
             finally
             {
